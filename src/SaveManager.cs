@@ -1,0 +1,238 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using UnityEngine;
+
+public class SaveManager
+{
+    // ── 联机模式：登录后切到云存档，Save 写本地后顺便 push ──
+    internal static bool OnlineMode = false;
+    internal static long OnlineAccountId = 0;
+
+    /// <summary>云档内存里的数据属于哪个账号（与 OnlineAccountId 分离：预热积分时两者不同）</summary>
+    internal static long SaveOwnerAccountId = 0;
+
+    public static SaveManager instance;
+
+    internal int saveIndex;
+
+    private static string GetOnlineSaveFile()
+    {
+        return Application.persistentDataPath + "/DataOnline_" + OnlineAccountId + ".save";
+    }
+
+    /// <summary>启动时提前绑定账号，使排行/榜单预热只读本地积分，不被 Title 进度覆盖</summary>
+    internal static void BindOnlineAccount(long accountId)
+    {
+        if (OnlineAccountId != accountId)
+        {
+            OnlineAccountId = accountId;
+            SaveOwnerAccountId = 0;
+            instance = null;
+        }
+    }
+
+    internal static bool SaveBelongsToCurrentAccount()
+    {
+        return OnlineAccountId > 0 && SaveOwnerAccountId == OnlineAccountId;
+    }
+
+    /// <summary>登录/进游戏时调用：切到云存档模式</summary>
+    internal static void EnterOnlineCloud(SavePlayer sp)
+    {
+        OnlineMode = true;
+        RuntimeTuning.ClampSaveToMaxLevel(sp);
+        instance = new SaveManager(-1);
+        instance.savePlayer = sp;
+        SaveOwnerAccountId = OnlineAccountId;
+    }
+
+    private static string GetSaveFile(int saveIndex)
+    {
+        string str = Application.dataPath + "/Data.save";
+        string str2 = Application.dataPath + "/Data1.save";
+        string str3 = Application.dataPath + "/Data2.save";
+
+        // 联机模式：不论 saveIndex 是几，统一落到与账号绑定的云档文件
+        if (OnlineMode)
+        {
+            return GetOnlineSaveFile();
+        }
+
+        if (saveIndex == 0)
+        {
+            return str;
+        }
+        else if (saveIndex == 1)
+        {
+            return str2;
+        }
+        else if (saveIndex == 2)
+        {
+            return str3;
+        }
+        return str;
+    }
+
+    internal SavePlayer savePlayer = new SavePlayer();
+
+    public SaveManager(int saveIndex)
+    {
+        this.saveIndex = saveIndex;
+    }
+
+    internal static SavePlayer GetSavePlayer()
+    {
+        if (instance == null)
+        {
+            return null;
+        }
+        return instance.savePlayer;
+    }
+
+    public static void Save()
+    {
+        if (OnlineMode && instance != null && instance.savePlayer != null)
+            PositionSync.Apply(instance.savePlayer);
+
+        SaveToIndex(instance.saveIndex);
+
+        if (OnlineMode && instance != null && instance.savePlayer != null)
+            HunterNet.CloudSaveManager.MarkDirtyAndPushSoon();
+    }
+
+    private static void SaveToIndex(int saveIndex)
+    {
+        BinaryFormatter formatter = new BinaryFormatter();
+        FileStream fs = File.Create(GetSaveFile(saveIndex));
+        formatter.Serialize(fs, instance.savePlayer);
+        fs.Close();
+    }
+
+    internal static void Load(int saveIndex)
+    {
+        BinaryFormatter formatter = new BinaryFormatter();
+        FileStream fs = File.Open(GetSaveFile(saveIndex), FileMode.Open);
+        instance = new SaveManager(saveIndex);
+        SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
+        if (sp.renownDic == null)
+        {
+            sp.renownDic = new Dictionary<string, int>();
+        }
+        instance.savePlayer = sp;
+        ItemInstanceIdNormalizer.Apply(instance.savePlayer);
+        fs.Close();
+    }
+
+    internal static List<(string, string)> LoadList()
+    {
+        BinaryFormatter formatter = new BinaryFormatter();
+        List<(string, string)> list = new List<(string, string)>();
+        for (int i = 0; i < 3; i++)
+        {
+            if (IsSaveFileExist(i))
+            {
+                FileStream fs = File.Open(GetSaveFile(i), FileMode.Open);
+                SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
+                string a = (i + 1) + "." + ActorNameLookup.Of("main1");
+                string b = "LV:" + sp.actors[0].level;
+                list.Add((a, b));
+                fs.Close();
+            }
+            else
+            {
+                string a = (i + 1) + ".";
+                string b = "LV:";
+                list.Add((a, b));
+            }
+        }
+        return list;
+    }
+
+    public static bool IsSaveFileExist(int saveIndex)
+    {
+        if (File.Exists(GetSaveFile(saveIndex)))
+        {
+            return true;
+        }
+        return false;
+    }
+
+    public static bool IsAllSaveEmpty()
+    {
+        for (int i = 0; i < 3; i++)
+        {
+            if (IsSaveFileExist(i))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    internal static void New(int saveIndex)
+    {
+        instance = new SaveManager(saveIndex);
+        instance.savePlayer.saveVersion = ConstantSet.SAVE_VERSION_LIMIT;
+    }
+
+    internal static void DeleteSave(int saveIndex)
+    {
+        File.Delete(GetSaveFile(saveIndex));
+        instance = null;
+    }
+
+    public static int GetPPValue(string id)
+    {
+        if (PlayerPrefs.HasKey(id))
+        {
+            return PlayerPrefs.GetInt(id);
+        }
+        return 0;
+    }
+
+    public static void SetPPValue(string id, int value)
+    {
+        PlayerPrefs.SetInt(id, value);
+    }
+
+    public static void SetScoreValue(string id, int value)
+    {
+        if (PlayerPrefs.HasKey(id))
+        {
+            if (value > PlayerPrefs.GetInt(id))
+            {
+                PlayerPrefs.SetInt(id, value);
+            }
+        }
+        else
+        {
+            PlayerPrefs.SetInt(id, value);
+        }
+    }
+
+    internal static int FindFirstEmptySaveIndex()
+    {
+        int firstEmpty = -1;
+        for (int i = 0; i < 3; i++)
+        {
+            if (!IsSaveFileExist(i))
+            {
+                firstEmpty = i;
+                break;
+            }
+        }
+        return firstEmpty;
+    }
+
+    internal static void Delete(int topMenuIndex)
+    {
+        File.Delete(GetSaveFile(topMenuIndex));
+    }
+
+    internal static void Copy(int originIndex, int newIndex)
+    {
+        Load(originIndex);
+        SaveToIndex(newIndex);
+    }
+}
