@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Mirror;
-using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -529,14 +527,14 @@ public class Battler : MonoBehaviour
         {
             // A new collider is added on every call. Running init twice on the same object would
             // stack colliders.
-            var bcqd = this.AddComponent<BoxCollider2D>();//添加组件
+            var bcqd = this.gameObject.AddComponent<BoxCollider2D>();//添加组件
             bcqd.size = boxCollider2D.size;
             bcqd.offset = boxCollider2D.offset;
         }
         var polygonCollider2D = enemyConfig.GetComponent<PolygonCollider2D>();
         if (polygonCollider2D != null)
         {
-            var pc = this.AddComponent<PolygonCollider2D>();//添加组件
+            var pc = this.gameObject.AddComponent<PolygonCollider2D>();//添加组件
             pc.points = polygonCollider2D.points;
             pc.offset = polygonCollider2D.offset;
         }
@@ -546,7 +544,7 @@ public class Battler : MonoBehaviour
         {
             var spForSize = (battleArr != null && battleArr.Length > 0) ? battleArr[0] : null;
             Vector2 spSize = spForSize != null ? (Vector2)spForSize.bounds.size : new Vector2(0.9f, 0.9f);
-            var bcf = this.AddComponent<BoxCollider2D>();
+            var bcf = this.gameObject.AddComponent<BoxCollider2D>();
             bcf.size = new Vector2(Mathf.Max(0.5f, spSize.x * 0.9f), Mathf.Max(0.5f, spSize.y * 0.9f));
             bcf.offset = new Vector2(0f, bcf.size.y * 0.5f);
         }

@@ -134,7 +134,8 @@ public class SaveManager
             {
                 FileStream fs = File.Open(GetSaveFile(i), FileMode.Open);
                 SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
-                string a = (i + 1) + "." + ActorNameLookup.Of("main1");
+                string name;
+                string a = (i + 1) + "." + (sp.nameDic != null && sp.nameDic.TryGetValue("main1", out name) && !string.IsNullOrEmpty(name) ? name : "main1");
                 string b = "LV:" + sp.actors[0].level;
                 list.Add((a, b));
                 fs.Close();

@@ -325,6 +325,8 @@ namespace HunterNet
                     if (z != null) { arcData = z; arcZip = 1; }
                 }
 
+                // 主线程要阻塞等回包：等待期间回包回调不投递主线程，改在收包线程直接完成。
+                mgr.Client.MainThreadBlocked = true;
                 var task = mgr.RequestAsync(7, new SaveArchiveReq
                 {
                     data = arcData,
@@ -337,7 +339,9 @@ namespace HunterNet
                 if (task == null) return;
 
                 // 同步阻塞退出线程；超时则放弃，不改本地状态。
-                if (!task.Wait(timeoutMs))
+                bool replied = task.Wait(timeoutMs);
+                mgr.Client.MainThreadBlocked = false;
+                if (!replied)
                 {
                     UnityEngine.Debug.LogWarning(
                         $"[CloudSave] 退出前同步上传超时（{timeoutMs}ms）" +
@@ -411,6 +415,9 @@ namespace HunterNet
             // Nothing is dirty and fewer than 45 s have passed, so there is nothing to do. Past 45
             // s it uploads anyway as a periodic resend.
             if (!_dirty && sinceLastPush <= AutoPushIdleSec)
+                return;
+            // 服务端明确拒收后停止自动合并推送；检查点照推。
+            if (_lastPushRejected && _immediateRevision == 0)
                 return;
             // 立即检查点不等待最小上报间隔。
             if (sinceLastPush < MinPushIntervalSec && _immediateRevision == 0)

@@ -41,16 +41,16 @@ namespace HunterNet
         {
             get
             {
-                if (DefaultCdnRoot.EndsWith("/yier016", StringComparison.OrdinalIgnoreCase))
-                    return ServerConfig.PreferredPublicUrl(DefaultCdnRoot);
                 string s = PlayerPrefs.GetString("cdn_root", "");
+                if (string.IsNullOrEmpty(s) && DefaultCdnRoot.EndsWith("/yier016", StringComparison.OrdinalIgnoreCase))
+                    return ServerConfig.PreferredPublicUrl(DefaultCdnRoot);
                 return ServerConfig.PreferredPublicUrl(ServerConfig.ResolvePublicUrl(
                     string.IsNullOrEmpty(s) ? DefaultCdnRoot : s));
             }
         }
 
         /// <summary>热更补丁根目录。</summary>
-        public static string PatchRoot => ServerConfig.PreferredPublicUrl("http://203.0.113.10:19100/formal091");
+        public static string PatchRoot => ServerConfig.PreferredPublicUrl(ServerConfig.ResolvePublicUrl(PlayerPrefs.GetString("patch_root", "http://203.0.113.10:19100/formal091")));
 
         private static string CacheDir => Path.Combine(Application.persistentDataPath, "hotfix");
         private static string LocalDllPath => Path.Combine(CacheDir, "current.dll");

@@ -609,11 +609,14 @@ private static NetMsg ParseEnvelope(string json)
             }
         }
 
+        /// <summary>主线程正同步阻塞等回包（退出前上传）：这期间回调直接在收包线程执行。</summary>
+        internal volatile bool MainThreadBlocked;
+
         // event / callback 在 Unity 主线程触发
         private void RaiseOnMain(Action action)
         {
             // Inline when already on the main context, or when no context was captured.
-            if (_mainContext != null && SynchronizationContext.Current != _mainContext)
+            if (_mainContext != null && SynchronizationContext.Current != _mainContext && !MainThreadBlocked)
                 _mainContext.Post(_ => action(), null);
             else
                 action();

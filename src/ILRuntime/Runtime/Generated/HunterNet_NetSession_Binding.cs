@@ -31,7 +31,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("AccountId", flag);
             app.RegisterCLRFieldGetter(field, get_AccountId_1);
             app.RegisterCLRFieldSetter(field, set_AccountId_1);
-            app.RegisterCLRFieldBinding(field, CopyToStack_AccountId_1, AssignFromStack_AccountId_1);
 
             field = type.GetField("Username", flag);
             app.RegisterCLRFieldGetter(field, get_Username_2);

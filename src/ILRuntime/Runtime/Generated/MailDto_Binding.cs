@@ -29,9 +29,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_2);
             app.RegisterCLRFieldSetter(field, set_id_2);
-            // Stack delegates are registered for id, so both names must resolve before this
-            // compiles.
-            app.RegisterCLRFieldBinding(field, CopyToStack_id_2, AssignFromStack_id_2);
             field = type.GetField("claimed", flag);
             app.RegisterCLRFieldGetter(field, get_claimed_3);
             app.RegisterCLRFieldSetter(field, set_claimed_3);

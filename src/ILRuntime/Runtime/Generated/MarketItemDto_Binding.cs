@@ -30,9 +30,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("price", flag);
             app.RegisterCLRFieldGetter(field, get_price_0);
             app.RegisterCLRFieldSetter(field, set_price_0);
-            // The stack binding pair lets the interpreter copy the field straight to and from its
-            // evaluation stack without boxing. The getter and setter above serve the boxed paths.
-            app.RegisterCLRFieldBinding(field, CopyToStack_price_0, AssignFromStack_price_0);
             field = type.GetField("currency", flag);
             app.RegisterCLRFieldGetter(field, get_currency_1);
             app.RegisterCLRFieldSetter(field, set_currency_1);
@@ -41,7 +38,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_2);
             app.RegisterCLRFieldSetter(field, set_id_2);
-            app.RegisterCLRFieldBinding(field, CopyToStack_id_2, AssignFromStack_id_2);
             field = type.GetField("itemJson", flag);
             app.RegisterCLRFieldGetter(field, get_itemJson_3);
             app.RegisterCLRFieldSetter(field, set_itemJson_3);

@@ -48,7 +48,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("price", flag);
             app.RegisterCLRFieldGetter(field, get_price_4);
             app.RegisterCLRFieldSetter(field, set_price_4);
-            app.RegisterCLRFieldBinding(field, CopyToStack_price_4, AssignFromStack_price_4);
             field = type.GetField("currency", flag);
             app.RegisterCLRFieldGetter(field, get_currency_5);
             app.RegisterCLRFieldSetter(field, set_currency_5);

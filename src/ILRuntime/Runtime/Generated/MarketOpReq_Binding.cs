@@ -27,7 +27,6 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_0);
             app.RegisterCLRFieldSetter(field, set_id_0);
-            app.RegisterCLRFieldBinding(field, CopyToStack_id_0, AssignFromStack_id_0);
 
 
             args = new Type[]{};

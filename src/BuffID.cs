@@ -1,0 +1,76 @@
+/// <summary>
+/// buff / 词条 id（和 BuffConfig、物品词条 affixId 同名）
+/// </summary>
+public static class BuffID
+{
+    public const string InTheSky = "InTheSky";
+    public const string UnderTheGround = "UnderTheGround";
+    public const string affix_chaohui = "affix_chaohui";
+    public const string affix_dongxi = "affix_dongxi";
+    public const string affix_duwang = "affix_duwang";
+    public const string affix_fanji = "affix_fanji";
+    public const string affix_huixin = "affix_huixin";
+    public const string affix_jichou = "affix_jichou";
+    public const string affix_jilie = "affix_jilie";
+    public const string affix_jinzhun = "affix_jinzhun";
+    public const string affix_kuangbiao = "affix_kuangbiao";
+    public const string affix_kuangzhan = "affix_kuangzhan";
+    public const string affix_linlie = "affix_linlie";
+    public const string affix_pili = "affix_pili";
+    public const string affix_poshi = "affix_poshi";
+    public const string affix_relie = "affix_relie";
+    public const string affix_saoshe = "affix_saoshe";
+    public const string affix_shuangdan = "affix_shuangdan";
+    public const string affix_wangqie = "affix_wangqie";
+    public const string affix_wanmei = "affix_wanmei";
+    public const string affix_xiangong = "affix_xiangong";
+    public const string affix_xietong = "affix_xietong";
+    public const string affix_xinyan = "affix_xinyan";
+    public const string affix_yiliao = "affix_yiliao";
+    public const string affix_yuqiang = "affix_yuqiang";
+    public const string affix_zhener = "affix_zhener";
+    public const string affix_zhenhun = "affix_zhenhun";
+    public const string affix_zhennv = "affix_zhennv";
+    public const string affix_zhongzhan = "affix_zhongzhan";
+    public const string affix_zhuangjia = "affix_zhuangjia";
+    public const string atkUp = "atkUp";
+    public const string atkUp2 = "atkUp2";
+    public const string bahuajia = "bahuajia";
+    public const string bashouluanwu = "bashouluanwu";
+    public const string beituxi = "beituxi";
+    public const string bingdong = "bingdong";
+    public const string chongzhuang = "chongzhuang";
+    public const string dadengtoukui = "dadengtoukui";
+    public const string damageResist = "damageResist";
+    public const string fangyu = "fangyu";
+    public const string fanjiFlag = "fanjiFlag";
+    public const string hitDown = "hitDown";
+    public const string hpMaxUp = "hpMaxUp";
+    public const string jiakechong = "jiakechong";
+    public const string jiang = "jiang";
+    public const string juji = "juji";
+    public const string kangsuanmianju = "kangsuanmianju";
+    public const string legend_gaosu = "legend_gaosu";
+    public const string legend_jichou = "legend_jichou";
+    public const string legend_lianyu = "legend_lianyu";
+    public const string legend_pohuai = "legend_pohuai";
+    public const string legend_tiegu = "legend_tiegu";
+    public const string legend_xuexing = "legend_xuexing";
+    public const string liuxue = "liuxue";
+    public const string maxieer = "maxieer";
+    public const string ningsong = "ningsong";
+    public const string qianshuimujing = "qianshuimujing";
+    public const string ranshao = "ranshao";
+    public const string shajiaoBlade = "shajiaoBlade";
+    public const string shajiaoshoutao = "shajiaoshoutao";
+    public const string shengcunbenneng = "shengcunbenneng";
+    public const string shuigui = "shuigui";
+    public const string sleep = "sleep";
+    public const string storyYanhu = "storyYanhu";
+    public const string usingTiedan = "usingTiedan";
+    public const string wanbahua = "wanbahua";
+    public const string xietongFlag = "xietongFlag";
+    public const string yanhu = "yanhu";
+    public const string zhongGangdan = "zhongGangdan";
+    public const string zisekutou = "zisekutou";
+}

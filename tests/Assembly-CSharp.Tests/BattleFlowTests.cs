@@ -1,0 +1,301 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+// B1 battle flow: the test builds what the battle scene holds (BattleManager with its fields, the battler
+// parent, the message and menu panels) and plays the battle with the joystick as the player does.
+[Collection("Engine")]
+public class BattleFlowTests : IDisposable
+{
+    const float Frame = 1f / 30f;
+
+    readonly string dir;
+    GameManager gm;
+    BattleMenuPanel menu;
+    BattleManager bm;
+    ActorStat actor;
+    bool won;
+    bool lost;
+
+    public BattleFlowTests()
+    {
+        dir = Path.Combine(Path.GetTempPath(), "battleflow-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+        EngineLoop.Reset();
+        DataUtil.Load();
+        ActorSkinResolver.ClearCache();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        BattleParam.OnBattleEnd();
+        UnityEngine.Random.InitState(2);
+    }
+
+    public void Dispose()
+    {
+        BattleParam.OnBattleEnd();
+        SaveManager.instance = null;
+        try { Directory.Delete(dir, true); } catch { }
+    }
+
+    void NewParty(int level, bool weapon)
+    {
+        SaveManager.New(0);
+        SavePlayer sp = SaveManager.GetSavePlayer();
+        actor = new ActorStat("main1", level);
+        if (weapon)
+        {
+            actor.equiped[0] = new ItemInstance("wp_0001", 1, false);
+        }
+        sp.actors.Add(actor);
+        sp.gold = 100;
+        gm = new GameObject("GameManager").AddComponent<GameManager>();
+    }
+
+    /// <summary>The map's encounter, then the battle scene's objects as Unity would load them.</summary>
+    void StartBattle(string groupId, bool banEscape)
+    {
+        BattleParam.banEscape = banEscape;
+        BattleParam.onWinBattleAction = () => won = true;
+        BattleParam.onLoseBattleAction = () => lost = true;
+        gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build(groupId));
+        Assert.True(gm.BattleSceneBusy());
+
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneID.Battle));
+        GameObject canvas = new GameObject("BattleCanvas");
+        canvas.AddComponent<BattleMsgPanel>();
+        menu = new GameObject("BattleMenuPanel").AddComponent<BattleMenuPanel>();
+        GameObject bmObj = new GameObject("BattleManager");
+        bmObj.SetActive(false);
+        bmObj.AddComponent<AudioSource>();
+        bm = bmObj.AddComponent<BattleManager>();
+        bm.battleCamera = new GameObject("BattleCamera").AddComponent<Camera>();
+        bm.battleCanvas = canvas.AddComponent<RawImage>();
+        bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
+        bm.battlerParent = new GameObject("Battlers");
+        bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
+        bmObj.SetActive(true);
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
+    }
+
+    bool Ended
+    {
+        get { return !gm.BattleSceneBusy(); }
+    }
+
+    Battler Enemy
+    {
+        get { return bm.battlers.FirstOrDefault(b => b.battlerTeam == BattlerTeam.Enemy); }
+    }
+
+    /// <summary>Runs frames until the menu asks for a command (true) or the battle is over (false).</summary>
+    bool RunToMenu(float maxSeconds = 120f)
+    {
+        for (float t = 0f; t < maxSeconds; t += Frame)
+        {
+            if (Ended)
+            {
+                return false;
+            }
+            if (menu.IsActive)
+            {
+                return true;
+            }
+            EngineLoop.Tick(Frame);
+        }
+        throw new Exception("battle stuck: " + BattleMsgPanel.GetInstance().Text);
+    }
+
+    static bool RunUntilText(string text)
+    {
+        for (float t = 0f; t < 20f; t += Frame)
+        {
+            if (BattleMsgPanel.GetInstance() != null && BattleMsgPanel.GetInstance().Text.Contains(text))
+            {
+                return true;
+            }
+            EngineLoop.Tick(Frame);
+        }
+        return false;
+    }
+
+    static void Press(Button btn)
+    {
+        btn.onClick.Invoke();
+        EngineLoop.Tick(Frame);
+    }
+
+    static MyJoystickController Pad
+    {
+        get { return InputManager.GetInstance().myJoystickController; }
+    }
+
+    /// <summary>Main menu → option (by moving the cursor) → first command → first target.</summary>
+    void Choose(string option)
+    {
+        int index = Array.IndexOf(BattleMenuPanel.MainOptions, option);
+        while (menu.cursor != index)
+        {
+            Press(Pad.arrowDownBtn);
+        }
+        Battler unit = menu.battler;
+        Press(Pad.aBtn);
+        while (menu.IsActive && menu.battler == unit)
+        {
+            Press(Pad.aBtn);
+        }
+    }
+
+    // ---------- B1 ----------
+
+    [Fact]
+    public void B1_OneActorBeatsOneEnemy_ThroughTheMenu()
+    {
+        NewParty(1, true);
+        StartBattle("EG_10001", true);
+        int goldBefore = SaveManager.GetSavePlayer().gold;
+        Dictionary<int, int[]> speedsByTurn = new Dictionary<int, int[]>();
+
+        Assert.True(RunToMenu());
+        // enemies shown before the first command
+        Assert.True(Enemy.gameObject.activeSelf);
+        Assert.Same(bm.battlers.First(b => b.battlerTeam == BattlerTeam.Player), menu.battler);
+        Assert.Equal(BattleMenuPanel.MainOptions, menu.options);
+        Battler enemy = Enemy;
+        Battler player = menu.battler;
+        string enemyKey = BattleUnitId.KeyOf(enemy);
+
+        int rounds = 0;
+        do
+        {
+            Choose("攻击");
+            // the round runs with the speeds rolled when it started
+            speedsByTurn[bm.turnNum] = new[] { player.speed, enemy.speed };
+            rounds++;
+        } while (RunToMenu() && rounds < 20);
+        EngineLoop.Tick(Frame);
+
+        Assert.True(Ended);
+        Assert.True(rounds >= 2, "the enemy should survive the first hit");
+        Assert.True(bm.turnNum >= 2);
+        // every round: actions in speed order (equal speeds keep the player first)
+        foreach (IGrouping<int, BattleEvent> turn in BattleEventLog.Events.Where(e => e.kind == BattleEventKind.Act).GroupBy(e => e.turn))
+        {
+            int[] speeds = speedsByTurn[turn.Key];
+            List<int> order = turn.Select(e => e.fromUnit.StartsWith("P:") ? speeds[0] : speeds[1]).ToList();
+            for (int i = 1; i < order.Count; i++)
+            {
+                Assert.True(order[i - 1] >= order[i], "turn " + turn.Key + " acted out of speed order");
+            }
+        }
+        Assert.True(enemy.GetHp() <= 0);
+        Assert.False(enemy.gameObject.activeSelf);
+        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Death && e.toUnit == enemyKey);
+        // OnBattleEnd(win): callback, exp and gold into the save
+        Assert.True(won);
+        Assert.False(lost);
+        Assert.True(BattleResult.isWin);
+        Assert.Equal(20, BattleResult.exp);
+        Assert.Equal(20, actor.exp);
+        Assert.Equal(goldBefore + 15, SaveManager.GetSavePlayer().gold);
+        Assert.Equal(1, SaveManager.GetSavePlayer().killedEnmeyNum);
+        Assert.Null(BattleParam.onWinBattleAction);
+        Assert.False(BattleParam.banEscape);
+        Assert.Null(BattleManager.GetInstance());
+    }
+
+    [Fact]
+    public void B1_LostBattle_RunsOnLoseAndPaysNothing()
+    {
+        NewParty(1, true);
+        actor.hp = 1;
+        StartBattle("EG_10001", true);
+        int goldBefore = SaveManager.GetSavePlayer().gold;
+
+        int rounds = 0;
+        while (RunToMenu() && rounds++ < 30)
+        {
+            Choose("其他");
+        }
+
+        Assert.True(Ended);
+        Assert.True(lost);
+        Assert.False(won);
+        Assert.False(BattleResult.isWin);
+        Assert.False(BattleResult.isAlive);
+        Assert.Equal(0, actor.hp);
+        Assert.Equal(0, actor.exp);
+        Assert.Equal(goldBefore, SaveManager.GetSavePlayer().gold);
+        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Buff && e.note == BuffID.fangyu);
+    }
+
+    [Fact]
+    public void B1_Escape_EndsWhenAllowed_RefusedWithBanEscape()
+    {
+        NewParty(10, true);
+        StartBattle("EG_10001", true);
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(RunToMenu());
+            Choose("逃跑");
+            Assert.True(RunUntilText("被怪物包围了！"));
+            Assert.False(Ended);
+        }
+        Assert.True(bm.turnNum >= 3);
+
+        // a fresh encounter that allows escape
+        EngineLoop.Reset();
+        DataUtil.Load();
+        won = lost = false;
+        NewParty(10, true);
+        int expBefore = actor.exp;
+        StartBattle("EG_10001", false);
+        int rounds = 0;
+        while (RunToMenu() && rounds++ < 10)
+        {
+            Choose("逃跑");
+        }
+        Assert.True(Ended);
+        Assert.False(won);
+        // not a win: OnBattleEnd(alive, lost) runs the lose callback
+        Assert.True(lost);
+        Assert.True(BattleResult.isAlive);
+        Assert.False(BattleResult.isWin);
+        Assert.Equal(expBefore, actor.exp);
+    }
+
+    // ---------- rules the flow rests on ----------
+
+    [Fact]
+    public void IdlePlayer_IsAutoConfirmedAfterTimeout_AndCancelReopensTheLastUnit()
+    {
+        NewParty(5, true);
+        SaveManager.GetSavePlayer().actors.Add(new ActorStat("soldier1", 5));
+        StartBattle("EG_10001", true);
+        Assert.True(RunToMenu());
+        Battler first = menu.battler;
+
+        // B on the main menu of the second unit takes back the first unit's command
+        Choose("其他");
+        Assert.True(menu.IsActive);
+        Assert.NotSame(first, menu.battler);
+        Press(Pad.bBtn);
+        Assert.Same(first, menu.battler);
+
+        // nobody presses anything: after 40 s the unit attacks on its own, then the next one
+        int actsBefore = BattleEventLog.Events.Count(e => e.kind == BattleEventKind.Act);
+        EngineLoop.RunFor(36f);
+        Assert.True(menu.IsActive);
+        Assert.Same(first, menu.battler);
+        EngineLoop.RunFor(5f);
+        Assert.NotSame(first, menu.battler);
+        EngineLoop.RunFor(41f);
+        Assert.True(BattleEventLog.Events.Count(e => e.kind == BattleEventKind.Act) > actsBefore || Ended);
+        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Act && e.fromUnit == BattleUnitId.KeyOf(first) && e.note.StartsWith("HumanWeapon"));
+    }
+}

@@ -1,0 +1,546 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+// M1-M10: map events on a save made through SaveManager, entered the way the boot enters the map; each
+// event runs as the player triggers it (A in front of it, or stepping on it) and the panels are answered
+// with the joystick.
+[Collection("Engine")]
+public class MapEventTests : IDisposable
+{
+    const float Frame = 1f / 30f;
+    const string Map = "town_01";
+
+    readonly string dir;
+    readonly GameObject root;
+    readonly GameManager gm;
+
+    public MapEventTests()
+    {
+        dir = Path.Combine(Path.GetTempPath(), "mapevent-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
+        EngineLoop.Reset();
+        DataUtil.Load();
+        ActorSkinResolver.ClearCache();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        BattleParam.OnBattleEnd();
+
+        SaveManager.New(0);
+        SaveManager.GetSavePlayer().actors.Add(new ActorStat("main1", 1));
+        SaveManager.GetSavePlayer().locId = Map;
+        SaveManager.GetSavePlayer().locX = 0.5f;
+        SaveManager.GetSavePlayer().locY = 0.5f;
+        SaveManager.Save();
+        SaveManager.Load(0);
+
+        // The map scene's root, then the boot's map step.
+        root = new GameObject(Map);
+        new GameObject("InputManager").AddComponent<InputManager>();
+        new GameObject("MenuPanel").AddComponent<MenuPanel>();
+        gm = new GameObject("GameManager").AddComponent<GameManager>();
+        gm.EnterSaveLocation();
+        EngineLoop.Tick(Frame);
+    }
+
+    public void Dispose()
+    {
+        BattleParam.OnBattleEnd();
+        SaveManager.instance = null;
+        EngineLoop.Reset();
+        try { Directory.Delete(dir, true); } catch { }
+    }
+
+    static SavePlayer Save
+    {
+        get { return SaveManager.GetSavePlayer(); }
+    }
+
+    static MyJoystickController Pad
+    {
+        get { return InputManager.GetInstance().myJoystickController; }
+    }
+
+    static void Press(Button btn)
+    {
+        btn.onClick.Invoke();
+        EngineLoop.Tick(Frame);
+    }
+
+    static string AsideText
+    {
+        get { return AsidePanel.GetInstance().GetComponentInChildren<Text>(true).text; }
+    }
+
+    static string ChoiceText
+    {
+        get { return ChoicePanel.GetInstance().GetComponentInChildren<Text>(true).text; }
+    }
+
+    /// <summary>An event object on the map; by default on the cell in front of the player (who faces down).</summary>
+    T Place<T>(string name, float x = 0.5f, float y = -0.5f) where T : Component
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(root.transform, false);
+        go.transform.position = new Vector3(x, y, 0);
+        return go.AddComponent<T>();
+    }
+
+    public class FrameAnim : MonoBehaviour, I_Anim
+    {
+        UnityAction onFinish;
+
+        public void AnimStart(UnityAction onFinish)
+        {
+            this.onFinish = onFinish;
+        }
+
+        void Update()
+        {
+            if (onFinish == null) return;
+            UnityAction f = onFinish;
+            onFinish = null;
+            f();
+        }
+    }
+
+    [Fact]
+    public void EnterSaveLocation_PutsThePlayerAtTheSavedCell()
+    {
+        Assert.Equal(Map, gm.activeGameSceneId);
+        Assert.Same(root, gm.gameSceneRoot);
+        PlayerContorlNew ctrl = gm.player.GetComponent<PlayerContorlNew>();
+        Assert.Equal(new Vector3(0.5f, 0.5f, 0), gm.player.transform.position);
+        Assert.Same(Save.actors[0], ctrl.actorStat);
+        Assert.Equal(1.5f, PlayerContorlNew.SnapCellCenter(1.99f));
+        Assert.Equal(-0.5f, PlayerContorlNew.SnapCellCenter(-0.2f));
+
+        // Walking: one cell per press; PositionSync reads the player into the save.
+        Press(Pad.arrowRightBtn);
+        EngineLoop.RunFor(0.5f, Frame);
+        Assert.Equal(new Vector3(1.5f, 0.5f, 0), gm.player.transform.position);
+        Assert.Equal("Right", ctrl.directionRecord);
+        PositionSync.Apply(Save);
+        Assert.Equal(1.5f, Save.locX);
+    }
+
+    [Fact]
+    public void M1_BossWin_HidesAndMarks_NormalLoss_LeavesIt()
+    {
+        AreaPaoContorl area = new GameObject("BossArea").AddComponent<AreaPaoContorl>();
+        area.transform.SetParent(root.transform, false);
+        area.eventId = "Boss_01";
+        Event_MapEnemy boss = Place<Event_MapEnemy>("Boss01");
+        boss.eventId = "Boss_01";
+        boss.enemyGroup = PrefabUtil.GetEnemyGroupObj("EG_20002");
+        boss.areaPaoContorl = area;
+        EngineLoop.Tick(Frame);
+
+        Press(Pad.aBtn);
+        Assert.True(BattleParam.isBoss);
+        Assert.True(BattleParam.banEscape);
+        Assert.Same(boss.enemyGroup, BattleParam.enemyGroupPrefab);
+        Assert.True(gm.BattleSceneBusy());
+        Assert.True(HunterNet.HotfixBridge.IsInBattle());
+        Assert.True(SceneManager.GetSceneByName(SceneID.Battle).isLoaded);
+        Assert.True(gm.isPause);
+
+        // The battle's end as BattleManager.OnBattleEnd runs it: a win fires the callback.
+        EndBattle(true);
+        Assert.False(boss.gameObject.activeSelf);
+        Assert.False(area.gameObject.activeSelf);
+        Assert.Equal(1, Save.GetEventStat("Boss_01"));
+        Assert.False(gm.isPause);
+        Assert.False(gm.BattleSceneBusy());
+
+        // A normal group that wins against the player stays; its stat stays 0.
+        Event_MapEnemyNormal normal = Place<Event_MapEnemyNormal>("Ants01", -0.5f, 0.5f);
+        normal.enemyGroup = PrefabUtil.GetEnemyGroupObj("EG_10001");
+        EngineLoop.Tick(Frame);
+        Press(Pad.arrowLeftBtn);
+        EngineLoop.RunFor(0.5f, Frame);
+        Assert.True(gm.BattleSceneBusy());
+        Assert.False(BattleParam.isBoss);
+        EndBattle(false);
+        Assert.True(normal.gameObject.activeSelf);
+        Assert.Equal(0, Save.GetEventStat(Map + "_Ants01"));
+
+        // Back on the map, the beaten boss does not show again.
+        Event_MapEnemy again = Place<Event_MapEnemy>("Boss01b", 3.5f, 3.5f);
+        again.eventId = "Boss_01";
+        EngineLoop.Tick(Frame);
+        Assert.False(again.gameObject.activeSelf);
+    }
+
+    void EndBattle(bool isWin)
+    {
+        if (isWin && BattleParam.onWinBattleAction != null) BattleParam.onWinBattleAction.Invoke();
+        if (!isWin && BattleParam.onLoseBattleAction != null) BattleParam.onLoseBattleAction.Invoke();
+        BattleParam.OnBattleEnd();
+        SceneManager.UnloadSceneAsync(SceneID.Battle);
+        gm.OnBattleEnd(true, isWin);
+    }
+
+    Event_MapMine PlaceMine(string name, bool eventControl, int damage)
+    {
+        GameObject anim = new GameObject("Boom");
+        new GameObject("Anim").transform.SetParent(anim.transform, false);
+        anim.transform.GetChild(0).gameObject.AddComponent<FrameAnim>();
+        Event_MapMine mine = Place<Event_MapMine>(name);
+        mine.gameObject.AddComponent<AudioSource>();
+        mine.eventControl = eventControl;
+        mine.animObj = anim;
+        mine.damage = damage;
+        return mine;
+    }
+
+    [Fact]
+    public void M2_Mine_ExplodesAtThePlayer_Damages_GoneForGoodWithEventControl()
+    {
+        Event_MapMine mine = PlaceMine("Mine01", true, 10);
+        EngineLoop.Tick(Frame);
+        int hp = Save.actors[0].hp;
+
+        Press(Pad.arrowDownBtn);
+        EngineLoop.RunFor(1f, Frame);
+        Assert.True(mine == null);
+        Assert.Equal(hp - 10, Save.actors[0].hp);
+        Assert.Equal(1, Save.GetEventStat(Map + "_Mine01"));
+        Assert.False(gm.isPause);
+
+        // The same mine on the next visit is hidden at Start; one without eventControl keeps no stat.
+        Event_MapMine again = PlaceMine("Mine01", true, 10);
+        EngineLoop.Tick(Frame);
+        Assert.False(again.gameObject.activeSelf);
+        PlaceMine("Mine02", false, 10);
+        gm.player.GetComponent<PlayerContorlNew>().PlaceAt(new Vector3(0.5f, 0.5f, 0));
+        Press(Pad.arrowDownBtn);
+        EngineLoop.RunFor(1f, Frame);
+        Assert.Equal(hp - 20, Save.actors[0].hp);
+        Assert.False(Save.eventDic.ContainsKey(Map + "_Mine02"));
+    }
+
+    [Fact]
+    public void M2_MapDamage_WipingTheTeam_KeepsThePause()
+    {
+        PlaceMine("Mine03", false, 100000);
+        Press(Pad.arrowDownBtn);
+        EngineLoop.RunFor(1f, Frame);
+        Assert.Equal(0, Save.actors[0].hp);
+        Assert.True(gm.isPause);
+    }
+
+    [Fact]
+    public void M3_Note_TalksAndHidesItsStarOnceRead_Note2TalksEveryTime()
+    {
+        Event_MapNote note = Place<Event_MapNote>("Note01");
+        note.gameObject.AddComponent<SpriteRenderer>();
+        note.spriteArr = new[] { new Sprite(), new Sprite() };
+        EngineLoop.RunFor(0.5f, Frame);
+        SpriteRenderer star = note.GetComponent<SpriteRenderer>();
+        Assert.True(star.enabled);
+
+        Press(Pad.aBtn);
+        Assert.Equal("：地上有一张纸条。", AsideText);
+        Assert.True(gm.isPause);
+        Assert.Equal(1, Save.GetEventStat(Map + "_Note01"));
+        Press(Pad.aBtn);
+        Assert.Equal("：北边的洞窟里藏着一辆战车。", AsideText);
+        Assert.True(star.enabled);
+        Press(Pad.aBtn);
+        Assert.False(star.enabled);
+        Assert.False(gm.isPause);
+        Assert.False(AsidePanel.GetInstance().gameObject.activeSelf);
+
+        // The glowing note saves nothing: it talks again on every visit.
+        for (int visit = 0; visit < 2; visit++)
+        {
+            Event_MapNote2 note2 = Place<Event_MapNote2>("Note02", 0.5f, 1.5f);
+            note2.gameObject.AddComponent<SpriteRenderer>();
+            note2.spriteArr = new[] { new Sprite() };
+            Press(Pad.arrowUpBtn);
+            EngineLoop.RunFor(0.5f, Frame);
+            Assert.Equal("：地面上的字在发光：小心地雷。", AsideText);
+            Press(Pad.aBtn);
+            Assert.False(note2.gameObject.activeSelf);
+            Assert.False(Save.eventDic.ContainsKey(Map + "_Note02"));
+            gm.player.GetComponent<PlayerContorlNew>().PlaceAt(new Vector3(0.5f, 0.5f, 0));
+            UnityEngine.Object.Destroy(note2.gameObject);
+            EngineLoop.Tick(Frame);
+        }
+    }
+
+    Event_MapNote豌霸花 PlaceGathering()
+    {
+        Event_MapNote豌霸花 spot = Place<Event_MapNote豌霸花>("Gather01");
+        spot.gameObject.AddComponent<SpriteRenderer>();
+        spot.spriteArr = new[] { new Sprite() };
+        EngineLoop.Tick(Frame);
+        return spot;
+    }
+
+    [Fact]
+    public void M4_Gathering_NoGathersNoBoss_FourGathersAskTheBossBattle()
+    {
+        Event_MapNote豌霸花 spot = PlaceGathering();
+        Press(Pad.aBtn);
+        Assert.False(spot.gameObject.activeSelf);
+        Assert.Contains("找到了沼泽糊米！", AsideText);
+        Assert.Contains(Save.items, i => i.id == "zhaozehuami");
+        // The spot and the count are saved only when the panel closes.
+        Assert.Equal(0, Save.GetEventStat("maijihuami"));
+        Press(Pad.aBtn);
+        Assert.Equal(1, Save.GetEventStat("maijihuami"));
+        Assert.Equal(1, Save.GetEventStat(Map + "_Gather01"));
+        Assert.False(gm.isPause);
+        Assert.False(gm.BattleSceneBusy());
+
+        Save.UpdateEventStat("maijihuami", 4);
+        UnityEngine.Object.Destroy(spot.gameObject);
+        Save.eventDic.Remove(Map + "_Gather01");
+        spot = PlaceGathering();
+        Press(Pad.aBtn);
+        Assert.Contains("霸王花破土而出", AsideText);
+        Assert.False(gm.BattleSceneBusy());
+        Press(Pad.aBtn);
+        Assert.True(gm.BattleSceneBusy());
+        Assert.True(BattleParam.isBoss);
+        Assert.Equal("EG_20002", BattleParam.enemyGroupPrefab.name);
+        EndBattle(true);
+        Assert.Equal(5, Save.GetEventStat("maijihuami"));
+        Assert.Equal(1, Save.GetEventStat(Map + "_Gather01"));
+    }
+
+    [Fact]
+    public void M6_HiddenTank_Offline_JoinsTheTanksAtTheSpot_Once()
+    {
+        Event_HideTank hidden = Place<Event_HideTank>("HideTank01");
+        EngineLoop.Tick(Frame);
+
+        Press(Pad.aBtn);
+        TankStat tank = Assert.Single(Save.tanks);
+        Assert.Equal("no5", tank.dipanId);
+        Assert.Equal(Map, tank.locId);
+        Assert.Equal(0.5f, tank.locX);
+        Assert.Equal(-0.5f, tank.locY);
+        Assert.Equal("affix_zhuangjia", tank.engine[0].affixId);
+        Assert.Equal(tank.GetSpMax(), tank.sp);
+        Assert.Equal(1, Save.GetEventStat(Map + "_HideTank01"));
+        Assert.NotNull(root.transform.Find("Tank_" + tank.id));
+        Assert.Contains("找到了虎式坦克！", AsideText);
+        Assert.True(gm.isPause);
+        Press(Pad.aBtn);
+        Assert.False(gm.isPause);
+
+        // Claimed: interacting again does nothing.
+        Press(Pad.aBtn);
+        Assert.Single(Save.tanks);
+        Assert.False(gm.isPause);
+        Assert.False(AsidePanel.GetInstance().gameObject.activeSelf);
+    }
+
+    Event_ICDoor PlaceDoor(string name)
+    {
+        Event_ICDoor door = Place<Event_ICDoor>(name);
+        door.needItemId = "ic_card";
+        door.doorName = "铁门";
+        EngineLoop.Tick(Frame);
+        return door;
+    }
+
+    [Fact]
+    public void M7_Door_OpensWithTheItem_WithoutItOnlyLeave()
+    {
+        Event_ICDoor door = PlaceDoor("Door01");
+        Press(Pad.aBtn);
+        Assert.Equal("前方铁门挡住了路。", AsideText);
+        Assert.Equal("▶离开", ChoiceText);
+        Press(Pad.aBtn);
+        Assert.True(door.gameObject.activeSelf);
+        Assert.False(gm.isPause);
+        Assert.False(ChoicePanel.GetInstance().gameObject.activeSelf);
+
+        ItemUtil.AddItemInstanceToPlayer(new ItemInstance("ic_card", 1));
+        Press(Pad.aBtn);
+        Assert.Equal("▶使用IC卡\n　离开", ChoiceText);
+        Press(Pad.aBtn);
+        Assert.Equal(1, Save.GetEventStat(Map + "_Door01"));
+        Assert.Equal("使用IC卡\n铁门被打开了！", AsideText);
+        Press(Pad.aBtn);
+        Assert.False(door.gameObject.activeSelf);
+        Assert.False(gm.isPause);
+
+        // It stays open on the next visit.
+        Event_ICDoor again = PlaceDoor("Door01");
+        Assert.False(again.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void M8_Actor_JoinsTheTeamOnce_AndFollows()
+    {
+        Event_JointTeam npc = Place<Event_JointTeam>("Alice");
+        npc.actorId = "soldier1";
+        EngineLoop.Tick(Frame);
+
+        Press(Pad.aBtn);
+        Assert.Equal(2, Save.actors.Count);
+        Assert.Equal("soldier1", Save.actors[1].id);
+        Assert.Equal(1, Save.GetEventStat("JoinTeam_soldier1"));
+        Assert.Equal("艾丽丝加入了队伍！", AsideText);
+        Press(Pad.aBtn);
+        Assert.False(npc.gameObject.activeSelf);
+        GameObject follower = Assert.Single(gm.teamFollower);
+        Assert.Equal("soldier1", follower.GetComponent<TeamFollowerControl>().actorId);
+
+        // The follower takes the cell the leader leaves.
+        Press(Pad.arrowRightBtn);
+        EngineLoop.RunFor(0.5f, Frame);
+        Press(Pad.arrowRightBtn);
+        EngineLoop.RunFor(0.5f, Frame);
+        Assert.Equal(new Vector3(2.5f, 0.5f, 0), gm.player.transform.position);
+        Assert.Equal(new Vector3(1.5f, 0.5f, 0), follower.transform.position);
+        Assert.Equal("Right", follower.GetComponent<TeamFollowerControl>().directionRecord);
+
+        // Another instance for the same actor hides at Start; one whose actor is already in the team does nothing.
+        Event_JointTeam again = Place<Event_JointTeam>("Alice2", 3.5f, 0.5f);
+        again.actorId = "soldier1";
+        EngineLoop.Tick(Frame);
+        Assert.False(again.gameObject.activeSelf);
+        Save.eventDic.Remove("JoinTeam_soldier1");
+        again = Place<Event_JointTeam>("Alice3", 3.5f, 0.5f);
+        again.actorId = "soldier1";
+        EngineLoop.Tick(Frame);
+        Press(Pad.aBtn);
+        Assert.Equal(2, Save.actors.Count);
+        Assert.Equal(0, Save.GetEventStat("JoinTeam_soldier1"));
+        Assert.False(gm.isPause);
+    }
+
+    [Fact]
+    public void M9_QuestStep_Goes0To1To2()
+    {
+        Event_MQ001_00 quest = Place<Event_MQ001_00>("MQ001");
+        EngineLoop.Tick(Frame);
+        Assert.Equal(0, Save.GetEventStat(Map + "_MQ001"));
+
+        Press(Pad.aBtn);
+        Assert.Equal(1, Save.GetEventStat(Map + "_MQ001"));
+        Assert.Equal("：这里就是镇子的出口了。", AsideText);
+        Press(Pad.aBtn);
+        Press(Pad.aBtn);
+        Assert.Equal(2, Save.GetEventStat(Map + "_MQ001"));
+        Assert.True(quest.gameObject.activeSelf);
+        Assert.False(gm.isPause);
+
+        // Only stat 0 talks; on the next visit the step is hidden.
+        Press(Pad.aBtn);
+        Assert.False(AsidePanel.GetInstance().gameObject.activeSelf);
+        UnityEngine.Object.Destroy(quest.gameObject);
+        Event_MQ001_00 again = Place<Event_MQ001_00>("MQ001");
+        EngineLoop.Tick(Frame);
+        Assert.False(again.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void M10_LiftPanel_CursorWraps_ATeleports_BGoesBack()
+    {
+        GameObject tower = new GameObject("tower_01");
+        var lifts = new List<LiftData>();
+        for (int i = 0; i < 10; i++)
+        {
+            lifts.Add(new LiftData { id = "L" + i, locId = "tower_01", tpId = "tp_" + i, name = (i + 1) + "F" });
+            GameObject tp = new GameObject("tp_" + i);
+            tp.transform.SetParent(tower.transform, false);
+            tp.transform.position = new Vector3(10.5f, i + 0.5f, 0);
+        }
+        GameObject town = new GameObject("tp_town");
+        town.transform.SetParent(root.transform, false);
+        town.transform.position = new Vector3(4.5f, 4.5f, 0);
+        lifts[2].locId = Map;
+        lifts[2].tpId = "tp_town";
+
+        // The panel as the scene holds it: list/template(cursor, name).
+        GameObject panelObj = new GameObject("LiftPanel");
+        GameObject list = new GameObject("List");
+        list.transform.SetParent(panelObj.transform, false);
+        GameObject template = new GameObject("Item");
+        template.transform.SetParent(list.transform, false);
+        new GameObject("Cursor").transform.SetParent(template.transform, false);
+        GameObject nameObj = new GameObject("Name");
+        nameObj.transform.SetParent(template.transform, false);
+        nameObj.AddComponent<TextMeshProUGUI>();
+        template.AddComponent<LiftItem>();
+        LiftPanel panel = panelObj.AddComponent<LiftPanel>();
+        Assert.Same(panel, LiftPanel.GetInstance());
+
+        panel.Open("L2", lifts);
+        EngineLoop.RunFor(0.2f, Frame);
+        Assert.True(panelObj.activeSelf);
+        Assert.True(gm.isPause);
+        Assert.Equal("3F", list.transform.GetChild(3).GetComponentInChildren<TextMeshProUGUI>(true).text);
+        Assert.Equal(2, Cursor(list));
+
+        Press(Pad.arrowUpBtn);
+        Assert.Equal(3, Cursor(list));
+        Press(Pad.arrowDownBtn);
+        Press(Pad.arrowDownBtn);
+        Press(Pad.arrowDownBtn);
+        Press(Pad.arrowDownBtn);
+        Assert.Equal(9, Cursor(list));
+        Press(Pad.arrowUpBtn);
+        Assert.Equal(0, Cursor(list));
+        // Columns of 8: from 9 right gives 17 -> 1; from 1 left gives -7 -> 9; from 2 left gives -6 -> 10 -> 2.
+        Press(Pad.arrowDownBtn);
+        Press(Pad.arrowRightBtn);
+        Assert.Equal(1, Cursor(list));
+        Press(Pad.arrowLeftBtn);
+        Assert.Equal(9, Cursor(list));
+        Press(Pad.arrowRightBtn);
+        Press(Pad.arrowUpBtn);
+        Press(Pad.arrowLeftBtn);
+        Assert.Equal(2, Cursor(list));
+        // From 2 right gives 10 -> -6 -> 2.
+        Press(Pad.arrowRightBtn);
+        Assert.Equal(2, Cursor(list));
+        Press(Pad.arrowUpBtn);
+        Press(Pad.arrowUpBtn);
+        Assert.Equal(4, Cursor(list));
+
+        Press(Pad.aBtn);
+        Assert.False(panelObj.activeSelf);
+        Assert.Null(MenuPanel.GetInstance().activeUI);
+        EngineLoop.RunFor(0.5f, Frame);
+        Assert.Equal("tower_01", gm.activeGameSceneId);
+        Assert.Same(tower, gm.gameSceneRoot);
+        Assert.False(root.activeSelf);
+        Assert.Equal(new Vector3(10.5f, 4.5f, 0), gm.player.transform.position);
+        Assert.False(gm.isPause);
+
+        // B: back to the lift the panel was opened at.
+        panel.Open("L2", lifts);
+        EngineLoop.RunFor(0.2f, Frame);
+        Press(Pad.bBtn);
+        EngineLoop.RunFor(0.5f, Frame);
+        Assert.Equal(Map, gm.activeGameSceneId);
+        Assert.True(root.activeSelf);
+        Assert.False(tower.activeSelf);
+        Assert.Equal(new Vector3(4.5f, 4.5f, 0), gm.player.transform.position);
+    }
+
+    static int Cursor(GameObject list)
+    {
+        for (int i = 1; i < list.transform.childCount; i++)
+        {
+            if (list.transform.GetChild(i).GetChild(0).gameObject.activeSelf) return i - 1;
+        }
+        return -1;
+    }
+}

@@ -1,0 +1,451 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
+using HunterNet;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+// N4-N8: cloud save, autosave, equipment grant, income report and server battle drops against the
+// GameServer stand-in (OnlineOps).
+[Collection("Engine")]
+public class OnlineTests : IDisposable
+{
+    const float Frame = 1f / 30f;
+    readonly TestEnv env = new TestEnv();
+    NetManager net;
+
+    GameServer.OnlineOps Ops
+    {
+        get { return GameServer.OnlineOps.For(env.Server); }
+    }
+
+    public OnlineTests()
+    {
+        DataUtil.Load();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        CloudSaveManager.ResetSessionState();
+        // AutoSaveController keeps its last fingerprint and change time across logins
+        SetStatic(typeof(AutoSaveController), "_lastFingerprint", "");
+        SetStatic(typeof(AutoSaveController), "_lastChangeUtc", DateTime.MinValue);
+    }
+
+    public void Dispose()
+    {
+        env.Dispose();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        BattleParam.OnBattleEnd();
+        ServerBattleDropClient.Reset();
+    }
+
+    static void SetStatic(Type t, string field, object value)
+    {
+        t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
+    }
+
+    /// <summary>Moves the recorded push / change times back, as if seconds of wall clock had passed.</summary>
+    static void Age(double seconds)
+    {
+        foreach (var (t, f) in new[] { (typeof(CloudSaveManager), "_lastPushUtc"), (typeof(AutoSaveController), "_lastChangeUtc") })
+        {
+            var fi = t.GetField(f, BindingFlags.Static | BindingFlags.NonPublic);
+            var v = (DateTime)fi.GetValue(null);
+            if (v != DateTime.MinValue) fi.SetValue(null, v.AddSeconds(-seconds));
+        }
+    }
+
+    /// <summary>Logs in and enters the online cloud mode with a small save (as the boot does).</summary>
+    SavePlayer LoginWithSave(string user, int gold = 100)
+    {
+        net = env.Login(user);
+        SaveManager.BindOnlineAccount(NetSession.AccountId);
+        SaveManager.New(-1);
+        SavePlayer sp = SaveManager.GetSavePlayer();
+        var actor = new ActorStat("main1", 3);
+        actor.equiped[0] = new ItemInstance("wp_0001", 1);
+        sp.actors.Add(actor);
+        sp.items.Add(new ItemInstance("it_0001", 2));
+        sp.gold = gold;
+        SaveManager.EnterOnlineCloud(sp);
+        return SaveManager.GetSavePlayer();
+    }
+
+    int Saves
+    {
+        get { return Ops.Archives.TryGetValue(NetSession.AccountId, out var a) ? a.saves : 0; }
+    }
+
+    GameServer.OnlineOps.Archive Archive
+    {
+        get { return Ops.Archives[NetSession.AccountId]; }
+    }
+
+    static void Run(float seconds)
+    {
+        EngineLoop.RunFor(seconds, Frame);
+    }
+
+    static bool Until(Func<bool> cond, float seconds = 5f)
+    {
+        return EngineLoop.RunUntil(cond, seconds);
+    }
+
+    // ---------- N4 cloud save ----------
+
+    [Fact]
+    public void N4_NewAccountPullsNoSave_PushedSavePullsBackEqual_PlainAndCompressed()
+    {
+        net = env.Login("alice");
+        var first = TestEnv.Pump(CloudSaveManager.PullAsync());
+        Assert.True(first.Ok);
+        Assert.False(first.Exists);
+        Assert.Null(first.SavePlayer);
+
+        SavePlayer sp = LoginWithSave("alice", 321);
+        // a new session has not heard that the server reads compressed archives: plain upload
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Assert.True(Until(() => Saves == 1));
+        Assert.Equal(0, Archive.zip);
+        Assert.Equal(321, Archive.gold);
+        Assert.Equal(3, Archive.level);
+
+        var pulled = TestEnv.Pump(CloudSaveManager.PullAsync());
+        Assert.True(pulled.Ok && pulled.Exists);
+        Assert.Equal(CloudSaveManager.SerializeSave(sp), CloudSaveManager.SerializeSave(pulled.SavePlayer));
+        // the server issued an id for the weapon that held a local one, and the client took it
+        Assert.StartsWith("S", sp.actors[0].equiped[0].instanceId);
+
+        // the pull said zip=1: the checkpoint goes out at once (inside 15 s) and compressed
+        sp.gold = 999;
+        sp.items.Add(new ItemInstance("ar_0001", 1));
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Run(0.5f);
+        Assert.Equal(1, Saves);
+        CloudSaveManager.PushCheckpointNow();
+        Assert.True(Until(() => Saves == 2));
+        Assert.Equal(1, Archive.zip);
+        pulled = TestEnv.Pump(CloudSaveManager.PullAsync());
+        Assert.Equal(999, pulled.SavePlayer.gold);
+        Assert.Equal(CloudSaveManager.SerializeSave(sp), CloudSaveManager.SerializeSave(pulled.SavePlayer));
+    }
+
+    [Fact]
+    public void N4_PushesInside15sMerged_BattleDefersUntilItEnds()
+    {
+        SavePlayer sp = LoginWithSave("bob");
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Assert.True(Until(() => Saves == 1));
+
+        for (int i = 1; i <= 3; i++)
+        {
+            sp.gold = 100 + i;
+            CloudSaveManager.MarkDirtyAndPushSoon();
+            Run(0.3f);
+        }
+        Assert.Equal(1, Saves);
+        Assert.True(CloudSaveManager.LocalHasUnsyncedChanges);
+        // past 15 s the next change takes everything pending in one push
+        Age(16);
+        sp.gold = 200;
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Assert.True(Until(() => Saves == 2));
+        Run(0.5f);
+        Assert.Equal(2, Saves);
+        Assert.Equal(200, Archive.gold);
+
+        // in battle even a checkpoint waits; the battle's end sends it
+        var gm = new GameObject("GameManager").AddComponent<GameManager>();
+        gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build("EG_10001"));
+        sp.gold = 300;
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        CloudSaveManager.PushCheckpointNow();
+        Run(0.5f);
+        Assert.Equal(2, Saves);
+        gm.OnBattleEnd(true, true);
+        Assert.True(Until(() => Saves == 3));
+        Assert.Equal(300, Archive.gold);
+        Assert.False(CloudSaveManager.LocalHasUnsyncedChanges);
+    }
+
+    [Fact]
+    public void N4_ExplicitRejection_StopsAutomaticPushes()
+    {
+        SavePlayer sp = LoginWithSave("carol");
+        string token = NetSession.Token;
+        NetSession.Token = "stale";          // signed with the wrong key: the server answers 1301
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Assert.True(Until(() => !CloudSaveManager.LocalHasUnsyncedChanges));
+        Assert.Equal(0, Saves);
+
+        NetSession.Token = token;
+        Age(60);
+        sp.gold = 5;
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Run(1f);
+        Assert.Equal(0, Saves);
+        // a checkpoint still goes out and clears the rejection
+        CloudSaveManager.PushCheckpointNow();
+        Assert.True(Until(() => Saves == 1));
+        Assert.Equal(5, Archive.gold);
+    }
+
+    [Fact]
+    public void N4_FlushBeforeQuitSync_LandsLastChange_BehindARequestInFlight()
+    {
+        const int OpHeld = 77;
+        var held = new ConcurrentQueue<GameServer.Session>();
+        env.Server.Register(OpHeld, (s, req) => { held.Enqueue(s); return null; });
+        SavePlayer sp = LoginWithSave("dave");
+        CloudSaveManager.MarkDirtyAndPushSoon();
+        Assert.True(Until(() => Saves == 1));
+
+        sp.gold = 4242;
+        CloudSaveManager.MarkDirtyAndPushSoon();   // throttled: stays pending
+        net.RequestAsync(OpHeld, "busy", 5000);    // the one in-flight slot is taken
+        Assert.True(Until(() => held.Count == 1));
+        Assert.True(held.TryPeek(out var session));
+        Task.Run(async () => { await Task.Delay(300); lock (env.Server.Sync) session.Push(OpHeld, "done"); });
+
+        // runs on the main thread and blocks it: no frame runs until it returns
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        CloudSaveManager.FlushBeforeQuitSync(2500);
+        Assert.True(sw.ElapsedMilliseconds < 2500, "waited out the timeout");
+        Assert.Equal(2, Saves);
+        Assert.Equal(4242, Archive.gold);
+        Assert.False(CloudSaveManager.LocalHasUnsyncedChanges);
+    }
+
+    // ---------- N5 autosave ----------
+
+    [Fact]
+    public void N5_AutoSave_PushesOnceWhenGoldChanges_NotWhileNothingChanges()
+    {
+        SavePlayer sp = LoginWithSave("erin");
+        // NetManager's Update ticks AutoSaveController: the first frame records and pushes the save
+        Assert.True(Until(() => Saves == 1));
+        Age(20);
+        Run(2f);
+        Assert.Equal(1, Saves);
+
+        sp.gold += 50;
+        Assert.True(Until(() => Saves == 2));
+        Assert.Equal(150, Archive.gold);
+        Age(20);
+        Run(2f);
+        Assert.Equal(2, Saves);
+    }
+
+    [Fact]
+    public void N5_Quit_WritesLocalFileAndCloud()
+    {
+        SavePlayer sp = LoginWithSave("frank");
+        Assert.True(Until(() => Saves == 1));
+        sp.gold = 777;
+
+        EngineLoop.Quit();   // NetManager.OnApplicationQuit -> AutoSaveController.FlushOnQuit
+
+        Assert.Equal(2, Saves);
+        Assert.Equal(777, Archive.gold);
+        string file = Path.Combine(env.DataPath, "DataOnline_" + NetSession.AccountId + ".save");
+        using (var fs = File.OpenRead(file))
+        {
+            var local = (SavePlayer)new BinaryFormatter().Deserialize(fs);
+            Assert.Equal(777, local.gold);
+        }
+    }
+
+    // ---------- N6 equipment grant ----------
+
+    static List<ItemInstance> Grant(List<EquipmentGrantClient.Ask> asks)
+    {
+        List<ItemInstance> got = null;
+        bool done = false;
+        EquipmentGrantClient.Grant("test", asks, l => { got = l; done = true; });
+        Assert.True(Until(() => done));
+        return got;
+    }
+
+    [Fact]
+    public void N6_GrantTwoItems_ServerIds_AffixAsked_AndWreckGrant()
+    {
+        LoginWithSave("gina");
+        Assert.True(EquipmentGrantClient.Supported);   // announced at login
+        var design = new EquipmentGrantClient.Ask("ar_0001", 1) { mode = "design", affixId = "affix_zhuangjia", affixStar = 2 };
+        var got = Grant(new List<EquipmentGrantClient.Ask> { new EquipmentGrantClient.Ask("wp_0001", 1), design });
+        Assert.Equal(new[] { "wp_0001", "ar_0001" }, got.Select(i => i.id));
+        Assert.All(got, i => Assert.StartsWith("S", i.instanceId));
+        Assert.NotEqual(got[0].instanceId, got[1].instanceId);
+        Assert.Equal("affix_zhuangjia", got[1].affixId);
+        Assert.Equal(2, got[1].affixStar);
+
+        // the wreck's equipment goes through the server when online: star by level 40 / legend 1
+        List<ItemInstance> wreck = null;
+        bool failed = false;
+        ItemUtil.GrantAffixEquipment("wreck", "wp_0001", "affix_huixin", 40, 1, l => wreck = l, () => failed = true);
+        Assert.True(Until(() => wreck != null || failed));
+        Assert.StartsWith("S", Assert.Single(wreck).instanceId);
+        Assert.Equal(4, wreck[0].affixStar);
+    }
+
+    [Fact]
+    public void N6_OffOfflineOrRefused_AnswerNull()
+    {
+        LoginWithSave("hank");
+        var ask = new List<EquipmentGrantClient.Ask> { new EquipmentGrantClient.Ask("wp_0001", 1) };
+        // refused: nothing in the request can be granted
+        Assert.Null(Grant(new List<EquipmentGrantClient.Ask> { new EquipmentGrantClient.Ask("", 1) }));
+        // off
+        EquipmentGrantClient.SetSupported(false);
+        Assert.Null(Grant(ask));
+        EquipmentGrantClient.SetSupported(true);
+        // offline: no request, and the wreck stays on the map
+        net.Client.ForceClose();
+        Assert.Null(Grant(ask));
+        bool failed = false;
+        ItemUtil.GrantAffixEquipment("wreck", "wp_0001", "", 1, 0, l => { }, () => failed = true);
+        Assert.True(failed);
+    }
+
+    [Fact]
+    public void N6_IdAdopter_WritesAtItsPath_LeavesWrongPathAlone()
+    {
+        SavePlayer sp = LoginWithSave("ivy");
+        var weapon = sp.actors[0].equiped[0];
+        var potion = sp.items[0];
+        EquipmentIdAdopter.Apply("{\"equipmentIdPatches\":[" +
+            "{\"path\":\"actors[0]/equiped[0]\",\"instanceId\":\"S123\",\"affixId\":\"affix_huixin\",\"affixStar\":3}," +
+            "{\"path\":\"actors[0]/equiped[9]\",\"instanceId\":\"S124\"}," +
+            "{\"path\":\"actors[x]/equiped[0]\",\"instanceId\":\"S125\"}," +
+            "{\"path\":\"gold\",\"instanceId\":\"S126\"}]}");
+        Assert.Equal("S123", weapon.instanceId);
+        Assert.Equal("affix_huixin", weapon.affixId);
+        Assert.Equal(3, weapon.affixStar);
+        Assert.Null(potion.instanceId);
+        Assert.Null(sp.actors[0].equiped[1]);
+    }
+
+    // ---------- N7 income report ----------
+
+    [Fact]
+    public void N7_TwoSources_OneMergedBatch()
+    {
+        LoginWithSave("jack");
+        IncomeReportClient.Report(IncomeReportClient.SrcBattle, 100, 0);
+        IncomeReportClient.Report(IncomeReportClient.SrcTask, 50, 5, "任务");
+        IncomeReportClient.Report(IncomeReportClient.SrcBattle, 20, 0);
+        Run(0.3f);
+        Assert.Empty(Ops.IncomeLog);
+        Assert.True(Until(() => Ops.IncomeLog.Count == 1));
+        Run(1f);
+        var req = Assert.Single(Ops.IncomeLog);
+        Assert.Equal(new[] { "battle", "task" }, req.items.Select(i => i.src));
+        Assert.Equal(120, req.items[0].gold);
+        Assert.Equal(5, req.items[1].legend);
+        Assert.Equal(170, Ops.GoldLedger[NetSession.AccountId]);
+    }
+
+    [Fact]
+    public void N7_FailedSend_RetriedOnceWithSameReqId()
+    {
+        LoginWithSave("kate");
+        IncomeReportClient.Report(IncomeReportClient.SrcEvent, 10, -1);   // the server refuses a negative amount
+        Assert.True(Until(() => Ops.IncomeLog.Count == 2, 10f));
+        Run(5f);
+        Assert.Equal(2, Ops.IncomeLog.Count);
+        Assert.Equal(Ops.IncomeLog[0].reqId, Ops.IncomeLog[1].reqId);
+        Assert.False(Ops.GoldLedger.ContainsKey(NetSession.AccountId));
+    }
+
+    // ---------- N8 server battle drops ----------
+
+    GameManager gm;
+    BattleMenuPanel menu;
+
+    /// <summary>The map's encounter, then the battle scene's objects as Unity would load them.</summary>
+    void StartBattle()
+    {
+        gm = new GameObject("GameManager").AddComponent<GameManager>();
+        gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build("EG_10001"));
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneID.Battle));
+        GameObject canvas = new GameObject("BattleCanvas");
+        canvas.AddComponent<BattleMsgPanel>();
+        menu = new GameObject("BattleMenuPanel").AddComponent<BattleMenuPanel>();
+        GameObject bmObj = new GameObject("BattleManager");
+        bmObj.SetActive(false);
+        bmObj.AddComponent<AudioSource>();
+        var bm = bmObj.AddComponent<BattleManager>();
+        bm.battleCamera = new GameObject("BattleCamera").AddComponent<Camera>();
+        bm.battleCanvas = canvas.AddComponent<RawImage>();
+        bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
+        bm.battlerParent = new GameObject("Battlers");
+        bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
+        bmObj.SetActive(true);
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
+    }
+
+    /// <summary>Attacks every round until the battle is over.</summary>
+    void FightToEnd()
+    {
+        for (float t = 0f; t < 120f && gm.BattleSceneBusy(); t += Frame)
+        {
+            if (menu.IsActive)
+            {
+                Battler unit = menu.battler;
+                while (menu.IsActive && menu.battler == unit)
+                {
+                    InputManager.GetInstance().myJoystickController.aBtn.onClick.Invoke();
+                    EngineLoop.Tick(Frame);
+                }
+                continue;
+            }
+            EngineLoop.Tick(Frame);
+        }
+        Assert.False(gm.BattleSceneBusy(), "battle did not end");
+    }
+
+    [Fact]
+    public void N8_OpenBeforeBattle_SettleAfterWin_DropsInBattleParamAndBag()
+    {
+        SavePlayer sp = LoginWithSave("leo");
+        sp.actors[0].level = 30;
+        Ops.DropPool = new List<string> { "wp_0001" };
+        StartBattle();
+        Assert.True(Until(() => !string.IsNullOrEmpty(ServerBattleDropClient.BattleId), 2f));
+        var run = Ops.Runs[ServerBattleDropClient.BattleId];
+        Assert.Equal("EG_10001", run.enemyGroup);
+        Assert.False(run.settled);
+
+        FightToEnd();
+
+        Assert.True(BattleResult.isWin);
+        Assert.True(run.settled);
+        var drop = Assert.Single(run.drops);
+        var gi = BattleParam.getItems["SERVER:" + drop.instanceId];
+        Assert.Equal("wp_0001", gi.item.id);
+        Assert.Contains(sp.items, i => i.id == "wp_0001" && i.instanceId == drop.instanceId);
+    }
+
+    [Fact]
+    public void N8_SettleTimeout_BattleEndsWithoutServerDrops()
+    {
+        SavePlayer sp = LoginWithSave("mia");
+        sp.actors[0].level = 30;
+        env.Server.Register(GameServer.OnlineOps.OpRunSettle, (s, req) => null);   // never answered
+        StartBattle();
+        Assert.True(Until(() => !string.IsNullOrEmpty(ServerBattleDropClient.BattleId), 2f));
+
+        FightToEnd();
+
+        Assert.True(BattleResult.isWin);
+        Assert.DoesNotContain(BattleParam.getItems.Keys, k => k.StartsWith("SERVER:"));
+        Assert.DoesNotContain(sp.items, i => i.instanceId != null && i.instanceId.StartsWith("S"));
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using HunterNet;
+using UnityEngine;
+
+/// <summary>
+/// Shared test setup: a temp persistentDataPath, a reset engine loop, the GameServer stand-in on a
+/// free port, and NetManagers logged in through NetManager.LoginAsync (as the boot does).
+/// </summary>
+public sealed class TestEnv : IDisposable
+{
+    public readonly string DataPath;
+    public readonly GameServer.Server Server;
+
+    public TestEnv(bool server = true)
+    {
+        DataPath = Path.Combine(Path.GetTempPath(), "hunter-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(DataPath);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", DataPath);
+        EngineLoop.Reset();
+        NetSession.Clear();
+        if (server)
+        {
+            Server = new GameServer.Server(port: 0);
+            Server.Start();
+        }
+    }
+
+    /// <summary>A NetManager on its own GameObject pointed at the server (becomes NetManager.Instance).</summary>
+    public NetManager NewManager()
+    {
+        var m = new GameObject("NetManager").AddComponent<NetManager>();
+        m.ServerHost = "127.0.0.1";
+        m.ServerPort = Server.Port;
+        return m;
+    }
+
+    /// <summary>A new NetManager, connected and logged in; NetSession holds this login.</summary>
+    public NetManager Login(string username)
+    {
+        var m = NewManager();
+        if (Pump(m.LoginAsync(username)) == null) throw new InvalidOperationException("login failed: " + username);
+        return m;
+    }
+
+    /// <summary>Makes m NetManager.Instance again.</summary>
+    public static void Use(NetManager m)
+    {
+        typeof(NetManager).GetProperty("Instance").SetValue(null, m);
+    }
+
+    /// <summary>Runs frames until the task completes (callbacks are posted to the main thread).</summary>
+    public static T Pump<T>(Task<T> task, float seconds = 10f)
+    {
+        Pump((Task)task, seconds);
+        return task.Result;
+    }
+
+    public static void Pump(Task task, float seconds = 10f)
+    {
+        EngineLoop.RunUntil(() => task.IsCompleted, seconds);
+        if (!task.IsCompleted) throw new TimeoutException("task not completed in " + seconds + " s");
+    }
+
+    public void Dispose()
+    {
+        EngineLoop.Reset();
+        Server?.Stop();
+        NetSession.Clear();
+        try { Directory.Delete(DataPath, true); } catch (Exception) { }
+    }
+}
