@@ -31,6 +31,7 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("AccountId", flag);
             app.RegisterCLRFieldGetter(field, get_AccountId_1);
             app.RegisterCLRFieldSetter(field, set_AccountId_1);
+            app.RegisterCLRFieldBinding(field, CopyToStack_AccountId_1, AssignFromStack_AccountId_1);
 
             field = type.GetField("Username", flag);
             app.RegisterCLRFieldGetter(field, get_Username_2);
@@ -138,6 +139,19 @@ namespace ILRuntime.Runtime.Generated
             return ptr_of_this_method;
         }
 
+        static StackObject* CopyToStack_AccountId_1(ref object o, ILIntepreter __intp, StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = global::HunterNet.NetSession.AccountId;
+            __ret->ObjectType = ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
 
+        static StackObject* AssignFromStack_AccountId_1(ref object o, ILIntepreter __intp, StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @AccountId = *(long*)&ptr_of_this_method->Value;
+            global::HunterNet.NetSession.AccountId = @AccountId;
+            return ptr_of_this_method;
+        }
     }
 }

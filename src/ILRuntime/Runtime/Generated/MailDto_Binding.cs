@@ -29,6 +29,9 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_2);
             app.RegisterCLRFieldSetter(field, set_id_2);
+            // Stack delegates are registered for id, so both names must resolve before this
+            // compiles.
+            app.RegisterCLRFieldBinding(field, CopyToStack_id_2, AssignFromStack_id_2);
             field = type.GetField("claimed", flag);
             app.RegisterCLRFieldGetter(field, get_claimed_3);
             app.RegisterCLRFieldSetter(field, set_claimed_3);
@@ -183,5 +186,19 @@ namespace ILRuntime.Runtime.Generated
             return ptr_of_this_method;
         }
 
+        static ILRuntime.Runtime.Stack.StackObject* CopyToStack_id_2(ref object o, ILRuntime.Runtime.Intepreter.ILIntepreter __intp, ILRuntime.Runtime.Stack.StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = ((global::MailDto)o).id;
+            __ret->ObjectType = ILRuntime.Runtime.Stack.ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
+
+        static unsafe ILRuntime.Runtime.Stack.StackObject* AssignFromStack_id_2(ref object o, ILRuntime.Runtime.Intepreter.ILIntepreter __intp, ILRuntime.Runtime.Stack.StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @id = *(long*)&ptr_of_this_method->Value;
+            ((global::MailDto)o).id = @id;
+            return ptr_of_this_method;
+        }
     }
 }

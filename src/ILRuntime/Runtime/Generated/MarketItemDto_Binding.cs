@@ -30,6 +30,9 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("price", flag);
             app.RegisterCLRFieldGetter(field, get_price_0);
             app.RegisterCLRFieldSetter(field, set_price_0);
+            // The stack binding pair lets the interpreter copy the field straight to and from its
+            // evaluation stack without boxing. The getter and setter above serve the boxed paths.
+            app.RegisterCLRFieldBinding(field, CopyToStack_price_0, AssignFromStack_price_0);
             field = type.GetField("currency", flag);
             app.RegisterCLRFieldGetter(field, get_currency_1);
             app.RegisterCLRFieldSetter(field, set_currency_1);
@@ -38,6 +41,7 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_2);
             app.RegisterCLRFieldSetter(field, set_id_2);
+            app.RegisterCLRFieldBinding(field, CopyToStack_id_2, AssignFromStack_id_2);
             field = type.GetField("itemJson", flag);
             app.RegisterCLRFieldGetter(field, get_itemJson_3);
             app.RegisterCLRFieldSetter(field, set_itemJson_3);
@@ -298,7 +302,34 @@ namespace ILRuntime.Runtime.Generated
             return ptr_of_this_method;
         }
 
+        static StackObject* CopyToStack_price_0(ref object o, ILIntepreter __intp, StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = ((global::MarketItemDto)o).price;
+            __ret->ObjectType = ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
 
+        static StackObject* AssignFromStack_price_0(ref object o, ILIntepreter __intp, StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @price = *(long*)&ptr_of_this_method->Value;
+            ((global::MarketItemDto)o).price = @price;
+            return ptr_of_this_method;
+        }
 
+        static StackObject* CopyToStack_id_2(ref object o, ILIntepreter __intp, StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = ((global::MarketItemDto)o).id;
+            __ret->ObjectType = ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
+
+        static StackObject* AssignFromStack_id_2(ref object o, ILIntepreter __intp, StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @id = *(long*)&ptr_of_this_method->Value;
+            ((global::MarketItemDto)o).id = @id;
+            return ptr_of_this_method;
+        }
     }
 }

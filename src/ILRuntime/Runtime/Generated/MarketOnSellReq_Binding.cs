@@ -48,6 +48,7 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("price", flag);
             app.RegisterCLRFieldGetter(field, get_price_4);
             app.RegisterCLRFieldSetter(field, set_price_4);
+            app.RegisterCLRFieldBinding(field, CopyToStack_price_4, AssignFromStack_price_4);
             field = type.GetField("currency", flag);
             app.RegisterCLRFieldGetter(field, get_currency_5);
             app.RegisterCLRFieldSetter(field, set_currency_5);
@@ -267,6 +268,19 @@ namespace ILRuntime.Runtime.Generated
             return ILIntepreter.PushObject(__ret, __mStack, result_of_this_method);
         }
 
+        static StackObject* CopyToStack_price_4(ref object o, ILIntepreter __intp, StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = ((global::MarketOnSellReq)o).price;
+            __ret->ObjectType = ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
 
+        static StackObject* AssignFromStack_price_4(ref object o, ILIntepreter __intp, StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @price = *(long*)&ptr_of_this_method->Value;
+            ((global::MarketOnSellReq)o).price = @price;
+            return ptr_of_this_method;
+        }
     }
 }

@@ -27,6 +27,7 @@ namespace ILRuntime.Runtime.Generated
             field = type.GetField("id", flag);
             app.RegisterCLRFieldGetter(field, get_id_0);
             app.RegisterCLRFieldSetter(field, set_id_0);
+            app.RegisterCLRFieldBinding(field, CopyToStack_id_0, AssignFromStack_id_0);
 
 
             args = new Type[]{};
@@ -66,6 +67,19 @@ namespace ILRuntime.Runtime.Generated
             return ILIntepreter.PushObject(__ret, __mStack, result_of_this_method);
         }
 
+        static StackObject* CopyToStack_id_0(ref object o, ILIntepreter __intp, StackObject* __ret, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            var result_of_this_method = ((global::MarketOpReq)o).id;
+            __ret->ObjectType = ObjectTypes.Long;
+            *(long*)&__ret->Value = result_of_this_method;
+            return __ret + 1;
+        }
 
+        static StackObject* AssignFromStack_id_0(ref object o, ILIntepreter __intp, StackObject* ptr_of_this_method, ILRuntime.Other.UncheckedList<object> __mStack)
+        {
+            System.Int64 @id = *(long*)&ptr_of_this_method->Value;
+            ((global::MarketOpReq)o).id = @id;
+            return ptr_of_this_method;
+        }
     }
 }
