@@ -357,6 +357,8 @@ public partial class BattleManager : MonoBehaviour
         _cmdMineDone = 0;
         _cmdMateDone = 0;
         RefreshCommandCounts(false);
+        // 记下本场见过活着的双方（之后一方数到 0 才算全灭）
+        CountBattleSides(out int _, out int _);
         BattleMenuPanel.GetInstance().RefreshBottom();
         if (!_serverRunEnsured)
         {
@@ -780,7 +782,11 @@ public partial class BattleManager : MonoBehaviour
             {
                 BuffUtil.dadengtoukui(atker, defer, di.bc);
             }
-            BuffUtil.bianxingchong(di, atker, defer);
+            // 变形虫（敌人开场 buff）被打时复活同伴
+            if (defer.GetBuffNum("bianxingchong") != null)
+            {
+                BuffUtil.bianxingchong(di, atker, defer);
+            }
         }
         if (damage > 0)
         {

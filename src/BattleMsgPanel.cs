@@ -5,7 +5,7 @@ using UnityEngine.Events;
 
 /// <summary>
 /// 战斗消息框：一行行显示战斗文字。isFirstOpen 清掉旧文字另起，否则接在后面。
-/// 显示后停一小会（或等玩家确认）再回调，战斗流程靠回调往下走。
+/// 显示后停一小会（或等玩家按 A 确认）再回调，战斗流程靠回调往下走。
 /// </summary>
 public class BattleMsgPanel : MonoBehaviour
 {
@@ -17,7 +17,6 @@ public class BattleMsgPanel : MonoBehaviour
     public TextMeshProUGUI msgText;
 
     private int openSeq;
-    private bool confirmPressed;
 
     public static BattleMsgPanel GetInstance()
     {
@@ -46,11 +45,6 @@ public class BattleMsgPanel : MonoBehaviour
         {
             instance = null;
         }
-    }
-
-    internal bool IsOpen
-    {
-        get { return root != null && root.activeSelf; }
     }
 
     internal string Text
@@ -87,16 +81,9 @@ public class BattleMsgPanel : MonoBehaviour
         }
     }
 
-    /// <summary>确认键（摇杆 A / 点击消息框）</summary>
-    public void OnConfirm()
-    {
-        confirmPressed = true;
-    }
-
     private void Show(string text, bool isFirstOpen)
     {
         openSeq++;
-        confirmPressed = false;
         root.SetActive(true);
         if (isFirstOpen || string.IsNullOrEmpty(msgText.text))
         {
@@ -110,13 +97,10 @@ public class BattleMsgPanel : MonoBehaviour
 
     private IEnumerator WaitAndCall(bool needConfirm, float sec, UnityAction onFinish, int closeIfSeq)
     {
-        if (needConfirm)
+        // 等玩家按摇杆 A 确认
+        while (needConfirm && !InputManager.GetInstance().myJoystickController.aBtn.IsClick())
         {
-            while (!confirmPressed)
-            {
-                yield return null;
-            }
-            confirmPressed = false;
+            yield return null;
         }
         if (sec > 0f)
         {

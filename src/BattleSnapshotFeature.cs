@@ -26,8 +26,6 @@ public static class BattleSnapshotFeature
     }
 
     private static Snapshot _current;
-    private static Snapshot _pending;
-    private static bool _pendingLoaded;
 
     private static string CurrentGroupName()
     {
@@ -36,17 +34,20 @@ public static class BattleSnapshotFeature
 
     private static Snapshot LoadPending()
     {
-        if (!_pendingLoaded)
+        string json = PlayerPrefs.GetString(PrefsKey, "");
+        if (string.IsNullOrEmpty(json))
         {
-            _pendingLoaded = true;
-            string json = PlayerPrefs.GetString(PrefsKey, "");
-            if (!string.IsNullOrEmpty(json))
-            {
-                try { _pending = JsonUtility.FromJson<Snapshot>(json); }
-                catch (Exception e) { Debug.LogWarning("[战斗快照] 读取失败，作废：" + e.Message); _pending = null; }
-            }
+            return null;
         }
-        return _pending;
+        try
+        {
+            return JsonUtility.FromJson<Snapshot>(json);
+        }
+        catch (Exception e)
+        {
+            Debug.LogWarning("[战斗快照] 读取失败，作废：" + e.Message);
+            return null;
+        }
     }
 
     /// <summary>有一份同一敌群的未完成战斗现场。</summary>
@@ -123,8 +124,6 @@ public static class BattleSnapshotFeature
 
     private static void Discard()
     {
-        _pending = null;
-        _pendingLoaded = true;
         if (PlayerPrefs.HasKey(PrefsKey))
         {
             PlayerPrefs.DeleteKey(PrefsKey);

@@ -8,7 +8,6 @@ using UnityEngine;
 /// <summary>
 /// 配置表。Unity 里表行是 prefab 上的组件；这里第一次用到时按 Resources/Data 下的 JSON
 /// 在隐藏的 GameObject 上建出同样的组件（"components" 里列的组件按类型名一起挂上）。
-/// EngineLoop（替身引擎的帧驱动，Unity 没有）重置时重建。
 /// </summary>
 public static class DataUtil
 {
@@ -26,7 +25,6 @@ public static class DataUtil
     static DataUtil()
     {
         Load();
-        EngineLoop.AfterReset += Load;//替身引擎重置会销毁所有物体：表行重建
     }
 
     /// <summary>（重新）读入全部表</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -64,7 +65,8 @@ public static class PrefabUtil
     /// </summary>
     public static BuffConfig GetBattleBuff(string key)
     {
-        if (battleBuffDic == null)
+        // 场景切换会销毁表行物体：缓存失效时重建
+        if (battleBuffDic == null || battleBuffDic.Values.Any(c => c == null))
         {
             battleBuffDic = new Dictionary<string, BuffConfig>();
             TextAsset asset = Resources.Load<TextAsset>("Data/BattleBuff");

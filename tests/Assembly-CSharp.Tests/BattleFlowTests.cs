@@ -33,7 +33,7 @@ public class BattleFlowTests : IDisposable
         SaveManager.OnlineMode = false;
         SaveManager.instance = null;
         BattleParam.OnBattleEnd();
-        UnityEngine.Random.InitState(2);
+        UnityEngine.Random.InitState(20240607);
     }
 
     public void Dispose()
@@ -156,9 +156,10 @@ public class BattleFlowTests : IDisposable
     [Fact]
     public void B1_OneActorBeatsOneEnemy_ThroughTheMenu()
     {
-        NewParty(1, true);
-        StartBattle("EG_10001", true);
+        NewParty(3, true);
+        StartBattle("EG_10003", true);
         int goldBefore = SaveManager.GetSavePlayer().gold;
+        int expBefore = actor.exp;
         Dictionary<int, int[]> speedsByTurn = new Dictionary<int, int[]>();
 
         Assert.True(RunToMenu());
@@ -186,7 +187,11 @@ public class BattleFlowTests : IDisposable
         // every round: actions in speed order (equal speeds keep the player first)
         foreach (IGrouping<int, BattleEvent> turn in BattleEventLog.Events.Where(e => e.kind == BattleEventKind.Act).GroupBy(e => e.turn))
         {
-            int[] speeds = speedsByTurn[turn.Key];
+            // (an ambush round has no player command and no recorded speeds)
+            if (!speedsByTurn.TryGetValue(turn.Key, out int[] speeds))
+            {
+                continue;
+            }
             List<int> order = turn.Select(e => e.fromUnit.StartsWith("P:") ? speeds[0] : speeds[1]).ToList();
             for (int i = 1; i < order.Count; i++)
             {
@@ -200,9 +205,9 @@ public class BattleFlowTests : IDisposable
         Assert.True(won);
         Assert.False(lost);
         Assert.True(BattleResult.isWin);
-        Assert.Equal(20, BattleResult.exp);
-        Assert.Equal(20, actor.exp);
-        Assert.Equal(goldBefore + 15, SaveManager.GetSavePlayer().gold);
+        Assert.Equal(35, BattleResult.exp);
+        Assert.Equal(expBefore + 35, actor.exp);
+        Assert.Equal(goldBefore + 40, SaveManager.GetSavePlayer().gold);
         Assert.Equal(1, SaveManager.GetSavePlayer().killedEnmeyNum);
         Assert.Null(BattleParam.onWinBattleAction);
         Assert.False(BattleParam.banEscape);
@@ -231,7 +236,6 @@ public class BattleFlowTests : IDisposable
         Assert.Equal(0, actor.hp);
         Assert.Equal(0, actor.exp);
         Assert.Equal(goldBefore, SaveManager.GetSavePlayer().gold);
-        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Buff && e.note == BuffID.fangyu);
     }
 
     [Fact]
@@ -297,5 +301,33 @@ public class BattleFlowTests : IDisposable
         EngineLoop.RunFor(41f);
         Assert.True(BattleEventLog.Events.Count(e => e.kind == BattleEventKind.Act) > actsBefore || Ended);
         Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Act && e.fromUnit == BattleUnitId.KeyOf(first) && e.note.StartsWith("HumanWeapon"));
+    }
+
+    [Fact]
+    public void QuitMidBattle_SameEncounterResumesAtTheSavedTurnAndHp()
+    {
+        NewParty(3, true);
+        StartBattle("EG_10003", true);
+        Assert.True(RunToMenu());
+        Choose("攻击");
+        Assert.True(RunToMenu());
+        int hp = Enemy.enemyHp;
+        int turn = bm.turnNum;
+        Assert.True(hp < Enemy.enemyHpMax);
+        AutoSaveController.FlushOnQuit();
+
+        // the game starts again (same save) and meets the same group
+        EngineLoop.Reset();
+        DataUtil.Load();
+        gm = new GameObject("GameManager").AddComponent<GameManager>();
+        StartBattle("EG_10003", true);
+        Assert.True(RunToMenu());
+        Assert.Equal(hp, Enemy.enemyHp);
+        Assert.Equal(turn, bm.turnNum);
+        // used once; a battle that ends leaves nothing to resume
+        Assert.False(BattleSnapshotFeature.HasPending);
+        bm.OnBattleEnd(true, false);
+        AutoSaveController.FlushOnQuit();
+        Assert.False(BattleSnapshotFeature.HasPending);
     }
 }

@@ -31,6 +31,9 @@ public class BattlerTests : IDisposable
         SaveManager.New(0);
         Save.gameDifficulty = 1;
         BattleParam.OnBattleEnd();
+        BattleParam.exp = 0;
+        BattleParam.gold = 0;
+        BattleParam.getItems = new Dictionary<string, BattleParamGetItem>();
         AffixProc.All = new List<AffixProcCfg>();
         UnityEngine.Random.InitState(1234);
 

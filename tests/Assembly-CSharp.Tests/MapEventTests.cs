@@ -319,6 +319,56 @@ public class MapEventTests : IDisposable
         Assert.Equal(1, Save.GetEventStat(Map + "_Gather01"));
     }
 
+    Event_MapItemAfterBattle PlaceWreck(string name, string itemId)
+    {
+        Event_MapItemAfterBattle wreck = Place<Event_MapItemAfterBattle>(name);
+        wreck.getItemId = itemId;
+        EngineLoop.Tick(Frame);
+        return wreck;
+    }
+
+    [Fact]
+    public void M5_Wreck_HumanItemToTheBag_TankItemToTheFirstTankThatCanTakeIt()
+    {
+        Event_MapItemAfterBattle wreck = PlaceWreck("Wreck01", "ar_0001");
+        wreck.affixId = "affix_huixin";
+        wreck.enemyLevel = 20;
+        wreck.enemyLegend = 1;
+        Press(Pad.aBtn);
+        ItemInstance armor = Assert.Single(Save.items, i => i.id == "ar_0001");
+        Assert.Equal("affix_huixin", armor.affixId);
+        Assert.Equal(3, armor.affixStar);
+        Assert.StartsWith("从残骸中发现了", AsideText);
+        Press(Pad.aBtn);
+        Assert.True(wreck == null);
+        Assert.False(gm.isPause);
+
+        // A full cargo is passed over.
+        TankStat taxi = new TankStat("taxi_01", false);
+        taxi.items.Add(new ItemInstance("it_0001", 1));
+        taxi.items.Add(new ItemInstance("it_0001", 1));
+        TankStat tiger = new TankStat("no5", false);
+        Save.tanks.Add(taxi);
+        Save.tanks.Add(tiger);
+        wreck = PlaceWreck("Wreck02", "tm_0001");
+        Press(Pad.aBtn);
+        Assert.Equal(2, taxi.items.Count);
+        Assert.Equal("tm_0001", Assert.Single(tiger.items).id);
+        Assert.DoesNotContain(Save.items, i => i.id == "tm_0001");
+        Assert.EndsWith("的货仓！", AsideText);
+        Press(Pad.aBtn);
+        Assert.True(wreck == null);
+
+        // No tank can take it: nothing is stored and the wreck stays.
+        Save.tanks.Clear();
+        wreck = PlaceWreck("Wreck03", "tm_0001");
+        Press(Pad.aBtn);
+        Assert.EndsWith("只好放在了地上！", AsideText);
+        Press(Pad.aBtn);
+        Assert.True(wreck.gameObject.activeSelf);
+        Assert.False(gm.isPause);
+    }
+
     [Fact]
     public void M6_HiddenTank_Offline_JoinsTheTanksAtTheSpot_Once()
     {

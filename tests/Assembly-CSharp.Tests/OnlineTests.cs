@@ -32,6 +32,11 @@ public class OnlineTests : IDisposable
         SaveManager.OnlineMode = false;
         SaveManager.instance = null;
         CloudSaveManager.ResetSessionState();
+        // a push or a report of an earlier test can still wait on that test's (now gone) main thread
+        SetStatic(typeof(CloudSaveManager), "_pushing", false);
+        SetStatic(typeof(IncomeReportClient), "_busy", false);
+        SetStatic(typeof(IncomeReportClient), "_flushAt", -1f);
+        ((System.Collections.IList)typeof(IncomeReportClient).GetField("_queue", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         // AutoSaveController keeps its last fingerprint and change time across logins
         SetStatic(typeof(AutoSaveController), "_lastFingerprint", "");
         SetStatic(typeof(AutoSaveController), "_lastChangeUtc", DateTime.MinValue);
@@ -52,20 +57,30 @@ public class OnlineTests : IDisposable
     }
 
     /// <summary>Moves the recorded push / change times back, as if seconds of wall clock had passed.</summary>
-    static void Age(double seconds)
+    static void Age(double seconds, bool autosave = false)
     {
-        foreach (var (t, f) in new[] { (typeof(CloudSaveManager), "_lastPushUtc"), (typeof(AutoSaveController), "_lastChangeUtc") })
+        var fields = new List<FieldInfo> { typeof(CloudSaveManager).GetField("_lastPushUtc", BindingFlags.Static | BindingFlags.NonPublic) };
+        if (autosave) fields.Add(typeof(AutoSaveController).GetField("_lastChangeUtc", BindingFlags.Static | BindingFlags.NonPublic));
+        foreach (var fi in fields)
         {
-            var fi = t.GetField(f, BindingFlags.Static | BindingFlags.NonPublic);
             var v = (DateTime)fi.GetValue(null);
             if (v != DateTime.MinValue) fi.SetValue(null, v.AddSeconds(-seconds));
         }
     }
 
-    /// <summary>Logs in and enters the online cloud mode with a small save (as the boot does).</summary>
-    SavePlayer LoginWithSave(string user, int gold = 100)
+    /// <summary>A frame first, so NetClient captures the engine's main-thread context (as in Unity's Awake).</summary>
+    NetManager Login(string user)
     {
-        net = env.Login(user);
+        EngineLoop.Tick(Frame);
+        return env.Login(user);
+    }
+
+    /// <summary>Logs in and enters the online cloud mode with a small save (as the boot does).
+    /// Without autosave, AutoSaveController (ticked by NetManager) waits out its 15 s.</summary>
+    SavePlayer LoginWithSave(string user, int gold = 100, bool autosave = false)
+    {
+        net = net ?? Login(user);
+        if (!autosave) SetStatic(typeof(AutoSaveController), "_lastChangeUtc", DateTime.UtcNow);
         SaveManager.BindOnlineAccount(NetSession.AccountId);
         SaveManager.New(-1);
         SavePlayer sp = SaveManager.GetSavePlayer();
@@ -88,9 +103,10 @@ public class OnlineTests : IDisposable
         get { return Ops.Archives[NetSession.AccountId]; }
     }
 
+    /// <summary>Frames for seconds of real time (replies need real time to come back).</summary>
     static void Run(float seconds)
     {
-        EngineLoop.RunFor(seconds, Frame);
+        EngineLoop.RunUntil(() => false, seconds);
     }
 
     static bool Until(Func<bool> cond, float seconds = 5f)
@@ -98,21 +114,28 @@ public class OnlineTests : IDisposable
         return EngineLoop.RunUntil(cond, seconds);
     }
 
+    /// <summary>Until the server holds the n-th upload and the client has taken its reply.</summary>
+    bool Pushed(int n)
+    {
+        return Until(() => Saves == n && !CloudSaveManager.LocalHasUnsyncedChanges);
+    }
+
     // ---------- N4 cloud save ----------
 
     [Fact]
     public void N4_NewAccountPullsNoSave_PushedSavePullsBackEqual_PlainAndCompressed()
     {
-        net = env.Login("alice");
+        net = Login("alice");
         var first = TestEnv.Pump(CloudSaveManager.PullAsync());
         Assert.True(first.Ok);
         Assert.False(first.Exists);
         Assert.Null(first.SavePlayer);
 
+        CloudSaveManager.ResetSessionState();
         SavePlayer sp = LoginWithSave("alice", 321);
         // a new session has not heard that the server reads compressed archives: plain upload
         CloudSaveManager.MarkDirtyAndPushSoon();
-        Assert.True(Until(() => Saves == 1));
+        Assert.True(Pushed(1));
         Assert.Equal(0, Archive.zip);
         Assert.Equal(321, Archive.gold);
         Assert.Equal(3, Archive.level);
@@ -130,7 +153,7 @@ public class OnlineTests : IDisposable
         Run(0.5f);
         Assert.Equal(1, Saves);
         CloudSaveManager.PushCheckpointNow();
-        Assert.True(Until(() => Saves == 2));
+        Assert.True(Pushed(2));
         Assert.Equal(1, Archive.zip);
         pulled = TestEnv.Pump(CloudSaveManager.PullAsync());
         Assert.Equal(999, pulled.SavePlayer.gold);
@@ -142,7 +165,7 @@ public class OnlineTests : IDisposable
     {
         SavePlayer sp = LoginWithSave("bob");
         CloudSaveManager.MarkDirtyAndPushSoon();
-        Assert.True(Until(() => Saves == 1));
+        Assert.True(Pushed(1));
 
         for (int i = 1; i <= 3; i++)
         {
@@ -156,7 +179,7 @@ public class OnlineTests : IDisposable
         Age(16);
         sp.gold = 200;
         CloudSaveManager.MarkDirtyAndPushSoon();
-        Assert.True(Until(() => Saves == 2));
+        Assert.True(Pushed(2));
         Run(0.5f);
         Assert.Equal(2, Saves);
         Assert.Equal(200, Archive.gold);
@@ -170,7 +193,7 @@ public class OnlineTests : IDisposable
         Run(0.5f);
         Assert.Equal(2, Saves);
         gm.OnBattleEnd(true, true);
-        Assert.True(Until(() => Saves == 3));
+        Assert.True(Pushed(3));
         Assert.Equal(300, Archive.gold);
         Assert.False(CloudSaveManager.LocalHasUnsyncedChanges);
     }
@@ -189,11 +212,11 @@ public class OnlineTests : IDisposable
         Age(60);
         sp.gold = 5;
         CloudSaveManager.MarkDirtyAndPushSoon();
-        Run(1f);
+        Run(0.5f);
         Assert.Equal(0, Saves);
         // a checkpoint still goes out and clears the rejection
         CloudSaveManager.PushCheckpointNow();
-        Assert.True(Until(() => Saves == 1));
+        Assert.True(Pushed(1));
         Assert.Equal(5, Archive.gold);
     }
 
@@ -205,7 +228,7 @@ public class OnlineTests : IDisposable
         env.Server.Register(OpHeld, (s, req) => { held.Enqueue(s); return null; });
         SavePlayer sp = LoginWithSave("dave");
         CloudSaveManager.MarkDirtyAndPushSoon();
-        Assert.True(Until(() => Saves == 1));
+        Assert.True(Pushed(1));
 
         sp.gold = 4242;
         CloudSaveManager.MarkDirtyAndPushSoon();   // throttled: stays pending
@@ -228,26 +251,26 @@ public class OnlineTests : IDisposable
     [Fact]
     public void N5_AutoSave_PushesOnceWhenGoldChanges_NotWhileNothingChanges()
     {
-        SavePlayer sp = LoginWithSave("erin");
+        SavePlayer sp = LoginWithSave("erin", autosave: true);
         // NetManager's Update ticks AutoSaveController: the first frame records and pushes the save
-        Assert.True(Until(() => Saves == 1));
-        Age(20);
-        Run(2f);
+        Assert.True(Pushed(1));
+        Age(20, true);
+        Run(0.5f);
         Assert.Equal(1, Saves);
 
         sp.gold += 50;
-        Assert.True(Until(() => Saves == 2));
+        Assert.True(Pushed(2));
         Assert.Equal(150, Archive.gold);
-        Age(20);
-        Run(2f);
+        Age(20, true);
+        Run(0.5f);
         Assert.Equal(2, Saves);
     }
 
     [Fact]
     public void N5_Quit_WritesLocalFileAndCloud()
     {
-        SavePlayer sp = LoginWithSave("frank");
-        Assert.True(Until(() => Saves == 1));
+        SavePlayer sp = LoginWithSave("frank", autosave: true);
+        Assert.True(Pushed(1));
         sp.gold = 777;
 
         EngineLoop.Quit();   // NetManager.OnApplicationQuit -> AutoSaveController.FlushOnQuit
@@ -358,7 +381,7 @@ public class OnlineTests : IDisposable
         LoginWithSave("kate");
         IncomeReportClient.Report(IncomeReportClient.SrcEvent, 10, -1);   // the server refuses a negative amount
         Assert.True(Until(() => Ops.IncomeLog.Count == 2, 10f));
-        Run(5f);
+        Run(2f);
         Assert.Equal(2, Ops.IncomeLog.Count);
         Assert.Equal(Ops.IncomeLog[0].reqId, Ops.IncomeLog[1].reqId);
         Assert.False(Ops.GoldLedger.ContainsKey(NetSession.AccountId));
@@ -402,13 +425,20 @@ public class OnlineTests : IDisposable
                 while (menu.IsActive && menu.battler == unit)
                 {
                     InputManager.GetInstance().myJoystickController.aBtn.onClick.Invoke();
-                    EngineLoop.Tick(Frame);
+                    Frame1();
                 }
                 continue;
             }
-            EngineLoop.Tick(Frame);
+            Frame1();
         }
         Assert.False(gm.BattleSceneBusy(), "battle did not end");
+    }
+
+    /// <summary>A frame with a short real pause, so replies keep up with the 8 s real-time guards.</summary>
+    static void Frame1()
+    {
+        System.Threading.Thread.Sleep(2);
+        EngineLoop.Tick(Frame);
     }
 
     [Fact]

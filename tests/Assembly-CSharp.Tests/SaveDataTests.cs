@@ -396,4 +396,29 @@ public class SaveDataTests : IDisposable
         Assert.Equal("红狼", StringUtil.GetTankNameSafe("no5_b"));
         Assert.Null(StringUtil.GetDipanIdByTankId("taxi_04"));
     }
+    [Fact]
+    public void Bindings_ReachDataUtilTablesAndItemInstanceFields()
+    {
+        var app = new ILRuntime.Runtime.Enviorment.AppDomain();
+        ILRuntime.Runtime.Generated.DataUtil_Binding.Register(app);
+        ILRuntime.Runtime.Generated.ItemInstance_Binding.Register(app);
+
+        object none = null;
+        var items = typeof(DataUtil).GetField("itemDataDic");
+        Assert.Same(DataUtil.itemDataDic, app.FieldGetterMap[items](ref none));
+        var names = typeof(DataUtil).GetField("nameDataDic");
+        var table = new System.Collections.Generic.Dictionary<string, NameXmlData>();
+        var old = DataUtil.nameDataDic;
+        app.FieldSetterMap[names](ref none, table);
+        Assert.Same(table, DataUtil.nameDataDic);
+        DataUtil.nameDataDic = old;
+
+        object item = new ItemInstance("wp_0001", 1, false);
+        var id = typeof(ItemInstance).GetField("instanceId");
+        app.FieldSetterMap[id](ref item, "S9");
+        Assert.Equal("S9", ((ItemInstance)item).instanceId);
+        Assert.Equal("S9", app.FieldGetterMap[id](ref item));
+        var ctor = typeof(ItemInstance).GetConstructor(new[] { typeof(string), typeof(int), typeof(bool), typeof(int), typeof(int) });
+        Assert.True(app.RedirectMap.ContainsKey(ctor));
+    }
 }

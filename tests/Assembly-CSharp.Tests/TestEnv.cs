@@ -10,6 +10,10 @@ using UnityEngine;
 /// </summary>
 public sealed class TestEnv : IDisposable
 {
+    /// <summary>EngineLoop.Reset destroys every object, the table rows DataUtil built included: rebuild them.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RebuildTablesOnReset() => EngineLoop.AfterReset += DataUtil.Load;
+
     public readonly string DataPath;
     public readonly GameServer.Server Server;
 
