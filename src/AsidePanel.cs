@@ -69,8 +69,7 @@ public class AsidePanel : MonoBehaviour
         //按A确定
         if (InputManager.GetInstance().myJoystickController.aBtn.IsClick())
         {
-            UnityAction action = onConfirm;
-            action.Invoke();
+            onConfirm.Invoke();
         }
     }
 }

@@ -25,65 +25,48 @@ public class BattleCommand
     //===================================生成指令===================================
     internal static BattleCommand NewForHumanWeapon(Battler user, ItemInstance itemInstance)
     {
-        var bc = New(user, BattleCommanType.HumanWeapon);
-        if (itemInstance == null)
+        if (itemInstance != null)
         {
-            //徒手
-            bc.originDistanceType = WeaponDestanceType.Close;
-            bc.bcText = "徒手";
-            return bc;
+            return NewForItem(user, BattleCommanType.HumanWeapon, itemInstance);
         }
-        bc.itemInstance = itemInstance;
-        bc.originId = itemInstance.id;
-        bc.bcText = StringUtil.GetNameById(itemInstance.id);
-        ApplyItemData(bc, itemInstance.id);
+        //徒手
+        var bc = New(user, BattleCommanType.HumanWeapon);
+        bc.originDistanceType = WeaponDestanceType.Close;
+        bc.bcText = "徒手";
         return bc;
     }
 
     internal static BattleCommand NewForTankWeapon(Battler user, ItemInstance itemInstance, int holeIndex)
     {
-        var bc = New(user, BattleCommanType.TankWeapon);
-        bc.itemInstance = itemInstance;
-        bc.originId = itemInstance.id;
+        var bc = NewForItem(user, BattleCommanType.TankWeapon, itemInstance);
         bc.holeIndex = holeIndex;
-        bc.bcText = StringUtil.GetNameById(itemInstance.id);
         // 弹药数为负表示不限弹药，不显示
         if (itemInstance.ammoNum >= 0)
         {
             bc.bcText += " " + itemInstance.ammoNum;
         }
-        ApplyItemData(bc, itemInstance.id);
         return bc;
     }
 
     internal static BattleCommand NewForTankComputer(Battler user, ItemInstance itemInstance, ItemData itemData)
     {
-        var bc = New(user, BattleCommanType.TankComputer);
-        bc.itemInstance = itemInstance;
-        bc.originId = itemInstance.id;
-        bc.bcText = StringUtil.GetNameById(itemInstance.id);
-        ApplyItemData(bc, itemInstance.id);
-        return bc;
+        return NewForItem(user, BattleCommanType.TankComputer, itemInstance);
     }
 
+    /// <summary>
+    /// 炮弹用主炮（0 号孔）发射
+    /// </summary>
     internal static BattleCommand NewForAmmo(Battler user, ItemInstance itemInstance)
     {
-        var bc = New(user, BattleCommanType.TankAmmo);
-        bc.itemInstance = itemInstance;
-        bc.originId = itemInstance.id;
-        bc.holeIndex = 0;//炮弹用主炮发射
-        bc.bcText = StringUtil.GetNameById(itemInstance.id) + " x" + itemInstance.num;
-        ApplyItemData(bc, itemInstance.id);
+        var bc = NewForItem(user, BattleCommanType.TankAmmo, itemInstance);
+        bc.bcText += " x" + itemInstance.num;
         return bc;
     }
 
     internal static BattleCommand NewForHumanItem(Battler user, ItemInstance itemInstance)
     {
-        var bc = New(user, BattleCommanType.HumanItem);
-        bc.itemInstance = itemInstance;
-        bc.originId = itemInstance.id;
-        bc.bcText = StringUtil.GetNameById(itemInstance.id) + " x" + itemInstance.num;
-        ApplyItemData(bc, itemInstance.id);
+        var bc = NewForItem(user, BattleCommanType.HumanItem, itemInstance);
+        bc.bcText += " x" + itemInstance.num;
         return bc;
     }
 
@@ -143,16 +126,21 @@ public class BattleCommand
     }
 
     /// <summary>
-    /// 射程、作用范围和打击轮数来自物品配置
+    /// 用物品的指令：显示物品名，射程、作用范围和打击轮数来自物品配置
     /// </summary>
-    private static void ApplyItemData(BattleCommand bc, string itemId)
+    private static BattleCommand NewForItem(Battler user, BattleCommanType type, ItemInstance itemInstance)
     {
-        if (DataUtil.TryGetItemData(itemId, out var itemData) && itemData != null)
+        var bc = New(user, type);
+        bc.itemInstance = itemInstance;
+        bc.originId = itemInstance.id;
+        bc.bcText = StringUtil.GetNameById(itemInstance.id);
+        if (DataUtil.TryGetItemData(itemInstance.id, out var itemData) && itemData != null)
         {
             bc.originDistanceType = itemData.weaponDistanceType;
             bc.originRange = itemData.attackRange;
             bc.originTimes = Mathf.Max(1, itemData.atkTimes);
         }
+        return bc;
     }
 
     //===================================检查===================================

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using UnityEngine;
 
 /// <summary>
 /// 本场战斗的事件流水（出招、buff、伤害、阵亡），开战时清空。

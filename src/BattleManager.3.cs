@@ -168,7 +168,7 @@ public partial class BattleManager : MonoBehaviour
             {
                 continue;
             }
-            Battler b = NewBattlerObject(ids[i], group, new Vector3(-(i / 3) * 1.6f, 1.5f - (i % 3) * 1.5f, 0f));
+            Battler b = NewBattlerObject(ids[i], group, RuntimeEnemyGroup.EnemyPos(i));
             b.id = ids[i];
             b.battleSeq = i;
             b.battlerTeam = BattlerTeam.Enemy;

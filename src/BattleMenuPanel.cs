@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 /// <summary>
 /// 战斗指令菜单：为当前点名的我方单位选指令。主菜单 → 指令页（上下选、左右翻页）→ 选目标，
@@ -359,7 +358,7 @@ public class BattleMenuPanel : MonoBehaviour
         options.Clear();
         foreach (BattleCommand bc in pageCommands)
         {
-            options.Add(CommandText(bc));
+            options.Add(bc.bcText);
         }
         cursor = Mathf.Min(listCursor, Mathf.Max(0, options.Count - 1));
         Render();
@@ -375,23 +374,6 @@ public class BattleMenuPanel : MonoBehaviour
         }
         cursor = 0;
         Render();
-    }
-
-    private static string CommandText(BattleCommand bc)
-    {
-        if (!string.IsNullOrEmpty(bc.bcText))
-        {
-            return bc.bcText;
-        }
-        if (bc.itemInstance != null)
-        {
-            return StringUtil.GetNameById(bc.itemInstance.id);
-        }
-        if (bc.skillInstance != null)
-        {
-            return StringUtil.GetNameById(bc.skillInstance.id);
-        }
-        return string.IsNullOrEmpty(bc.originId) ? "徒手" : StringUtil.GetNameById(bc.originId);
     }
 
     private void Render()

@@ -47,11 +47,6 @@ public class BattleMsgPanel : MonoBehaviour
         }
     }
 
-    internal string Text
-    {
-        get { return msgText != null ? msgText.text : ""; }
-    }
-
     /// <summary>
     /// 显示一条消息。needConfirm 时等玩家按确认键才回调，否则停 msgWaitSec 秒后回调。
     /// 面板不自动关，由 Close 或下一条 isFirstOpen 的消息替换。

@@ -167,8 +167,6 @@ public class GameManager : MonoBehaviour
             Debug.Log("队伍全灭");
         }
         isPause = false;
-        // 战斗中推迟的云存档此时补推
-        HunterNet.CloudSaveManager.TryFlushDeferredCombatSave();
     }
 
     /// <summary>
@@ -221,8 +219,7 @@ public class GameManager : MonoBehaviour
         TankConfig tankConfig;
         if (DataUtil.tankConfigDic.TryGetValue(dipanId, out tankConfig))
         {
-            Sprite[] arr = direction == "Up" ? tankConfig.spriteArrUp : direction == "Left" ? tankConfig.spriteArrLeft
-                : direction == "Right" ? tankConfig.spriteArrRight : tankConfig.spriteArrDown;
+            Sprite[] arr = PlayerContorlNew.WalkSprites(direction, tankConfig.spriteArrUp, tankConfig.spriteArrDown, tankConfig.spriteArrLeft, tankConfig.spriteArrRight);
             if (arr != null && arr.Length > 0) sr.sprite = arr[0];
         }
     }

@@ -18,7 +18,6 @@ public class ItemInstance
 
     public ItemInstance()
     {
-
     }
 
     /// <summary>

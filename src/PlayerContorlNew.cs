@@ -150,9 +150,6 @@ public class PlayerContorlNew : MonoBehaviour
 
     void MoveStep()
     {
-        Vector3 delta = targetPosition - transform.position;
-        float distance = delta.magnitude;
-        float step = moveSpeed * Time.deltaTime;
         animTimer += Time.deltaTime;
         if (animTimer > AnimFrameInterval)
         {
@@ -160,14 +157,29 @@ public class PlayerContorlNew : MonoBehaviour
             spriteIndex++;
             UpdateSprite();
         }
-        if (distance > step)
+        if (!StepTowards(transform, targetPosition, moveSpeed))
         {
-            transform.position = transform.position + delta / distance * step;
             return;
         }
-        transform.position = targetPosition;
         moving = false;
         OnMoveEnd();
+    }
+
+    /// <summary>
+    /// 以 speed 向 target 走一帧，到达返回 true（队员共用）
+    /// </summary>
+    internal static bool StepTowards(Transform t, Vector3 target, float speed)
+    {
+        Vector3 delta = target - t.position;
+        float distance = delta.magnitude;
+        float step = speed * Time.deltaTime;
+        if (distance > step)
+        {
+            t.position = t.position + delta / distance * step;
+            return false;
+        }
+        t.position = target;
+        return true;
     }
 
     void OnMoveEnd()
@@ -228,22 +240,36 @@ public class PlayerContorlNew : MonoBehaviour
 
     void UpdateSprite()
     {
-        Sprite[] arr;
-        switch (directionRecord)
+        ShowWalkSprite(transform, WalkSprites(directionRecord, spriteArrUp, spriteArrDown, spriteArrLeft, spriteArrRight), spriteIndex);
+    }
+
+    /// <summary>
+    /// 按朝向取行走图（队员、停放的战车共用）
+    /// </summary>
+    internal static Sprite[] WalkSprites(string direction, Sprite[] up, Sprite[] down, Sprite[] left, Sprite[] right)
+    {
+        switch (direction)
         {
-            case "Up": arr = spriteArrUp; break;
-            case "Left": arr = spriteArrLeft; break;
-            case "Right": arr = spriteArrRight; break;
-            default: arr = spriteArrDown; break;
+            case "Up": return up;
+            case "Left": return left;
+            case "Right": return right;
+            default: return down;
         }
-        if (arr == null || arr.Length == 0 || transform.childCount == 0)
+    }
+
+    /// <summary>
+    /// 行走图第 index 帧显示在子节点 0 的 SpriteRenderer 上
+    /// </summary>
+    internal static void ShowWalkSprite(Transform t, Sprite[] arr, int index)
+    {
+        if (arr == null || arr.Length == 0 || t.childCount == 0)
         {
             return;
         }
-        SpriteRenderer sr = transform.GetChild(0).GetComponent<SpriteRenderer>();
+        SpriteRenderer sr = t.GetChild(0).GetComponent<SpriteRenderer>();
         if (sr != null)
         {
-            sr.sprite = arr[spriteIndex % arr.Length];
+            sr.sprite = arr[index % arr.Length];
         }
     }
 }

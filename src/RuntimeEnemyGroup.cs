@@ -64,8 +64,7 @@ public static class RuntimeEnemyGroup
         {
             GameObject e = new GameObject(row.enemies[i]);
             e.transform.SetParent(group.transform, false);
-            // 两列排开：前排 x=0，后排往左
-            e.transform.localPosition = new Vector3(-(i / 3) * EnemyGapX, 1.5f - (i % 3) * EnemyGapY, 0f);
+            e.transform.localPosition = EnemyPos(i);
             e.AddComponent<SpriteRenderer>();
             e.AddComponent<AudioSource>();
             Battler b = e.AddComponent<Battler>();
@@ -76,6 +75,12 @@ public static class RuntimeEnemyGroup
         }
         _lastBuilt = group;
         return group;
+    }
+
+    /// <summary>敌群里第 i 只的位置：每列 3 只，前列 x=0，后列往左</summary>
+    internal static Vector3 EnemyPos(int i)
+    {
+        return new Vector3(-(i / 3) * EnemyGapX, 1.5f - (i % 3) * EnemyGapY, 0f);
     }
 
     public static void DestroyLastBuilt()

@@ -13,7 +13,6 @@ public class SkillInstance
 
     public SkillInstance()
     {
-
     }
 
     public SkillInstance(string id)

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// 图片资源（Resources/Sprite 下按名字取）
+/// 图片资源（按名字取：热资源优先，否则 Resources/Sprite）
 /// </summary>
 public static class SpriteUtil
 {
@@ -17,7 +17,7 @@ public static class SpriteUtil
         {
             return sprite;
         }
-        sprite = Resources.Load<Sprite>("Sprite/" + name);
+        sprite = HotRes.LoadSprite("Sprite", name);
         if (sprite != null)
         {
             sprite.name = name;

@@ -33,7 +33,6 @@ public class TankStat
 
     public TankStat()
     {
-
     }
 
     /// <summary>按底盘表新建一辆车：装上表里的原装部件，装甲加满。</summary>

@@ -110,12 +110,8 @@ public class TeamFollowerControl : MonoBehaviour
         {
             return;
         }
-        Vector3 delta = targetPosition - transform.position;
-        float distance = delta.magnitude;
-        float step = moveSpeed * Time.deltaTime;
-        if (distance > step)
+        if (!PlayerContorlNew.StepTowards(transform, targetPosition, moveSpeed))
         {
-            transform.position = transform.position + delta / distance * step;
             animTimer += Time.deltaTime;
             if (animTimer > AnimFrameInterval)
             {
@@ -125,7 +121,6 @@ public class TeamFollowerControl : MonoBehaviour
             }
             return;
         }
-        transform.position = targetPosition;
         if (stopOnArrive)
         {
             Stop();
@@ -143,22 +138,6 @@ public class TeamFollowerControl : MonoBehaviour
 
     public void UpdateSprite()
     {
-        Sprite[] arr;
-        switch (directionRecord)
-        {
-            case "Up": arr = spriteArrUp; break;
-            case "Left": arr = spriteArrLeft; break;
-            case "Right": arr = spriteArrRight; break;
-            default: arr = spriteArrDown; break;
-        }
-        if (arr == null || arr.Length == 0 || transform.childCount == 0)
-        {
-            return;
-        }
-        SpriteRenderer sr = transform.GetChild(0).GetComponent<SpriteRenderer>();
-        if (sr != null)
-        {
-            sr.sprite = arr[spriteIndex % arr.Length];
-        }
+        PlayerContorlNew.ShowWalkSprite(transform, PlayerContorlNew.WalkSprites(directionRecord, spriteArrUp, spriteArrDown, spriteArrLeft, spriteArrRight), spriteIndex);
     }
 }

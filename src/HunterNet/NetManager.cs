@@ -51,10 +51,10 @@ namespace HunterNet
             }
         }
 
-        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端
+        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端，退出时最后发 Logout 帧
         void Update() { AutoSaveController.Tick(); }
         void OnApplicationPause(bool paused) { if (paused) AutoSaveController.FlushOnPause(); }
-        void OnApplicationQuit() { AutoSaveController.FlushOnQuit(); }
+        void OnApplicationQuit() { AutoSaveController.FlushOnQuit(); Client.SendLogoutSync(); }
 
         public Task<bool> ConnectAsync()
         {

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
@@ -135,7 +134,7 @@ namespace GameServer
         }
     }
 
-    public class Server : IDisposable
+    public class Server
     {
         private readonly Dictionary<int, OpHandler> _handlers = new Dictionary<int, OpHandler>();
         private readonly HashSet<int> _anonymousOps = new HashSet<int>();
@@ -196,8 +195,6 @@ namespace GameServer
                 _sessions.Clear();
             }
         }
-
-        public void Dispose() { Stop(); }
 
         private async Task AcceptLoopAsync()
         {

@@ -5,14 +5,12 @@ namespace ILRuntime.CLR.TypeSystem
 {
     public interface IType
     {
-        string FullName { get; }
         Type TypeForCLR { get; }
     }
 
     public class CLRType : IType
     {
         public CLRType(Type t) { TypeForCLR = t; }
-        public string FullName => TypeForCLR.FullName;
         public Type TypeForCLR { get; private set; }
     }
 }

@@ -2,7 +2,6 @@
 // what CLR redirections and field bindings read their arguments from and write results to.
 using System;
 using System.Runtime.InteropServices;
-using ILRuntime.CLR.Utils;
 using ILRuntime.Other;
 using ILRuntime.Runtime.Stack;
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: Application (data folders from UNITY_PERSISTENT_DATA_PATH, quit flag, log event).
+// Stand-in for Unity's engine: Application (data folders from UNITY_PERSISTENT_DATA_PATH, log event).
 using System;
 using System.IO;
 
@@ -9,11 +9,8 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
 
         public static int targetFrameRate = -1;
-
-        public static bool isPlaying { get { return true; } }
 
         /// <summary>The folder named by UNITY_PERSISTENT_DATA_PATH, else a folder under the temp dir.</summary>
         public static string persistentDataPath
@@ -29,22 +26,15 @@ namespace UnityEngine
 
         public static string dataPath { get { return persistentDataPath; } }
 
-        public static void Quit() { EngineLoop.Quit(); }
-
         internal static void ResetStatics()
         {
             logMessageReceived = null;
-            logMessageReceivedThreaded = null;
             targetFrameRate = -1;
         }
 
         internal static void RaiseLog(string condition, string stack, LogType type)
         {
-            try
-            {
-                logMessageReceivedThreaded?.Invoke(condition, stack, type);
-                logMessageReceived?.Invoke(condition, stack, type);
-            }
+            try { logMessageReceived?.Invoke(condition, stack, type); }
             catch (Exception e) { Console.WriteLine("[Exception] log handler: " + e.Message); }
         }
     }

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     internal static class Cloner
     {
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position)
+        internal static Object Clone(Object original, Transform parent)
         {
             if ((object)original == null || original._destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -26,10 +26,8 @@ namespace UnityEngine
             root.name = srcGo.name + "(Clone)";
             foreach (var kv in pairs) CopyFields(kv.Key, kv.Value, map);
 
-            Vector3 world = srcGo.transform.position;
             if (parent != null) root.transform.SetParent(parent, false);
-            if (position.HasValue) root.transform.position = position.Value;
-            else if (worldPositionStays || parent == null) root.transform.position = world;
+            else root.transform.position = srcGo.transform.position;
 
             root._activeSelf = srcGo._activeSelf;
             EngineLoop.RefreshTree(root);
@@ -42,7 +40,6 @@ namespace UnityEngine
             var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
             go._activeSelf = false;
             go.layer = src.layer;
-            go.tag = src.tag;
             map[src] = go;
             map[src.transform] = go.transform;
             pairs.Add(new KeyValuePair<Component, Component>(src.transform, go.transform));

@@ -1,5 +1,4 @@
 // Stand-in for Unity's engine: coroutine handles and yield instructions (stepped by EngineLoop).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -10,7 +9,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitOn;
         internal EngineLoop.WaitKind kind;
@@ -27,8 +25,6 @@ namespace UnityEngine
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -39,15 +35,15 @@ namespace UnityEngine
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        readonly float _seconds;
         float _until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        public WaitForSecondsRealtime(float time) { _seconds = time; }
 
         public override bool keepWaiting
         {
             get
             {
-                if (_until < 0f) _until = Time.realtimeSinceStartup + waitTime;
+                if (_until < 0f) _until = Time.realtimeSinceStartup + _seconds;
                 if (Time.realtimeSinceStartup < _until) return true;
                 _until = -1f;
                 return false;
@@ -55,33 +51,10 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting { get { return !_predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting { get { return _predicate(); } }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         volatile bool _done;
         public bool isDone { get { return _done; } }
-        public float progress { get { return _done ? 1f : 0f; } }
-        public bool allowSceneActivation = true;
-        public event Action<AsyncOperation> completed;
-
-        // Completion is reported on the main thread, like Unity.
-        internal void Finish()
-        {
-            _done = true;
-            if (completed != null) EngineLoop.MainContext.Post(_ => completed?.Invoke(this), null);
-        }
+        internal void Finish() { _done = true; }
     }
 }

@@ -17,19 +17,15 @@ namespace UnityEngine
         static List<GameObject> _objects = new List<GameObject>();
         static List<MonoBehaviour> _behaviours = new List<MonoBehaviour>();
         static List<Coroutine> _routines = new List<Coroutine>();
-        static List<KeyValuePair<Object, float>> _toDestroy = new List<KeyValuePair<Object, float>>();
-        internal static readonly Dictionary<string, Object> Registered = new Dictionary<string, Object>();
+        static List<Object> _toDestroy = new List<Object>();
         static readonly Stopwatch _real = Stopwatch.StartNew();
         static double _lastTickReal;
         static bool _quitting;
 
-        internal static float time, deltaTime, unscaledTime, unscaledDeltaTime, timeScale = 1f;
+        internal static float time, deltaTime, unscaledTime, unscaledDeltaTime;
         internal static int frameCount;
 
         public static bool IsQuitting { get { return _quitting; } }
-
-        /// <summary>The main-thread SynchronizationContext; its posts run at the start of each tick.</summary>
-        public static SynchronizationContext MainContext { get { EnsureInit(); return _context; } }
 
         // The first thread that uses the engine becomes its main thread (Tick and Reset also claim it).
         internal static void EnsureInit()
@@ -52,7 +48,7 @@ namespace UnityEngine
             SynchronizationContext.SetSynchronizationContext(_context);
         }
 
-        /// <summary>Destroys every object, drops coroutines, posts, registered resources and log handlers, rewinds the
+        /// <summary>Destroys every object, drops coroutines, posts, loaded resources and log handlers, rewinds the
         /// clock, clears PlayerPrefs in memory and installs a fresh main-thread context on the calling thread.</summary>
         public static void Reset()
         {
@@ -63,14 +59,12 @@ namespace UnityEngine
             _objects = new List<GameObject>();
             _behaviours = new List<MonoBehaviour>();
             _routines = new List<Coroutine>();
-            _toDestroy = new List<KeyValuePair<Object, float>>();
-            Registered.Clear();
+            _toDestroy = new List<Object>();
             Resources.ClearCache();
             PlayerPrefs.ResetMemory();
             Application.ResetStatics();
             SceneManagement.SceneManager.ResetScenes();
             time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
-            timeScale = 1f;
             frameCount = 0;
             _quitting = false;
             _context = new MainThreadContext();
@@ -86,9 +80,6 @@ namespace UnityEngine
         {
             try { DestroyNow(o); } catch (Exception e) { Debug.LogException(e); }
         }
-
-        /// <summary>Registers an object that Resources.Load returns for this path (a prefab a scene would hold).</summary>
-        public static void RegisterResource(string path, Object obj) { Registered[path] = obj; }
 
         /// <summary>One frame advanced by the real time since the previous tick (at most 0.1 s).</summary>
         public static void Tick()
@@ -106,18 +97,16 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
+            deltaTime = dt;
             time += deltaTime;
 
             _context.RunPending();
             StartPending();
-            Call("FixedUpdate", true);
+            Call("FixedUpdate");
             StepRoutines(WaitKind.Fixed);
             StartPending();
-            Call("Update", true);
+            Call("Update");
             StepRoutines(WaitKind.Frame);
-            Call("LateUpdate", true);
-            StepRoutines(WaitKind.EndOfFrame);
             ProcessDestroys();
         }
 
@@ -165,11 +154,12 @@ namespace UnityEngine
         internal static void Register(MonoBehaviour mb) { _behaviours.Add(mb); }
         internal static IEnumerable<GameObject> AllObjects() { return _objects.ToArray(); }
 
-        internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
+        // Active objects and their live components of the type.
+        internal static IEnumerable<Object> FindAll(Type type)
         {
             foreach (GameObject go in _objects.ToArray())
             {
-                if (go._destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go._destroyed || !go.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(go)) yield return go;
                 foreach (Component c in go._components.ToArray())
                 {
@@ -227,7 +217,7 @@ namespace UnityEngine
                 mb._onEnabled = false;
                 Invoke(mb, "OnDisable", null, false);
             }
-            if (!live) StopRoutine(mb, null, null);
+            if (!live) StopRoutine(mb, null);
         }
 
         internal static void RefreshTree(GameObject go)
@@ -248,11 +238,11 @@ namespace UnityEngine
             }
         }
 
-        static void Call(string method, bool startedOnly)
+        static void Call(string method)
         {
             foreach (MonoBehaviour mb in _behaviours.ToArray())
             {
-                if (mb._destroyed || !mb._onEnabled || (startedOnly && !mb._started)) continue;
+                if (mb._destroyed || !mb._onEnabled || !mb._started) continue;
                 if (Find(mb.GetType(), method, false) == null) continue;
                 Invoke(mb, method, null, false);
             }
@@ -260,20 +250,17 @@ namespace UnityEngine
 
         // ---- destroy ----
 
-        internal static void ScheduleDestroy(Object obj, float delay)
+        internal static void ScheduleDestroy(Object obj)
         {
             EnsureInit();
-            _toDestroy.Add(new KeyValuePair<Object, float>(obj, time + delay));
+            _toDestroy.Add(obj);
         }
 
         static void ProcessDestroys()
         {
             if (_toDestroy.Count == 0) return;
-            var due = new List<Object>();
-            var keep = new List<KeyValuePair<Object, float>>();
-            foreach (var kv in _toDestroy)
-                if (kv.Value <= time) due.Add(kv.Key); else keep.Add(kv);
-            _toDestroy = keep;
+            List<Object> due = _toDestroy;
+            _toDestroy = new List<Object>();
             foreach (Object o in due)
                 if (!o._destroyed) SafeDestroy(o);
         }
@@ -317,31 +304,31 @@ namespace UnityEngine
             c._destroyed = true;
             if (c is MonoBehaviour mb)
             {
-                StopRoutine(mb, null, null);
+                StopRoutine(mb, null);
                 _behaviours.Remove(mb);
             }
         }
 
         // ---- coroutines ----
 
-        internal enum WaitKind { None, Frame, Fixed, EndOfFrame }
+        internal enum WaitKind { None, Frame, Fixed }
 
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
         {
-            var c = new Coroutine { owner = owner, root = routine };
+            var c = new Coroutine { owner = owner };
             c.stack.Push(routine);
             _routines.Add(c);
             Step(c);
             return c;
         }
 
-        internal static void StopRoutine(MonoBehaviour owner, Coroutine one, IEnumerator routine)
+        // Stops one coroutine of owner, or all of them when one is null.
+        internal static void StopRoutine(MonoBehaviour owner, Coroutine one)
         {
             foreach (Coroutine c in _routines.ToArray())
             {
                 if (c.owner != owner || c.done) continue;
                 if (one != null && c != one) continue;
-                if (routine != null && c.root != routine) continue;
                 c.done = true;
                 _routines.Remove(c);
             }
@@ -354,7 +341,7 @@ namespace UnityEngine
                 if (c.done) continue;
                 if (c.owner._destroyed || !c.owner._go.activeInHierarchy) { c.done = true; _routines.Remove(c); continue; }
                 if (c.kind != phase && !(phase == WaitKind.Frame && c.kind == WaitKind.None)) continue;
-                if (c.frame >= frameCount && phase != WaitKind.EndOfFrame) continue;
+                if (c.frame >= frameCount) continue;
                 if (!Ready(c)) continue;
                 Step(c);
             }
@@ -414,7 +401,7 @@ namespace UnityEngine
                 if (y is Coroutine other && other.done) continue;
                 if (y is WaitForSeconds ws) c.until = time + ws.m_Seconds;
                 c.waitOn = y;
-                c.kind = y is WaitForFixedUpdate ? WaitKind.Fixed : y is WaitForEndOfFrame ? WaitKind.EndOfFrame : WaitKind.Frame;
+                c.kind = y is WaitForFixedUpdate ? WaitKind.Fixed : WaitKind.Frame;
                 return;
             }
         }

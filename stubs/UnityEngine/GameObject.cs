@@ -12,7 +12,6 @@ namespace UnityEngine
         internal string _scene;
 
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
 
@@ -47,10 +46,6 @@ namespace UnityEngine
             }
         }
 
-        public SceneManagement.Scene scene { get { return SceneManagement.SceneManager.GetSceneByName(transform.root.gameObject._scene); } }
-
-        public bool CompareTag(string t) { return tag == t; }
-
         public void SetActive(bool value)
         {
             if (_activeSelf == value || _destroyed) return;
@@ -69,8 +64,7 @@ namespace UnityEngine
             }
             if (typeof(Transform).IsAssignableFrom(type)) return null;
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (req != null && GetComponent(req) == null) AddComponent(req);
+                if (GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c._go = this;
             _components.Add(c);
@@ -98,22 +92,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            foreach (Component c in _components)
-                if (Live(c) && c is T t) list.Add(t);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
-
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var all = GetComponentsInChildren<T>(includeInactive);
@@ -136,17 +114,6 @@ namespace UnityEngine
             foreach (Component c in go._components)
                 if (Live(c) && c is T x) list.Add(x);
             foreach (Transform child in t._children.ToArray()) Collect(child, includeInactive, list);
-        }
-
-        public T GetComponentInParent<T>()
-        {
-            for (Transform t = _transform; t != null; t = t._parent)
-            {
-                if (!t._go.activeInHierarchy) continue;
-                T c = t._go.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default(T);
         }
 
         // Active objects only, by name or by path "a/b" ("/a/b" starts at a root).

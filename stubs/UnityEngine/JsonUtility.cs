@@ -22,21 +22,17 @@ namespace UnityEngine
             Error = (sender, args) => { args.ErrorContext.Handled = true; },
         };
 
-        public static string ToJson(object obj) { return ToJson(obj, false); }
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
-            return JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, _settings);
+            return JsonConvert.SerializeObject(obj, Formatting.None, _settings);
         }
 
-        public static T FromJson<T>(string json) { return (T)FromJson(json, typeof(T)); }
-
         /// <summary>Throws ArgumentException for empty or malformed JSON, like Unity.</summary>
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            object o = Parse(json).ToObject(type, JsonSerializer.Create(_settings));
-            return o ?? Activator.CreateInstance(type, true);
+            object o = Parse(json).ToObject(typeof(T), JsonSerializer.Create(_settings));
+            return (T)(o ?? Activator.CreateInstance(typeof(T), true));
         }
 
         public static void FromJsonOverwrite(string json, object objectToOverwrite)

@@ -1,6 +1,4 @@
 // Stand-in for Unity's engine (UnityEngine.Object): identity, destroyed-equals-null semantics, Destroy, Instantiate, FindObjectOfType.
-using System;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace UnityEngine
@@ -19,8 +17,6 @@ namespace UnityEngine
         }
 
         internal static int NewId() { return Interlocked.Increment(ref _nextId); }
-
-        public int GetInstanceID() { return _instanceId; }
 
         public override int GetHashCode() { return _instanceId; }
 
@@ -49,18 +45,9 @@ namespace UnityEngine
         public static implicit operator bool(Object o) { return Alive(o); }
 
         // Destroyed at the end of the current (or next) frame, like Unity.
-        public static void Destroy(Object obj) { Destroy(obj, 0f); }
-
-        public static void Destroy(Object obj, float t)
+        public static void Destroy(Object obj)
         {
-            if (!Alive(obj)) return;
-            EngineLoop.ScheduleDestroy(obj, t);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!Alive(obj)) return;
-            EngineLoop.DestroyNow(obj);
+            if (Alive(obj)) EngineLoop.ScheduleDestroy(obj);
         }
 
         public static void DontDestroyOnLoad(Object target)
@@ -70,29 +57,13 @@ namespace UnityEngine
             go.transform.root.gameObject._scene = "DontDestroyOnLoad";
         }
 
-        public static T Instantiate<T>(T original) where T : Object { return (T)Cloner.Clone(original, null, false, null); }
-        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Cloner.Clone(original, parent, false, null); }
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Cloner.Clone(original, parent, worldPositionStays, null); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return (T)Cloner.Clone(original, null, false, position); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { return (T)Cloner.Clone(original, parent, false, position); }
-        public static Object Instantiate(Object original) { return Cloner.Clone(original, null, false, null); }
-        public static Object Instantiate(Object original, Transform parent) { return Cloner.Clone(original, parent, false, null); }
+        public static T Instantiate<T>(T original) where T : Object { return (T)Cloner.Clone(original, null); }
+        public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Cloner.Clone(original, parent); }
 
-        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T), false); }
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { return (T)FindObjectOfType(typeof(T), includeInactive); }
-        public static Object FindObjectOfType(Type type) { return FindObjectOfType(type, false); }
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (Object o in EngineLoop.FindAll(type, includeInactive)) return o;
+            foreach (Object o in EngineLoop.FindAll(typeof(T))) return (T)o;
             return null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (Object o in EngineLoop.FindAll(typeof(T), false)) list.Add((T)o);
-            return list.ToArray();
         }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         sealed class Store
         {
             public Dictionary<string, int> ints = new Dictionary<string, int>();
-            public Dictionary<string, float> floats = new Dictionary<string, float>();
             public Dictionary<string, string> strings = new Dictionary<string, string>();
         }
 
@@ -39,26 +38,21 @@ namespace UnityEngine
 
         internal static void ResetMemory() { lock (_lock) { _store = null; _path = null; } }
 
-        static void Remove(Store s, string key) { s.ints.Remove(key); s.floats.Remove(key); s.strings.Remove(key); }
+        static void Remove(Store s, string key) { s.ints.Remove(key); s.strings.Remove(key); }
 
         public static void SetInt(string key, int value) { lock (_lock) { var s = Data; Remove(s, key); s.ints[key] = value; } }
-        public static void SetFloat(string key, float value) { lock (_lock) { var s = Data; Remove(s, key); s.floats[key] = value; } }
         public static void SetString(string key, string value) { lock (_lock) { var s = Data; Remove(s, key); s.strings[key] = value ?? ""; } }
 
         public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue) { lock (_lock) return Data.ints.TryGetValue(key, out int v) ? v : defaultValue; }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
-        public static float GetFloat(string key, float defaultValue) { lock (_lock) return Data.floats.TryGetValue(key, out float v) ? v : defaultValue; }
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue) { lock (_lock) return Data.strings.TryGetValue(key, out string v) ? v : defaultValue; }
 
         public static bool HasKey(string key)
         {
-            lock (_lock) { var s = Data; return s.ints.ContainsKey(key) || s.floats.ContainsKey(key) || s.strings.ContainsKey(key); }
+            lock (_lock) { var s = Data; return s.ints.ContainsKey(key) || s.strings.ContainsKey(key); }
         }
 
         public static void DeleteKey(string key) { lock (_lock) Remove(Data, key); }
-        public static void DeleteAll() { lock (_lock) { Data.ints.Clear(); _store.floats.Clear(); _store.strings.Clear(); } }
 
         public static void Save()
         {

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: Resources.Load (TextAsset from a file under the output's Resources/ folder, art as placeholders, prefabs registered through EngineLoop).
+// Stand-in for Unity's engine: Resources.Load (TextAsset from a file under the output's Resources/ folder, art as placeholders).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,26 +11,21 @@ namespace UnityEngine
 
         internal static void ClearCache() { lock (_cache) _cache.Clear(); }
 
-        public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
-
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
-
-        public static Object Load(string path, Type systemTypeInstance)
+        public static T Load<T>(string path) where T : Object
         {
             if (path == null) return null;
-            string key = systemTypeInstance.FullName + ":" + path;
+            string key = typeof(T).FullName + ":" + path;
             lock (_cache)
             {
-                if (_cache.TryGetValue(key, out Object hit) && hit) return hit;
-                Object o = Find(path, systemTypeInstance);
+                if (_cache.TryGetValue(key, out Object hit) && hit) return (T)hit;
+                Object o = Find(path, typeof(T));
                 if (o != null) _cache[key] = o;
-                return o;
+                return (T)o;
             }
         }
 
         static Object Find(string path, Type type)
         {
-            if (EngineLoop.Registered.TryGetValue(path, out Object reg) && reg && type.IsInstanceOfType(reg)) return reg;
             if (type.IsAssignableFrom(typeof(TextAsset)))
             {
                 string file = FindFile(path);
@@ -39,9 +34,6 @@ namespace UnityEngine
             string name = Path.GetFileName(path);
             if (type == typeof(Sprite)) return new Sprite { name = name };
             if (type == typeof(AudioClip)) return new AudioClip { name = name };
-            if (type == typeof(Font)) return new Font { name = name };
-            if (type == typeof(Material)) return new Material((Shader)null) { name = name };
-            if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(100, 100) { name = name };
             if (type == typeof(TMPro.TMP_FontAsset)) return new TMPro.TMP_FontAsset { name = name };
             return null;
         }
@@ -57,20 +49,5 @@ namespace UnityEngine
                 if (Path.GetFileNameWithoutExtension(f) == stem && !f.EndsWith(".meta")) return f;
             return null;
         }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var list = new List<T>();
-            string dir = Path.Combine(AppContext.BaseDirectory, "Resources", path);
-            if (Directory.Exists(dir))
-                foreach (string f in Directory.GetFiles(dir))
-                {
-                    T o = Load<T>((path.TrimEnd('/') + "/" + Path.GetFileNameWithoutExtension(f)).TrimStart('/'));
-                    if (o != null && !list.Contains(o)) list.Add(o);
-                }
-            return list.ToArray();
-        }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }

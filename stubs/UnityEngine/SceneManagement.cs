@@ -3,28 +3,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
+    public enum LoadSceneMode { Additive = 1 }
 
     public struct Scene
     {
         internal string _name;
         public string name { get { return _name; } }
         public bool isLoaded { get { return _name != null && SceneManager.IndexOf(_name) >= 0; } }
-        public bool IsValid() { return _name != null; }
-        public int buildIndex { get { return SceneManager.IndexOf(_name); } }
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in EngineLoop.AllObjects())
-                if (!go._destroyed && go.transform.parent == null && go._scene == _name) list.Add(go);
-            return list.ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b) { return a._name == b._name; }
-        public static bool operator !=(Scene a, Scene b) { return a._name != b._name; }
-        public override bool Equals(object o) { return o is Scene s && s._name == _name; }
-        public override int GetHashCode() { return _name == null ? 0 : _name.GetHashCode(); }
     }
 
     public static class SceneManager
@@ -60,24 +45,10 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        // Single drops every other scene and its root objects (DontDestroyOnLoad ones stay).
-        public static void LoadScene(string sceneName) { LoadScene(sceneName, LoadSceneMode.Single); }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
+        // The game loads scenes additively only: the scene joins the loaded ones.
+        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
-            if (mode == LoadSceneMode.Single)
-            {
-                string[] old;
-                lock (_scenes) old = _scenes.ToArray();
-                foreach (string s in old) DropScene(s);
-            }
             lock (_scenes) if (!_scenes.Contains(sceneName)) _scenes.Add(sceneName);
-            if (mode == LoadSceneMode.Single) _active = sceneName;
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            LoadScene(sceneName, mode);
             var op = new AsyncOperation();
             op.Finish();
             return op;
@@ -93,22 +64,10 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex)
-        {
-            string name;
-            lock (_scenes)
-            {
-                if (sceneBuildIndex < 0 || sceneBuildIndex >= _scenes.Count) return null;
-                name = _scenes[sceneBuildIndex];
-            }
-            return UnloadSceneAsync(name);
-        }
-
-        public static AsyncOperation UnloadSceneAsync(Scene scene) { return UnloadSceneAsync(scene.name); }
-
         static void DropScene(string name)
         {
-            foreach (GameObject go in new Scene { _name = name }.GetRootGameObjects()) Object.Destroy(go);
+            foreach (GameObject go in EngineLoop.AllObjects())
+                if (!go._destroyed && go.transform.parent == null && go._scene == name) Object.Destroy(go);
             lock (_scenes) _scenes.Remove(name);
         }
     }

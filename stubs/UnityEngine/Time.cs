@@ -8,8 +8,6 @@ namespace UnityEngine
         public static float unscaledTime { get { return EngineLoop.unscaledTime; } }
         public static float unscaledDeltaTime { get { return EngineLoop.unscaledDeltaTime; } }
         public static float realtimeSinceStartup { get { return EngineLoop.unscaledTime; } }
-        public static float fixedDeltaTime { get { return EngineLoop.deltaTime; } }
         public static int frameCount { get { return EngineLoop.frameCount; } }
-        public static float timeScale { get { return EngineLoop.timeScale; } set { EngineLoop.timeScale = value; } }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: Transform and RectTransform (hierarchy, local/world position without rotation math, UI rect data).
+// Stand-in for Unity's engine: Transform and RectTransform (hierarchy, local/world position without rotation, UI rect data).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -33,7 +33,7 @@ namespace UnityEngine
 
         public Transform GetChild(int index)
         {
-            if (index < 0 || index >= _children.Count) throw new UnityException("Transform child out of bounds");
+            if (index < 0 || index >= _children.Count) throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
             return _children[index];
         }
 
@@ -54,18 +54,6 @@ namespace UnityEngine
             if (worldPositionStays) position = world;
             if (wasActive != _go.activeInHierarchy) EngineLoop.RefreshTree(_go);
         }
-
-        public int GetSiblingIndex() { return _parent == null ? 0 : _parent._children.IndexOf(this); }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(Math.Max(0, Math.Min(index, _parent._children.Count)), this);
-        }
-
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
 
         public bool IsChildOf(Transform p)
         {
@@ -92,20 +80,11 @@ namespace UnityEngine
         public Vector3 localPosition { get { return _localPosition; } set { _localPosition = value; } }
         public Vector3 localScale { get { return _localScale; } set { _localScale = value; } }
         public Vector3 localEulerAngles { get { return _localEuler; } set { _localEuler = value; } }
-        public Quaternion localRotation { get { return Quaternion.Euler(_localEuler); } set { _localEuler = value.eulerAngles; } }
 
         public Vector3 lossyScale
         {
             get { return _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale); }
         }
-
-        public Vector3 eulerAngles
-        {
-            get { return _parent == null ? _localEuler : _parent.eulerAngles + _localEuler; }
-            set { _localEuler = _parent == null ? value : value - _parent.eulerAngles; }
-        }
-
-        public Quaternion rotation { get { return Quaternion.Euler(eulerAngles); } set { eulerAngles = value.eulerAngles; } }
 
         // World = parent world + parent scale * local (no rotation).
         public Vector3 position
@@ -121,8 +100,6 @@ namespace UnityEngine
             Vector3 s = lossyScale, d = world - position;
             return new Vector3(s.x == 0 ? 0 : d.x / s.x, s.y == 0 ? 0 : d.y / s.y, s.z == 0 ? 0 : d.z / s.z);
         }
-
-        public void Translate(Vector3 translation) { position += translation; }
 
         public IEnumerator GetEnumerator() { return new ChildEnumerator(this); }
 
@@ -187,30 +164,17 @@ namespace UnityEngine
         // A canvas covers the 1920x1080 screen.
         static readonly Vector2 Screen = new Vector2(1920f, 1080f);
 
-        Vector2 ParentSize { get { var pr = _parent as RectTransform; return pr != null ? pr.rect.size : Screen; } }
-
         // Size = sizeDelta + the parent's size times the anchor spread.
         public Rect rect
         {
             get
             {
-                Vector2 ps = ParentSize;
+                Vector2 ps = _parent is RectTransform pr ? pr.rect.size : Screen;
                 float w = sizeDelta.x + ps.x * (anchorMax.x - anchorMin.x);
                 float h = sizeDelta.y + ps.y * (anchorMax.y - anchorMin.y);
                 if (_go != null && _go.GetComponent<Canvas>() != null) { w = Screen.x; h = Screen.y; }
                 return new Rect(-pivot.x * w, -pivot.y * h, w, h);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 ps = ParentSize;
-            int i = (int)axis;
-            Vector2 sd = sizeDelta;
-            sd[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]);
-            sizeDelta = sd;
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
+using static TestEnv;
 
 // B1 battle flow: the test builds what the battle scene holds (BattleManager with its fields, the battler
 // parent, the message and menu panels) and plays the battle with the joystick as the player does.
@@ -14,7 +12,7 @@ public class BattleFlowTests : IDisposable
 {
     const float Frame = 1f / 30f;
 
-    readonly string dir;
+    readonly TestEnv env = new TestEnv(server: false);
     GameManager gm;
     BattleMenuPanel menu;
     BattleManager bm;
@@ -24,23 +22,12 @@ public class BattleFlowTests : IDisposable
 
     public BattleFlowTests()
     {
-        dir = Path.Combine(Path.GetTempPath(), "battleflow-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
-        EngineLoop.Reset();
-        DataUtil.Load();
-        ActorSkinResolver.ClearCache();
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
-        BattleParam.OnBattleEnd();
         UnityEngine.Random.InitState(20240607);
     }
 
     public void Dispose()
     {
-        BattleParam.OnBattleEnd();
-        SaveManager.instance = null;
-        try { Directory.Delete(dir, true); } catch { }
+        env.Dispose();
     }
 
     void NewParty(int level, bool weapon)
@@ -65,22 +52,8 @@ public class BattleFlowTests : IDisposable
         BattleParam.onLoseBattleAction = () => lost = true;
         gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build(groupId));
         Assert.True(gm.BattleSceneBusy());
-
-        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneID.Battle));
-        GameObject canvas = new GameObject("BattleCanvas");
-        canvas.AddComponent<BattleMsgPanel>();
-        menu = new GameObject("BattleMenuPanel").AddComponent<BattleMenuPanel>();
-        GameObject bmObj = new GameObject("BattleManager");
-        bmObj.SetActive(false);
-        bmObj.AddComponent<AudioSource>();
-        bm = bmObj.AddComponent<BattleManager>();
-        bm.battleCamera = new GameObject("BattleCamera").AddComponent<Camera>();
-        bm.battleCanvas = canvas.AddComponent<RawImage>();
-        bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
-        bm.battlerParent = new GameObject("Battlers");
-        bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
-        bmObj.SetActive(true);
-        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
+        bm = TestEnv.LoadBattleScene();
+        menu = BattleMenuPanel.GetInstance();
     }
 
     bool Ended
@@ -108,31 +81,20 @@ public class BattleFlowTests : IDisposable
             }
             EngineLoop.Tick(Frame);
         }
-        throw new Exception("battle stuck: " + BattleMsgPanel.GetInstance().Text);
+        throw new Exception("battle stuck: " + BattleMsgPanel.GetInstance().msgText.text);
     }
 
     static bool RunUntilText(string text)
     {
         for (float t = 0f; t < 20f; t += Frame)
         {
-            if (BattleMsgPanel.GetInstance() != null && BattleMsgPanel.GetInstance().Text.Contains(text))
+            if (BattleMsgPanel.GetInstance() != null && BattleMsgPanel.GetInstance().msgText.text.Contains(text))
             {
                 return true;
             }
             EngineLoop.Tick(Frame);
         }
         return false;
-    }
-
-    static void Press(Button btn)
-    {
-        btn.onClick.Invoke();
-        EngineLoop.Tick(Frame);
-    }
-
-    static MyJoystickController Pad
-    {
-        get { return InputManager.GetInstance().myJoystickController; }
     }
 
     /// <summary>Main menu → option (by moving the cursor) → first command → first target.</summary>
@@ -254,7 +216,6 @@ public class BattleFlowTests : IDisposable
 
         // a fresh encounter that allows escape
         EngineLoop.Reset();
-        DataUtil.Load();
         won = lost = false;
         NewParty(10, true);
         int expBefore = actor.exp;
@@ -318,7 +279,6 @@ public class BattleFlowTests : IDisposable
 
         // the game starts again (same save) and meets the same group
         EngineLoop.Reset();
-        DataUtil.Load();
         gm = new GameObject("GameManager").AddComponent<GameManager>();
         StartBattle("EG_10003", true);
         Assert.True(RunToMenu());

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
@@ -14,23 +13,14 @@ public class BattlerTests : IDisposable
 {
     const float Frame = 1f / 30f;
 
-    readonly string dir;
+    readonly TestEnv env = new TestEnv(server: false);
     readonly BattleManager bm;
     readonly Transform enemyGroup;
 
     public BattlerTests()
     {
-        dir = Path.Combine(Path.GetTempPath(), "battler-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
-        EngineLoop.Reset();
-        DataUtil.Load();
-        ActorSkinResolver.ClearCache();
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
         SaveManager.New(0);
         Save.gameDifficulty = 1;
-        BattleParam.OnBattleEnd();
         BattleParam.exp = 0;
         BattleParam.gold = 0;
         BattleParam.getItems = new Dictionary<string, BattleParamGetItem>();
@@ -50,10 +40,7 @@ public class BattlerTests : IDisposable
     public void Dispose()
     {
         AffixProc.All = null;
-        BattleParam.OnBattleEnd();
-        SaveManager.instance = null;
-        EngineLoop.Reset();
-        try { Directory.Delete(dir, true); } catch { }
+        env.Dispose();
     }
 
     static SavePlayer Save

@@ -199,6 +199,10 @@ public class HotfixTests
         Assert.True(HotfixBootstrap.CheckFinished);
         Assert.True(AssetService.Ready);
         Assert.True(HotfixUpdatePanel.IsClosed);
+        // then the cloud pull (new account: a new save in cloud mode) and the map
+        Assert.True(EngineLoop.RunUntil(() => GameManager.GetInstance() != null && GameManager.GetInstance().player != null, 30));
+        Assert.True(SaveManager.OnlineMode);
+        Assert.Equal("town_01", GameManager.GetInstance().activeGameSceneId);
     }
 
     // ---- H2 ----

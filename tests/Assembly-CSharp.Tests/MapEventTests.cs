@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static TestEnv;
 
 // M1-M10: map events on a save made through SaveManager, entered the way the boot enters the map; each
 // event runs as the player triggers it (A in front of it, or stepping on it) and the panels are answered
@@ -18,22 +17,12 @@ public class MapEventTests : IDisposable
     const float Frame = 1f / 30f;
     const string Map = "town_01";
 
-    readonly string dir;
+    readonly TestEnv env = new TestEnv(server: false);
     readonly GameObject root;
     readonly GameManager gm;
 
     public MapEventTests()
     {
-        dir = Path.Combine(Path.GetTempPath(), "mapevent-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", dir);
-        EngineLoop.Reset();
-        DataUtil.Load();
-        ActorSkinResolver.ClearCache();
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
-        BattleParam.OnBattleEnd();
-
         SaveManager.New(0);
         SaveManager.GetSavePlayer().actors.Add(new ActorStat("main1", 1));
         SaveManager.GetSavePlayer().locId = Map;
@@ -53,26 +42,12 @@ public class MapEventTests : IDisposable
 
     public void Dispose()
     {
-        BattleParam.OnBattleEnd();
-        SaveManager.instance = null;
-        EngineLoop.Reset();
-        try { Directory.Delete(dir, true); } catch { }
+        env.Dispose();
     }
 
     static SavePlayer Save
     {
         get { return SaveManager.GetSavePlayer(); }
-    }
-
-    static MyJoystickController Pad
-    {
-        get { return InputManager.GetInstance().myJoystickController; }
-    }
-
-    static void Press(Button btn)
-    {
-        btn.onClick.Invoke();
-        EngineLoop.Tick(Frame);
     }
 
     static string AsideText

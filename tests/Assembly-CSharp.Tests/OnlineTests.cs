@@ -8,8 +8,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading.Tasks;
 using HunterNet;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Xunit;
 
 // N4-N8: cloud save, autosave, equipment grant, income report and server battle drops against the
@@ -28,9 +26,6 @@ public class OnlineTests : IDisposable
 
     public OnlineTests()
     {
-        DataUtil.Load();
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
         CloudSaveManager.ResetSessionState();
         // a push or a report of an earlier test can still wait on that test's (now gone) main thread
         SetStatic(typeof(CloudSaveManager), "_pushing", false);
@@ -45,9 +40,6 @@ public class OnlineTests : IDisposable
     public void Dispose()
     {
         env.Dispose();
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
-        BattleParam.OnBattleEnd();
         ServerBattleDropClient.Reset();
     }
 
@@ -397,21 +389,8 @@ public class OnlineTests : IDisposable
     {
         gm = new GameObject("GameManager").AddComponent<GameManager>();
         gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build("EG_10001"));
-        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneID.Battle));
-        GameObject canvas = new GameObject("BattleCanvas");
-        canvas.AddComponent<BattleMsgPanel>();
-        menu = new GameObject("BattleMenuPanel").AddComponent<BattleMenuPanel>();
-        GameObject bmObj = new GameObject("BattleManager");
-        bmObj.SetActive(false);
-        bmObj.AddComponent<AudioSource>();
-        var bm = bmObj.AddComponent<BattleManager>();
-        bm.battleCamera = new GameObject("BattleCamera").AddComponent<Camera>();
-        bm.battleCanvas = canvas.AddComponent<RawImage>();
-        bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
-        bm.battlerParent = new GameObject("Battlers");
-        bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
-        bmObj.SetActive(true);
-        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
+        TestEnv.LoadBattleScene();
+        menu = BattleMenuPanel.GetInstance();
     }
 
     /// <summary>Attacks every round until the battle is over.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using UnityEngine;
 using Xunit;
 
 // S1 local save, S2 actors, S3 items; then the save/data rules those jobs rest on.
@@ -13,17 +12,12 @@ public class SaveDataTests : IDisposable
     public SaveDataTests()
     {
         dir = env.DataPath;
-        ActorSkinResolver.ClearCache();
-        SaveManager.OnlineMode = false;
         SaveManager.OnlineAccountId = 0;
         SaveManager.SaveOwnerAccountId = 0;
-        SaveManager.instance = null;
     }
 
     public void Dispose()
     {
-        SaveManager.OnlineMode = false;
-        SaveManager.instance = null;
         RuntimeTuning.MaxLevel = 99;
         env.Dispose();
     }

@@ -3,10 +3,12 @@ using System.IO;
 using System.Threading.Tasks;
 using HunterNet;
 using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 /// <summary>
-/// Shared test setup: a temp persistentDataPath, a reset engine loop, the GameServer stand-in on a
-/// free port, and NetManagers logged in through NetManager.LoginAsync (as the boot does).
+/// Shared test setup: a temp persistentDataPath, a reset engine loop and offline game state, the
+/// GameServer stand-in on a free port, and NetManagers logged in through NetManager.LoginAsync (as the boot does).
 /// </summary>
 public sealed class TestEnv : IDisposable
 {
@@ -24,6 +26,10 @@ public sealed class TestEnv : IDisposable
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", DataPath);
         EngineLoop.Reset();
         NetSession.Clear();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        ActorSkinResolver.ClearCache();
+        BattleParam.OnBattleEnd();
         if (server)
         {
             Server = new GameServer.Server(port: 0);
@@ -67,11 +73,48 @@ public sealed class TestEnv : IDisposable
         if (!task.IsCompleted) throw new TimeoutException("task not completed in " + seconds + " s");
     }
 
+    /// <summary>The on-screen joystick the player presses.</summary>
+    public static MyJoystickController Pad
+    {
+        get { return InputManager.GetInstance().myJoystickController; }
+    }
+
+    /// <summary>One press of a joystick button, then one frame.</summary>
+    public static void Press(Button btn)
+    {
+        btn.onClick.Invoke();
+        EngineLoop.Tick(1f / 30f);
+    }
+
+    /// <summary>The battle scene's objects as Unity would load them, after GameManager asked for the scene.</summary>
+    public static BattleManager LoadBattleScene()
+    {
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneID.Battle));
+        GameObject canvas = new GameObject("BattleCanvas");
+        canvas.AddComponent<BattleMsgPanel>();
+        new GameObject("BattleMenuPanel").AddComponent<BattleMenuPanel>();
+        GameObject bmObj = new GameObject("BattleManager");
+        bmObj.SetActive(false);
+        bmObj.AddComponent<AudioSource>();
+        BattleManager bm = bmObj.AddComponent<BattleManager>();
+        bm.battleCamera = new GameObject("BattleCamera").AddComponent<Camera>();
+        bm.battleCanvas = canvas.AddComponent<RawImage>();
+        bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
+        bm.battlerParent = new GameObject("Battlers");
+        bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
+        bmObj.SetActive(true);
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
+        return bm;
+    }
+
     public void Dispose()
     {
         EngineLoop.Reset();
         Server?.Stop();
         NetSession.Clear();
+        SaveManager.OnlineMode = false;
+        SaveManager.instance = null;
+        BattleParam.OnBattleEnd();
         try { Directory.Delete(DataPath, true); } catch (Exception) { }
     }
 }
