@@ -277,10 +277,10 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb && mb._onEnabled) { mb._onEnabled = false; Invoke(mb, "OnDisable", null, false); }
                 foreach (Component c in all)
                     if (c is MonoBehaviour mb && mb._awoken) Invoke(mb, "OnDestroy", null, false);
-                foreach (Component c in all) Kill(c);
-                foreach (GameObject g in objs) { g._destroyed = true; _objects.Remove(g); }
                 Transform tr = go._transform;
                 if (tr._parent != null) { tr._parent._children.Remove(tr); tr._parent = null; }
+                foreach (Component c in all) Kill(c);
+                foreach (GameObject g in objs) { g._destroyed = true; _objects.Remove(g); }
             }
             else if (obj is Transform)
             {

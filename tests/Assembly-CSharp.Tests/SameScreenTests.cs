@@ -47,6 +47,8 @@ public class SameScreenTests : IDisposable
 
     readonly TestEnv env = new TestEnv();
     readonly List<Side> sides = new List<Side>();
+    /// <summary>Called after every round of frames in Run.</summary>
+    Action observe;
 
     public SameScreenTests()
     {
@@ -66,6 +68,7 @@ public class SameScreenTests : IDisposable
         GmInstance.SetValue(null, null);
         SaveManager.instance = null;
         SaveManager.OnlineMode = false;
+        SaveManager.OnlineAccountId = SaveManager.SaveOwnerAccountId = 0;
         RealtimeUdpClient.Start(null, 0, null);
         env.Dispose();
     }
@@ -110,6 +113,7 @@ public class SameScreenTests : IDisposable
             if (sw.Elapsed.TotalSeconds > seconds) return false;
             Thread.Sleep(1);
             foreach (Side s in only != null ? new List<Side> { only } : new List<Side>(sides)) Frame(s);
+            observe?.Invoke();
         }
         return true;
     }
@@ -199,13 +203,22 @@ public class SameScreenTests : IDisposable
     /// <summary>Frames until viewer's avatar of `of` stands at (x, y); returns its positions, one per viewer frame.</summary>
     List<Vector3> Track(Side viewer, Side of, float x, float y)
     {
+        List<Vector3> seen = Record(viewer, of);
+        Assert.True(Run(() => At(Avatar(viewer, of), x, y), 6f));
+        observe = null;
+        return seen;
+    }
+
+    /// <summary>From now on, every new position of viewer's avatar of `of` (until observe is cleared).</summary>
+    List<Vector3> Record(Side viewer, Side of)
+    {
         var seen = new List<Vector3>();
-        Assert.True(Run(() =>
+        observe = () =>
         {
             Transform t = Avatar(viewer, of);
             if (t != null && (seen.Count == 0 || seen[seen.Count - 1] != t.position)) seen.Add(t.position);
-            return At(t, x, y);
-        }, 6f));
+        };
+        observe();
         return seen;
     }
 
@@ -237,12 +250,14 @@ public class SameScreenTests : IDisposable
         Assert.True(Run(() => SpriteOf(av) == "no5_down"));
 
         // alice drives three cells right: bob's avatar follows over many frames, never a cell at once
+        List<Vector3> path = Record(b, a);
         Walk(a, Pad.arrowRightBtn);
         Walk(a, Pad.arrowRightBtn);
         Walk(a, Pad.arrowRightBtn);
         Assert.Equal(new Vector3(5.5f, 2.5f, 0f), a.Player.targetPosition);
-        List<Vector3> path = Track(b, a, 5.5f, 2.5f);
-        Assert.True(path.Count >= 10, "frames walked: " + path.Count);
+        Track(b, a, 5.5f, 2.5f);
+        Assert.Equal(2.5f, path[0].x, 3);
+        Assert.True(path.Count >= 12, "frames walked: " + path.Count);
         for (int i = 1; i < path.Count; i++)
         {
             Assert.True(Vector3.Distance(path[i - 1], path[i]) < 0.5f, "jump " + path[i - 1] + " -> " + path[i]);
@@ -297,10 +312,9 @@ public class SameScreenTests : IDisposable
         Assert.True(Run(() => At(Avatar(a, b), 8.5f, 8.5f)));
 
         // the next step is a normal move again: walked over frames
-        Activate(a);
-        Pad.arrowRightBtn.onClick.Invoke();
-        Frame(a);
-        List<Vector3> step = Track(b, a, 5.5f, 2.5f);
+        List<Vector3> step = Record(b, a);
+        Walk(a, Pad.arrowRightBtn);
+        Track(b, a, 5.5f, 2.5f);
         Assert.Equal(4.5f, step[0].x, 3);
         Assert.True(step.Count > 3, string.Join(" ", step));
     }
@@ -348,6 +362,7 @@ public class SameScreenTests : IDisposable
         Side b = Join("bob", 8.5f, 8.5f);
         Side a = Join("alice", 2.5f, 2.5f);   // the channel is alice's (the last login)
         Assert.True(Run(() => At(Avatar(b, a), 2.5f, 2.5f) && got.Count >= 2));
+        Thread.Sleep(100);   // the zone's answer to alice's hello is in: the channel is live
         Frames(50);   // more than 3 s of game time since start: the first move also goes by TCP
 
         Walk(a, Pad.arrowRightBtn);
