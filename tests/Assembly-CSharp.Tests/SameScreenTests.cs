@@ -52,8 +52,6 @@ public class SameScreenTests : IDisposable
 
     public SameScreenTests()
     {
-        DataUtil.Load();
-        ActorSkinResolver.ClearCache();
         // The player prefab as the scene holds it: body sprite first, then the name plate.
         var plate = new GameObject("HeadName");
         plate.transform.SetParent(PrefabUtil.GetPlayerObj().transform, false);
