@@ -18,7 +18,13 @@ public static class DataUtil
     public static Dictionary<string, ProfConfig> profConfigDic = new Dictionary<string, ProfConfig>();
     public static Dictionary<string, SkillConfig> skillConfigDic = new Dictionary<string, SkillConfig>();
     public static Dictionary<string, TankConfig> tankConfigDic = new Dictionary<string, TankConfig>();
+    // HotRes 已加载的敌人配置（先热更、再内置）；内置表行在 builtinEnemyConfigDic
     public static Dictionary<string, EnemyConfig> enemyConfigDic = new Dictionary<string, EnemyConfig>();
+    // 内置敌人表（Unity 里是 Resources/Prefab/EnemyConfig 下的预制体）
+    internal static Dictionary<string, EnemyConfig> builtinEnemyConfigDic = new Dictionary<string, EnemyConfig>();
+    // 电梯表（Data/Lifts），地图 id → 随机遇敌的敌群 id（Data/MapEnemyGroups）
+    public static List<LiftData> liftDataList = new List<LiftData>();
+    public static Dictionary<string, List<string>> mapEnemyGroupDic = new Dictionary<string, List<string>>();
 
     private static GameObject root;
 
@@ -38,6 +44,7 @@ public static class DataUtil
         skillConfigDic.Clear();
         tankConfigDic.Clear();
         enemyConfigDic.Clear();
+        builtinEnemyConfigDic.Clear();
         if (root != null)
         {
             UnityEngine.Object.Destroy(root);
@@ -60,7 +67,11 @@ public static class DataUtil
         foreach (var c in LoadTable<ProfConfig>("Profs")) profConfigDic[c.prof.ToString()] = c;
         foreach (var c in LoadTable<SkillConfig>("Skills")) skillConfigDic[c.id] = c;
         foreach (var c in LoadTable<TankConfig>("Tanks")) tankConfigDic[c.id] = c;
-        foreach (var c in LoadTable<EnemyConfig>("Enemies")) enemyConfigDic[c.id] = c;
+        foreach (var c in LoadTable<EnemyConfig>("Enemies")) builtinEnemyConfigDic[c.id] = c;
+        TextAsset lifts = Resources.Load<TextAsset>("Data/Lifts");
+        liftDataList = lifts != null ? JsonConvert.DeserializeObject<List<LiftData>>(lifts.text) : new List<LiftData>();
+        TextAsset mapEnemies = Resources.Load<TextAsset>("Data/MapEnemyGroups");
+        mapEnemyGroupDic = mapEnemies != null ? JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(mapEnemies.text) : new Dictionary<string, List<string>>();
     }
 
     private static readonly JsonSerializer serializer = JsonSerializer.Create(new JsonSerializerSettings

@@ -4,7 +4,8 @@ using HunterNet;
 using UnityEngine;
 
 /// <summary>
-/// 启动场景的入口：热更 / 资源门 → 连接并登录 → 之后的步骤（拉云存档、进地图）接在同一个协程里。
+/// 启动场景的入口：热更 / 资源门 → 连接并登录 → 之后的步骤（拉云存档、进地图）接在同一个协程里；
+/// 连不上服务器时离线进本地存档。
 /// 场景里另有 NetManager、HotfixUpdatePanel 等管理器。
 /// </summary>
 public class GameBoot : MonoBehaviour
@@ -43,7 +44,17 @@ public class GameBoot : MonoBehaviour
             yield return null;
         if (login.Result == null)
         {
-            Debug.LogWarning("[Boot] 登录失败，无法进入游戏");
+            // 连不上服务器：离线进入，读第一个已有的本地存档，没有则在第一个空位建新档
+            Debug.LogWarning("[Boot] 登录失败，离线进入游戏");
+            SaveManager.OnlineMode = false;
+            int slot = 0;
+            while (slot < 3 && !SaveManager.IsSaveFileExist(slot))
+                slot++;
+            if (slot < 3)
+                SaveManager.Load(slot);
+            else
+                SaveManager.New(SaveManager.FindFirstEmptySaveIndex());
+            EnterMap();
             yield break;
         }
         // 同屏：按本次登录开 UDP 实时通道；被顶号后重新登录时同屏重报进图/状态
@@ -71,21 +82,45 @@ public class GameBoot : MonoBehaviour
         }
         SaveManager.EnterOnlineCloud(sp);
 
-        // 进入地图：输入、菜单与地图管理器放到对象上，GameManager 放下玩家并在存档位置接管
+        EnterMap();
+    }
+
+    /// <summary>
+    /// 进入地图：输入、菜单、电梯面板与地图管理器放到对象上，GameManager 放下玩家并在存档位置接管
+    /// </summary>
+    internal static void EnterMap()
+    {
         if (SaveManager.GetSavePlayer() == null)
         {
             Debug.LogWarning("[Boot] 没有存档，无法进入地图");
-            yield break;
+            return;
         }
         GameManager gm = GameManager.GetInstance();
         if (gm == null)
         {
             new GameObject("InputManager").AddComponent<InputManager>();
             new GameObject("MenuPanel").AddComponent<MenuPanel>();
+            NewLiftPanel();
             gm = new GameObject("GameManager").AddComponent<GameManager>();
         }
         if (SameScreenAgent.Instance == null)
             new GameObject("SameScreenAgent").AddComponent<SameScreenAgent>();
         gm.EnterSaveLocation();
+    }
+
+    // 电梯面板（Awake 后自己隐藏）：子节点 0 是列表，列表的子节点 0 是项模板（子节点 0 光标、名字文字）
+    static void NewLiftPanel()
+    {
+        GameObject panelObj = new GameObject("LiftPanel");
+        GameObject list = new GameObject("List");
+        list.transform.SetParent(panelObj.transform, false);
+        GameObject template = new GameObject("Item");
+        template.transform.SetParent(list.transform, false);
+        new GameObject("Cursor").transform.SetParent(template.transform, false);
+        GameObject nameObj = new GameObject("Name");
+        nameObj.transform.SetParent(template.transform, false);
+        nameObj.AddComponent<TMPro.TextMeshProUGUI>();
+        template.AddComponent<LiftItem>();
+        panelObj.AddComponent<LiftPanel>();
     }
 }

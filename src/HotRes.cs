@@ -36,6 +36,7 @@ public static class HotRes
         EnemyConfig cfg = null;
         if (DataUtil.enemyConfigDic.TryGetValue(id, out cfg) && cfg != null) return cfg;
         cfg = LoadComponent<EnemyConfig>("Prefab/EnemyConfig", id);
+        if (cfg == null) DataUtil.builtinEnemyConfigDic.TryGetValue(id, out cfg);
         if (cfg != null) DataUtil.enemyConfigDic[id] = cfg;
         return cfg;
     }

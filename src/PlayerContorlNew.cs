@@ -205,6 +205,16 @@ public class PlayerContorlNew : MonoBehaviour
                 ev.ExcuteEvent(() => { });
             }
         }
+        // 遇敌步数走完：本地图有随机敌群时随机一组开战，步数重新计算
+        if (stepForEnemy <= 0 && !gm.isPause)
+        {
+            InitStepForEnemy();
+            List<string> groups;
+            if (DataUtil.mapEnemyGroupDic.TryGetValue(gm.activeGameSceneId, out groups) && groups.Count > 0)
+            {
+                gm.OnBattleForEnemyGroup(PrefabUtil.GetEnemyGroupObj(groups[Random.Range(0, groups.Count)]));
+            }
+        }
     }
 
     I_Event FindEvent(Vector3 cell)

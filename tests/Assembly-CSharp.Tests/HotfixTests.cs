@@ -205,6 +205,25 @@ public class HotfixTests
         Assert.Equal("town_01", GameManager.GetInstance().activeGameSceneId);
     }
 
+    [Fact]
+    public void Boot_ServerDown_GoesOnOfflineWithTheFirstLocalSave()
+    {
+        using var env = new TestEnv(server: false);
+        SaveManager.New(1);
+        SaveManager.GetSavePlayer().actors.Add(new ActorStat("main1", 5));
+        SaveManager.GetSavePlayer().locId = "tower_01";
+        SaveManager.Save();
+        SaveManager.instance = null;
+        string down = FreePort().ToString();
+        Example.Program.Setup(new[] { "--server-port", down, "--cdn-root", "http://127.0.0.1:" + down, "--data", env.DataPath });
+
+        Assert.True(EngineLoop.RunUntil(() => GameManager.GetInstance() != null && GameManager.GetInstance().player != null, 30));
+        Assert.False(SaveManager.OnlineMode);
+        Assert.Equal(1, SaveManager.instance.saveIndex);
+        Assert.Equal(5, SaveManager.GetSavePlayer().actors[0].level);
+        Assert.Equal("tower_01", GameManager.GetInstance().activeGameSceneId);
+    }
+
     // ---- H2 ----
 
     [Fact]
@@ -266,7 +285,7 @@ public class HotfixTests
         using var env = new TestEnv(server: false);
         var files = AddRes(new Dictionary<string, byte[]>(),
             ("story_intro", "text/story_intro.txt", "很久以前，荒野上有一群猎人。"),
-            ("e_hot", "prefab/e_hot.json", "{\"components\":[{\"type\":\"EnemyConfig\",\"json\":\"{\\\"id\\\":\\\"e_hot\\\",\\\"hpMax\\\":321}\"}]}"));
+            ("en_0001", "prefab/en_0001.json", "{\"components\":[{\"type\":\"EnemyConfig\",\"json\":\"{\\\"id\\\":\\\"en_0001\\\",\\\"hpMax\\\":4000}\"}]}"));
         long total = files.Where(kv => kv.Key != "manifest.json").Sum(kv => (long)kv.Value.Length);
         var progress = new List<(long cur, long total)>();
         bool? ok = null;
@@ -288,7 +307,9 @@ public class HotfixTests
             Assert.True(HotRes.ExistsInHot("story_intro"));
             Assert.False(HotRes.ExistsInHot("story_missing"));
             Assert.Equal("很久以前，荒野上有一群猎人。", AssetService.LoadAssetSync<TextAsset>("story_intro").text);
-            Assert.Equal(321, HotRes.LoadEnemyConfig("e_hot").hpMax);
+            // An enemy in both the hot files and the built-in table comes hot; one only built in still comes.
+            Assert.Equal(4000, HotRes.LoadEnemyConfig("en_0001").hpMax);
+            Assert.Equal(60, HotRes.LoadEnemyConfig("en_0002").hpMax);
 
             // Run again: every file is already here with the right md5, nothing is downloaded.
             progress.Clear();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -33,10 +32,8 @@ public class MapEventTests : IDisposable
 
         // The map scene's root, then the boot's map step.
         root = new GameObject(Map);
-        new GameObject("InputManager").AddComponent<InputManager>();
-        new GameObject("MenuPanel").AddComponent<MenuPanel>();
-        gm = new GameObject("GameManager").AddComponent<GameManager>();
-        gm.EnterSaveLocation();
+        GameBoot.EnterMap();
+        gm = GameManager.GetInstance();
         EngineLoop.Tick(Frame);
     }
 
@@ -67,24 +64,6 @@ public class MapEventTests : IDisposable
         go.transform.SetParent(root.transform, false);
         go.transform.position = new Vector3(x, y, 0);
         return go.AddComponent<T>();
-    }
-
-    public class FrameAnim : MonoBehaviour, I_Anim
-    {
-        UnityAction onFinish;
-
-        public void AnimStart(UnityAction onFinish)
-        {
-            this.onFinish = onFinish;
-        }
-
-        void Update()
-        {
-            if (onFinish == null) return;
-            UnityAction f = onFinish;
-            onFinish = null;
-            f();
-        }
     }
 
     [Fact]
@@ -168,7 +147,8 @@ public class MapEventTests : IDisposable
     {
         GameObject anim = new GameObject("Boom");
         new GameObject("Anim").transform.SetParent(anim.transform, false);
-        anim.transform.GetChild(0).gameObject.AddComponent<FrameAnim>();
+        anim.transform.GetChild(0).gameObject.AddComponent<SpriteRenderer>();
+        anim.transform.GetChild(0).gameObject.AddComponent<FrameAnim>().spriteArr = new[] { new Sprite(), new Sprite(), new Sprite() };
         Event_MapMine mine = Place<Event_MapMine>(name);
         mine.gameObject.AddComponent<AudioSource>();
         mine.eventControl = eventControl;
@@ -185,7 +165,9 @@ public class MapEventTests : IDisposable
         int hp = Save.actors[0].hp;
 
         Press(Pad.arrowDownBtn);
-        EngineLoop.RunFor(1f, Frame);
+        EngineLoop.RunFor(0.4f, Frame);
+        Assert.True(mine != null && gm.isPause);
+        EngineLoop.RunFor(0.6f, Frame);
         Assert.True(mine == null);
         Assert.Equal(hp - 10, Save.actors[0].hp);
         Assert.Equal(1, Save.GetEventStat(Map + "_Mine01"));
@@ -475,89 +457,102 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M10_LiftPanel_CursorWraps_ATeleports_BGoesBack()
+    public void M10_Lift_OpensAtItsOwnLift_CursorWraps_ATeleports_BGoesBack()
     {
+        // The tower's scene: a teleport point per floor and the lift on 5F, one cell below its point.
         GameObject tower = new GameObject("tower_01");
-        var lifts = new List<LiftData>();
-        for (int i = 0; i < 10; i++)
+        for (int f = 2; f <= 10; f++)
         {
-            lifts.Add(new LiftData { id = "L" + i, locId = "tower_01", tpId = "tp_" + i, name = (i + 1) + "F" });
-            GameObject tp = new GameObject("tp_" + i);
+            GameObject tp = new GameObject("tp_" + f + "F");
             tp.transform.SetParent(tower.transform, false);
-            tp.transform.position = new Vector3(10.5f, i + 0.5f, 0);
+            tp.transform.position = new Vector3(10.5f, f + 0.5f, 0);
         }
-        GameObject town = new GameObject("tp_town");
-        town.transform.SetParent(root.transform, false);
-        town.transform.position = new Vector3(4.5f, 4.5f, 0);
-        lifts[2].locId = Map;
-        lifts[2].tpId = "tp_town";
+        Event_Lift lift5 = new GameObject("Lift5F").AddComponent<Event_Lift>();
+        lift5.transform.SetParent(tower.transform, false);
+        lift5.transform.position = new Vector3(10.5f, 4.5f, 0);
+        lift5.liftId = "lift_5F";
+        Place<Event_Lift>("Lift1F").liftId = "lift_1F";
+        GameObject panelObj = LiftPanel.GetInstance().gameObject;
+        GameObject list = panelObj.transform.GetChild(0).gameObject;
 
-        // The panel as the scene holds it: list/template(cursor, name).
-        GameObject panelObj = new GameObject("LiftPanel");
-        GameObject list = new GameObject("List");
-        list.transform.SetParent(panelObj.transform, false);
-        GameObject template = new GameObject("Item");
-        template.transform.SetParent(list.transform, false);
-        new GameObject("Cursor").transform.SetParent(template.transform, false);
-        GameObject nameObj = new GameObject("Name");
-        nameObj.transform.SetParent(template.transform, false);
-        nameObj.AddComponent<TextMeshProUGUI>();
-        template.AddComponent<LiftItem>();
-        LiftPanel panel = panelObj.AddComponent<LiftPanel>();
-        Assert.Same(panel, LiftPanel.GetInstance());
-
-        panel.Open("L2", lifts);
+        Press(Pad.aBtn);
+        Assert.True(gm.isPause);
         EngineLoop.RunFor(0.2f, Frame);
         Assert.True(panelObj.activeSelf);
-        Assert.True(gm.isPause);
+        Assert.Equal(10, list.transform.childCount - 1);
         Assert.Equal("3F", list.transform.GetChild(3).GetComponentInChildren<TextMeshProUGUI>(true).text);
-        Assert.Equal(2, Cursor(list));
+        Assert.Equal(0, Cursor(list));
 
-        Press(Pad.arrowUpBtn);
-        Assert.Equal(3, Cursor(list));
-        Press(Pad.arrowDownBtn);
-        Press(Pad.arrowDownBtn);
-        Press(Pad.arrowDownBtn);
+        // Down wraps 0 -> 9; columns of 8: from 9 right gives 17 -> 1, from 1 left -7 -> 9,
+        // from 2 left -6 -> 10 -> 2, from 2 right 10 -> -6 -> 2.
         Press(Pad.arrowDownBtn);
         Assert.Equal(9, Cursor(list));
-        Press(Pad.arrowUpBtn);
-        Assert.Equal(0, Cursor(list));
-        // Columns of 8: from 9 right gives 17 -> 1; from 1 left gives -7 -> 9; from 2 left gives -6 -> 10 -> 2.
-        Press(Pad.arrowDownBtn);
         Press(Pad.arrowRightBtn);
         Assert.Equal(1, Cursor(list));
         Press(Pad.arrowLeftBtn);
         Assert.Equal(9, Cursor(list));
-        Press(Pad.arrowRightBtn);
+        Press(Pad.arrowUpBtn);
+        Assert.Equal(0, Cursor(list));
+        Press(Pad.arrowUpBtn);
         Press(Pad.arrowUpBtn);
         Press(Pad.arrowLeftBtn);
         Assert.Equal(2, Cursor(list));
-        // From 2 right gives 10 -> -6 -> 2.
         Press(Pad.arrowRightBtn);
         Assert.Equal(2, Cursor(list));
         Press(Pad.arrowUpBtn);
         Press(Pad.arrowUpBtn);
-        Assert.Equal(4, Cursor(list));
 
         Press(Pad.aBtn);
         Assert.False(panelObj.activeSelf);
         Assert.Null(MenuPanel.GetInstance().activeUI);
         EngineLoop.RunFor(0.5f, Frame);
         Assert.Equal("tower_01", gm.activeGameSceneId);
-        Assert.Same(tower, gm.gameSceneRoot);
         Assert.False(root.activeSelf);
-        Assert.Equal(new Vector3(10.5f, 4.5f, 0), gm.player.transform.position);
+        Assert.Equal(new Vector3(10.5f, 5.5f, 0), gm.player.transform.position);
         Assert.False(gm.isPause);
 
-        // B: back to the lift the panel was opened at.
-        panel.Open("L2", lifts);
+        // The 5F lift opens at 5F; B goes back there whatever the cursor shows.
+        Press(Pad.aBtn);
         EngineLoop.RunFor(0.2f, Frame);
+        Assert.Equal(4, Cursor(list));
+        Press(Pad.arrowDownBtn);
         Press(Pad.bBtn);
         EngineLoop.RunFor(0.5f, Frame);
-        Assert.Equal(Map, gm.activeGameSceneId);
-        Assert.True(root.activeSelf);
-        Assert.False(tower.activeSelf);
-        Assert.Equal(new Vector3(4.5f, 4.5f, 0), gm.player.transform.position);
+        Assert.False(panelObj.activeSelf);
+        Assert.Equal(new Vector3(10.5f, 5.5f, 0), gm.player.transform.position);
+        Assert.False(gm.isPause);
+    }
+
+    [Fact]
+    public void RandomEncounter_AtZeroSteps_OnlyOnAMapWithRandomGroups()
+    {
+        // Town has no random groups: the count runs out and starts again without a battle.
+        PlayerContorlNew ctrl = gm.player.GetComponent<PlayerContorlNew>();
+        for (int i = 0; i < 30; i++) Walk(Pad.arrowRightBtn);
+        Assert.False(gm.BattleSceneBusy());
+        Assert.InRange(ctrl.stepForEnemy, 1, 29);
+
+        Save.locId = "tower_01";
+        gm.EnterSaveLocation();
+        int left = ctrl.stepForEnemy;
+        for (int i = 0; i < left; i++)
+        {
+            Assert.False(gm.BattleSceneBusy());
+            Walk(Pad.arrowLeftBtn);
+        }
+        Assert.True(gm.BattleSceneBusy());
+        Assert.Contains(BattleParam.enemyGroupPrefab.name, new[] { "EG_10001", "EG_10002" });
+        Assert.False(BattleParam.banEscape);
+        Assert.True(gm.isPause);
+        EndBattle(true);
+        Assert.InRange(ctrl.stepForEnemy, 10, 29);
+        Assert.False(gm.isPause);
+    }
+
+    void Walk(Button btn)
+    {
+        Press(btn);
+        EngineLoop.RunFor(0.3f, Frame);
     }
 
     static int Cursor(GameObject list)
