@@ -92,6 +92,10 @@ public partial class BattleManager : MonoBehaviour
             Battler b = NewBattlerObject(actors[i].id, battlerParent.transform, GetPlayerInitPos(i));
             b.battlerTeam = BattlerTeam.Player;
             b.InitForPlayer(actors[i], i);
+            if (b.tankStat != null)
+            {
+                b.tankStat.InitOnBattleStart(actors[i]);
+            }
             battlers.Add(b);
         }
     }
@@ -756,7 +760,7 @@ public partial class BattleManager : MonoBehaviour
             }
         }
         string name = defer.GetBattlerName();
-        defer.TakeDamage(damage, atker);
+        (int _, int pierced) = defer.TakeDamage(damage, atker);
         BattleDamageTally.Add(atker, defer, damage);
         BattleEventLog.Add(new BattleEvent
         {
@@ -769,6 +773,13 @@ public partial class BattleManager : MonoBehaviour
             note = di.type.ToString(),
         });
         lines.Add((di.isBaoji ? "会心一击！" : "") + string.Format("{0}受到{1}点伤害！", name, damage));
+        // 击穿装甲的伤害落在战车的一个部件（或底盘）上，受损/破坏时报出来
+        TankEquipHideSp part = pierced > 0 && defer.tankStat != null ? defer.tankStat.HitPart(pierced) : null;
+        if (part != null)
+        {
+            lines.Add(part.GetMsgStr());
+            defer.RefreshTankMaoyanAnim();
+        }
         if (di.healTargetPending > 0 && defer.GetHp() > 0)
         {
             HealBattler(defer, di.healTargetPending);

@@ -317,6 +317,7 @@ public partial class BattleManager : MonoBehaviour
 
 			component2.battlerTeam = BattlerTeam.Enemy;
 			component2.InitForEnemy();
+			RuntimeEnemyGroup.ApplySpecLegend(BattleParam.enemyGroupPrefab, component2);
 			battlers.Add(component2);
 			activatedEnemies.Add(component2);
 		}
@@ -401,6 +402,9 @@ public partial class BattleManager : MonoBehaviour
 			OnBattleEnd(true, false);
 			yield break;
 		}
+		// 我方没有站着的人（全灭后又遇敌）：不出怪，直接按败北收场
+		CountBattleSides(out var ownSide, out var _);
+		if (ownSide <= 0 && TrySettleBattle(ownSide, 1)) { yield break; }
 		// A 5% chance of an ambush. All enemies appear at once and the command phase opens
 		// straight into OnPlayerOkAllCommand.
 		if (UnityEngine.Random.Range(0f, 1f) < 0.05f)

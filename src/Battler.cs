@@ -247,7 +247,7 @@ public class Battler : MonoBehaviour
                     var srCheck = reuse.GetComponentInChildren<SpriteRenderer>(true);
                     Debug.Log("[TeamBattle] 远程坦克实例 name=" + reuse.name + " active=" + reuse.gameObject.activeSelf + " child=" + reuse.childCount + " sprite=" + (srCheck == null ? "null" : srCheck.sprite == null ? "无图" : srCheck.sprite.name) + " scale=" + reuse.localScale.ToString("F2") + " SRlayer=" + (srCheck == null ? "?" : srCheck.sortingLayerName + "/" + srCheck.sortingOrder) + " 父链=" + (transform.parent != null ? transform.parent.name + "/" + transform.name : transform.name));
                     // Battle-start tank initialisation runs only for remote tanks here.
-                    // InitForPlayer does not call it.
+                    // Local tanks get it at the battle start, after InitForPlayer.
                     tankStat.InitOnBattleStart(actorStat);
                 }
                 else

@@ -147,6 +147,25 @@ public class GameManager : MonoBehaviour
     }
 
     /// <summary>
+    /// 热更侧开战：按 BattleSpec 的 JSON 建本场敌群并遇敌。"" 或用不了的 spec、战斗中都不开战，返回 false
+    /// </summary>
+    public bool OnBattleForSpec(string specJson)
+    {
+        if (battleSceneBusy)
+        {
+            return false;
+        }
+        GameObject group = RuntimeEnemyGroup.BuildFromSpec(specJson, out bool isBoss);
+        if (group == null)
+        {
+            return false;
+        }
+        BattleParam.isBoss = isBoss;
+        OnBattleForEnemyGroup(group);
+        return true;
+    }
+
+    /// <summary>
     /// 战斗场景请求后到战斗结束前为真
     /// </summary>
     public bool BattleSceneBusy()

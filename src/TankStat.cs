@@ -189,6 +189,30 @@ public class TankStat
     }
 
     /// <summary>
+    /// 装甲被击穿：伤害随机落在一个还没破坏的部件（或底盘）上，血量到 0 受损、到负的满血破坏，当场生效。
+    /// 这一击让它受损或破坏时返回它（战斗里报出来），否则 null。
+    /// </summary>
+    internal TankEquipHideSp HitPart(int damage)
+    {
+        List<TankEquipHideSp> list = hideSps != null ? hideSps.FindAll(h => h.GetTankEquipSituation() != TankEquipSituation.Broken) : null;
+        if (list == null || list.Count == 0) return null;
+        TankEquipHideSp hs = list[UnityEngine.Random.Range(0, list.Count)];
+        hs.preHitTehp = hs.tehp;
+        hs.tehp = Math.Max(hs.tebroken, hs.tehp - damage);
+        if (hs.tehp <= hs.tebroken)
+        {
+            hs.SetTankEquipSituation(TankEquipSituation.Broken);
+            return hs;
+        }
+        if (hs.tehp <= 0 && hs.preHitTehp > 0)
+        {
+            hs.SetTankEquipSituation(TankEquipSituation.Damaged);
+            return hs;
+        }
+        return null;
+    }
+
+    /// <summary>
     /// 战斗结束：本场登记过的战车，按部件血量写回状态（血量到 0 受损，到负的满血破坏），
     /// 受损/破坏留到战后，血量对象丢弃。
     /// </summary>

@@ -30,11 +30,11 @@ public class BattleFlowTests : IDisposable
         env.Dispose();
     }
 
-    void NewParty(int level, bool weapon)
+    void NewParty(int level, bool weapon, string actorId = "main1")
     {
         SaveManager.New(0);
         SavePlayer sp = SaveManager.GetSavePlayer();
-        actor = new ActorStat("main1", level);
+        actor = new ActorStat(actorId, level);
         if (weapon)
         {
             actor.equiped[0] = new ItemInstance("wp_0001", 1, false);
@@ -198,6 +198,14 @@ public class BattleFlowTests : IDisposable
         Assert.Equal(0, actor.hp);
         Assert.Equal(0, actor.exp);
         Assert.Equal(goldBefore, SaveManager.GetSavePlayer().gold);
+
+        // nobody stands: the next encounter ends lost at once, no command asked
+        lost = false;
+        StartBattle("EG_10001", true);
+        Assert.False(RunToMenu(5f));
+        Assert.True(lost);
+        Assert.False(BattleResult.isAlive);
+        Assert.DoesNotContain(BattleEventLog.Events, e => e.kind == BattleEventKind.Act);
     }
 
     [Fact]
@@ -232,6 +240,96 @@ public class BattleFlowTests : IDisposable
         Assert.True(BattleResult.isAlive);
         Assert.False(BattleResult.isWin);
         Assert.Equal(expBefore, actor.exp);
+    }
+
+    /// <summary>Defends round after round until a part of the tank breaks; the battle's messages in order.</summary>
+    List<string> DefendUntilAPartBreaks(TankStat tank)
+    {
+        List<string> texts = new List<string>();
+        for (int rounds = 0; rounds < 30 && RunToMenu() && !tank.hideSps.Exists(h => h.GetTankEquipSituation() == TankEquipSituation.Broken); rounds++)
+        {
+            Choose("其他");
+            for (int f = 0; f < 3000 && !menu.IsActive; f++)
+            {
+                EngineLoop.Tick(Frame);
+                string text = BattleMsgPanel.GetInstance().msgText.text;
+                if (texts.Count == 0 || texts[texts.Count - 1] != text) texts.Add(text);
+            }
+        }
+        return texts;
+    }
+
+    [Fact]
+    public void TankHitThroughItsArmour_PartDamagedThenBroken_StaysBrokenNextBattle()
+    {
+        // a soldier in a tank with its armour used up, only the machine gun mounted
+        NewParty(1, false, "soldier1");
+        TankStat tank = new TankStat("no5", false);
+        tank.sp = 0;
+        tank.holes[0] = tank.computer[0] = tank.engine[0] = null;
+        SaveManager.GetSavePlayer().tanks.Add(tank);
+        actor.tankId = tank.id;
+        StartBattle("EG_20002", false);
+
+        List<string> texts = DefendUntilAPartBreaks(tank);
+        TankEquipHideSp part = tank.hideSps.Find(h => h.GetTankEquipSituation() == TankEquipSituation.Broken);
+        Assert.NotNull(part);
+        Assert.True(part.preHitTehp > part.tebroken);
+        string brokenMsg = part.GetMsgStr();
+        int damagedAt = texts.FindIndex(t => t.Contains(brokenMsg.Replace("被破坏了", "受损了")));
+        Assert.InRange(damagedAt, 0, texts.FindIndex(t => t.Contains(brokenMsg)) - 1);
+        ItemInstance item = part.itemInstance;
+        while (!Ended && RunToMenu())
+        {
+            Choose("逃跑");
+        }
+
+        // kept in the save: the next battle starts with that part broken
+        StartBattle("EG_20002", false);
+        Assert.True(RunToMenu());
+        TankEquipHideSp again = tank.hideSps.Find(h => h.itemInstance == item);
+        Assert.Equal(TankEquipSituation.Broken, again.GetTankEquipSituation());
+        Assert.Equal(0, again.tehp);
+    }
+
+    [Fact]
+    public void B5_SpecBattle_OneCatalogueAndOneCustomUnit_StartedByOneCall()
+    {
+        NewParty(10, true);
+        BattleParam.onWinBattleAction = () => won = true;
+        // "" is no spec: nothing starts
+        Assert.False(gm.OnBattleForSpec(""));
+        Assert.False(gm.BattleSceneBusy());
+        BattleSpec spec = BattleSpec.New()
+            .Add("en_0001", 1)
+            .AddCustom("沙虫", 30, 14, 2, 4, new List<string> { "worm_0", "worm_1" }, -2f, -1f);
+        spec.isBoss = true;
+        Assert.True(gm.OnBattleForSpec(spec.ToJson()));
+        Assert.True(BattleParam.isBoss);
+        bm = TestEnv.LoadBattleScene();
+        menu = BattleMenuPanel.GetInstance();
+
+        Assert.True(RunToMenu());
+        List<Battler> enemies = bm.battlers.Where(b => b.battlerTeam == BattlerTeam.Enemy).ToList();
+        Assert.Equal(2, enemies.Count);
+        Assert.Equal("en_0001", enemies[0].id);
+        Assert.Equal(1, enemies[0].legendLevel);
+        Assert.Equal(80, enemies[0].enemyHpMax);
+        Assert.Equal("沙虫", enemies[1].GetBattlerName());
+        Assert.Equal(30, enemies[1].enemyHp);
+        Assert.Equal(14, enemies[1].GetEnemyAtk());
+        Assert.Equal("worm_0", enemies[1].GetComponent<SpriteRenderer>().sprite.name);
+        Assert.Equal(new Vector3(-2f, -1f, 0f), enemies[1].transform.localPosition);
+        Assert.All(enemies, b => Assert.True(b.gameObject.activeSelf));
+
+        int rounds = 0;
+        do
+        {
+            Choose("攻击");
+        } while (RunToMenu() && rounds++ < 30);
+        Assert.True(won);
+        // the spec's group and its custom row go with the battle
+        Assert.False(DataUtil.enemyConfigDic.ContainsKey(enemies[1].id));
     }
 
     // ---------- rules the flow rests on ----------

@@ -155,6 +155,32 @@ public class MapEventTests : IDisposable
         Assert.False(again.gameObject.activeSelf);
     }
 
+    [Fact]
+    public void M1_SameEventMetAgain_BesideASecondEvent_StartsItsBattleEachTime()
+    {
+        Event_MapEnemyNormal ants = Place<Event_MapEnemyNormal>("Ants01");
+        ants.enemyGroup = PrefabUtil.GetEnemyGroupObj("EG_10001");
+        Event_MapEnemyNormal mech = Place<Event_MapEnemyNormal>("Mech01", 3.5f, 3.5f);
+        mech.enemyGroup = PrefabUtil.GetEnemyGroupObj("EG_10003");
+        EngineLoop.Tick(Frame);
+
+        for (int i = 0; i < 2; i++)
+        {
+            Press(Pad.aBtn);
+            Assert.True(gm.BattleSceneBusy());
+            BattleManager bm = LoadBattleScene();
+            for (int f = 0; f < 300 && !BattleMenuPanel.GetInstance().IsActive; f++) EngineLoop.Tick(Frame);
+            Assert.Contains(bm.battlers, b => b.id == "en_0001" && b.gameObject.activeSelf);
+            // lost: the group stays on the map for the next visit
+            bm.OnBattleEnd(true, false);
+            EngineLoop.Tick(Frame);
+            Assert.False(gm.BattleSceneBusy());
+            Assert.False(gm.isPause);
+            Assert.True(ants.gameObject.activeSelf);
+        }
+        Assert.Equal(1, mech.enemyGroup.transform.childCount);
+    }
+
     void EndBattle(bool isWin)
     {
         if (isWin && BattleParam.onWinBattleAction != null) BattleParam.onWinBattleAction.Invoke();
