@@ -483,8 +483,9 @@ private static NetMsg ParseEnvelope(string json)
                             // A late reply to a cancelled request with the same op as the new
                             // pending one is swallowed once if it arrives within 30 s. It then
                             // does not feed the newer callback. After 30 s, or after a request
-                            // with a different op is sent (which clears _staleOp), it is delivered
-                            // normally.
+                            // with a different op is sent (which clears _staleOp), or once the late
+                            // reply came while nothing of its op was pending (branch below), it is
+                            // delivered normally.
                             if (_staleOp == msg.op && _pendingCallback != null)
                             {
                                 if ((DateTime.UtcNow - _staleOpAt).TotalSeconds < StaleDropWindowSec)
@@ -513,6 +514,12 @@ private static NetMsg ParseEnvelope(string json)
                         // A realtime reply with no registered callback is dropped.
                         if (rcb != null)
                             RaiseOnMain(() => rcb(msg));
+                    }
+                    else if (msg.op == _staleOp)
+                    {
+                        // 作废请求的迟到回包在没有同 op 请求在飞时到达：丢掉它并结束作废窗口，
+                        // 否则下一条同 op 请求的真回包会被当成它吞掉。
+                        lock (_queueLock) { if (_staleOp == msg.op) _staleOp = 0; }
                     }
                 }
             }

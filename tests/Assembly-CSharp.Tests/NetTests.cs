@@ -56,6 +56,15 @@ public class NetTests
         s.Push(OpHeld, "late reply of first");
         s.Push(OpHeld, "reply of second");
         Assert.Equal("\"reply of second\"", TestEnv.Pump(next).data);
+
+        // the late reply comes while nothing is pending: the next request still gets its own
+        Assert.Equal(-1, TestEnv.Pump(m.RequestAsync(OpHeld, "third", 300)).code);
+        s.Push(OpHeld, "late reply of third");
+        EngineLoop.RunUntil(() => false, 0.3f);
+        var fourth = m.RequestAsync(OpHeld, "fourth", 3000);
+        EngineLoop.RunUntil(() => held.Count == 3, 5f);
+        s.Push(OpHeld, "reply of fourth");
+        Assert.Equal("\"reply of fourth\"", TestEnv.Pump(fourth).data);
     }
 
     [Fact]
