@@ -71,7 +71,8 @@ public class IncomeReportClient : MonoBehaviour
     /// suspended or exits.
     /// </summary>
     void OnApplicationPause(bool paused) { if (paused) FlushNow(); }
-    void OnApplicationQuit() { FlushNow(); }
+    /// <summary>NetManager 退出时在发 Logout 之前先调这里；再调一次时队列已空或正在发，什么都不做。</summary>
+    internal void OnApplicationQuit() { FlushNow(); }
 
     void FlushNow()
     {

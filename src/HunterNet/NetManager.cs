@@ -51,10 +51,17 @@ namespace HunterNet
             }
         }
 
-        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端，退出时最后发 Logout 帧
+        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端，
+        // 退出时先冲收入上报与存档，最后才发 Logout 帧（登出后的请求服务器只回未登录）
         void Update() { AutoSaveController.Tick(); }
         void OnApplicationPause(bool paused) { if (paused) AutoSaveController.FlushOnPause(); }
-        void OnApplicationQuit() { AutoSaveController.FlushOnQuit(); Client.SendLogoutSync(); }
+        void OnApplicationQuit()
+        {
+            IncomeReportClient income = FindObjectOfType<IncomeReportClient>();
+            if (income != null) income.OnApplicationQuit();
+            AutoSaveController.FlushOnQuit();
+            Client.SendLogoutSync();
+        }
 
         public Task<bool> ConnectAsync()
         {

@@ -379,6 +379,16 @@ public class OnlineTests : IDisposable
         Assert.False(Ops.GoldLedger.ContainsKey(NetSession.AccountId));
     }
 
+    [Fact]
+    public void N7_QuitRightAfterReport_SentBeforeLogout()
+    {
+        LoginWithSave("lily");
+        IncomeReportClient.Report(IncomeReportClient.SrcBattle, 250, 0);
+        EngineLoop.Quit();   // NetManager (made first) also logs out at quit
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => Ops.IncomeLog.Count == 1 && Ops.GoldLedger.ContainsKey(NetSession.AccountId), 5000));
+        Assert.Equal(250, Ops.GoldLedger[NetSession.AccountId]);
+    }
+
     // ---------- N8 server battle drops ----------
 
     GameManager gm;
