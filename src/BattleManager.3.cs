@@ -237,7 +237,7 @@ public partial class BattleManager : MonoBehaviour
     }
 
     /// <summary>
-    /// 遇敌当场（战斗场景建好之前）就定下上场只数并给出敌人 id/名字，开战建敌群时按同一只数，
+    /// 向服务端开局时（建敌群之前）就定下上场只数并给出敌人 id/名字，建敌群时按同一只数，
     /// 上报服务端的敌人与实际上场的一致。
     /// </summary>
     internal static (string, string) BuildTentativeEnemiesInfo()
@@ -295,7 +295,7 @@ public partial class BattleManager : MonoBehaviour
         return Math.Max(1, n);
     }
 
-    /// <summary>取走遇敌时为这个敌群定下的只数（只用一次）；没有定过返回 -1。</summary>
+    /// <summary>取走开局时为这个敌群定下的只数（只用一次）；没有定过返回 -1。</summary>
     private static int ConsumeDecidedEnemyPick(GameObject prefab)
     {
         int n = prefab != null && _pickDecidedGroup == prefab ? _pickDecidedCount : -1;

@@ -224,6 +224,8 @@ public partial class BattleManager : MonoBehaviour
 		BattleDamageTally.Reset();
 		TeamBattleClient.RegisterLocalUnits();
 		TeamBattleRemote.EnsureSubscribe();
+		// 向服务端开局（掉落权威）：开局超时守卫挂在本场 BattleManager 上；开局时定下的上场只数建敌群时照用
+		ServerBattleDropClient.BeginRun();
 		InitBattlerEnemyTeam();
 
 		// PVP：把对手的真人队伍作为敌方注入

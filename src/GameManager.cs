@@ -137,11 +137,10 @@ public class GameManager : MonoBehaviour
         }
         isPause = true;
         BattleParam.enemyGroupPrefab = enemyGroup;
-        // 遇敌地点（服务端掉落按地图 + 坐标定位），再向服务端开局
+        // 遇敌地点（服务端掉落按地图 + 坐标定位）；向服务端开局在战斗场景的 BattleManager 开战时
         BattleParam.locId = activeGameSceneId;
         BattleParam.locX = player != null ? player.transform.position.x : 0f;
         BattleParam.locY = player != null ? player.transform.position.y : 0f;
-        ServerBattleDropClient.BeginRun();
         battleSceneBusy = true;
         SceneManager.LoadSceneAsync(SceneID.Battle, LoadSceneMode.Additive);
     }

@@ -256,6 +256,7 @@ public static class ServerBattleDropClient
     private static bool _settleInFlight;
     private static List<BattleClientDropDto> _prefetchedDrops;
     private static long _settleTicket;
+    private static long _openTicket;
     private static float _settleRequestedAt;
     private static int _openAttempts;
     private static Action _settleAfterOpen;
@@ -298,6 +299,12 @@ public static class ServerBattleDropClient
         // after the fallback has run.
         _requestGeneration++;
         _waiting = false;
+        // 服务端没回的开局仍占着唯一的请求槽：作废它，后面的请求（收入上报、存档）才能发出
+        NetManager nm = NetManager.Instance;
+        if (nm != null && nm.Client != null)
+        {
+            nm.Client.CancelPending(_openTicket, "battle open timeout");
+        }
         Action<List<BattleClientDropDto>> fallback = _openFallback;
         _openFallback = null;
         _settleAfterOpen = null;
@@ -388,7 +395,7 @@ public static class ServerBattleDropClient
         _openAttempts++;
         int generation = _requestGeneration;
         OpenTimeoutGuard(generation);
-        nm.Client.Send(59, req, delegate(NetMsg resp)
+        _openTicket = nm.Client.SendTracked(59, req, delegate(NetMsg resp)
         {
             if (!IsCurrentGeneration(generation))
             {

@@ -467,4 +467,23 @@ public class OnlineTests : IDisposable
         Assert.DoesNotContain(BattleParam.getItems.Keys, k => k.StartsWith("SERVER:"));
         Assert.DoesNotContain(sp.items, i => i.instanceId != null && i.instanceId.StartsWith("S"));
     }
+
+    [Fact]
+    public void N8_OpenUnanswered_GuardEndsWait_WinIncomeStillReported()
+    {
+        SavePlayer sp = LoginWithSave("nina");
+        sp.actors[0].level = 30;
+        env.Server.Register(GameServer.OnlineOps.OpRunOpen, (s, req) => null);   // never answered
+        StartBattle();
+        Assert.True(Until(() => ServerBattleDropClient.Waiting, 2f));
+        // the open time-out guard runs on the battle's BattleManager
+        Assert.True(Until(() => !ServerBattleDropClient.Waiting, 10f));
+
+        FightToEnd();
+
+        Assert.True(BattleResult.isWin);
+        Assert.DoesNotContain(BattleParam.getItems.Keys, k => k.StartsWith("SERVER:"));
+        // the abandoned open no longer holds the request slot: the win's income report goes through
+        Assert.True(Until(() => Ops.GoldLedger.ContainsKey(NetSession.AccountId), 5f));
+    }
 }
