@@ -51,9 +51,9 @@ namespace HunterNet
             }
         }
 
-        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端，
-        // 退出时先冲收入上报与存档，最后才发 Logout 帧（登出后的请求服务器只回未登录）
-        void Update() { AutoSaveController.Tick(); }
+        // 常驻管理器：每帧驱动自动上云（指纹变化标脏；合并推送按 15 秒节流补推，闲置 45 秒定时补发）；
+        // 切后台 / 退出前把存档落本地并送云端，退出时先冲收入上报与存档，最后才发 Logout 帧（登出后的请求服务器只回未登录）
+        void Update() { AutoSaveController.Tick(); _ = CloudSaveManager.TryAutoPushAsync(); }
         void OnApplicationPause(bool paused) { if (paused) AutoSaveController.FlushOnPause(); }
         void OnApplicationQuit()
         {

@@ -48,16 +48,13 @@ public class OnlineTests : IDisposable
         t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
     }
 
-    /// <summary>Moves the recorded push / change times back, as if seconds of wall clock had passed.</summary>
+    /// <summary>Moves the recorded push time (or AutoSaveController's change time) back, as if seconds of wall clock had passed for it.</summary>
     static void Age(double seconds, bool autosave = false)
     {
-        var fields = new List<FieldInfo> { typeof(CloudSaveManager).GetField("_lastPushUtc", BindingFlags.Static | BindingFlags.NonPublic) };
-        if (autosave) fields.Add(typeof(AutoSaveController).GetField("_lastChangeUtc", BindingFlags.Static | BindingFlags.NonPublic));
-        foreach (var fi in fields)
-        {
-            var v = (DateTime)fi.GetValue(null);
-            if (v != DateTime.MinValue) fi.SetValue(null, v.AddSeconds(-seconds));
-        }
+        var fi = autosave ? typeof(AutoSaveController).GetField("_lastChangeUtc", BindingFlags.Static | BindingFlags.NonPublic)
+            : typeof(CloudSaveManager).GetField("_lastPushUtc", BindingFlags.Static | BindingFlags.NonPublic);
+        var v = (DateTime)fi.GetValue(null);
+        if (v != DateTime.MinValue) fi.SetValue(null, v.AddSeconds(-seconds));
     }
 
     /// <summary>A frame first, so NetClient captures the engine's main-thread context (as in Unity's Awake).</summary>
@@ -246,16 +243,26 @@ public class OnlineTests : IDisposable
         SavePlayer sp = LoginWithSave("erin", autosave: true);
         // NetManager's Update ticks AutoSaveController: the first frame records and pushes the save
         Assert.True(Pushed(1));
-        Age(20, true);
+
+        // 15 s on, Tick's window (from the change) has passed but the push's (from its reply) not quite
+        sp.gold += 50;
+        Age(15, true);
         Run(0.5f);
         Assert.Equal(1, Saves);
-
-        sp.gold += 50;
+        Assert.True(CloudSaveManager.LocalHasUnsyncedChanges);
+        // a moment later the push's window passes too: NetManager's periodic push takes the change
+        Age(15);
         Assert.True(Pushed(2));
         Assert.Equal(150, Archive.gold);
-        Age(20, true);
+
+        Age(30);
         Run(0.5f);
         Assert.Equal(2, Saves);
+        // past 45 s without a push it resends once
+        Age(16);
+        Assert.True(Pushed(3));
+        Run(0.5f);
+        Assert.Equal(3, Saves);
     }
 
     [Fact]
