@@ -28,7 +28,7 @@ public static class PrefabUtil
     static Dictionary<string, BuffConfig> battleBuffDic;
 
     /// <summary>
-    /// 玩家（队长）模板：子节点 0 显示行走图，带 PlayerContorlNew，行走图取 main1 的当前装扮
+    /// 玩家（队长）模板：子节点 0 显示行走图，子节点 HeadName 为头顶名牌，带 PlayerContorlNew，行走图取 main1 的当前装扮
     /// </summary>
     public static GameObject GetPlayerObj()
     {
@@ -39,6 +39,10 @@ public static class PrefabUtil
             GameObject spriteObj = new GameObject("Sprite");
             spriteObj.transform.SetParent(playerObj.transform, false);
             spriteObj.AddComponent<SpriteRenderer>();
+            // 头顶名牌（同屏化身在这里显示玩家名与离开标记）
+            GameObject headName = new GameObject("HeadName");
+            headName.transform.SetParent(playerObj.transform, false);
+            headName.AddComponent<HeadNamePlate>();
             PlayerContorlNew ctrl = playerObj.AddComponent<PlayerContorlNew>();
             ActorAppearance appearance = ActorSkinResolver.Of("main1");
             if (appearance != null)

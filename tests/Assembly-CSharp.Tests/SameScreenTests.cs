@@ -34,6 +34,7 @@ public class SameScreenTests : IDisposable
         public SaveManager Save;
         public GameManager Gm;
         public SameScreenAgent Agent;
+        public long Account;   // the account it logged in to; AccountId.. below are its NetSession
         public long AccountId;
         public int ServerId;
         public string Token, ResumeToken, ZoneHost;
@@ -52,10 +53,6 @@ public class SameScreenTests : IDisposable
 
     public SameScreenTests()
     {
-        // The player prefab as the scene holds it: body sprite first, then the name plate.
-        var plate = new GameObject("HeadName");
-        plate.transform.SetParent(PrefabUtil.GetPlayerObj().transform, false);
-        plate.AddComponent<HeadNamePlate>();
         new GameObject("InputManager").AddComponent<InputManager>();
         new GameObject("MenuPanel").AddComponent<MenuPanel>();
     }
@@ -80,7 +77,7 @@ public class SameScreenTests : IDisposable
         AgentInstance.SetValue(null, s.Agent);
         SaveManager.instance = s.Save;
         SaveManager.OnlineMode = s.Save != null;
-        SaveManager.OnlineAccountId = SaveManager.SaveOwnerAccountId = s.AccountId;
+        SaveManager.OnlineAccountId = SaveManager.SaveOwnerAccountId = s.Account;
         NetSession.AccountId = s.AccountId;
         NetSession.ServerId = s.ServerId;
         NetSession.Token = s.Token;
@@ -100,6 +97,18 @@ public class SameScreenTests : IDisposable
         Activate(s);
         s.Ctx.Drain();
         EngineLoop.Tick(Dt);
+        Keep(s);
+    }
+
+    /// <summary>The client's session as its own code left it (login, drop) stays with it.</summary>
+    static void Keep(Side s)
+    {
+        s.AccountId = NetSession.AccountId;
+        s.ServerId = NetSession.ServerId;
+        s.Token = NetSession.Token;
+        s.ResumeToken = NetSession.ResumeToken;
+        s.ZoneHost = NetSession.ZoneHost;
+        s.UdpPort = NetSession.UdpPort;
     }
 
     /// <summary>Frames of every client in turn until cond holds (real time limit, the server is a real socket).</summary>
@@ -133,15 +142,10 @@ public class SameScreenTests : IDisposable
         Task<LoginResult> login = s.Net.LoginAsync(name);
         Assert.True(Run(() => login.IsCompleted, 10f, s));
         Assert.NotNull(login.Result);
-        s.AccountId = NetSession.AccountId;
-        s.ServerId = NetSession.ServerId;
-        s.Token = NetSession.Token;
-        s.ResumeToken = NetSession.ResumeToken;
-        s.ZoneHost = NetSession.ZoneHost;
-        s.UdpPort = NetSession.UdpPort;
         RealtimeUdpClient.Start(NetSession.ZoneHost, NetSession.UdpPort, NetSession.ResumeToken);
 
-        SaveManager.BindOnlineAccount(s.AccountId);
+        s.Account = s.AccountId;
+        SaveManager.BindOnlineAccount(s.Account);
         SaveManager.New(-1);
         SavePlayer sp = SaveManager.GetSavePlayer();
         sp.locId = Map;
@@ -166,7 +170,7 @@ public class SameScreenTests : IDisposable
     static Transform Avatar(Side viewer, Side of)
     {
         var c = (Transform)AgentContainer.GetValue(viewer.Agent);
-        return c == null ? null : c.Find("Remote_" + of.AccountId);
+        return c == null ? null : c.Find("Remote_" + of.Account);
     }
 
     static string SpriteOf(Transform avatar)
@@ -223,7 +227,7 @@ public class SameScreenTests : IDisposable
     // ---- N9 ----
 
     [Fact]
-    public void N9_TwoClients_SeeEachOther_Move_Vehicle_Skin_Logout_Offline()
+    public void N9_TwoClients_SeeEachOther_Move_Vehicle_Skin_Drop_Offline()
     {
         Side a = Join("alice", 2.5f, 2.5f);
         Frames(10);   // alice has entered the map alone
@@ -263,16 +267,14 @@ public class SameScreenTests : IDisposable
         }
         Assert.StartsWith("no5_", SpriteOf(av));
 
-        // alice logs out (op 4) and is back at the login: bob sees her marked as left, then gone;
+        // alice's link drops (the server ends it): bob sees her marked as left, then gone;
         // alice, offline, no longer shows bob
-        Activate(a);
-        Task logout = a.Net.Client.DisconnectAsync();
-        Assert.True(Run(() => logout.IsCompleted, 5f, a));
-        a.ServerId = 0;
+        lock (env.Server.Sync) env.Server.LoggedIn().Find(x => x.AccountId == a.Account).Close();
         Assert.True(Run(() => PlateOf(av) == "alice（离开）"));
         Assert.Same(av, Avatar(b, a));
         Assert.True(Run(() => Avatar(b, a) == null && Avatar(a, b) == null));
         Assert.False(av);
+        Assert.Equal(0, a.ServerId);
         foreach (Transform left in (Transform)AgentContainer.GetValue(a.Agent)) Assert.False(left);
     }
 
