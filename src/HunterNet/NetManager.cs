@@ -51,10 +51,17 @@ namespace HunterNet
             }
         }
 
-        // 常驻管理器：每帧驱动自动上云；切后台 / 退出前把存档落本地并送云端，退出时最后发 Logout 帧
-        void Update() { AutoSaveController.Tick(); }
+        // 常驻管理器：每帧驱动自动上云（指纹变化标脏；合并推送按 15 秒节流补推，闲置 45 秒定时补发）；
+        // 切后台 / 退出前把存档落本地并送云端，退出时先冲收入上报与存档，最后才发 Logout 帧（登出后的请求服务器只回未登录）
+        void Update() { AutoSaveController.Tick(); _ = CloudSaveManager.TryAutoPushAsync(); }
         void OnApplicationPause(bool paused) { if (paused) AutoSaveController.FlushOnPause(); }
-        void OnApplicationQuit() { AutoSaveController.FlushOnQuit(); Client.SendLogoutSync(); }
+        void OnApplicationQuit()
+        {
+            IncomeReportClient income = FindObjectOfType<IncomeReportClient>();
+            if (income != null) income.OnApplicationQuit();
+            AutoSaveController.FlushOnQuit();
+            Client.SendLogoutSync();
+        }
 
         public Task<bool> ConnectAsync()
         {
@@ -130,6 +137,8 @@ namespace HunterNet
                 KickNoticeDialog.Show(null, ReturnToLogin);
                 return;
             }
+            // 掉线即会话结束（没有自动重连）：清空会话，同屏等按离线处理（清掉别的玩家的化身）
+            NetSession.Clear();
             Debug.LogWarning("[Net] 与服务器的连接已断开");
         }
 
