@@ -580,6 +580,7 @@ public partial class BattleManager : MonoBehaviour
                 {
                     battleCommand.user.AddBuffWithIntensity(weaponAffix, 1, 1);
                 }
+                ItemUtil.UseOne(battleCommand.user.tankStat.ammos, battleCommand.itemInstance);
                 ExecActionOrFinish(ammoData.gameObject, battleCommand, () =>
                 {
                     if (!string.IsNullOrEmpty(affixId))
@@ -600,8 +601,15 @@ public partial class BattleManager : MonoBehaviour
 
         if (battleCommand.originType == BattleCommanType.HumanItem)
         {
+            // 同一回合里别人先用完了
+            if (!battleCommand.CheckCanUse(true))
+            {
+                StartCoroutine(OnFinishOneCommand());
+                return;
+            }
             ItemData itemData;
             DataUtil.TryGetItemData(battleCommand.originId, out itemData);
+            ItemUtil.UseOne(SaveManager.GetSavePlayer().items, battleCommand.itemInstance);
             ExecActionOrFinish(itemData != null ? itemData.gameObject : null, battleCommand,
                 () => StartCoroutine(OnFinishOneCommand()),
                 "人类道具 originId=" + battleCommand.originId);

@@ -421,6 +421,13 @@ public partial class BattleManager : MonoBehaviour
             StartIdleTimer(next);
             return;
         }
+        // 自动吃药（dog_0003）：HP 低时按特技概率自己用回复道具
+        BattleCommand medicine = next.GetAnshichuyaoBC();
+        if (medicine != null)
+        {
+            OnNewBattleCommand(next, medicine);
+            return;
+        }
         // 不能操作的队员（如随行的动物）自动出招
         if (next.actorConfig != null && !next.actorConfig.canOperate)
         {
@@ -487,7 +494,7 @@ public partial class BattleManager : MonoBehaviour
                 break;
             }
             GameObject act = PickEnemyAction(enemy);
-            Battler target = GetRandomEnemySingle(enemy);
+            // 目标留空：出手时按范围选（GetTargetListByRangeCore），那时本回合的防御/掩护 buff 已经挂上
             BattleCommand bc = new BattleCommand
             {
                 user = enemy,
@@ -495,7 +502,6 @@ public partial class BattleManager : MonoBehaviour
                 originRange = AttackRange.SingleEnemy,
                 originDistanceType = WeaponDestanceType.Far,
                 originId = act.name,
-                targets = target != null ? new List<Battler> { target } : new List<Battler>(),
             };
             _enemyActionObj[bc] = act;
             list.Add(bc);
@@ -729,6 +735,7 @@ public partial class BattleManager : MonoBehaviour
             onfinish();
             return;
         }
+        NoteRealHit(atker, defer);
         if (di.isMiss)
         {
             BattleMsgPanel.GetInstance().Open(string.Format("{0}躲开了攻击！", defer.GetBattlerName()), false, onfinish);
@@ -822,7 +829,7 @@ public partial class BattleManager : MonoBehaviour
         }
     }
 
-    private void ShowLines(List<string> lines, int index, bool firstClears, UnityAction onfinish)
+    internal void ShowLines(List<string> lines, int index, bool firstClears, UnityAction onfinish)
     {
         if (index >= lines.Count)
         {
@@ -832,7 +839,7 @@ public partial class BattleManager : MonoBehaviour
         BattleMsgPanel.GetInstance().Open(lines[index], firstClears && index == 0, () => ShowLines(lines, index + 1, firstClears, onfinish));
     }
 
-    private static void HealBattler(Battler b, int value)
+    internal static void HealBattler(Battler b, int value)
     {
         if (b.actorStat != null)
         {

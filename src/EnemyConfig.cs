@@ -31,9 +31,9 @@ public class EnemyConfig : MonoBehaviour
     public Sprite[] spriteArr;//战斗图
     public List<StringIntConfig> startBuff = new List<StringIntConfig>();
 
-    internal int GetSpeed(MonoBehaviour battler)
+    internal int GetSpeed(Battler battler)
     {
-        return speed;
+        return BuffUtil.legend_gaosu(battler, speed);
     }
 
     /// <summary>按伤害类型取抗性，普通伤害没有抗性</summary>

@@ -53,6 +53,16 @@ public static partial class ItemUtil
         });
     }
 
+    /// <summary>用掉一个（道具、炮弹）：数量减一，用完从所在的列表里拿掉</summary>
+    internal static void UseOne(System.Collections.Generic.List<ItemInstance> list, ItemInstance item)
+    {
+        item.num--;
+        if (item.num <= 0)
+        {
+            list.Remove(item);
+        }
+    }
+
     /// <summary>人类用的物品（进包裹）；战车用品进仓库/货仓</summary>
     internal static bool IsHumanItem(ItemType itemType)
     {

@@ -97,8 +97,8 @@ public class BattleFlowTests : IDisposable
         return false;
     }
 
-    /// <summary>Main menu → option (by moving the cursor) → first command → first target.</summary>
-    void Choose(string option)
+    /// <summary>Main menu → option (by moving the cursor) → a command (the first one) → first target.</summary>
+    void Choose(string option, int command = 0)
     {
         int index = Array.IndexOf(BattleMenuPanel.MainOptions, option);
         while (menu.cursor != index)
@@ -107,6 +107,10 @@ public class BattleFlowTests : IDisposable
         }
         Battler unit = menu.battler;
         Press(Pad.aBtn);
+        for (int i = 0; i < command; i++)
+        {
+            Press(Pad.arrowDownBtn);
+        }
         while (menu.IsActive && menu.battler == unit)
         {
             Press(Pad.aBtn);
@@ -232,6 +236,150 @@ public class BattleFlowTests : IDisposable
         Assert.True(BattleResult.isAlive);
         Assert.False(BattleResult.isWin);
         Assert.Equal(expBefore, actor.exp);
+    }
+
+    // ---------- one test per command kind ----------
+
+    Battler Unit(ActorStat a)
+    {
+        return bm.battlers.First(b => b.actorStat == a);
+    }
+
+    List<BattleEvent> Hits(Battler from)
+    {
+        return BattleEventLog.Events.Where(e => e.kind == BattleEventKind.Damage && e.fromUnit == BattleUnitId.KeyOf(from)).ToList();
+    }
+
+    /// <summary>Main menu → option with an empty page: a tip, and the menu stays on the same unit.</summary>
+    void ChooseEmpty(string option, string tip)
+    {
+        Battler unit = menu.battler;
+        while (menu.cursor != Array.IndexOf(BattleMenuPanel.MainOptions, option))
+        {
+            Press(Pad.arrowDownBtn);
+        }
+        Press(Pad.aBtn);
+        Assert.Contains(tip, BattleMsgPanel.GetInstance().msgText.text);
+        Assert.Same(unit, menu.battler);
+        Assert.Equal(BattleMenuPanel.MainOptions, menu.options);
+    }
+
+    [Fact]
+    public void Item_RecoveryCapsuleHealsByItsValueAndIsUsedUp()
+    {
+        NewParty(10, true);
+        actor.hp = 49;
+        SaveManager.GetSavePlayer().items.Add(new ItemInstance("it_0001", 2, false));
+        StartBattle("EG_10001", true);
+
+        Assert.True(RunToMenu());
+        Choose("道具");
+        Assert.True(RunUntilText("恢复了50点HP"));
+        Assert.Equal(99, actor.hp);
+        Assert.Equal(1, SaveManager.GetSavePlayer().items.Single(i => i.id == "it_0001").num);
+
+        Assert.True(RunToMenu());
+        actor.hp = actor.GetHpMax() - 20;
+        Choose("道具");
+        Assert.True(RunUntilText("恢复了20点HP"));
+        Assert.Equal(actor.GetHpMax(), actor.hp);
+        Assert.DoesNotContain(SaveManager.GetSavePlayer().items, i => i.id == "it_0001");
+        Assert.True(RunToMenu());
+        ChooseEmpty("道具", "没有可以使用的道具");
+    }
+
+    [Fact]
+    public void Skills_SnipeFiresTheWeaponAndChargeRaisesTheNextHit()
+    {
+        NewParty(3, true);
+        ActorStat soldier = new ActorStat("soldier1", 5);
+        soldier.equiped[0] = new ItemInstance("wp_0001", 1, false);
+        SaveManager.GetSavePlayer().actors.Add(soldier);
+        StartBattle("EG_20002", true);
+        Assert.True(RunToMenu());
+        Battler hunter = Unit(actor);
+        Battler fighter = Unit(soldier);
+
+        // 狙击（步行）：用手枪打出去，次数 -1；蓄力：挂上 jiang（强度 = 特技等级），次数 -1
+        Choose("特技");
+        Choose("特技");
+        Assert.True(RunToMenu());
+        Assert.Equal(2, actor.GetSkillInstance("hunter_0002").useTimesLeft);
+        Assert.Single(Hits(hunter));
+        Assert.Equal(1, soldier.GetSkillInstance("soldier_0002").useTimesLeft);
+        Assert.Equal(1, fighter.GetBuffNum(BuffID.jiang).intensity);
+        Assert.Empty(Hits(fighter));
+
+        // 下一次打击按 soldier_0002 的数值 +50%，用掉 jiang
+        Choose("其他");
+        Choose("攻击");
+        Assert.True(RunToMenu());
+        Assert.Null(fighter.GetBuffNum(BuffID.jiang));
+        int atk = soldier.GetAtkByIndex(0) - Enemy.GetDef() / 2;
+        Assert.True(Hits(fighter).Single().value >= (int)((int)(atk * 0.9f) * 1.5f), "charged hit " + Hits(fighter).Single().value);
+    }
+
+    [Fact]
+    public void BareHandsAndKnife_HitThroughTheNearAttack()
+    {
+        NewParty(5, false);
+        ActorStat soldier = new ActorStat("soldier1", 5);
+        soldier.equiped[0] = new ItemInstance("wp_0002", 1, false);
+        SaveManager.GetSavePlayer().actors.Add(soldier);
+        StartBattle("EG_20002", true);
+
+        Assert.True(RunToMenu());
+        Choose("攻击");
+        Choose("攻击");
+        Assert.True(RunToMenu());
+        BattleEvent fist = Hits(Unit(actor)).Single();
+        BattleEvent knife = Hits(Unit(soldier)).Single();
+        Assert.True(fist.value > 0 && knife.value > fist.value, fist.value + " / " + knife.value);
+        Assert.Equal(Enemy.enemyHpMax - fist.value - knife.value, Enemy.enemyHp);
+        Assert.Null(Unit(soldier).transform.Find("holdWeapon"));
+    }
+
+    [Fact]
+    public void Shells_AreUsedUpByFiring()
+    {
+        NewParty(5, false);
+        TankStat tank = new TankStat("no5", false);
+        tank.ammos.Add(new ItemInstance("am_0003", 2, false));
+        SaveManager.GetSavePlayer().tanks.Add(tank);
+        actor.tankId = tank.id;
+        StartBattle("EG_20002", true);
+
+        Assert.True(RunToMenu());
+        Choose("炮弹");
+        Assert.True(RunToMenu());
+        Assert.Equal(1, tank.ammos.Single().num);
+        Assert.Equal(DamageType.Fire.ToString(), Hits(Unit(actor)).Single().note);
+        Choose("炮弹");
+        Assert.True(RunToMenu());
+        Assert.Empty(tank.ammos);
+        ChooseEmpty("炮弹", "没有可以使用的炮弹");
+    }
+
+    [Fact]
+    public void Cover_DrawsTheEnemysHits()
+    {
+        NewParty(10, false);
+        ActorStat soldier = new ActorStat("soldier1", 10);
+        SaveManager.GetSavePlayer().actors.Add(soldier);
+        StartBattle("EG_10001", true);
+        Assert.True(RunToMenu());
+        Battler enemy = Enemy;
+
+        for (int round = 0; round < 12; round++)
+        {
+            Choose("其他");
+            Choose("其他", 1);
+            Assert.True(RunToMenu());
+        }
+        List<BattleEvent> hits = Hits(enemy);
+        Assert.True(hits.Count >= 8, "enemy hits " + hits.Count);
+        Assert.True(hits.Count(e => e.toUnit == BattleUnitId.KeyOf(Unit(soldier))) >= hits.Count - 2,
+            string.Join(",", hits.Select(e => e.toUnit)));
     }
 
     // ---------- rules the flow rests on ----------

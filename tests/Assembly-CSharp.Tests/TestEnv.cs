@@ -101,6 +101,8 @@ public sealed class TestEnv : IDisposable
         bm.battleCanvas = canvas.AddComponent<RawImage>();
         bm.battleBgm = new[] { new AudioClip(), new AudioClip() };
         bm.battlerParent = new GameObject("Battlers");
+        bm.playerEmptyAction = new GameObject("PlayerEmptyAction");
+        bm.playerEmptyAction.AddComponent<NearAtkAction>();
         bm.whiteMatArr = new[] { new Material((Shader)null), new Material((Shader)null) };
         bmObj.SetActive(true);
         SceneManager.SetActiveScene(SceneManager.GetSceneByName(SceneManager.FirstSceneName));
