@@ -295,6 +295,7 @@ public class BattleFlowTests : IDisposable
         ActorStat soldier = new ActorStat("soldier1", 5);
         soldier.equiped[0] = new ItemInstance("wp_0001", 1, false);
         SaveManager.GetSavePlayer().actors.Add(soldier);
+        SaveManager.GetSavePlayer().gameDifficulty = 1;
         StartBattle("EG_20002", true);
         Assert.True(RunToMenu());
         Battler hunter = Unit(actor);
@@ -306,6 +307,7 @@ public class BattleFlowTests : IDisposable
         Assert.True(RunToMenu());
         Assert.Equal(2, actor.GetSkillInstance("hunter_0002").useTimesLeft);
         Assert.Single(Hits(hunter));
+        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Buff && e.note == BuffID.juji && e.toUnit == BattleUnitId.KeyOf(hunter));
         Assert.Equal(1, soldier.GetSkillInstance("soldier_0002").useTimesLeft);
         Assert.Equal(1, fighter.GetBuffNum(BuffID.jiang).intensity);
         Assert.Empty(Hits(fighter));
