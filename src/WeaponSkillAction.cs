@@ -17,7 +17,6 @@ public class WeaponSkillAction : MonoBehaviour, I_Action
         }
         BattleCommand wbc = BattleCommand.NewForHumanWeapon(bc.user, weapon);
         wbc.targets = bc.targets;
-        wbc.isPlayerSet = false;
         GameObject actionObj = weapon != null && DataUtil.TryGetItemData(weapon.id, out ItemData itemData) ? itemData.gameObject : BattleManager.GetInstance().playerEmptyAction;
         I_Action action = actionObj != null ? actionObj.GetComponent<I_Action>() : null;
         if (action == null)
