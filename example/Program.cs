@@ -3,6 +3,7 @@
 // puts the boot scene's scripts on GameObjects and runs frames until quit or --seconds.
 //   --server-host 127.0.0.1 --server-port 19000 --cdn-root http://127.0.0.1:8000
 //   --data <persistentDataPath folder> --user <account name> --seconds <run time>
+//   --room <team room id>: once logged in, join that room (the team panel's part), so two players can meet
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,10 +20,21 @@ namespace Example
             float seconds = Setup(args);
             bool stop = false;
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop = true; };
-            EngineLoop.RunUntil(() => stop || EngineLoop.IsQuitting, seconds);
+            EngineLoop.RunUntil(() =>
+            {
+                if (Room != null && NetSession.AccountId != 0)
+                {
+                    TeamBattleClient.JoinRoom(Room);
+                    Room = null;
+                }
+                return stop || EngineLoop.IsQuitting;
+            }, seconds);
             EngineLoop.Quit();
             return 0;
         }
+
+        /// <summary>The team room to join once logged in (--room).</summary>
+        public static string Room;
 
         /// <summary>Settings, start-up methods and the boot scene; returns the run time in seconds.</summary>
         public static float Setup(string[] args)
@@ -42,6 +54,7 @@ namespace Example
             PlayerPrefs.SetString("patch_root", cdn);
             PlayerPrefs.SetString("username", Get("user", "player"));
             PlayerPrefs.Save();
+            Room = opt.ContainsKey("room") ? opt["room"] : null;
 
             RunInitializers(t => t != RuntimeInitializeLoadType.AfterSceneLoad);
             // The boot scene. Objects awake in this order; their Start runs on the first frame.

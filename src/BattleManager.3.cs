@@ -115,7 +115,8 @@ public partial class BattleManager : MonoBehaviour
         {
             return false;
         }
-        SavePlayer remoteSp = JsonUtility.FromJson<SavePlayer>(teamJson);
+        // 快照由 CloudSaveManager.SerializeTeamSnapshot 打出（含装备等非公开字段），按存档的读法还原
+        SavePlayer remoteSp = HunterNet.CloudSaveManager.DeserializeSave(teamJson);
         if (remoteSp == null || remoteSp.actors == null || remoteSp.actors.Count == 0)
         {
             return false;
@@ -384,7 +385,8 @@ public partial class BattleManager : MonoBehaviour
         Battler next = null;
         foreach (Battler b in battlers)
         {
-            if (b.battlerTeam != BattlerTeam.Player || !IsAlive(b) || commandingBattlers.Any(e => e.battler == b))
+            // PVP 的对手单位在敌方，也由对方下达指令
+            if ((b.battlerTeam != BattlerTeam.Player && !TeamBattleClient.IsRemoteControlled(b)) || !IsAlive(b) || commandingBattlers.Any(e => e.battler == b))
             {
                 continue;
             }
@@ -447,6 +449,12 @@ public partial class BattleManager : MonoBehaviour
             {
                 commandingBattlers.Add((battler, NewEnemyCommands(battler)));
             }
+            return;
+        }
+        // 参战端：指令交给主机执行
+        if (TeamBattleClient.RemoteSyncMode && !TeamBattleClient.IsHostMode)
+        {
+            TeamBattleRemote.Upload(this, battler, bc);
             return;
         }
         int index = commandingBattlers.FindIndex(e => e.battler == battler);
@@ -608,7 +616,7 @@ public partial class BattleManager : MonoBehaviour
 
     private bool AnyEnemyCommandQueued()
     {
-        return commandingBattlers.Any(e => e.battler != null && e.battler.battlerTeam == BattlerTeam.Enemy);
+        return commandingBattlers.Any(e => e.battler != null && e.battler.battlerTeam == BattlerTeam.Enemy && !TeamBattleClient.IsRemoteControlled(e.battler));
     }
 
     /// <summary>协同/反击：插到指令队列最前，下一个执行。</summary>
@@ -655,7 +663,7 @@ public partial class BattleManager : MonoBehaviour
         currentBattler = entry.battler;
         _flowCmdSeq++;
         _flowStuckSec = 0f;
-        if (entry.battler.battlerTeam == BattlerTeam.Player)
+        if (entry.battler.battlerTeam == BattlerTeam.Player || TeamBattleClient.IsRemoteControlled(entry.battler))
         {
             HandleActionPlayer(bc);
         }

@@ -673,7 +673,8 @@ public partial class BattleManager : MonoBehaviour
 			string injThrew = null;
 			// An exception counts as a failed injection and is not retried, for the same
 			// duplicate-unit reason as on the joining side.
-			try { injOk = InjectRemoteTeam(injSnap, injAcc, BattlerTeam.Player); }
+			// PVP 的对手队伍开战时已注入敌方（PvpOppTeamJson），这里不再注入
+			try { injOk = BattleRules.PvpMode ? BattleRules.PvpOppReady : InjectRemoteTeam(injSnap, injAcc, BattlerTeam.Player); }
 			catch (Exception e) { injOk = false; injThrew = e.Message; }
 			if (injThrew != null) { Debug.LogWarning($"[TeamBattle] Gate：注入队友整队**抛异常**（acc={injAcc} len={(injSnap?.Length ?? 0)}）→ 按注入失败处理（**不重试**，避免重复建单位）：{injThrew}"); }
 			if (injOk)

@@ -1218,7 +1218,7 @@ public class Battler : MonoBehaviour
     }
     internal void RandomSpeed()
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null) // 角色（含 PVP 对手）按角色属性
         {
             speed = this.actorStat.GetSpeed();
             // Speed is re-rolled each call to 80%–120% of the base value and truncated. A base of
@@ -1301,7 +1301,7 @@ public class Battler : MonoBehaviour
     /// <returns></returns>
     internal int GetAtkByHumanWeapon(ItemData itemData, ItemInstance itemInstance)
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null)
         {
             if (itemData == null) return actorStat.GetStrength();
             else return actorStat.GetAtkByItem(itemData, itemInstance);
@@ -1578,7 +1578,7 @@ public class Battler : MonoBehaviour
 
     internal int GetDef()
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null)
         {
             if (tankStat != null)
             {
@@ -1600,7 +1600,7 @@ public class Battler : MonoBehaviour
 
     internal int GetHit()
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null)
         {
             if (tankStat != null)
             {
@@ -1616,7 +1616,7 @@ public class Battler : MonoBehaviour
 
     internal int GetMiss()
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null)
         {
             if (tankStat != null)
             {
@@ -1633,7 +1633,7 @@ public class Battler : MonoBehaviour
 
     internal int GetRes(DamageType type)//type本身没必要存在，不过过渡代码，不用改
     {
-        if (battlerTeam == BattlerTeam.Player)
+        if (actorStat != null)
         {
             if (tankStat != null)
                 // 载具装甲对其保护的弹种统一返回 256，否则为 0
@@ -1808,7 +1808,7 @@ public class Battler : MonoBehaviour
     internal float GetMissRate(BattleCommand bc)
     {
         var ret = 0.05f;
-        if (battlerTeam == BattlerTeam.Enemy)
+        if (actorStat == null)
         {
             ret = enemyConfig.missRate;
             ret += BuffUtil.InTheSky(bc, this);
@@ -1884,7 +1884,7 @@ public class Battler : MonoBehaviour
     internal float GetBaojiRate()
     {
         var ret = 0.05f;
-        if (battlerTeam == BattlerTeam.Enemy)
+        if (actorStat == null)
         {
             ret = enemyConfig.baojiRate;
         }

@@ -11,6 +11,20 @@ public static class TeamSnapshotZip
 {
     private const string Prefix = "gz:";
 
+    /// <summary>打包：把整队快照 json 压成带前缀的包。</summary>
+    public static string Pack(string json)
+    {
+        using (MemoryStream output = new MemoryStream())
+        {
+            using (GZipStream gz = new GZipStream(output, CompressionMode.Compress))
+            {
+                byte[] raw = Encoding.UTF8.GetBytes(json ?? "");
+                gz.Write(raw, 0, raw.Length);
+            }
+            return Prefix + Convert.ToBase64String(output.ToArray());
+        }
+    }
+
     /// <summary>解包；原文直接返回，坏包返回 null。</summary>
     public static string Unpack(string packed)
     {

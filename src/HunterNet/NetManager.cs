@@ -119,6 +119,7 @@ namespace HunterNet
             {
                 case NetMsgId.ChatPush: ChatLogic.HandlePush(msg); break;
                 case NetMsgId.ScenePush: SameScreenAgent.HandleScenePush(msg); break;
+                case NetMsgId.TeamPush: TeamBattleClient.HandlePush(msg); break;
                 case NetMsgId.KickPush: Debug.LogWarning("[Net] 收到顶号推送，连接即将断开"); break;
             }
         }

@@ -1,7 +1,8 @@
 // Stand-in for the game server's online services: cloud save (op 7, kept per account, signature
 // checked, zip=1 read back) and load (op 8), income report (op 58), battle run open (op 59) and
-// settle (op 60) with drops rolled here from the run's seed, and equipment grant (op 61) with new
-// instance ids. Every answer is computed from what the clients sent.
+// settle (op 60) with drops rolled here from the run's seed (a room's battle: one run that the other
+// member joins, drops rolled for each member), and equipment grant (op 61) with new instance ids.
+// Every answer is computed from what the clients sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +36,11 @@ namespace GameServer
             public long accountId; public string battleId; public long seed; public string nonce;
             public string enemyGroup; public string dungeonTag; public bool isBoss;
             public bool settled; public List<Drop> drops;
+            /// <summary>A room's battle: the room, its members, the nonce each joining member opened with, and each member's drops.</summary>
+            public string roomId; public List<long> members = new List<long>();
+            public Dictionary<long, string> joined = new Dictionary<long, string>();
+            public Dictionary<long, List<Drop>> shares = new Dictionary<long, List<Drop>>();
+            public HashSet<long> taken = new HashSet<long>();
         }
         public class Drop { public string itemId; public int num; public string instanceId; public string dropToken; public string affixId; public int star; }
         public class Granted { public string itemId; public int num; public string instanceId; public string affixId; public int affixStar; }
@@ -185,13 +191,21 @@ namespace GameServer
             var r = req.Read<OpenReq>();
             if (r == null || string.IsNullOrEmpty(r.battleNonce)) return Msg.Fail(2, "缺少 battleNonce");
             // A retried open of the same battle gets the same run back.
-            var run = Runs.Values.FirstOrDefault(x => x.accountId == s.AccountId && x.nonce == r.battleNonce);
+            var run = Runs.Values.FirstOrDefault(x => (x.accountId == s.AccountId && x.nonce == r.battleNonce)
+                || (x.joined.TryGetValue(s.AccountId, out string n) && n == r.battleNonce));
+            if (run == null && !string.IsNullOrEmpty(r.roomId))
+            {
+                // A room member joins the open run its room mate started for the battle they share.
+                run = Runs.Values.LastOrDefault(x => !x.settled && x.roomId == r.roomId && x.accountId != s.AccountId && x.members.Contains(s.AccountId));
+                if (run != null) run.joined[s.AccountId] = r.battleNonce;
+            }
             if (run == null)
             {
                 run = new Run
                 {
                     accountId = s.AccountId, battleId = "B" + s.AccountId + "-" + _nextBattle++, seed = _rng.Next(1, int.MaxValue),
-                    nonce = r.battleNonce, enemyGroup = r.enemyGroup ?? "", dungeonTag = r.dungeonTag ?? "", isBoss = r.isBoss
+                    nonce = r.battleNonce, enemyGroup = r.enemyGroup ?? "", dungeonTag = r.dungeonTag ?? "", isBoss = r.isBoss,
+                    roomId = r.roomId ?? "", members = r.members ?? new List<long>()
                 };
                 Runs[run.battleId] = run;
             }
@@ -201,30 +215,41 @@ namespace GameServer
         private Msg RunSettle(Session s, Msg req)
         {
             var r = req.Read<SettleReq>();
-            if (r == null || string.IsNullOrEmpty(r.battleId) || !Runs.TryGetValue(r.battleId, out var run) || run.accountId != s.AccountId)
+            if (r == null || string.IsNullOrEmpty(r.battleId) || !Runs.TryGetValue(r.battleId, out var run)
+                || (run.accountId != s.AccountId && !run.joined.ContainsKey(s.AccountId)))
                 return Msg.Fail(2, "战斗不存在");
-            if (run.settled) return Msg.Ok(new { drops = run.drops, dup = true });
-            run.settled = true;
-            run.drops = new List<Drop>();
-            if (r.win && !r.escaped && DropPool.Count > 0)
+            if (!run.settled)
             {
-                // One piece per defeated enemy ("id@legend@hp[@n]"), picked with the run's seed;
-                // a legend enemy's piece carries an affix with a star of its legend level (1..5).
+                // The first settle decides: every member of the run gets its own drops.
+                run.settled = true;
                 var rng = new Random((int)(run.seed % int.MaxValue));
-                foreach (string sig in (r.enemyIds ?? "").Split('|').Where(x => x.Length > 0))
+                int token = 0;
+                foreach (long member in new[] { run.accountId }.Concat(run.members).Distinct())
                 {
-                    string[] p = sig.Split('@');
-                    int legend = p.Length > 1 && int.TryParse(p[1], out int l) ? l : 0;
-                    var d = new Drop { itemId = DropPool[rng.Next(DropPool.Count)], num = 1, instanceId = NewInstanceId(), dropToken = run.battleId + "#" + run.drops.Count };
-                    if (legend > 0 && AffixPool.Count > 0)
+                    var drops = new List<Drop>();
+                    if (r.win && !r.escaped && DropPool.Count > 0)
                     {
-                        d.affixId = AffixPool[rng.Next(AffixPool.Count)];
-                        d.star = Math.Min(5, legend);
+                        // One piece per defeated enemy ("id@legend@hp[@n]"), picked with the run's seed;
+                        // a legend enemy's piece carries an affix with a star of its legend level (1..5).
+                        foreach (string sig in (r.enemyIds ?? "").Split('|').Where(x => x.Length > 0))
+                        {
+                            string[] p = sig.Split('@');
+                            int legend = p.Length > 1 && int.TryParse(p[1], out int l) ? l : 0;
+                            var d = new Drop { itemId = DropPool[rng.Next(DropPool.Count)], num = 1, instanceId = NewInstanceId(), dropToken = run.battleId + "#" + token++ };
+                            if (legend > 0 && AffixPool.Count > 0)
+                            {
+                                d.affixId = AffixPool[rng.Next(AffixPool.Count)];
+                                d.star = Math.Min(5, legend);
+                            }
+                            drops.Add(d);
+                        }
                     }
-                    run.drops.Add(d);
+                    run.shares[member] = drops;
                 }
+                run.drops = run.shares[run.accountId];
             }
-            return Msg.Ok(new { drops = run.drops, dup = false });
+            bool dup = !run.taken.Add(s.AccountId);
+            return Msg.Ok(new { drops = run.shares.GetValueOrDefault(s.AccountId) ?? new List<Drop>(), dup });
         }
 
         // ---- equipment grant ----

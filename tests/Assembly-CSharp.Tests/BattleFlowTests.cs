@@ -1,18 +1,25 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading;
+using HunterNet;
 using UnityEngine;
 using Xunit;
 using static TestEnv;
 
 // B1 battle flow: the test builds what the battle scene holds (BattleManager with its fields, the battler
 // parent, the message and menu panels) and plays the battle with the joystick as the player does.
+// B6: two players in one room through the server stand-in, each with its own copy of the game (TeamSide).
 [Collection("Engine")]
 public class BattleFlowTests : IDisposable
 {
     const float Frame = 1f / 30f;
 
-    readonly TestEnv env = new TestEnv(server: false);
+    readonly TestEnv env = new TestEnv();
     GameManager gm;
     BattleMenuPanel menu;
     BattleManager bm;
@@ -28,6 +35,9 @@ public class BattleFlowTests : IDisposable
     public void Dispose()
     {
         env.Dispose();
+        // a B6 test that failed mid-battle leaves no room or PVP rules to the next test
+        TeamBattleClient.LeaveRoom();
+        TeamBattleClient.ReportBattleEnding();
     }
 
     void NewParty(int level, bool weapon)
@@ -289,5 +299,320 @@ public class BattleFlowTests : IDisposable
         bm.OnBattleEnd(true, false);
         AutoSaveController.FlushOnQuit();
         Assert.False(BattleSnapshotFeature.HasPending);
+    }
+
+    // ---------- B6: two players through the server stand-in ----------
+
+    /// <summary>
+    /// One player as the boot makes it: NetManager logged in to the server stand-in, an online save with a hunter
+    /// (and a soldier), the GameManager and the joystick; the battle scene's objects are built when the game asks
+    /// for the scene. The second player runs in its own copy of the game and the engine (Pair), as a second
+    /// process would: the game keeps its state in statics and runs battles on one engine loop, so the two players
+    /// share nothing but the server.
+    /// </summary>
+    public sealed class TeamSide
+    {
+        readonly GameManager gm;
+        readonly SynchronizationContext ctx;
+        bool sceneBuilt;
+        public readonly long AccountId;
+        /// <summary>Every text the battle message panel showed.</summary>
+        public readonly List<string> Texts = new List<string>();
+
+        public TeamSide(string name, int port, int level, int actors, bool ownEngine)
+        {
+            if (ownEngine)
+            {
+                EngineLoop.Reset();
+            }
+            ctx = SynchronizationContext.Current;
+            UnityEngine.Random.InitState(level * 7919 + name.Length);
+            NetManager net = new GameObject("NetManager").AddComponent<NetManager>();
+            net.ServerHost = "127.0.0.1";
+            net.ServerPort = port;
+            var login = net.LoginAsync(name);
+            EngineLoop.RunUntil(() => login.IsCompleted, 10f);
+            AccountId = login.Result.accountId;
+            SaveManager.BindOnlineAccount(AccountId);
+            SaveManager.New(-1);
+            SavePlayer sp = SaveManager.GetSavePlayer();
+            foreach (string id in new[] { "main1", "soldier1" }.Take(actors))
+            {
+                ActorStat actor = new ActorStat(id, level);
+                actor.equiped[0] = new ItemInstance("wp_0001", 1, false);
+                sp.actors.Add(actor);
+            }
+            SaveManager.EnterOnlineCloud(sp);
+            gm = new GameObject("GameManager").AddComponent<GameManager>();
+        }
+
+        public void Frame()
+        {
+            SynchronizationContext.SetSynchronizationContext(ctx);
+            EngineLoop.Tick(1f / 30f);
+            if (gm.BattleSceneBusy() && !sceneBuilt)
+            {
+                sceneBuilt = true;
+                LoadBattleScene();
+            }
+            sceneBuilt &= gm.BattleSceneBusy();
+            string text = BattleMsgPanel.GetInstance() != null ? BattleMsgPanel.GetInstance().msgText.text : null;
+            if (!string.IsNullOrEmpty(text) && (Texts.Count == 0 || Texts[Texts.Count - 1] != text))
+            {
+                Texts.Add(text);
+            }
+        }
+
+        public void JoinRoom(string room) { TeamBattleClient.JoinRoom(room); }
+        public void LeaveRoom() { TeamBattleClient.LeaveRoom(); }
+        public void Challenge(bool friendly) { TeamBattleClient.Challenge(friendly); }
+        public bool RoomReady { get { return TeamBattleClient.RoomConfirmed && TeamBattleClient.RemoteAccountId != 0; } }
+        public long Mate { get { return TeamBattleClient.RemoteAccountId; } }
+        public bool InBattle { get { return gm.BattleSceneBusy(); } }
+        public bool MapPaused { get { return gm.isPause; } }
+        public bool MenuActive { get { return BattleMenuPanel.GetInstance() != null && BattleMenuPanel.GetInstance().IsActive; } }
+        public string MenuUnit { get { return TeamBattleClient.UnitRef(BattleMenuPanel.GetInstance().battler); } }
+        public string Commanded { get { return string.Join(" ", BattleManager.GetInstance().commandingBattlers.Select(e => TeamBattleClient.UnitRef(e.battler))); } }
+        public bool Won { get { return BattleResult.isWin; } }
+        public bool Pvp { get { return BattleRules.PvpMode || BattleRules.Friendly; } }
+        public int Exp { get { return SaveManager.GetSavePlayer().actors[0].exp; } }
+        public int Hp { get { return SaveManager.GetSavePlayer().actors[0].hp; } }
+        public string Aside { get { return AsidePanel.GetInstance().gameObject.activeSelf ? AsidePanel.GetInstance().GetComponentInChildren<UnityEngine.UI.Text>(true).text : null; } }
+        public string[] DropIds { get { return BattleResult.items.Where(i => i.instanceId != null && i.instanceId.StartsWith("S")).Select(i => i.instanceId).ToArray(); } }
+
+        /// <summary>The map's encounter (storySolo: a story battle the actor fights alone).</summary>
+        public void Encounter(string group, bool storySolo = false)
+        {
+            BattleParam.storySoloActorId = storySolo ? "main1" : null;
+            gm.OnBattleForEnemyGroup(RuntimeEnemyGroup.Build(group));
+        }
+
+        /// <summary>Units of one side in the battle, as both players name them.</summary>
+        public string Units(bool enemy)
+        {
+            return string.Join(" ", BattleManager.GetInstance().battlers.Where(b => (b.battlerTeam == BattlerTeam.Enemy) == enemy).Select(TeamBattleClient.UnitRef).OrderBy(x => x));
+        }
+
+        /// <summary>Every unit's hp, tank sp and buffs.</summary>
+        public string State()
+        {
+            return string.Join(";", BattleManager.GetInstance().battlers.Select(b => TeamBattleClient.UnitRef(b) + "=" + b.GetHp()
+                + (b.tankStat != null ? "/" + b.tankStat.sp : "") + "[" + string.Join(",", b.battleBuffDic.OrderBy(p => p.Key)
+                .Select(p => p.Key + ":" + p.Value.turnLeft + ":" + p.Value.intensity)) + "]").OrderBy(x => x));
+        }
+
+        /// <summary>The actions of the players' units in this battle: turn, who, first target, command.</summary>
+        public string Acts()
+        {
+            return string.Join("\n", BattleEventLog.Events.Where(e => e.kind == BattleEventKind.Act && !e.fromUnit.StartsWith("E:"))
+                .Select(e => e.turn + " " + Ref(e.fromUnit) + " > " + Ref(e.toUnit) + " " + e.note));
+        }
+
+        string Ref(string key)
+        {
+            return key.StartsWith("P:") ? AccountId + ":" + key.Substring(2) : key.StartsWith("R:") ? key.Substring(2) : key;
+        }
+
+        /// <summary>Main menu → option → first command → first target, with this player's joystick.</summary>
+        public void Choose(string option)
+        {
+            BattleMenuPanel menu = BattleMenuPanel.GetInstance();
+            int index = Array.IndexOf(BattleMenuPanel.MainOptions, option);
+            while (menu.cursor != index)
+            {
+                Press(Pad.arrowDownBtn);
+            }
+            Battler unit = menu.battler;
+            Press(Pad.aBtn);
+            while (menu.IsActive && menu.battler == unit)
+            {
+                Press(Pad.aBtn);
+            }
+        }
+
+        public void PressA() { Press(Pad.aBtn); }
+        public void PressB() { Press(Pad.bBtn); }
+    }
+
+    sealed class ClientLoadContext : AssemblyLoadContext
+    {
+        static readonly string[] Own = { "Assembly-CSharp", "UnityEngine", "ILRuntime", "Assembly-CSharp.Tests" };
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            return Array.IndexOf(Own, name.Name) >= 0 ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+        }
+    }
+
+    TeamSide host;
+    dynamic mate;
+
+    /// <summary>alice here and bob in his own copy of the game, both logged in and in room r1.</summary>
+    void Pair(int level, int actors = 1)
+    {
+        host = new TeamSide("alice", env.Server.Port, level, actors, false);
+        Assembly copy = new ClientLoadContext().LoadFromAssemblyName(new AssemblyName("Assembly-CSharp.Tests"));
+        mate = Activator.CreateInstance(copy.GetType(typeof(TeamSide).FullName), "bob", env.Server.Port, level, actors, true);
+        host.JoinRoom("r1");
+        mate.JoinRoom("r1");
+        Assert.True(RunBoth(() => host.RoomReady && mate.RoomReady));
+        Assert.Equal((long)mate.AccountId, host.Mate);
+    }
+
+    /// <summary>Frames of both players in turn until cond holds (real time limit: the server is a real socket).</summary>
+    bool RunBoth(Func<bool> cond, float seconds = 20f, bool mateToo = true)
+    {
+        Stopwatch sw = Stopwatch.StartNew();
+        while (!cond())
+        {
+            if (sw.Elapsed.TotalSeconds > seconds)
+            {
+                return false;
+            }
+            Thread.Sleep(1);
+            host.Frame();
+            if (mateToo)
+            {
+                mate.Frame();
+            }
+        }
+        return true;
+    }
+
+    /// <summary>Plays the battle with "攻击" on whichever menu asks; whenever the mate commands, both sides show the same state.</summary>
+    int PlayBoth(List<string> hostStates)
+    {
+        int windows = 0;
+        while (RunBoth(() => !host.InBattle || host.MenuActive || (bool)mate.MenuActive, 60f) && host.InBattle && windows < 60)
+        {
+            if (host.MenuActive)
+            {
+                host.Choose("攻击");
+                continue;
+            }
+            Assert.Equal(host.State(), (string)mate.State());
+            hostStates.Add(host.State());
+            mate.Choose("攻击");
+            windows++;
+        }
+        Assert.True(RunBoth(() => !host.InBattle && !(bool)mate.InBattle, 30f));
+        return windows;
+    }
+
+    [Fact]
+    public void B6_TeamBattle_MateJoinsTheHostsBattle_CommandsItsUnits_MirrorsEveryAct()
+    {
+        Pair(5, 2);
+        int hostExp = host.Exp, mateExp = mate.Exp;
+        host.Encounter("EG_20002");
+        Assert.True(RunBoth(() => host.InBattle && (bool)mate.InBattle && host.MenuActive && (bool)mate.MenuActive));
+
+        // alice's battle holds bob's team on the player side; bob's mirror holds the same units
+        string a = host.AccountId + ":", b = mate.AccountId + ":";
+        string players = a + "main1 " + a + "soldier1 " + b + "main1 " + b + "soldier1";
+        Assert.Equal(players, host.Units(false));
+        Assert.Equal(players, (string)mate.Units(false));
+        Assert.Equal("E:boss_0001#0", (string)mate.Units(true));
+
+        // bob commands his hunter while alice is still choosing, then takes it back from his soldier's menu
+        mate.Choose("攻击");
+        Assert.Equal(b + "soldier1", (string)mate.MenuUnit);
+        Assert.True(RunBoth(() => host.Commanded == b + "main1"));
+        mate.PressB();
+        Assert.Equal(b + "main1", (string)mate.MenuUnit);
+        Assert.True(RunBoth(() => host.Commanded == ""));
+
+        var states = new List<string>();
+        int windows = PlayBoth(states);
+        Assert.True(states.Distinct().Count() >= 2, "turns commanded by the mate: " + windows);
+
+        // the same ending on both sides: the mate's battle ended through OnBattleEnd with the host's result
+        Assert.True(host.Won);
+        Assert.True((bool)mate.Won);
+        Assert.True(host.Exp - hostExp > 0);
+        Assert.Equal(host.Exp - hostExp, mate.Exp - mateExp);
+        // every act of the players' units replayed on the mate: same unit, same command, same target
+        string acts = host.Acts();
+        Assert.Contains(mate.AccountId + ":main1 > E:boss_0001#0 HumanWeapon:wp_0001", acts);
+        Assert.Equal(acts, (string)mate.Acts());
+        // drops rolled by the server for each member of the room, each into its own bag
+        GameServer.OnlineOps.Run run = GameServer.OnlineOps.For(env.Server).Runs.Values.Single();
+        Assert.Equal(run.shares[host.AccountId].Select(d => d.instanceId), host.DropIds);
+        Assert.Equal(run.shares[(long)mate.AccountId].Select(d => d.instanceId), (string[])mate.DropIds);
+        Assert.NotEmpty(host.DropIds);
+        Assert.Empty(host.DropIds.Intersect((string[])mate.DropIds));
+    }
+
+    [Fact]
+    public void B6_FriendlyPvp_EachFightsTheOthersTeam_BothRollBack()
+    {
+        Pair(5);
+        int hostHp = host.Hp, mateHp = mate.Hp;
+        // the challenge: bob answers with his team, each enters with the other's team as the enemy
+        host.Challenge(true);
+        Assert.True(RunBoth(() => host.InBattle && (bool)mate.InBattle && host.MenuActive));
+        string alice = host.AccountId + ":main1", bob = mate.AccountId + ":main1";
+        Assert.Equal(alice, host.Units(false));
+        Assert.Equal(bob, host.Units(true));
+        Assert.True(RunBoth(() => (string)mate.Units(false) == bob && (string)mate.Units(true) == alice));
+
+        // alice commands her hunter, bob his (told by the host in turn), until one falls
+        var states = new List<string>();
+        Assert.True(PlayBoth(states) >= 2);
+        Assert.Contains(states, st => !st.Contains(alice + "=" + hostHp + "[") || !st.Contains(bob + "=" + mateHp + "["));
+
+        // the same ending seen from both sides; friendly: both teams as before, the next encounter is ordinary again
+        Assert.NotEqual(host.Won, (bool)mate.Won);
+        Assert.Equal(hostHp, host.Hp);
+        Assert.Equal(mateHp, (int)mate.Hp);
+        Assert.False(host.Pvp);
+        Assert.False((bool)mate.Pvp);
+    }
+
+    void FightAlone()
+    {
+        while (RunBoth(() => !host.InBattle || host.MenuActive, 60f) && host.InBattle)
+        {
+            host.Choose("攻击");
+        }
+        Assert.False(host.InBattle);
+    }
+
+    [Fact]
+    public void B6_Gate_MateGone_NoSnapshot_MateBusy_HostFightsAlone()
+    {
+        Pair(8);
+        // bob left the room: alice's gate stops waiting at once
+        mate.LeaveRoom();
+        Assert.True(RunBoth(() => TeamBattleClient.HasAbortPending));
+        host.Encounter("EG_10001");
+        Assert.True(RunBoth(() => host.MenuActive));
+        Assert.Contains(host.Texts, t => t.Contains("队友已离开本场，本场不再等他入场"));
+        Assert.Equal(host.AccountId + ":main1", host.Units(false));
+        FightAlone();
+
+        // bob is back but his client does not answer (no hello, no snapshot): alice fights alone after 5 s
+        mate.JoinRoom("r1");
+        Assert.True(RunBoth(() => (bool)mate.RoomReady && !TeamBattleClient.MateGoneAway));
+        host.Encounter("EG_10001");
+        Assert.True(RunBoth(() => host.MenuActive, 20f, mateToo: false));
+        Assert.Contains(host.Texts, t => t.Contains("没能等到队友的队伍数据，本场先由你独自迎战"));
+        Assert.Equal(host.AccountId + ":main1", host.Units(false));
+        // bob's frames run again: he took the invite and waited, alice's noJoin ends his wait with its reason
+        Assert.True(RunBoth(() => (string)mate.Aside == "没能进入队友的战斗（等待超时）"));
+        Assert.True((bool)mate.MapPaused);
+        mate.PressA();
+        Assert.False((bool)mate.MapPaused);
+        Assert.False((bool)mate.InBattle);
+        FightAlone();
+
+        // bob is in a battle of his own: alice's encounter is rejected and closed before anyone acts
+        mate.Encounter("EG_10001", true);
+        Assert.True(RunBoth(() => (bool)mate.MenuActive));
+        host.Encounter("EG_10001");
+        Assert.True(RunBoth(() => !host.InBattle));
+        Assert.False(host.Won);
+        Assert.Equal("", host.Acts());
+        Assert.True((bool)mate.InBattle);
     }
 }
