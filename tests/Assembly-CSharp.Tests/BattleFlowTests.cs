@@ -833,6 +833,8 @@ public class BattleFlowTests : IDisposable
         // bob left the room: alice's gate stops waiting at once
         mate.LeaveRoom();
         Assert.True(RunBoth(() => TeamBattleClient.HasAbortPending));
+        // no ambush (its message would replace the gate's tip at once)
+        UnityEngine.Random.InitState(1);
         host.Encounter("EG_10001");
         Assert.True(RunBoth(() => host.MenuActive));
         Assert.Contains(host.Texts, t => t.Contains("队友已离开本场，本场不再等他入场"));
@@ -842,6 +844,7 @@ public class BattleFlowTests : IDisposable
         // bob is back but his client does not answer (no hello, no snapshot): alice fights alone after 5 s
         mate.JoinRoom("r1");
         Assert.True(RunBoth(() => (bool)mate.RoomReady && !TeamBattleClient.MateGoneAway));
+        UnityEngine.Random.InitState(1);
         host.Encounter("EG_10001");
         Assert.True(RunBoth(() => host.MenuActive, 20f, mateToo: false));
         Assert.Contains(host.Texts, t => t.Contains("没能等到队友的队伍数据，本场先由你独自迎战"));
