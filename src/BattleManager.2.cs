@@ -233,13 +233,13 @@ public partial class BattleManager : MonoBehaviour
         {
             // A story cover always takes every single, sector, circle or through hit; an ordinary
             // cover takes it 90 percent of the time, e.g. a random 0.95 falls through to all
-            // enemies.
-            List<Battler> storyCovers = battlers.Where(b => b.battlerTeam != user.battlerTeam && b.GetBuffNum(BuffID.storyYanhu) != null).ToList();
+            // enemies. A fallen unit keeps its buffs but covers nobody.
+            List<Battler> storyCovers = battlers.Where(b => b.battlerTeam != user.battlerTeam && b.GetHp() > 0 && b.GetBuffNum(BuffID.storyYanhu) != null).ToList();
             if (storyCovers != null && storyCovers.Count > 0)
             {
                 return storyCovers;
             }
-            List<Battler> covers = battlers.Where(b => b.battlerTeam != user.battlerTeam && b.GetBuffNum(BuffID.yanhu) != null).ToList();
+            List<Battler> covers = battlers.Where(b => b.battlerTeam != user.battlerTeam && b.GetHp() > 0 && b.GetBuffNum(BuffID.yanhu) != null).ToList();
             if (covers != null && covers.Count > 0 && UnityEngine.Random.Range(0f, 1f) < 0.9f)
             {
                 return covers;
@@ -387,6 +387,36 @@ public partial class BattleManager : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// Affix buffs of a human weapon (the item's affixId, the weapon's weaponAffixId) last only for
+    /// this action; the returned finish callback removes the same ids added here, then calls onDone.
+    /// </summary>
+    internal static UnityAction AddAffixBuffsForAction(Battler user, ItemInstance itemInstance, ItemData itemData, UnityAction onDone)
+    {
+        string affixId = itemInstance.affixId;
+        if (!string.IsNullOrEmpty(affixId))
+        {
+            user.AddBuffWithIntensity(affixId, 1, itemInstance.affixStar);
+        }
+        string weaponAffix = itemData.weaponAffixId;
+        if (!string.IsNullOrEmpty(weaponAffix))
+        {
+            user.AddBuffWithIntensity(weaponAffix, 1, 1);
+        }
+        return () =>
+        {
+            if (!string.IsNullOrEmpty(affixId))
+            {
+                user.RemoveBuff(affixId);
+            }
+            if (!string.IsNullOrEmpty(weaponAffix))
+            {
+                user.RemoveBuff(weaponAffix);
+            }
+            onDone();
+        };
+    }
+
     public void HandleActionPlayer(BattleCommand battleCommand)
     {
         if (battleCommand == null || battleCommand.user == null)
@@ -454,30 +484,8 @@ public partial class BattleManager : MonoBehaviour
                     "空手/缺配置 originId=" + battleCommand.originId);
                 return;
             }
-            // Affix buffs last only for this action; the finish callback removes the same ids
-            // added here.
-            string affixId = battleCommand.itemInstance.affixId;
-            if (!string.IsNullOrEmpty(affixId))
-            {
-                battleCommand.user.AddBuffWithIntensity(affixId, 1, battleCommand.itemInstance.affixStar);
-            }
-            string weaponAffix = itemData.weaponAffixId;
-            if (!string.IsNullOrEmpty(weaponAffix))
-            {
-                battleCommand.user.AddBuffWithIntensity(weaponAffix, 1, 1);
-            }
-            ExecActionOrFinish(itemData.gameObject, battleCommand, () =>
-            {
-                if (!string.IsNullOrEmpty(affixId))
-                {
-                    battleCommand.user.RemoveBuff(affixId);
-                }
-                if (!string.IsNullOrEmpty(weaponAffix))
-                {
-                    battleCommand.user.RemoveBuff(weaponAffix);
-                }
-                StartCoroutine(OnFinishOneCommand());
-            }, "人类武器");
+            ExecActionOrFinish(itemData.gameObject, battleCommand,
+                AddAffixBuffsForAction(battleCommand.user, battleCommand.itemInstance, itemData, () => StartCoroutine(OnFinishOneCommand())), "人类武器");
             return;
         }
 

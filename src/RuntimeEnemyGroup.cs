@@ -93,7 +93,7 @@ public static class RuntimeEnemyGroup
     /// <summary>
     /// 按热更侧的 BattleSpec JSON 建本场敌群（名字取 youdiEnemyId，没有为 BattleSpec）：图鉴单位按 enemyId，
     /// 自定义单位按给的属性和贴图临时建一行敌人配置；位置 (0,0) 的按默认站位。
-    /// "" / 解析不了 / 没有单位都不是 spec，返回 null。上一次按 spec 建的仍在时先销毁。isBoss：spec 是否为 boss 战。
+    /// "" / 解析不了 / 没有单位 / 图鉴单位没有敌人配置都不是 spec，返回 null。上一次按 spec 建的仍在时先销毁。isBoss：spec 是否为 boss 战。
     /// </summary>
     public static GameObject BuildFromSpec(string specJson, out bool isBoss)
     {
@@ -107,7 +107,8 @@ public static class RuntimeEnemyGroup
         {
             Debug.LogWarning("[EnemyGroup] BattleSpec 解析失败：" + e.Message);
         }
-        if (spec == null || spec.units == null || spec.units.Count == 0)
+        if (spec == null || spec.units == null || spec.units.Count == 0
+            || spec.units.Exists(u => !string.IsNullOrEmpty(u.enemyId) && DataUtil.GetEnemyConfigForBattle(u.enemyId) == null))
         {
             Debug.LogWarning("[EnemyGroup] 没有可用的 BattleSpec");
             return null;

@@ -17,13 +17,15 @@ public class WeaponSkillAction : MonoBehaviour, I_Action
         }
         BattleCommand wbc = BattleCommand.NewForHumanWeapon(bc.user, weapon);
         wbc.targets = bc.targets;
-        GameObject actionObj = weapon != null && DataUtil.TryGetItemData(weapon.id, out ItemData itemData) ? itemData.gameObject : BattleManager.GetInstance().playerEmptyAction;
+        ItemData itemData = null;
+        GameObject actionObj = weapon != null && DataUtil.TryGetItemData(weapon.id, out itemData) ? itemData.gameObject : BattleManager.GetInstance().playerEmptyAction;
         I_Action action = actionObj != null ? actionObj.GetComponent<I_Action>() : null;
         if (action == null)
         {
             onfinish();
             return;
         }
-        BattleMsgPanel.GetInstance().Open(bc.user.GetMsgAtkWithText(StringUtil.GetNameById(bc.originId)), true, () => action.Excute(wbc, onfinish));
+        BattleMsgPanel.GetInstance().Open(bc.user.GetMsgAtkWithText(StringUtil.GetNameById(bc.originId)), true,
+            () => action.Excute(wbc, itemData != null ? BattleManager.AddAffixBuffsForAction(bc.user, weapon, itemData, onfinish) : onfinish));
     }
 }

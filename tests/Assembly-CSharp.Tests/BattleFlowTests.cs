@@ -346,6 +346,15 @@ public class BattleFlowTests : IDisposable
         Assert.False(DataUtil.enemyConfigDic.ContainsKey(enemies[1].id));
     }
 
+    [Fact]
+    public void B5_SpecWithACatalogueEnemyWithoutConfig_StartsNothing()
+    {
+        NewParty(10, true);
+        Assert.False(gm.OnBattleForSpec(BattleSpec.New().Add("en_0001", 1).Add("en_9999", 1).ToJson()));
+        Assert.False(gm.BattleSceneBusy());
+        Assert.False(gm.isPause);
+    }
+
     // ---------- one test per command kind ----------
 
     Battler Unit(ActorStat a)
@@ -400,6 +409,7 @@ public class BattleFlowTests : IDisposable
     public void Skills_SnipeFiresTheWeaponAndChargeRaisesTheNextHit()
     {
         NewParty(3, true);
+        actor.equiped[0].affixId = BuffID.affix_poshi;
         ActorStat soldier = new ActorStat("soldier1", 5);
         soldier.equiped[0] = new ItemInstance("wp_0001", 1, false);
         SaveManager.GetSavePlayer().actors.Add(soldier);
@@ -416,6 +426,9 @@ public class BattleFlowTests : IDisposable
         Assert.Equal(2, actor.GetSkillInstance("hunter_0002").useTimesLeft);
         Assert.Single(Hits(hunter));
         Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Buff && e.note == BuffID.juji && e.toUnit == BattleUnitId.KeyOf(hunter));
+        // 手枪的词条（破势）只在这一枪挂在猎人身上
+        Assert.Contains(BattleEventLog.Events, e => e.kind == BattleEventKind.Buff && e.note == BuffID.affix_poshi && e.toUnit == BattleUnitId.KeyOf(hunter));
+        Assert.Null(hunter.GetBuffNum(BuffID.affix_poshi));
         Assert.Equal(1, soldier.GetSkillInstance("soldier_0002").useTimesLeft);
         Assert.Equal(1, fighter.GetBuffNum(BuffID.jiang).intensity);
         Assert.Empty(Hits(fighter));
@@ -490,6 +503,31 @@ public class BattleFlowTests : IDisposable
         Assert.True(hits.Count >= 8, "enemy hits " + hits.Count);
         Assert.True(hits.Count(e => e.toUnit == BattleUnitId.KeyOf(Unit(soldier))) >= hits.Count - 2,
             string.Join(",", hits.Select(e => e.toUnit)));
+    }
+
+    [Fact]
+    public void Cover_AFallenCovererCoversNobody_TheNextHitGoesToTheLiving()
+    {
+        NewParty(10, false);
+        ActorStat soldier = new ActorStat("soldier1", 10);
+        soldier.hp = 1;
+        SaveManager.GetSavePlayer().actors.Add(soldier);
+        StartBattle("EG_10001", true);
+        Assert.True(RunToMenu());
+        for (int round = 0; round < 10 && soldier.hp > 0; round++)
+        {
+            Choose("其他");
+            Choose("其他", 1);
+            Assert.True(RunToMenu());
+        }
+        Assert.Equal(0, soldier.hp);
+
+        // the fallen soldier keeps its cover buff: the enemy's next hit goes to the hunter and the turn ends
+        int turn = bm.turnNum;
+        Choose("其他");
+        Assert.True(RunToMenu());
+        Assert.True(bm.turnNum > turn);
+        Assert.Contains(Hits(Enemy), e => e.toUnit == BattleUnitId.KeyOf(Unit(actor)));
     }
 
     // ---------- rules the flow rests on ----------
