@@ -401,7 +401,7 @@ namespace HunterNet
                 _immediateRevision = 0;
                 return;
             }
-            if (NetSession.ServerId <= 0 || mgr == null || !mgr.Connected)
+            if (NetSession.ServerId <= 0 || mgr == null || !mgr.Connected || !SaveManager.SaveBelongsToCurrentAccount())
                 return;
             if (DeferCombatAutosave())
             {

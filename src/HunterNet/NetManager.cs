@@ -148,6 +148,7 @@ namespace HunterNet
         {
             Client.ForceClose();
             NetSession.Clear();
+            SaveManager.SaveOwnerAccountId = 0;   // 内存里是被顶掉的会话的存档：重新登录拉档进入前不再上行
             Debug.Log("[Net] 回到登录");
             OnReturnToLogin?.Invoke();
         }

@@ -235,6 +235,32 @@ public class OnlineTests : IDisposable
         Assert.False(CloudSaveManager.LocalHasUnsyncedChanges);
     }
 
+    [Fact]
+    public void N4_KickedDevice_OtherDeviceSaves_ReloginKeepsItsSave()
+    {
+        // device A boots as the example does: a new account's save, pushed
+        Example.Program.Setup(new[] { "--server-port", env.Server.Port.ToString(), "--cdn-root", "http://127.0.0.1:1",
+            "--data", env.DataPath, "--user", "olga" });
+        Assert.True(Until(() => GameManager.GetInstance()?.player != null && Saves > 0 && !CloudSaveManager.LocalHasUnsyncedChanges, 30f));
+        NetManager a = NetManager.Instance;
+        // device B logs in (A is kicked, the notice is up) and saves gold 5555
+        NetManager b = env.Login("olga");
+        TestEnv.Use(a);
+        Assert.True(Until(() => GameObject.Find("KickNoticeCanvas") != null));
+        SavePlayer other = CloudSaveManager.DeserializeSave(CloudSaveManager.SerializeSave(SaveManager.GetSavePlayer()));
+        other.gold = 5555;
+        string json = CloudSaveManager.SerializeSave(other);
+        var saved = b.RequestAsync(7, new SaveArchiveReq { accountId = NetSession.AccountId, data = json, gold = 5555, sign = SaveSigner.Sign(json) });
+        Assert.Equal(0, TestEnv.Pump(saved).code);
+
+        // A confirms at once and logs in again: it pulls B's save and pushes nothing of its own
+        GameObject.Find("KickNoticeCanvas").transform.Find("Box/Confirm").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Assert.True(Until(() => SaveManager.GetSavePlayer()?.gold == 5555 && !CloudSaveManager.LocalHasUnsyncedChanges));
+        Run(1f);
+        Assert.Equal(5555, Archive.gold);
+        Assert.Equal(5555, SaveManager.GetSavePlayer().gold);
+    }
+
     // ---------- N5 autosave ----------
 
     [Fact]
