@@ -758,7 +758,7 @@ public class BuffUtil
                         float rate = 0.3f + 0.05f * buffNum.intensity;
                         if (UnityEngine.Random.Range(0, 1f) < rate)
                         {
-                            int tenPercentOfHpMax = (int)(defer.GetEnemyHpMax() * 0.1f);
+                            int tenPercentOfHpMax = (int)(defer.GetHpMax() * 0.1f);
                             int valueX2 = DataUtil.itemDataDic[bc.itemInstance.id].value * 2;
                             return damage + Math.Min(tenPercentOfHpMax, valueX2);
                         }
@@ -905,7 +905,7 @@ public class BuffUtil
         {
             if (atker.GetBuffNum(BuffID.affix_yuqiang) != null)
             {
-                if (defer.battlerTeam == BattlerTeam.Enemy)
+                if (defer.battlerTeam == BattlerTeam.Enemy && defer.actorStat == null)
                 {
                     if (defer.enemyConfig.battlerType == BattlerType.Monster)
                     {
@@ -967,7 +967,7 @@ public class BuffUtil
     {
         if (atker.GetBuffNum(BuffID.shajiaoBlade) != null)
         {
-            if (defer.battlerTeam == BattlerTeam.Enemy)
+            if (defer.battlerTeam == BattlerTeam.Enemy && defer.actorStat == null)
             {
                 if (defer.enemyConfig.battlerType == BattlerType.Monster)
                 {
@@ -1049,7 +1049,7 @@ public class BuffUtil
                 {
                     if (bc.originDistanceType == WeaponDestanceType.Close)
                     {
-                        if (defer.battlerTeam == BattlerTeam.Enemy)
+                        if (defer.battlerTeam == BattlerTeam.Enemy && defer.actorStat == null)
                         {
                             if (defer.enemyConfig.battlerType == BattlerType.Monster)
                             {
@@ -1256,7 +1256,7 @@ public class BuffUtil
             BuffInstance buffNum = atker.GetBuffNum(BuffID.bashouluanwu);
             if (buffNum != null)
             {
-                if (defer.battlerTeam == BattlerTeam.Enemy)
+                if (defer.battlerTeam == BattlerTeam.Enemy && defer.actorStat == null)
                 {
                     if (defer.enemyConfig.battlerType == BattlerType.Tank || defer.enemyConfig.battlerType == BattlerType.Mechanical)
                     {

@@ -206,6 +206,10 @@ public static class TeamBattleClient
     //---------------- 参战端：应邀 / 应战 ----------------
     private static void OnInvite()
     {
+        if (string.IsNullOrEmpty(CurrentRoomId))
+        {
+            return;
+        }
         GameManager gm = GameManager.GetInstance();
         if (gm != null && gm.BattleSceneBusy())
         {
@@ -405,7 +409,8 @@ public static class TeamBattleClient
         {
             ids.Add(HunterNet.NetSession.AccountId);
         }
-        if (HasRemoteMate && !ids.Contains(RemoteAccountId))
+        // 队友只在参战端镜像主机的这一场时同场（主机开局时还不知道队友来不来，由参战端的开局并入主机的那一局）
+        if (HasRemoteMate && RemoteSyncMode && !ids.Contains(RemoteAccountId))
         {
             ids.Add(RemoteAccountId);
         }

@@ -195,9 +195,9 @@ namespace GameServer
                 || (x.joined.TryGetValue(s.AccountId, out string n) && n == r.battleNonce));
             if (run == null && !string.IsNullOrEmpty(r.roomId))
             {
-                // A room member joins the open run its room mate started for the battle they share.
-                run = Runs.Values.LastOrDefault(x => !x.settled && x.roomId == r.roomId && x.accountId != s.AccountId && x.members.Contains(s.AccountId));
-                if (run != null) run.joined[s.AccountId] = r.battleNonce;
+                // A room member joins the open run its room mate started for the battle they share (its open lists the mate).
+                run = Runs.Values.LastOrDefault(x => !x.settled && x.roomId == r.roomId && x.accountId != s.AccountId && r.members != null && r.members.Contains(x.accountId));
+                if (run != null) { run.joined[s.AccountId] = r.battleNonce; run.members.Add(s.AccountId); }
             }
             if (run == null)
             {

@@ -796,6 +796,8 @@ public class BattleFlowTests : IDisposable
     {
         Pair(5);
         int hostHp = host.Hp, mateHp = mate.Hp;
+        // alice's gun hits monsters harder (affix_yuqiang); bob is no monster
+        SaveManager.GetSavePlayer().actors[0].equiped[0].affixId = BuffID.affix_yuqiang;
         // the challenge: bob answers with his team, each enters with the other's team as the enemy
         host.Challenge(true);
         Assert.True(RunBoth(() => host.InBattle && (bool)mate.InBattle && host.MenuActive));
@@ -807,7 +809,8 @@ public class BattleFlowTests : IDisposable
         // alice commands her hunter, bob his (told by the host in turn), until one falls
         var states = new List<string>();
         Assert.True(PlayBoth(states) >= 2);
-        Assert.Contains(states, st => !st.Contains(alice + "=" + hostHp + "[") || !st.Contains(bob + "=" + mateHp + "["));
+        Assert.Contains(states, st => !st.Contains(bob + "=" + mateHp + "["));
+        Assert.Contains(alice + " > " + bob + " HumanWeapon:wp_0001", host.Acts());
 
         // the same ending seen from both sides; friendly: both teams as before, the next encounter is ordinary again
         Assert.NotEqual(host.Won, (bool)mate.Won);
@@ -830,14 +833,15 @@ public class BattleFlowTests : IDisposable
     public void B6_Gate_MateGone_NoSnapshot_MateBusy_HostFightsAlone()
     {
         Pair(8);
-        // bob left the room: alice's gate stops waiting at once
-        mate.LeaveRoom();
-        Assert.True(RunBoth(() => TeamBattleClient.HasAbortPending));
         // no ambush (its message would replace the gate's tip at once)
         UnityEngine.Random.InitState(1);
         host.Encounter("EG_10001");
+        Assert.True(RunBoth(() => TeamBattleClient.RemoteWaitElapsed > 1f, 20f, mateToo: false));
+        // bob leaves the room with alice's invite on its way: alice's gate stops waiting at once, bob ignores the invite
+        mate.LeaveRoom();
         Assert.True(RunBoth(() => host.MenuActive));
         Assert.Contains(host.Texts, t => t.Contains("队友已离开本场，本场不再等他入场"));
+        Assert.False((bool)mate.MapPaused);
         Assert.Equal(host.AccountId + ":main1", host.Units(false));
         FightAlone();
 
@@ -865,5 +869,14 @@ public class BattleFlowTests : IDisposable
         Assert.False(host.Won);
         Assert.Equal("", host.Acts());
         Assert.True((bool)mate.InBattle);
+        // bob wins his own battle: separate battles, separate server runs, bob's drops his own run's
+        while (RunBoth(() => !(bool)mate.InBattle || (bool)mate.MenuActive, 60f) && (bool)mate.InBattle)
+        {
+            mate.Choose("攻击");
+        }
+        var runs = GameServer.OnlineOps.For(env.Server).Runs.Values;
+        Assert.Empty(runs.SelectMany(r => r.joined.Keys));
+        Assert.Equal(runs.Last(r => r.accountId == (long)mate.AccountId).shares[(long)mate.AccountId].Select(d => d.instanceId), (string[])mate.DropIds);
+        Assert.NotEmpty((string[])mate.DropIds);
     }
 }
