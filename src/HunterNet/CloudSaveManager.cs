@@ -303,8 +303,8 @@ namespace HunterNet
                 PositionSync.Apply(sp);   // 退出前把场景位置也写进去
 
                 NetManager mgr = NetManager.Instance;
-                // 没连上 / 没选服就直接返回，不阻塞退出。
-                if (mgr == null || !mgr.Connected || NetSession.ServerId <= 0) return;
+                // 没连上 / 没选服 / 存档不属于当前账号（顶号后重新登录还没进档）就直接返回，不阻塞退出。
+                if (mgr == null || !mgr.Connected || NetSession.ServerId <= 0 || !SaveManager.SaveBelongsToCurrentAccount()) return;
                 int generation = _sessionGeneration;
                 long accountId = NetSession.AccountId;
                 int serverId = NetSession.ServerId;
