@@ -609,7 +609,7 @@ public partial class BattleManager : MonoBehaviour
             }
             ItemData itemData;
             DataUtil.TryGetItemData(battleCommand.originId, out itemData);
-            ItemUtil.UseOne(SaveManager.GetSavePlayer().items, battleCommand.itemInstance);
+            ItemUtil.UseOne((battleCommand.user.remoteSpOwner ?? SaveManager.GetSavePlayer()).items, battleCommand.itemInstance);
             ExecActionOrFinish(itemData != null ? itemData.gameObject : null, battleCommand,
                 () => StartCoroutine(OnFinishOneCommand()),
                 "人类道具 originId=" + battleCommand.originId);

@@ -44,8 +44,6 @@ public partial class BattleManager : MonoBehaviour
 
     private bool _autoRestRemote;
 
-    private bool _autoConfirming;
-
     private bool _serverRunEnsured;
 
     private bool _settleWin;
@@ -465,6 +463,7 @@ public partial class BattleManager : MonoBehaviour
         // 参战端：指令交给主机执行
         if (TeamBattleClient.RemoteSyncMode && !TeamBattleClient.IsHostMode)
         {
+            StopIdleTimer();
             TeamBattleRemote.Upload(this, battler, bc);
             return;
         }
@@ -476,10 +475,6 @@ public partial class BattleManager : MonoBehaviour
         else
         {
             commandingBattlers.Add((battler, new List<BattleCommand> { bc }));
-        }
-        if (!_autoConfirming)
-        {
-            _idleStreak = 0;
         }
         StopIdleTimer();
         RefreshCommandCounts(true);
@@ -586,15 +581,7 @@ public partial class BattleManager : MonoBehaviour
         }
         Debug.Log("[Battle] 自动出招 " + TeamBattleClient.WhoOf(b) + " → " + bc.originType + " " + bc.originId);
         BattleMenuPanel.GetInstance().Hide();
-        _autoConfirming = true;
-        try
-        {
-            OnNewBattleCommand(b, bc);
-        }
-        finally
-        {
-            _autoConfirming = false;
-        }
+        OnNewBattleCommand(b, bc);
     }
 
     private void RefreshCommandCounts(bool broadcast)
@@ -1193,8 +1180,7 @@ public partial class BattleManager : MonoBehaviour
             {
                 Battler b = _idleBattler;
                 StopIdleTimer();
-                _idleStreak++;
-                if (TeamBattleClient.IsRemoteControlled(b) && _idleStreak >= IdleTakeoverStreak)
+                if (TeamBattleClient.IsRemoteControlled(b) && ++_idleStreak >= IdleTakeoverStreak)
                 {
                     _autoRestRemote = true;
                 }

@@ -16,6 +16,7 @@ public partial class BattleManager : MonoBehaviour
             Debug.Log("[TeamBattle] 回合已开打 / 单位已倒下 → 忽略队友指令 " + TeamBattleClient.WhoOf(b));
             return;
         }
+        _idleStreak = 0;
         BattleMenuPanel panel = BattleMenuPanel.GetInstance();
         if (_idleBattler == b || panel == null || !panel.IsActive)
         {

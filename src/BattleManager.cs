@@ -96,7 +96,7 @@ public partial class BattleManager : MonoBehaviour
 
 	float _sharedWindowOpenedAt;
 
-	const float TokenMismatchRescueSec = 8f;
+	internal const float TokenMismatchRescueSec = 8f;
 
 	float _tokenMismatchSec;
 

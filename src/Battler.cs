@@ -1168,9 +1168,8 @@ public class Battler : MonoBehaviour
 
     internal (List<BattleCommand>, int) GetBattleCommandPageItem(int pageNum, int pageCount)
     {
-        // Items come from the local save, so a remote unit paging items sees the local player's
-        // inventory.
-        var allItems = SaveManager.GetSavePlayer().items.Where(item => item.canUseInBattle
+        // 远程单位（队友 / PVP 对手）的道具是它主人存档里的
+        var allItems = (remoteSpOwner ?? SaveManager.GetSavePlayer()).items.Where(item => item.canUseInBattle
             && DataUtil.IsHumanBattleUseItem(item.itemType)).ToList();
 
         var count = allItems.Count;
@@ -1318,6 +1317,7 @@ public class Battler : MonoBehaviour
         if (this.tankStat != null)
         {
             //下车
+            if (TeamBattleRemote.UpdownToHost(this, onfinish)) return;
             this.tankStat = null;
             // Getting off sets only the state and hides the instance. It does not destroy the
             // instance, so getting back on can reactivate it.
@@ -1337,15 +1337,14 @@ public class Battler : MonoBehaviour
             }
             else
             {
-                var tankStat = SaveManager.GetSavePlayer().GetTankStatById(actorStat.tankId);
-                // Boarding reads the local save, so a remote unit boarding would look up the local
-                // player's tank.
+                var tankStat = (remoteSpOwner ?? SaveManager.GetSavePlayer()).GetTankStatById(actorStat.tankId);
                 if (tankStat.tankSituation == TankEquipSituation.Broken)
                 {
                     BattleMsgPanel.GetInstance().Open("附近没有可乘坐的战车", true, () => { BattleMsgPanel.GetInstance().Close(); onfinish(); }, true);
                 }
                 else
                 {
+                    if (TeamBattleRemote.UpdownToHost(this, onfinish)) return;
                     // 没有 TankInstance 载体时只改状态不改外观
                     var tankinstance = transform == null ? null : transform.Find("TankInstance");
                     if (tankinstance == null) Debug.LogWarning("[Battler] " + name + " 身上没有 TankInstance 载体，上车只改状态不改外观");

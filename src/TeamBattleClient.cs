@@ -179,6 +179,9 @@ public static class TeamBattleClient
             case "cancel":
                 TeamBattleRemote.OnCancel(f);
                 break;
+            case "updown":
+                TeamBattleRemote.OnUpdown(f);
+                break;
             case "askState":
                 if (IsHostMode && HasRemoteMate)
                 {

@@ -58,13 +58,19 @@ public static class TeamBattleRemote
         bm.StartCoroutine(PlayQueue(bm));
     }
 
-    /// <summary>按到达顺序回放主机的事件；行动演完才放下一条，end 收尾。</summary>
+    /// <summary>按到达顺序回放主机的事件；行动演完（演不完的到时限）才放下一条，end 或主机走了收尾。</summary>
     private static IEnumerator PlayQueue(BattleManager bm)
     {
         while (true)
         {
             if (_queue.Count == 0)
             {
+                // 主机离开或掉线：照 end 收尾（主机没赢也没全灭，没有主机的战果），本机回到地图
+                if (TeamBattleClient.MateGoneAway)
+                {
+                    End(bm, new TeamFrame { on2 = true });
+                    yield break;
+                }
                 yield return null;
                 continue;
             }
@@ -75,7 +81,8 @@ public static class TeamBattleRemote
                 case "act":
                     bool done = false;
                     PlayAct(bm, f, unit, () => done = true);
-                    while (!done)
+                    // 演不完的行动（动作抛了异常）到主机的卡住时限就放过，后面的照放
+                    for (float t = 0f; !done && t < BattleManager.TokenMismatchRescueSec; t += Time.deltaTime)
                     {
                         yield return null;
                     }
@@ -218,6 +225,11 @@ public static class TeamBattleRemote
             return;
         }
         BattleCommand bc = FindCommand(user, f.kind, f.id, f.hole, null) ?? new BattleCommand { user = user, originId = f.id ?? "" };
+        // 本机单位的道具在主机那边用了，本机的包裹里也用掉
+        if (bc.originType == BattleCommanType.HumanItem && TeamBattleClient.IsMyUnit(user))
+        {
+            ItemUtil.UseOne(SaveManager.GetSavePlayer().items, bc.itemInstance);
+        }
         bc.targets = FindUnits(f.targets);
         bc.originTimes = Math.Max(1, f.times);
         GameObject actionObj = bm.playerEmptyAction;
@@ -346,6 +358,18 @@ public static class TeamBattleRemote
         return undone != null;
     }
 
+    /// <summary>参战端：上下车交给主机（镜像跟着主机的 updown 走）。</summary>
+    internal static bool UpdownToHost(Battler battler, UnityAction onfinish)
+    {
+        if (!TeamBattleClient.RemoteSyncMode || TeamBattleClient.IsHostMode)
+        {
+            return false;
+        }
+        TeamBattleClient.Send(new TeamFrame { type = "updown", unit = TeamBattleClient.UnitRef(battler) });
+        onfinish();
+        return true;
+    }
+
     //---------------- 主机：收参战端的指令 ----------------
     internal static void OnUpload(TeamFrame f)
     {
@@ -363,6 +387,17 @@ public static class TeamBattleRemote
         }
         bc.targets = FindUnits(f.targets);
         bm.OnRemoteCommand(user, bc);
+    }
+
+    /// <summary>updown：主机发来的进回放队列；参战端发来的是请主机给他的单位上下车（主机上下车后照常广播 updown）。</summary>
+    internal static void OnUpdown(TeamFrame f)
+    {
+        Enqueue(f);
+        Battler user = TeamBattleClient.FindUnit(f.unit);
+        if (BattleManager.GetInstance() != null && TeamBattleClient.IsHostMode && TeamBattleClient.IsRemoteControlled(user))
+        {
+            user.OnChangeUpdown(() => { });
+        }
     }
 
     internal static void OnCancel(TeamFrame f)

@@ -107,7 +107,7 @@ namespace HunterNet
         }
 
         /// <summary>
-        /// 组队快照专用：只把可被他人帮助渲染的子集塞进 teamSave，不传整包。
+        /// 组队快照专用：只把同场战斗要用的子集（角色、战车、包裹）塞进 teamSave，不传整包。
         /// </summary>
         public static string SerializeTeamSnapshot(SavePlayer sp)
         {
@@ -116,17 +116,19 @@ namespace HunterNet
             {
                 actors = sp.actors,
                 tanks = sp.tanks,
+                items = sp.items,
                 nameDic = sp.nameDic,
                 actorSkinDic = sp.actorSkinDic
             };
             return JsonConvert.SerializeObject(subset, Settings);
         }
 
-        /// <summary>只暴露帮助渲染需要的字段（节省流量 + 避免外部依赖私有字段顺序）。</summary>
+        /// <summary>只暴露同场战斗需要的字段（节省流量 + 避免外部依赖私有字段顺序）。</summary>
         public class TeamSnapshotSubset
         {
             public System.Collections.Generic.List<ActorStat> actors;
             public System.Collections.Generic.List<TankStat> tanks;
+            public System.Collections.Generic.List<ItemInstance> items;
             public System.Collections.Generic.Dictionary<string, string> nameDic;
             public System.Collections.Generic.Dictionary<string, string> actorSkinDic;
         }

@@ -613,6 +613,8 @@ public class BattleFlowTests : IDisposable
 
         public void JoinRoom(string room) { TeamBattleClient.JoinRoom(room); }
         public void LeaveRoom() { TeamBattleClient.LeaveRoom(); }
+        /// <summary>The link to the server breaks (the server tells the room "drop").</summary>
+        public void Drop() { NetManager.Instance.Client.ForceClose(); }
         public void Challenge(bool friendly) { TeamBattleClient.Challenge(friendly); }
         public bool RoomReady { get { return TeamBattleClient.RoomConfirmed && TeamBattleClient.RemoteAccountId != 0; } }
         public long Mate { get { return TeamBattleClient.RemoteAccountId; } }
@@ -627,6 +629,17 @@ public class BattleFlowTests : IDisposable
         public int Hp { get { return SaveManager.GetSavePlayer().actors[0].hp; } }
         public string Aside { get { return AsidePanel.GetInstance().gameObject.activeSelf ? AsidePanel.GetInstance().GetComponentInChildren<UnityEngine.UI.Text>(true).text : null; } }
         public string[] DropIds { get { return BattleResult.items.Where(i => i.instanceId != null && i.instanceId.StartsWith("S")).Select(i => i.instanceId).ToArray(); } }
+        public string Bag { get { return string.Join(",", SaveManager.GetSavePlayer().items.Select(i => i.id + "x" + i.num)); } }
+
+        /// <summary>Three recovery capsules in the bag and the hunter in a tank.</summary>
+        public void Stock()
+        {
+            SavePlayer sp = SaveManager.GetSavePlayer();
+            sp.items.Add(new ItemInstance("it_0001", 3, false));
+            TankStat tank = new TankStat("no5", false);
+            sp.tanks.Add(tank);
+            sp.actors[0].tankId = tank.id;
+        }
 
         /// <summary>The map's encounter (storySolo: a story battle the actor fights alone).</summary>
         public void Encounter(string group, bool storySolo = false)
@@ -661,7 +674,7 @@ public class BattleFlowTests : IDisposable
             return key.StartsWith("P:") ? AccountId + ":" + key.Substring(2) : key.StartsWith("R:") ? key.Substring(2) : key;
         }
 
-        /// <summary>Main menu → option → first command → first target, with this player's joystick.</summary>
+        /// <summary>Main menu → option → first command → first target, with this player's joystick (上下车: the option alone).</summary>
         public void Choose(string option)
         {
             BattleMenuPanel menu = BattleMenuPanel.GetInstance();
@@ -672,7 +685,7 @@ public class BattleFlowTests : IDisposable
             }
             Battler unit = menu.battler;
             Press(Pad.aBtn);
-            while (menu.IsActive && menu.battler == unit)
+            while (option != "上下车" && menu.IsActive && menu.battler == unit)
             {
                 Press(Pad.aBtn);
             }
@@ -865,5 +878,63 @@ public class BattleFlowTests : IDisposable
         Assert.False(host.Won);
         Assert.Equal("", host.Acts());
         Assert.True((bool)mate.InBattle);
+    }
+
+    [Fact]
+    public void B6_Mate_UsesItsOwnCapsule_GetsOffItsTankThroughTheHost_HostDrops_MatesBattleEnds()
+    {
+        Pair(5);
+        mate.Stock();
+        int mateExp = mate.Exp;
+        UnityEngine.Random.InitState(1);
+        host.Encounter("EG_20002");
+        Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
+        string b = mate.AccountId + ":main1";
+        Func<string, bool> inTank = st => System.Text.RegularExpressions.Regex.IsMatch(st, b + @"=\d+/");
+        Assert.True(inTank(host.State()) && inTank(mate.State()));
+
+        // bob's 上下车 goes to alice, who takes his hunter off the tank; his mirror follows
+        mate.Choose("上下车");
+        Assert.True(RunBoth(() => !inTank(host.State()) && !inTank(mate.State())));
+        // bob's capsule, from his own bag, used in alice's battle and used up in his bag
+        mate.Choose("道具");
+        host.Choose("攻击");
+        Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
+        Assert.Matches("1 " + b + " > .* HumanItem:it_0001", host.Acts());
+        Assert.Equal("it_0001x2", (string)mate.Bag);
+        // next turn he fires his own weapon on foot, on both sides
+        mate.Choose("攻击");
+        host.Choose("攻击");
+        Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
+        Assert.Contains("2 " + b + " > E:boss_0001#0 HumanWeapon:wp_0001", host.Acts());
+        Assert.Equal(host.Acts(), (string)mate.Acts());
+
+        // alice's link drops mid-battle: bob's mirrored battle ends without her rewards, his map goes on
+        host.Drop();
+        Assert.True(RunBoth(() => !(bool)mate.InBattle));
+        Assert.False((bool)mate.Won);
+        Assert.Equal(mateExp, (int)mate.Exp);
+        Assert.False((bool)mate.MapPaused);
+    }
+
+    [Fact]
+    public void B6_MateDrops_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce()
+    {
+        Pair(5);
+        UnityEngine.Random.InitState(1);
+        host.Encounter("EG_20002");
+        Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
+        mate.Drop();
+        // turn by turn alice's hunter defends, then she waits out bob's (her own commands break no streak)
+        var waits = new List<float>();
+        while (waits.Count < 4)
+        {
+            host.Choose("其他");
+            float from = Time.time;
+            Assert.True(RunBoth(() => host.MenuActive || !host.InBattle, 60f, mateToo: false));
+            Assert.True(host.InBattle);
+            waits.Add(Time.time - from);
+        }
+        Assert.True(waits.Take(3).All(w => w > 40f) && waits[3] < 40f, string.Join(" ", waits));
     }
 }
