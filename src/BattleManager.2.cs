@@ -454,7 +454,7 @@ public partial class BattleManager : MonoBehaviour
         bool needsTargets = battleCommand.originRange != AttackRange.Self;
         if (battleCommand.targets != null && battleCommand.targets.Count > 0)
         {
-            TeamBattleClient.BroadcastAct(battleCommand.user, kind, actId ?? "", battleCommand.targets, battleCommand.originTimes, battleCommand.holeIndex, actionName);
+            TeamBattleClient.BroadcastAct(battleCommand.user, kind, actId ?? "", battleCommand.targets, battleCommand.originTimes, battleCommand.holeIndex, actionName, battleCommand.itemInstance);
         }
         else if (needsTargets)
         {
@@ -463,7 +463,7 @@ public partial class BattleManager : MonoBehaviour
         else
         {
             Debug.Log("[TeamBattle] act 直接广播（**天生无目标**，不进延后队列）：who=" + TeamBattleClient.WhoOf(battleCommand.user) + " kind=" + kind + " originRange=" + battleCommand.originRange + "（2026-10-05 修：防御这类原来每次白等 1.5 秒才补发）");
-            TeamBattleClient.BroadcastAct(battleCommand.user, kind, actId ?? "", null, battleCommand.originTimes, battleCommand.holeIndex, actionName);
+            TeamBattleClient.BroadcastAct(battleCommand.user, kind, actId ?? "", null, battleCommand.originTimes, battleCommand.holeIndex, actionName, battleCommand.itemInstance);
         }
 
         // Skill uses are spent before the action runs, so a failing action still consumes one.

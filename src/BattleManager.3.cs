@@ -349,7 +349,7 @@ public partial class BattleManager : MonoBehaviour
     /// <summary>队友连续超时后，本阶段余下的队友单位都由本机代为出招。</summary>
     private bool AutoRestRemotePhase
     {
-        get { return _autoRestRemote && TeamBattleClient.HasRemoteMate; }
+        get { return _autoRestRemote; }
     }
 
     private void BeginCommandPhase()

@@ -669,7 +669,7 @@ public partial class BattleManager : MonoBehaviour
 			for (float t1 = 0f; !TeamBattleClient.RemoteSnapshotReady && !TeamBattleClient.MateGoneAway && t1 < RemoteJoinSnapshotGraceSec; t1 += Time.deltaTime)
 				yield return null;
 		}
-		if (TeamBattleClient.RemoteSnapshotReady)
+		if (TeamBattleClient.RemoteSnapshotReady && TeamBattleClient.HasRemoteMate)
 		{
 			// 统一注入通路：整队动态装载
 			long injAcc = TeamBattleClient.RemoteAccountId;

@@ -47,9 +47,10 @@ public static class TeamBattleClient
         get { return !string.IsNullOrEmpty(CurrentRoomId) && RemoteAccountId != 0; }
     }
 
+    /// <summary>队友离开或掉线，或本机已不在房间里（自己离开、断线）。</summary>
     public static bool MateGoneAway
     {
-        get { return HasAbortPending || HasOfflineMate; }
+        get { return HasAbortPending || HasOfflineMate || !HasRemoteMate; }
     }
 
     public static bool RemoteSnapshotReady
@@ -558,9 +559,9 @@ public static class TeamBattleClient
         return f;
     }
 
-    private static TeamFrame ActFrame(Battler who, string kind, string actId, List<Battler> targets, int times, int holeIndex, string actionName)
+    private static TeamFrame ActFrame(Battler who, string kind, string actId, List<Battler> targets, int times, int holeIndex, string actionName, ItemInstance item)
     {
-        return new TeamFrame { type = "act", unit = UnitRef(who), kind = kind, id = actId, targets = UnitRefs(targets), times = times, hole = holeIndex, text = actionName };
+        return new TeamFrame { type = "act", unit = UnitRef(who), kind = kind, id = actId, targets = UnitRefs(targets), times = times, hole = holeIndex, text = actionName, text2 = item != null ? item.instanceId : null };
     }
 
     public static void BroadcastTurnStart(int turn)
@@ -571,9 +572,9 @@ public static class TeamBattleClient
         }
     }
 
-    public static void BroadcastAct(Battler who, string kind, string actId = "", List<Battler> targets = null, int times = 1, int holeIndex = 0, string actionName = null)
+    public static void BroadcastAct(Battler who, string kind, string actId = "", List<Battler> targets = null, int times = 1, int holeIndex = 0, string actionName = null, ItemInstance item = null)
     {
-        Post(ActFrame(who, kind, actId, targets, times, holeIndex, actionName));
+        Post(ActFrame(who, kind, actId, targets, times, holeIndex, actionName, item));
     }
 
     public static void BeginDeferredPlayerAct(Battler who, string kind, string actId, int times, int holeIndex, string actionName, BattleCommand bc)
@@ -583,7 +584,7 @@ public static class TeamBattleClient
             return;
         }
         FlushDeferredAct();
-        _deferredAct = ActFrame(who, kind, actId, null, times, holeIndex, actionName);
+        _deferredAct = ActFrame(who, kind, actId, null, times, holeIndex, actionName, bc.itemInstance);
         _deferredBc = bc;
     }
 

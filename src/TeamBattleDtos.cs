@@ -39,7 +39,7 @@ public class TeamFrame
     public bool on;       // buff 移除；updown 在车上；setup 是 boss；challenge 友谊战；end 胜利
     public bool on2;      // end：活着
     public string text;   // 快照包 / setup 包 / 理由 / 动作名 / buff 动画 / upload 的特技
-    public string text2;  // setup 的敌人 id 表；buff 的附加数值；cmdWindow 的说明
+    public string text2;  // setup 的敌人 id 表；buff 的附加数值；cmdWindow 的说明；act / upload 的物品实例（instanceId）
     public List<TeamUnitState> units = new List<TeamUnitState>();   // turnStart / state / end：主机各单位的现状
 }
 

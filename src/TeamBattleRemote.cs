@@ -19,6 +19,9 @@ public static class TeamBattleRemote
     internal static readonly List<BattleCommand> _uploaded = new List<BattleCommand>();
     /// <summary>主机发来、还没回放的事件（按到达顺序）</summary>
     private static readonly Queue<TeamFrame> _queue = new Queue<TeamFrame>();
+    /// <summary>本机请主机上下车的单位与它的菜单回调：主机的 updown 回放后才调</summary>
+    private static Battler _updownUnit;
+    private static UnityAction _updownDone;
 
     public static void EnsureSubscribe()
     {
@@ -42,6 +45,7 @@ public static class TeamBattleRemote
     {
         _queue.Clear();
         _uploaded.Clear();
+        _updownDone = null;
     }
 
     internal static void Enqueue(TeamFrame f)
@@ -104,6 +108,7 @@ public static class TeamBattleRemote
                     if (f.kind == "cmdClose")
                     {
                         _uploaded.Clear();
+                        _updownDone = null;
                         BattleMenuPanel.GetInstance().Hide();
                     }
                     break;
@@ -137,6 +142,12 @@ public static class TeamBattleRemote
                         SavePlayer owner = unit.remoteSpOwner ?? SaveManager.GetSavePlayer();
                         unit.tankStat = f.on ? owner.GetTankStatById(unit.actorStat.tankId) : null;
                         unit.UpdateSprite();
+                    }
+                    if (unit != null && unit == _updownUnit && _updownDone != null)
+                    {
+                        UnityAction reopen = _updownDone;
+                        _updownDone = null;
+                        reopen();
                     }
                     break;
                 case "shieldBroken":
@@ -224,7 +235,7 @@ public static class TeamBattleRemote
             BattleMsgPanel.GetInstance().Open(string.Format(msg, user.battlerName), f.kind != "EscapeFail", () => done(), false);
             return;
         }
-        BattleCommand bc = FindCommand(user, f.kind, f.id, f.hole, null) ?? new BattleCommand { user = user, originId = f.id ?? "" };
+        BattleCommand bc = FindCommand(user, f.kind, f.id, f.hole, null, f.text2) ?? new BattleCommand { user = user, originId = f.id ?? "" };
         // 本机单位的道具在主机那边用了，本机的包裹里也用掉
         if (bc.originType == BattleCommanType.HumanItem && TeamBattleClient.IsMyUnit(user))
         {
@@ -275,8 +286,8 @@ public static class TeamBattleRemote
         return list;
     }
 
-    /// <summary>按类型、物品/特技 id、孔位与特技在单位自己的指令页里找回这条指令（带上它的物品与特技实例）。</summary>
-    internal static BattleCommand FindCommand(Battler user, string kind, string id, int hole, string skillId)
+    /// <summary>按类型、物品/特技 id、孔位、特技与物品实例在单位自己的指令页里找回这条指令（带上它的物品与特技实例）。</summary>
+    internal static BattleCommand FindCommand(Battler user, string kind, string id, int hole, string skillId, string instanceId)
     {
         if (user == null || user.actorStat == null || !Enum.TryParse(kind, out BattleCommanType type))
         {
@@ -295,9 +306,11 @@ public static class TeamBattleRemote
         }
         all.AddRange(user.GetBattleCommandPageItem(0, 99).Item1);
         all.AddRange(user.GetBattleCommandPageOthers(0, 99).Item1);
-        return all.Find(c => c.originType == type && c.originId == (id ?? "")
+        Predicate<BattleCommand> same = c => c.originType == type && c.originId == (id ?? "")
             && (type != BattleCommanType.TankWeapon || c.holeIndex == hole)
-            && (skillId == null || (c.skillInstance != null ? c.skillInstance.id : "") == skillId));
+            && (skillId == null || (c.skillInstance != null ? c.skillInstance.id : "") == skillId);
+        // 同 id 的几件（两把手枪）按实例认；对面的副本没有这件的实例 id 时退回同 id 的第一件
+        return all.Find(c => same(c) && !string.IsNullOrEmpty(instanceId) && c.itemInstance != null && c.itemInstance.instanceId == instanceId) ?? all.Find(same);
     }
 
     //---------------- 参战端：出招 ----------------
@@ -336,6 +349,7 @@ public static class TeamBattleRemote
         {
             type = "upload", unit = TeamBattleClient.UnitRef(battler), kind = bc.originType.ToString(), id = bc.originId, hole = bc.holeIndex,
             text = bc.skillInstance != null ? bc.skillInstance.id : "", targets = TeamBattleClient.UnitRefs(bc.targets),
+            text2 = bc.itemInstance != null ? bc.itemInstance.instanceId : null,
         });
         if (!BattleRules.PvpMode)
         {
@@ -358,7 +372,7 @@ public static class TeamBattleRemote
         return undone != null;
     }
 
-    /// <summary>参战端：上下车交给主机（镜像跟着主机的 updown 走）。</summary>
+    /// <summary>参战端：上下车交给主机（镜像跟着主机的 updown 走，回放了主机的 updown 才回调重开菜单）。</summary>
     internal static bool UpdownToHost(Battler battler, UnityAction onfinish)
     {
         if (!TeamBattleClient.RemoteSyncMode || TeamBattleClient.IsHostMode)
@@ -366,7 +380,8 @@ public static class TeamBattleRemote
             return false;
         }
         TeamBattleClient.Send(new TeamFrame { type = "updown", unit = TeamBattleClient.UnitRef(battler) });
-        onfinish();
+        _updownUnit = battler;
+        _updownDone = onfinish;
         return true;
     }
 
@@ -379,7 +394,7 @@ public static class TeamBattleRemote
         {
             return;
         }
-        BattleCommand bc = FindCommand(user, f.kind, f.id, f.hole, f.text);
+        BattleCommand bc = FindCommand(user, f.kind, f.id, f.hole, f.text, f.text2);
         if (bc == null)
         {
             Debug.LogWarning("[TeamBattle] 队友上传的指令对不上 " + TeamBattleClient.WhoOf(user) + " " + f.kind + " " + f.id + " → 忽略（超时自动出招）");

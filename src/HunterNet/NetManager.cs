@@ -138,8 +138,9 @@ namespace HunterNet
                 KickNoticeDialog.Show(null, ReturnToLogin);
                 return;
             }
-            // 掉线即会话结束（没有自动重连）：清空会话，同屏等按离线处理（清掉别的玩家的化身）
+            // 掉线即会话结束（没有自动重连）：清空会话、离开房间（镜像的联队战斗随之收尾），同屏等按离线处理（清掉别的玩家的化身）
             NetSession.Clear();
+            TeamBattleClient.LeaveRoom();
             Debug.LogWarning("[Net] 与服务器的连接已断开");
         }
 

@@ -669,11 +669,13 @@ public class BattleFlowTests : IDisposable
         public string[] DropIds { get { return BattleResult.items.Where(i => i.instanceId != null && i.instanceId.StartsWith("S")).Select(i => i.instanceId).ToArray(); } }
         public string Bag { get { return string.Join(",", SaveManager.GetSavePlayer().items.Select(i => i.id + "x" + i.num)); } }
 
-        /// <summary>Three recovery capsules in the bag and the hunter in a tank.</summary>
+        /// <summary>Three recovery capsules in the bag, the hunter in a tank, with two pistols (their own instance ids and affixes).</summary>
         public void Stock()
         {
             SavePlayer sp = SaveManager.GetSavePlayer();
             sp.items.Add(new ItemInstance("it_0001", 3, false));
+            sp.actors[0].equiped[0] = new ItemInstance("wp_0001", 1) { affixId = BuffID.affix_yuqiang };
+            sp.actors[0].equiped[1] = new ItemInstance("wp_0001", 1) { affixId = BuffID.bashouluanwu, affixStar = 2 };
             TankStat tank = new TankStat("no5", false);
             sp.tanks.Add(tank);
             sp.actors[0].tankId = tank.id;
@@ -712,8 +714,8 @@ public class BattleFlowTests : IDisposable
             return key.StartsWith("P:") ? AccountId + ":" + key.Substring(2) : key.StartsWith("R:") ? key.Substring(2) : key;
         }
 
-        /// <summary>Main menu → option → first command → first target, with this player's joystick (上下车: the option alone).</summary>
-        public void Choose(string option)
+        /// <summary>Main menu → option → command (the first, or pick steps down) → first target, with this player's joystick (上下车: the option alone).</summary>
+        public void Choose(string option, int pick = 0)
         {
             BattleMenuPanel menu = BattleMenuPanel.GetInstance();
             int index = Array.IndexOf(BattleMenuPanel.MainOptions, option);
@@ -723,6 +725,10 @@ public class BattleFlowTests : IDisposable
             }
             Battler unit = menu.battler;
             Press(Pad.aBtn);
+            for (int i = 0; i < pick; i++)
+            {
+                Press(Pad.arrowDownBtn);
+            }
             while (option != "上下车" && menu.IsActive && menu.battler == unit)
             {
                 Press(Pad.aBtn);
@@ -929,6 +935,21 @@ public class BattleFlowTests : IDisposable
         Assert.Empty(runs.SelectMany(r => r.joined.Keys));
         Assert.Equal(runs.Last(r => r.accountId == (long)mate.AccountId).shares[(long)mate.AccountId].Select(d => d.instanceId), (string[])mate.DropIds);
         Assert.NotEmpty((string[])mate.DropIds);
+
+        // alice leaves the room with bob's answer (hello, snapshot) on its way: her gate injects no one, she fights alone
+        UnityEngine.Random.InitState(1);
+        host.Encounter("EG_10001");
+        Assert.True(RunBoth(() => TeamBattleClient.RemoteWaitElapsed > 0f, 20f, mateToo: false));
+        Stopwatch sw = Stopwatch.StartNew();
+        while (!(bool)mate.MapPaused && sw.Elapsed.TotalSeconds < 20)
+        {
+            mate.Frame();
+        }
+        Thread.Sleep(300);
+        host.LeaveRoom();
+        Assert.True(RunBoth(() => host.MenuActive, 20f, mateToo: false));
+        Assert.Equal(host.AccountId + ":main1", host.Units(false));
+        Assert.Contains(host.Texts, t => t.Contains("队友已离开本场，本场不再等他入场"));
     }
 
     [Fact]
@@ -944,21 +965,26 @@ public class BattleFlowTests : IDisposable
         Func<string, bool> inTank = st => System.Text.RegularExpressions.Regex.IsMatch(st, b + @"=\d+/");
         Assert.True(inTank(host.State()) && inTank(mate.State()));
 
-        // bob's 上下车 goes to alice, who takes his hunter off the tank; his mirror follows
+        // bob's 上下车 goes to alice, who takes his hunter off the tank; his mirror follows, then his menu reopens
         mate.Choose("上下车");
-        Assert.True(RunBoth(() => !inTank(host.State()) && !inTank(mate.State())));
+        Assert.False((bool)mate.MenuActive);
+        Assert.True(RunBoth(() => (bool)mate.MenuActive));
+        Assert.False(inTank(host.State()) || inTank(mate.State()));
         // bob's capsule, from his own bag, used in alice's battle and used up in his bag
         mate.Choose("道具");
         host.Choose("攻击");
         Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
         Assert.Matches("1 " + b + " > .* HumanItem:it_0001", host.Acts());
         Assert.Equal("it_0001x2", (string)mate.Bag);
-        // next turn he fires his own weapon on foot, on both sides
-        mate.Choose("攻击");
+        // next turn he fires the second of his two pistols on foot, on both sides: its affix, not the first one's
+        mate.Choose("攻击", 1);
         host.Choose("攻击");
         Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
         Assert.Contains("2 " + b + " > E:boss_0001#0 HumanWeapon:wp_0001", host.Acts());
         Assert.Equal(host.Acts(), (string)mate.Acts());
+        string[] affixes = BattleEventLog.Events.Where(e => e.kind == BattleEventKind.Buff && e.toUnit == "R:" + b).Select(e => e.note).ToArray();
+        Assert.Contains(BuffID.bashouluanwu, affixes);
+        Assert.DoesNotContain(BuffID.affix_yuqiang, affixes);
 
         // alice's link drops mid-battle: bob's mirrored battle ends without her rewards, his map goes on
         host.Drop();
@@ -968,14 +994,29 @@ public class BattleFlowTests : IDisposable
         Assert.False((bool)mate.MapPaused);
     }
 
-    [Fact]
-    public void B6_MateDrops_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void B6_MateLosesItsLinkOrHostLeaves_MatesMirrorEnds_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce(bool hostLeaves)
     {
         Pair(5);
+        int mateExp = mate.Exp;
         UnityEngine.Random.InitState(1);
         host.Encounter("EG_20002");
         Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
-        mate.Drop();
+        if (hostLeaves)
+        {
+            host.LeaveRoom();
+        }
+        else
+        {
+            // the server loses bob's link
+            lock (env.Server.Sync) env.Server.LoggedIn().Find(x => x.AccountId == (long)mate.AccountId).Close();
+        }
+        // bob's mirrored battle ends without alice's rewards, his map goes on
+        Assert.True(RunBoth(() => !(bool)mate.InBattle));
+        Assert.False((bool)mate.MapPaused);
+        Assert.Equal(mateExp, (int)mate.Exp);
         // turn by turn alice's hunter defends, then she waits out bob's (her own commands break no streak)
         var waits = new List<float>();
         while (waits.Count < 4)
