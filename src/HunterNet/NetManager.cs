@@ -144,11 +144,12 @@ namespace HunterNet
             Debug.LogWarning("[Net] 与服务器的连接已断开");
         }
 
-        /// <summary>顶号确认后：断开、清空会话，通知上层重新登录。</summary>
+        /// <summary>顶号确认后：断开、清空会话、离开房间（镜像的联队战斗随之收尾），通知上层重新登录。</summary>
         public void ReturnToLogin()
         {
             Client.ForceClose();
             NetSession.Clear();
+            TeamBattleClient.LeaveRoom();
             SaveManager.SaveOwnerAccountId = 0;   // 内存里是被顶掉的会话的存档：重新登录拉档进入前不再上行
             Debug.Log("[Net] 回到登录");
             OnReturnToLogin?.Invoke();

@@ -735,6 +735,14 @@ public class BattleFlowTests : IDisposable
             }
         }
 
+        /// <summary>Presses Confirm on the kick notice, if it is up.</summary>
+        public bool ConfirmKick()
+        {
+            GameObject notice = GameObject.Find("KickNoticeCanvas");
+            notice?.transform.Find("Box/Confirm").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            return notice != null;
+        }
+
         public void PressA() { Press(Pad.aBtn); }
         public void PressB() { Press(Pad.bBtn); }
     }
@@ -756,12 +764,18 @@ public class BattleFlowTests : IDisposable
     void Pair(int level, int actors = 1)
     {
         host = new TeamSide("alice", env.Server.Port, level, actors, false);
-        Assembly copy = new ClientLoadContext().LoadFromAssemblyName(new AssemblyName("Assembly-CSharp.Tests"));
-        mate = Activator.CreateInstance(copy.GetType(typeof(TeamSide).FullName), "bob", env.Server.Port, level, actors, true);
+        mate = NewSide("bob", level, actors);
         host.JoinRoom("r1");
         mate.JoinRoom("r1");
         Assert.True(RunBoth(() => host.RoomReady && mate.RoomReady));
         Assert.Equal((long)mate.AccountId, host.Mate);
+    }
+
+    /// <summary>A player in its own copy of the game and the engine, logged in.</summary>
+    dynamic NewSide(string name, int level, int actors)
+    {
+        Assembly copy = new ClientLoadContext().LoadFromAssemblyName(new AssemblyName("Assembly-CSharp.Tests"));
+        return Activator.CreateInstance(copy.GetType(typeof(TeamSide).FullName), name, env.Server.Port, level, actors, true);
     }
 
     /// <summary>Frames of both players in turn until cond holds (real time limit: the server is a real socket).</summary>
@@ -995,23 +1009,30 @@ public class BattleFlowTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void B6_MateLosesItsLinkOrHostLeaves_MatesMirrorEnds_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce(bool hostLeaves)
+    [InlineData("drop")]
+    [InlineData("kick")]
+    [InlineData("hostLeaves")]
+    public void B6_MateLosesItsLinkOrHostLeaves_MatesMirrorEnds_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce(string how)
     {
         Pair(5);
         int mateExp = mate.Exp;
         UnityEngine.Random.InitState(1);
         host.Encounter("EG_20002");
         Assert.True(RunBoth(() => host.MenuActive && (bool)mate.MenuActive));
-        if (hostLeaves)
+        if (how == "hostLeaves")
         {
             host.LeaveRoom();
         }
-        else
+        else if (how == "drop")
         {
             // the server loses bob's link
             lock (env.Server.Sync) env.Server.LoggedIn().Find(x => x.AccountId == (long)mate.AccountId).Close();
+        }
+        else
+        {
+            // bob's account logs in on another device; bob confirms the kick notice
+            NewSide("bob", 5, 1);
+            Assert.True(RunBoth(() => (bool)mate.ConfirmKick()));
         }
         // bob's mirrored battle ends without alice's rewards, his map goes on
         Assert.True(RunBoth(() => !(bool)mate.InBattle));
