@@ -295,10 +295,11 @@ public class Battler : MonoBehaviour
         {
             var sr = srs[i];
             if (sr == null) continue;
-            // Mirroring flips each renderer and negates its local X and Y/Z rotation. Calling this
-            // twice restores the original look.
+            // Mirroring flips each renderer and negates its local X and Y/Z rotation; the unit's own
+            // root is only flipped and keeps its place. Calling this twice restores the original look.
             sr.flipX = !sr.flipX;
             Transform t = sr.transform;
+            if (t == transform) continue;
             Vector3 lp = t.localPosition;
             t.localPosition = new Vector3(-lp.x, lp.y, lp.z);
             Vector3 e = t.localEulerAngles;
@@ -967,9 +968,7 @@ public class Battler : MonoBehaviour
                     {
                         actorStat.hp -= actorHpLose;
                         if (actorStat.hp < 0) actorStat.hp = 0;
-                        // This is an assignment, not an addition. The big-turn damage tally holds
-                        // only the latest hit's HP loss.
-                        hpLoseThisBigTurn = actorHpLose;
+                        hpLoseThisBigTurn += actorHpLose;
                     }
                 }
                 // For a mounted unit the tuple returns the remaining armour and the raw overflow.
@@ -980,7 +979,7 @@ public class Battler : MonoBehaviour
             {
                 actorStat.hp -= damage;
                 if (atker != null) atker.causeDamageThisBigTurn += damage;   // [P1-2PvP] 对敌伤害统计
-                hpLoseThisBigTurn = damage;
+                hpLoseThisBigTurn += damage;
                 // The negative-HP clamp runs after the tally, so the tally records the full damage
                 // even when that damage was more than the HP left.
                 if (actorStat.hp < 0) actorStat.hp = 0;
@@ -989,7 +988,7 @@ public class Battler : MonoBehaviour
         }
         else
         {
-            hpLoseThisBigTurn = damage;
+            hpLoseThisBigTurn += damage;
             // Enemy HP is not clamped here and can go below zero. GetHp() <= 0 still treats the
             // unit as dead.
             enemyHp -= damage;

@@ -1207,9 +1207,8 @@ public class BuffUtil
     /// </summary>
     internal static void affix_fanji(Battler atker, Battler defer)
     {
-        // The method continues whenever the defender is a player or the attacker is an enemy. It
-        // returns only when both of those are false.
-        if (defer.battlerTeam != BattlerTeam.Player && atker.battlerTeam != BattlerTeam.Enemy)
+        // The method continues only when a player is hit by an enemy.
+        if (defer.battlerTeam != BattlerTeam.Player || atker.battlerTeam != BattlerTeam.Enemy)
         {
             return;
         }

@@ -57,7 +57,7 @@ public static class ChatLogic
         string text = (content ?? "").Trim();
         if (text.Length == 0) { OnError?.Invoke("消息不能为空"); return; }
         if (text.Length > 200) { OnError?.Invoke("消息过长（上限 200 字）"); return; }
-        if (channel == ChannelPrivate && string.IsNullOrEmpty(targetName))
+        if (channel == ChannelPrivate && string.IsNullOrWhiteSpace(targetName))
         { OnError?.Invoke("请选择或输入私聊对象的名字"); return; }
         // Team and clan channels are always refused here, before any network check.
         if (channel == ChannelTeam || channel == ChannelClan)

@@ -66,6 +66,9 @@ public class IncomeReportClient : MonoBehaviour
 
     void Awake() { _inst = this; }
 
+    /// <summary>场景切换销毁本实例时，在飞的发送协程随之结束：放开 _busy，后来的实例才能接着发。</summary>
+    void OnDestroy() { _busy = false; }
+
     /// <summary>
     /// When paused, this only starts the coroutine. The send may not finish before the app is
     /// suspended or exits.

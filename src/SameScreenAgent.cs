@@ -244,6 +244,8 @@ public class SameScreenAgent : MonoBehaviour
                     if (resp.code == 1309) Debug.LogWarning("[SameScreen] " + resp.msg);
                     return;
                 }
+                // 回包到达前已切图：旧图的玩家不再建到新图里
+                if (loc != _reportedLoc) return;
                 EnterSceneResult r = JsonUtility.FromJson<EnterSceneResult>(resp.data);
                 if (r == null || r.players == null) return;
                 foreach (ScenePlayerInfo p in r.players) UpsertAvatar(p);
@@ -939,10 +941,11 @@ public class SameScreenAgent : MonoBehaviour
             if (timed) return;
 
             float step = StepInterval;
-            // A backlog of two or more cells shortens the interval by 2% per step. The clamp keeps
-            // it within 0.7×–1.4× of StepInterval (0.14–0.28 s at speed 5).
+            // A backlog of two or more cells (counted with the one just applied) shortens the
+            // interval by 2% per step; applying the last queued cell lengthens it by 2%. The clamp
+            // keeps it within 0.7×–1.4× of StepInterval (0.14–0.28 s at speed 5).
             if (cells >= 2) _playInterval *= 0.98f;
-            else if (cells == 0) _playInterval *= 1.02f;
+            else if (cells == 1) _playInterval *= 1.02f;
             _playInterval = Mathf.Clamp(_playInterval, step * 0.7f, step * 1.4f);
             // The next due time is chained from the previous one rather than from now, so the
             // rhythm stays even. Line 860 keeps this from lagging far behind.

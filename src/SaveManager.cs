@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 
@@ -95,7 +97,8 @@ public class SaveManager
         if (OnlineMode && instance != null && instance.savePlayer != null)
             PositionSync.Apply(instance.savePlayer);
 
-        SaveToIndex(instance.saveIndex);
+        if (instance != null)
+            SaveToIndex(instance.saveIndex);
 
         if (OnlineMode && instance != null && instance.savePlayer != null)
             HunterNet.CloudSaveManager.MarkDirtyAndPushSoon();
@@ -112,33 +115,47 @@ public class SaveManager
     internal static void Load(int saveIndex)
     {
         BinaryFormatter formatter = new BinaryFormatter();
+        formatter.Binder = new SaveBinder();
         FileStream fs = File.Open(GetSaveFile(saveIndex), FileMode.Open);
-        instance = new SaveManager(saveIndex);
-        SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
-        if (sp.renownDic == null)
+        try
         {
-            sp.renownDic = new Dictionary<string, int>();
+            instance = new SaveManager(saveIndex);
+            SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
+            if (sp.renownDic == null)
+            {
+                sp.renownDic = new Dictionary<string, int>();
+            }
+            instance.savePlayer = sp;
+            ItemInstanceIdNormalizer.Apply(instance.savePlayer);
         }
-        instance.savePlayer = sp;
-        ItemInstanceIdNormalizer.Apply(instance.savePlayer);
-        fs.Close();
+        finally
+        {
+            fs.Close();
+        }
     }
 
     internal static List<(string, string)> LoadList()
     {
         BinaryFormatter formatter = new BinaryFormatter();
+        formatter.Binder = new SaveBinder();
         List<(string, string)> list = new List<(string, string)>();
         for (int i = 0; i < 3; i++)
         {
             if (IsSaveFileExist(i))
             {
                 FileStream fs = File.Open(GetSaveFile(i), FileMode.Open);
-                SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
-                string name;
-                string a = (i + 1) + "." + (sp.nameDic != null && sp.nameDic.TryGetValue("main1", out name) && !string.IsNullOrEmpty(name) ? name : "main1");
-                string b = "LV:" + sp.actors[0].level;
-                list.Add((a, b));
-                fs.Close();
+                try
+                {
+                    SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
+                    string name;
+                    string a = (i + 1) + "." + (sp.nameDic != null && sp.nameDic.TryGetValue("main1", out name) && !string.IsNullOrEmpty(name) ? name : "main1");
+                    string b = "LV:" + sp.actors[0].level;
+                    list.Add((a, b));
+                }
+                finally
+                {
+                    fs.Close();
+                }
             }
             else
             {
@@ -235,5 +252,42 @@ public class SaveManager
     {
         Load(originIndex);
         SaveToIndex(newIndex);
+    }
+
+    /// <summary>读档只认存档里会出现的类型：本游戏的类型、基础值类型与字符串，以及由它们组成的数组和集合。</summary>
+    private sealed class SaveBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type t = Type.GetType(typeName + ", " + assemblyName);
+            if (t == null || !Allowed(t))
+            {
+                throw new SerializationException("存档里有不认识的类型：" + typeName);
+            }
+            return t;
+        }
+
+        private static bool Allowed(Type t)
+        {
+            if (t.IsArray)
+            {
+                return Allowed(t.GetElementType());
+            }
+            if (t.IsGenericType)
+            {
+                Type g = t.GetGenericTypeDefinition();
+                if (g != typeof(List<>) && g != typeof(Dictionary<,>) && g != typeof(HashSet<>) && g != typeof(KeyValuePair<,>)
+                    && g.FullName != "System.Collections.Generic.GenericEqualityComparer`1")
+                {
+                    return false;
+                }
+                foreach (Type a in t.GetGenericArguments())
+                {
+                    if (!Allowed(a)) return false;
+                }
+                return true;
+            }
+            return t.Assembly == typeof(SavePlayer).Assembly || t.IsPrimitive || t.IsEnum || t == typeof(string);
+        }
     }
 }

@@ -421,6 +421,8 @@ public static class ServerBattleDropClient
                             FetchDrops(_pendingWin, _pendingEscaped, f);
                         }
                     };
+                    // 重试期间照样等待，开局超时兜底才会调用 fallback
+                    _waiting = true;
                     SendOpen();
                     return;
                 }
@@ -511,13 +513,19 @@ public static class ServerBattleDropClient
                 };
                 if (_openAttempts == 0 || !_waiting)
                 {
+                    _waiting = true;
                     SendOpen();
                 }
                 return;
             }
             if (SaveManager.OnlineMode && _settleAfterOpen != null)
             {
-                SendOpen();
+                // 开局重试已用满但还有一次在路上：不再多发，这位调用方跟着它的结果走
+                _openFallback += onDone;
+                _settleAfterOpen += delegate
+                {
+                    FetchDrops(_pendingWin, _pendingEscaped, onDone);
+                };
                 return;
             }
             if (onDone != null)
@@ -704,8 +712,8 @@ public static class ServerBattleDropClient
                 continue;
             }
             // Keyed by "SERVER:" plus instance id so server drops cannot collide with local item
-            // keys.
-            BattleParam.getItems["SERVER:" + d.instanceId] = new BattleParamGetItem(
+            // keys; a drop without an instance id gets its own numbered key.
+            BattleParam.getItems["SERVER:" + (string.IsNullOrEmpty(d.instanceId) ? "#" + BattleParam.getItems.Count : d.instanceId)] = new BattleParamGetItem(
                 ii.num, ii.affixStar > 0, 0, ii.affixStar) { instanceId = ii.instanceId, dropToken = ii.dropToken, item = ii };
         }
     }

@@ -22,15 +22,10 @@ namespace HunterNet
             bool extendedByDownload = false;
             while (true)
             {
-                // 检查 + 潜在下载都结束 → 放行。
+                // 检查 + 潜在下载都结束，面板关闭后 → 放行。
+                // 资源失败时面板显示失败原因与重试按钮，约 5 秒后自行关闭，同样等它关闭。
                 if (HotfixUpdatePanel.IsSettled)
                 {
-                    // 资源失败：立即隐藏面板并放行，不再等超时。
-                    if (!HotfixUpdatePanel.GateSucceeded)
-                    {
-                        HotfixUpdatePanel.HideGate(true);
-                        yield break;
-                    }
                     if (HotfixUpdatePanel.IsClosed)
                         yield break;
                 }

@@ -128,6 +128,7 @@ namespace HunterNet
             _curBytes = cur; _totalBytes = total;
             if (_totalBytes > 0)
             {
+                _stage = Stage.Working;
                 _progress = Mathf.Clamp01((float)_curBytes / _totalBytes);
                 RefreshBar();
                 SetState("正在更新资源... " + (_curBytes / 1024) + " KB / " + (_totalBytes / 1024) + " KB", "");
@@ -230,7 +231,7 @@ namespace HunterNet
             rootGo.transform.SetParent(transform, false);
             var cv = rootGo.AddComponent<Canvas>();
             cv.renderMode = RenderMode.ScreenSpaceOverlay;
-            cv.sortingOrder = 40000;
+            cv.sortingOrder = 32000;
             var scaler = rootGo.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(1920, 1080);
@@ -294,7 +295,7 @@ namespace HunterNet
             var retryImg = retryGo.AddComponent<Image>();
             retryImg.color = new Color(0.25f, 0.45f, 0.8f, 1f);
             BuildTmpText(retryGo.transform, "Text", "重 试", 20, Color.white,
-                anchorMin: new Vector2(0, 0), anchorMax: new Vector2(0, 0), pivot: new Vector2(0.5f, 0.5f),
+                anchorMin: new Vector2(0.5f, 0.5f), anchorMax: new Vector2(0.5f, 0.5f), pivot: new Vector2(0.5f, 0.5f),
                 pos: Vector2.zero, sizeDelta: new Vector2(200, 44), align: TextAlignmentOptions.Center);
             _retry = retryGo.AddComponent<Button>();
             _retry.targetGraphic = retryImg;

@@ -55,9 +55,9 @@ namespace HunterNet
             _root = rootGo;
             var canvas = rootGo.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            // An overlay canvas with a very high sorting order, so the notice draws above other
-            // UI, including dialogs raised at the same moment.
-            canvas.sortingOrder = 45000; // 压在所有游戏 UI / 同时刻触发的其它弹窗之上
+            // An overlay canvas with the highest sorting order (a 16-bit value), so the notice draws
+            // above other UI, including dialogs raised at the same moment.
+            canvas.sortingOrder = 32767; // 压在所有游戏 UI / 同时刻触发的其它弹窗之上
             var scaler = rootGo.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(1920, 1080);

@@ -122,6 +122,12 @@ namespace HunterNet
                     "[Net] 连接 {0}:{1} 失败（耗时 {2} ms）→ {3}", host, port, sw.ElapsedMilliseconds, err));
                 return false;
             }
+            // An overlapping call connected meanwhile: its session is kept and this socket closed.
+            if (_connected)
+            {
+                try { tcp.Close(); } catch { }
+                return true;
+            }
             try
             {
                 // Flags are reset before the receive loop starts, so a new session does not
@@ -336,23 +342,22 @@ namespace HunterNet
         }
 
         /// <summary>
-        /// Every flushed callback gets the op of the in-flight request, including queued ones that
-        /// had a different op.
+        /// Every flushed callback gets the op of its own request.
         /// </summary>
         private void FlushPendingFail(string reason)
         {
-            int failedOp;
-            var list = new System.Collections.Generic.List<Action<NetMsg>>();
+            var list = new System.Collections.Generic.List<PendingReq>();
             lock (_queueLock)
             {
-                failedOp = _pendingOp;
-                if (_pendingCallback != null) list.Add(_pendingCallback);
+                if (_pendingCallback != null) list.Add(new PendingReq { Op = _pendingOp, Callback = _pendingCallback });
                 _pendingCallback = null;
-                while (_priorityQueue.Count > 0) list.Add(_priorityQueue.Dequeue().Callback);
-                while (_pendingQueue.Count > 0) list.Add(_pendingQueue.Dequeue().Callback);
+                while (_priorityQueue.Count > 0) list.Add(_priorityQueue.Dequeue());
+                while (_pendingQueue.Count > 0) list.Add(_pendingQueue.Dequeue());
             }
-            foreach (var cb in list)
+            foreach (var req in list)
             {
+                var cb = req.Callback;
+                int failedOp = req.Op;
                 if (cb != null) RaiseOnMain(() => cb?.Invoke(new NetMsg { op = failedOp, code = -1, msg = reason }));
             }
         }

@@ -876,6 +876,10 @@ public class BattleFlowTests : IDisposable
         Assert.Equal(alice, host.Units(false));
         Assert.Equal(bob, host.Units(true));
         Assert.True(RunBoth(() => (string)mate.Units(false) == bob && (string)mate.Units(true) == alice));
+        // bob's unit faces alice's team where it was placed: only its pictures are turned
+        Battler foe = BattleManager.GetInstance().battlers.Single(b => b.battlerTeam == BattlerTeam.Enemy);
+        Assert.Equal(foe.startPos, foe.transform.position);
+        Assert.True(foe.GetComponent<SpriteRenderer>().flipX);
 
         // alice commands her hunter, bob his (told by the host in turn), until one falls
         var states = new List<string>();

@@ -378,6 +378,27 @@ public class HotfixTests
     }
 
     [Fact]
+    public void Gate_ResourcesFail_PanelShowsWhyAndRetry_GatePassesWhenItCloses()
+    {
+        using var env = new TestEnv(server: false);
+        Point("http://127.0.0.1:" + FreePort());
+        var panel = new GameObject("HotfixUpdatePanel").AddComponent<HotfixUpdatePanel>();
+        EngineLoop.Tick(0f);
+        var box = panel.transform.Find("HotfixUpdateCanvas/Panel/Box");
+        var passed = Start(HotfixStartupGate.WaitGate());
+        Assert.True(EngineLoop.RunUntil(() => HotfixUpdatePanel.IsSettled, 30));
+
+        EngineLoop.RunFor(1f);
+        Assert.False(passed());
+        Assert.False(HotfixUpdatePanel.IsClosed);
+        Assert.Equal("资源更新失败", box.Find("Title").GetComponent<TextMeshProUGUI>().text);
+        Assert.True(box.Find("Retry").gameObject.activeSelf);
+        EngineLoop.RunFor(4.5f);
+        Assert.True(passed());
+        Assert.True(HotfixUpdatePanel.IsClosed);
+    }
+
+    [Fact]
     public void Gate_PassesAtItsDeadline_WhenNeitherPathEnds()
     {
         using var env = new TestEnv(server: false);

@@ -41,6 +41,25 @@ public class NetTests
     }
 
     [Fact]
+    public void N1_TwoConnectsOverlap_OneLinkKept_NoneLeftOpen()
+    {
+        using var env = new TestEnv();
+        int closed = 0;
+        env.Server.SessionClosed += _ => System.Threading.Interlocked.Increment(ref closed);
+        var m = env.NewManager();
+        var first = m.ConnectAsync();
+        var second = m.ConnectAsync();
+        Assert.True(TestEnv.Pump(first));
+        Assert.True(TestEnv.Pump(second));
+
+        Assert.NotNull(TestEnv.Pump(m.LoginAsync("alice")));
+        Assert.Equal(0, TestEnv.Pump(m.RequestAsync(10, new ChatHistoryReq { channel = 1 }, 5000)).code);
+        // the logout closes the one link in use; the other connect left none open behind it
+        TestEnv.Pump(m.Client.DisconnectAsync());
+        Assert.True(EngineLoop.RunUntil(() => closed == 2, 5f));
+    }
+
+    [Fact]
     public void N1_TimedOutRequest_LateReplyDropped_NextGetsItsOwn()
     {
         using var env = new TestEnv();

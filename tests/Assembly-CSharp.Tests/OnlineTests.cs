@@ -422,6 +422,28 @@ public class OnlineTests : IDisposable
         Assert.Equal(250, Ops.GoldLedger[NetSession.AccountId]);
     }
 
+    [Fact]
+    public void N7_InstanceDestroyedWhileSending_TheNextOneStillSends()
+    {
+        LoginWithSave("nora");
+        var handlers = (System.Collections.IDictionary)typeof(GameServer.Server).GetField("_handlers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(env.Server);
+        var income = (GameServer.OpHandler)handlers[GameServer.OnlineOps.OpIncome];
+        int got = 0;
+        env.Server.Register(GameServer.OnlineOps.OpIncome, (s, req) =>
+        {
+            if (System.Threading.Interlocked.Increment(ref got) == 1) System.Threading.Thread.Sleep(1000);
+            return income(s, req);
+        });
+        IncomeReportClient.Report(IncomeReportClient.SrcBattle, 100, 0);
+        Assert.True(Until(() => got == 1));
+        // a scene change takes the instance with its send; the next report makes a new one
+        UnityEngine.Object.Destroy(IncomeReportClient.GetInstance().gameObject);
+        Run(0.1f);
+        IncomeReportClient.Report(IncomeReportClient.SrcTask, 30, 0);
+        Assert.True(Until(() => Ops.IncomeLog.Count == 2));
+        Assert.Equal(130, Ops.GoldLedger[NetSession.AccountId]);
+    }
+
     // ---------- N8 server battle drops ----------
 
     GameManager gm;
@@ -499,6 +521,24 @@ public class OnlineTests : IDisposable
         Assert.True(BattleResult.isWin);
         Assert.DoesNotContain(BattleParam.getItems.Keys, k => k.StartsWith("SERVER:"));
         Assert.DoesNotContain(sp.items, i => i.instanceId != null && i.instanceId.StartsWith("S"));
+    }
+
+    [Fact]
+    public void N8_DropsWithoutInstanceIds_EachOneKept()
+    {
+        SavePlayer sp = LoginWithSave("olga");
+        sp.actors[0].level = 30;
+        env.Server.Register(GameServer.OnlineOps.OpRunSettle, (s, req) => GameServer.Msg.Ok(new
+        {
+            drops = new[] { new { itemId = "wp_0001", num = 1 }, new { itemId = "it_0001", num = 2 } }
+        }));
+        StartBattle();
+        Assert.True(Until(() => !string.IsNullOrEmpty(ServerBattleDropClient.BattleId), 2f));
+
+        FightToEnd();
+
+        Assert.True(BattleResult.isWin);
+        Assert.Equal(new[] { "wp_0001", "it_0001" }, BattleParam.getItems.Where(p => p.Key.StartsWith("SERVER:")).Select(p => p.Value.item.id));
     }
 
     [Fact]
