@@ -11,9 +11,9 @@ using UnityEngine;
 using Xunit;
 using static TestEnv;
 
-// B1 battle flow: the test builds what the battle scene holds (BattleManager with its fields, the battler
+// Battle flow: the test builds what the battle scene holds (BattleManager with its fields, the battler
 // parent, the message and menu panels) and plays the battle with the joystick as the player does.
-// B6: two players in one room through the server stand-in, each with its own copy of the game (TeamSide).
+// Team battle and PVP: two players in one room through the server stand-in, each with its own copy of the game (TeamSide).
 [Collection("Engine")]
 public class BattleFlowTests : IDisposable
 {
@@ -35,7 +35,7 @@ public class BattleFlowTests : IDisposable
     public void Dispose()
     {
         env.Dispose();
-        // a B6 test that failed mid-battle leaves no room or PVP rules to the next test
+        // a team battle test that failed mid-battle leaves no room or PVP rules to the next test
         TeamBattleClient.LeaveRoom();
         TeamBattleClient.ReportBattleEnding();
     }
@@ -127,10 +127,10 @@ public class BattleFlowTests : IDisposable
         }
     }
 
-    // ---------- B1 ----------
+    // ---------- battle flow ----------
 
     [Fact]
-    public void B1_OneActorBeatsOneEnemy_ThroughTheMenu()
+    public void OneActorBeatsOneEnemy_ThroughTheMenu()
     {
         NewParty(3, true);
         StartBattle("EG_10003", true);
@@ -191,7 +191,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B1_LostBattle_RunsOnLoseAndPaysNothing()
+    public void LostBattle_RunsOnLoseAndPaysNothing()
     {
         NewParty(1, true);
         actor.hp = 1;
@@ -223,7 +223,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B1_Escape_EndsWhenAllowed_RefusedWithBanEscape()
+    public void Escape_EndsWhenAllowed_RefusedWithBanEscape()
     {
         NewParty(10, true);
         StartBattle("EG_10001", true);
@@ -307,7 +307,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B5_SpecBattle_OneCatalogueAndOneCustomUnit_StartedByOneCall()
+    public void SpecBattle_OneCatalogueAndOneCustomUnit_StartedByOneCall()
     {
         NewParty(10, true);
         BattleParam.onWinBattleAction = () => won = true;
@@ -347,7 +347,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B5_SpecWithACatalogueEnemyWithoutConfig_StartsNothing()
+    public void SpecWithACatalogueEnemyWithoutConfig_StartsNothing()
     {
         NewParty(10, true);
         Assert.False(gm.OnBattleForSpec(BattleSpec.New().Add("en_0001", 1).Add("en_9999", 1).ToJson()));
@@ -587,7 +587,7 @@ public class BattleFlowTests : IDisposable
         Assert.False(BattleSnapshotFeature.HasPending);
     }
 
-    // ---------- B6: two players through the server stand-in ----------
+    // ---------- team battle and PVP: two players through the server stand-in ----------
 
     /// <summary>
     /// One player as the boot makes it: NetManager logged in to the server stand-in, an online save with a hunter
@@ -819,7 +819,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B6_TeamBattle_MateJoinsTheHostsBattle_CommandsItsUnits_MirrorsEveryAct()
+    public void TeamBattle_MateJoinsTheHostsBattle_CommandsItsUnits_MirrorsEveryAct()
     {
         Pair(5, 2);
         int hostExp = host.Exp, mateExp = mate.Exp;
@@ -863,7 +863,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B6_FriendlyPvp_EachFightsTheOthersTeam_BothRollBack()
+    public void FriendlyPvp_EachFightsTheOthersTeam_BothRollBack()
     {
         Pair(5);
         int hostHp = host.Hp, mateHp = mate.Hp;
@@ -905,7 +905,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B6_Gate_MateGone_NoSnapshot_MateBusy_HostFightsAlone()
+    public void Gate_MateGone_NoSnapshot_MateBusy_HostFightsAlone()
     {
         Pair(8);
         // no ambush (its message would replace the gate's tip at once)
@@ -971,7 +971,7 @@ public class BattleFlowTests : IDisposable
     }
 
     [Fact]
-    public void B6_Mate_UsesItsOwnCapsule_GetsOffItsTankThroughTheHost_HostDrops_MatesBattleEnds()
+    public void Mate_UsesItsOwnCapsule_GetsOffItsTankThroughTheHost_HostDrops_MatesBattleEnds()
     {
         Pair(5);
         mate.Stock();
@@ -1016,7 +1016,7 @@ public class BattleFlowTests : IDisposable
     [InlineData("drop")]
     [InlineData("kick")]
     [InlineData("hostLeaves")]
-    public void B6_MateLosesItsLinkOrHostLeaves_MatesMirrorEnds_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce(string how)
+    public void MateLosesItsLinkOrHostLeaves_MatesMirrorEnds_HostWaitsOutThreeOfHisTimeOuts_ThenCommandsHisUnitAtOnce(string how)
     {
         Pair(5);
         int mateExp = mate.Exp;

@@ -5,7 +5,7 @@ using Xunit;
 public class BattleSpecTests
 {
     [Fact]
-    public void B5_AddAndAddCustom_ToJson_GivesTheUnits()
+    public void AddAndAddCustom_ToJson_GivesTheUnits()
     {
         string json = BattleSpec.New()
             .Add("E_WOLF", 2, 1.5f, -1f)

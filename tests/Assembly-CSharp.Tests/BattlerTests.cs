@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using Xunit;
 
-// B2 battlers, B3 attack actions, B4 buff rules. The test builds what the battle scene holds: the message
+// Battlers, attack actions, buff rules. The test builds what the battle scene holds: the message
 // and menu panels, a BattleManager (disabled: its waits and damage resolution run, its battle start does not)
 // with the battler parent and its EnemyGroup, and battlers made the way the battle makes them.
 [Collection("Engine")]
@@ -98,7 +98,7 @@ public class BattlerTests : IDisposable
         RunUntil(() => done);
     }
 
-    //===================================B2 Battler===================================
+    //===================================Battler===================================
     [Fact]
     public void Damage_LowersHpKillsAtZeroAndOverflowsFromTheTank()
     {
@@ -306,7 +306,7 @@ public class BattlerTests : IDisposable
         Assert.False(skills[0].CheckCanUse(false));
     }
 
-    //===================================B3 BaseAtkAction===================================
+    //===================================BaseAtkAction===================================
     class RecordingAction : BaseAtkAction, I_Action
     {
         internal readonly List<string> steps = new List<string>();
@@ -379,7 +379,7 @@ public class BattlerTests : IDisposable
         Assert.Equal(0, driver.tankStat.holes[0].ammoNum);
     }
 
-    //===================================B4 BuffUtil===================================
+    //===================================BuffUtil===================================
     [Fact]
     public void StatusDamage_RanshaoAndAcidTickAndFade()
     {

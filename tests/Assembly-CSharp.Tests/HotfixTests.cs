@@ -21,7 +21,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-// H1-H5: the boot, hotfix code update, resource update, update panel and start gate, CLR bindings.
+// The boot, hotfix code update, resource update, update panel and start gate, CLR bindings.
 [Collection("Engine")]
 public class HotfixTests
 {
@@ -184,7 +184,7 @@ public class HotfixTests
 
     static byte[] SampleDll() { return File.ReadAllBytes(typeof(CLRBindingUtils).Assembly.Location); }
 
-    // ---- H1 ----
+    // ---- boot ----
 
     [Fact]
     public void Boot_FromTheExample_PassesTheGateAndLogsIn()
@@ -224,7 +224,7 @@ public class HotfixTests
         Assert.Equal("tower_01", GameManager.GetInstance().activeGameSceneId);
     }
 
-    // ---- H2 ----
+    // ---- hotfix code update ----
 
     [Fact]
     public void Hotfix_DownloadsChecksCachesAndLoads_ThenUsesTheCacheWhenTheCdnIsDown()
@@ -277,7 +277,7 @@ public class HotfixTests
         Assert.Contains("无本地热更缓存", none.note);
     }
 
-    // ---- H3 ----
+    // ---- resource update ----
 
     [Fact]
     public void Resources_DownloadWithProgressInBytes_ThenListedLocationsAreHot()
@@ -351,7 +351,7 @@ public class HotfixTests
         finally { AssetService.OnUpdateFinished -= onFinished; }
     }
 
-    // ---- H4 ----
+    // ---- update panel and start gate ----
 
     [Fact]
     public void Gate_PanelGoesFromCheckingToDoneAndCloses_ThenTheGatePasses()
@@ -441,7 +441,7 @@ public class HotfixTests
         Assert.True(passed());
     }
 
-    // ---- H5 ----
+    // ---- CLR bindings ----
 
     [Fact]
     public unsafe void Bindings_RedirectionsAndFieldAccessors_ReachTheRealMembers()

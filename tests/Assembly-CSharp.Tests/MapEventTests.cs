@@ -7,7 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 using static TestEnv;
 
-// M1-M10: map events on a save made through SaveManager, entered the way the boot enters the map; each
+// Map events on a save made through SaveManager, entered the way the boot enters the map; each
 // event runs as the player triggers it (A in front of it, or stepping on it) and the panels are answered
 // with the joystick.
 [Collection("Engine")]
@@ -87,7 +87,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M1_BossWin_HidesAndMarks_NormalLoss_LeavesIt()
+    public void BossWin_HidesAndMarks_NormalLoss_LeavesIt()
     {
         AreaPaoContorl area = new GameObject("BossArea").AddComponent<AreaPaoContorl>();
         area.transform.SetParent(root.transform, false);
@@ -135,7 +135,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M1_SameEventMetAgain_BesideASecondEvent_StartsItsBattleEachTime()
+    public void SameEventMetAgain_BesideASecondEvent_StartsItsBattleEachTime()
     {
         Event_MapEnemyNormal ants = Place<Event_MapEnemyNormal>("Ants01");
         ants.enemyGroup = PrefabUtil.GetEnemyGroupObj("EG_10001");
@@ -184,7 +184,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M2_Mine_ExplodesAtThePlayer_Damages_GoneForGoodWithEventControl()
+    public void Mine_ExplodesAtThePlayer_Damages_GoneForGoodWithEventControl()
     {
         Event_MapMine mine = PlaceMine("Mine01", true, 10);
         EngineLoop.Tick(Frame);
@@ -212,7 +212,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M2_MapDamage_WipingTheTeam_KeepsThePause()
+    public void MapDamage_WipingTheTeam_KeepsThePause()
     {
         PlaceMine("Mine03", false, 100000);
         Press(Pad.arrowDownBtn);
@@ -222,7 +222,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M3_Note_TalksAndHidesItsStarOnceRead_Note2TalksEveryTime()
+    public void Note_TalksAndHidesItsStarOnceRead_Note2TalksEveryTime()
     {
         Event_MapNote note = Place<Event_MapNote>("Note01");
         note.gameObject.AddComponent<SpriteRenderer>();
@@ -271,7 +271,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M4_Gathering_NoGathersNoBoss_FourGathersAskTheBossBattle()
+    public void Gathering_NoGathersNoBoss_FourGathersAskTheBossBattle()
     {
         Event_MapNote豌霸花 spot = PlaceGathering();
         Press(Pad.aBtn);
@@ -311,7 +311,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M5_Wreck_HumanItemToTheBag_TankItemToTheFirstTankThatCanTakeIt()
+    public void Wreck_HumanItemToTheBag_TankItemToTheFirstTankThatCanTakeIt()
     {
         Event_MapItemAfterBattle wreck = PlaceWreck("Wreck01", "ar_0001");
         wreck.affixId = "affix_huixin";
@@ -353,7 +353,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M6_HiddenTank_Offline_JoinsTheTanksAtTheSpot_Once()
+    public void HiddenTank_Offline_JoinsTheTanksAtTheSpot_Once()
     {
         Event_HideTank hidden = Place<Event_HideTank>("HideTank01");
         EngineLoop.Tick(Frame);
@@ -390,7 +390,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M7_Door_OpensWithTheItem_WithoutItOnlyLeave()
+    public void Door_OpensWithTheItem_WithoutItOnlyLeave()
     {
         Event_ICDoor door = PlaceDoor("Door01");
         Press(Pad.aBtn);
@@ -417,7 +417,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M8_Actor_JoinsTheTeamOnce_AndFollows()
+    public void Actor_JoinsTheTeamOnce_AndFollows()
     {
         Event_JointTeam npc = Place<Event_JointTeam>("Alice");
         npc.actorId = "soldier1";
@@ -458,7 +458,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M9_QuestStep_Goes0To1To2()
+    public void QuestStep_Goes0To1To2()
     {
         Event_MQ001_00 quest = Place<Event_MQ001_00>("MQ001");
         EngineLoop.Tick(Frame);
@@ -483,7 +483,7 @@ public class MapEventTests : IDisposable
     }
 
     [Fact]
-    public void M10_Lift_OpensAtItsOwnLift_CursorWraps_ATeleports_BGoesBack()
+    public void Lift_OpensAtItsOwnLift_CursorWraps_ATeleports_BGoesBack()
     {
         // The tower's scene: a teleport point per floor and the lift on 5F, one cell below its point.
         GameObject tower = new GameObject("tower_01");

@@ -5,7 +5,7 @@ using Xunit;
 public class MyImageTests
 {
     [Fact]
-    public void I1_RaycastCountsOnlyInsideCollider2D()
+    public void RaycastCountsOnlyInsideCollider2D()
     {
         using var env = new TestEnv(server: false);
         var go = new GameObject("Btn");

@@ -21,7 +21,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N1_TwoRequestsInARow_RepliesInOrder()
+    public void TwoRequestsInARow_RepliesInOrder()
     {
         using var env = new TestEnv();
         var m = env.Login("alice");
@@ -41,7 +41,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N1_TwoConnectsOverlap_OneLinkKept_NoneLeftOpen()
+    public void TwoConnectsOverlap_OneLinkKept_NoneLeftOpen()
     {
         using var env = new TestEnv();
         int closed = 0;
@@ -60,7 +60,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N1_TimedOutRequest_LateReplyDropped_NextGetsItsOwn()
+    public void TimedOutRequest_LateReplyDropped_NextGetsItsOwn()
     {
         using var env = new TestEnv();
         var held = HoldOp(env);
@@ -87,7 +87,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N1_LinkDrop_FailsPendingAndQueued_RaisesOnDisconnected()
+    public void LinkDrop_FailsPendingAndQueued_RaisesOnDisconnected()
     {
         using var env = new TestEnv();
         var held = HoldOp(env);
@@ -109,7 +109,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N2_Chat_OtherClientReceives_HistoryAndServerErrors()
+    public void Chat_OtherClientReceives_HistoryAndServerErrors()
     {
         using var env = new TestEnv();
         env.Login("bob");
@@ -149,7 +149,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N2_ChatRules_ReachOnError()
+    public void ChatRules_ReachOnError()
     {
         using var env = new TestEnv(server: false);
         var errors = new List<string>();
@@ -175,7 +175,7 @@ public class NetTests
     }
 
     [Fact]
-    public void N3_SecondLogin_KicksFirst_NoticeConfirmReturnsToLogin()
+    public void SecondLogin_KicksFirst_NoticeConfirmReturnsToLogin()
     {
         using var env = new TestEnv();
         var first = env.Login("carol");

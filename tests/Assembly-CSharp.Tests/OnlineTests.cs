@@ -10,7 +10,7 @@ using HunterNet;
 using UnityEngine;
 using Xunit;
 
-// N4-N8: cloud save, autosave, equipment grant, income report and server battle drops against the
+// Cloud save, autosave, equipment grant, income report and server battle drops against the
 // GameServer stand-in (OnlineOps).
 [Collection("Engine")]
 public class OnlineTests : IDisposable
@@ -109,10 +109,10 @@ public class OnlineTests : IDisposable
         return Until(() => Saves == n && !CloudSaveManager.LocalHasUnsyncedChanges);
     }
 
-    // ---------- N4 cloud save ----------
+    // ---------- cloud save ----------
 
     [Fact]
-    public void N4_NewAccountPullsNoSave_PushedSavePullsBackEqual_PlainAndCompressed()
+    public void NewAccountPullsNoSave_PushedSavePullsBackEqual_PlainAndCompressed()
     {
         net = Login("alice");
         var first = TestEnv.Pump(CloudSaveManager.PullAsync());
@@ -150,7 +150,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N4_PushesInside15sMerged_BattleDefersUntilItEnds()
+    public void PushesInside15sMerged_BattleDefersUntilItEnds()
     {
         SavePlayer sp = LoginWithSave("bob");
         CloudSaveManager.MarkDirtyAndPushSoon();
@@ -188,7 +188,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N4_ExplicitRejection_StopsAutomaticPushes()
+    public void ExplicitRejection_StopsAutomaticPushes()
     {
         SavePlayer sp = LoginWithSave("carol");
         string token = NetSession.Token;
@@ -210,7 +210,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N4_FlushBeforeQuitSync_LandsLastChange_BehindARequestInFlight()
+    public void FlushBeforeQuitSync_LandsLastChange_BehindARequestInFlight()
     {
         const int OpHeld = 77;
         var held = new ConcurrentQueue<GameServer.Session>();
@@ -236,7 +236,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N4_KickedDevice_OtherDeviceSaves_ReloginKeepsItsSave()
+    public void KickedDevice_OtherDeviceSaves_ReloginKeepsItsSave()
     {
         // device A boots as the example does: a new account's save, pushed
         Example.Program.Setup(new[] { "--server-port", env.Server.Port.ToString(), "--cdn-root", "http://127.0.0.1:1",
@@ -261,10 +261,10 @@ public class OnlineTests : IDisposable
         Assert.Equal(5555, SaveManager.GetSavePlayer().gold);
     }
 
-    // ---------- N5 autosave ----------
+    // ---------- autosave ----------
 
     [Fact]
-    public void N5_AutoSave_PushesOnceWhenGoldChanges_NotWhileNothingChanges()
+    public void AutoSave_PushesOnceWhenGoldChanges_NotWhileNothingChanges()
     {
         SavePlayer sp = LoginWithSave("erin", autosave: true);
         // NetManager's Update ticks AutoSaveController: the first frame records and pushes the save
@@ -292,7 +292,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N5_Quit_WritesLocalFileAndCloud()
+    public void Quit_WritesLocalFileAndCloud()
     {
         SavePlayer sp = LoginWithSave("frank", autosave: true);
         Assert.True(Pushed(1));
@@ -310,7 +310,7 @@ public class OnlineTests : IDisposable
         }
     }
 
-    // ---------- N6 equipment grant ----------
+    // ---------- equipment grant ----------
 
     static List<ItemInstance> Grant(List<EquipmentGrantClient.Ask> asks)
     {
@@ -322,7 +322,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N6_GrantTwoItems_ServerIds_AffixAsked_AndWreckGrant()
+    public void GrantTwoItems_ServerIds_AffixAsked_AndWreckGrant()
     {
         LoginWithSave("gina");
         Assert.True(EquipmentGrantClient.Supported);   // announced at login
@@ -344,7 +344,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N6_OffOfflineOrRefused_AnswerNull()
+    public void OffOfflineOrRefused_AnswerNull()
     {
         LoginWithSave("hank");
         var ask = new List<EquipmentGrantClient.Ask> { new EquipmentGrantClient.Ask("wp_0001", 1) };
@@ -363,7 +363,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N6_IdAdopter_WritesAtItsPath_LeavesWrongPathAlone()
+    public void IdAdopter_WritesAtItsPath_LeavesWrongPathAlone()
     {
         SavePlayer sp = LoginWithSave("ivy");
         var weapon = sp.actors[0].equiped[0];
@@ -380,10 +380,10 @@ public class OnlineTests : IDisposable
         Assert.Null(sp.actors[0].equiped[1]);
     }
 
-    // ---------- N7 income report ----------
+    // ---------- income report ----------
 
     [Fact]
-    public void N7_TwoSources_OneMergedBatch()
+    public void TwoSources_OneMergedBatch()
     {
         LoginWithSave("jack");
         IncomeReportClient.Report(IncomeReportClient.SrcBattle, 100, 0);
@@ -401,7 +401,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N7_FailedSend_RetriedOnceWithSameReqId()
+    public void FailedSend_RetriedOnceWithSameReqId()
     {
         LoginWithSave("kate");
         IncomeReportClient.Report(IncomeReportClient.SrcEvent, 10, -1);   // the server refuses a negative amount
@@ -413,7 +413,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N7_QuitRightAfterReport_SentBeforeLogout()
+    public void QuitRightAfterReport_SentBeforeLogout()
     {
         LoginWithSave("lily");
         IncomeReportClient.Report(IncomeReportClient.SrcBattle, 250, 0);
@@ -423,7 +423,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N7_InstanceDestroyedWhileSending_TheNextOneStillSends()
+    public void InstanceDestroyedWhileSending_TheNextOneStillSends()
     {
         LoginWithSave("nora");
         var handlers = (System.Collections.IDictionary)typeof(GameServer.Server).GetField("_handlers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(env.Server);
@@ -444,7 +444,7 @@ public class OnlineTests : IDisposable
         Assert.Equal(130, Ops.GoldLedger[NetSession.AccountId]);
     }
 
-    // ---------- N8 server battle drops ----------
+    // ---------- server battle drops ----------
 
     GameManager gm;
     BattleMenuPanel menu;
@@ -486,7 +486,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N8_OpenBeforeBattle_SettleAfterWin_DropsInBattleParamAndBag()
+    public void OpenBeforeBattle_SettleAfterWin_DropsInBattleParamAndBag()
     {
         SavePlayer sp = LoginWithSave("leo");
         sp.actors[0].level = 30;
@@ -508,7 +508,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N8_SettleTimeout_BattleEndsWithoutServerDrops()
+    public void SettleTimeout_BattleEndsWithoutServerDrops()
     {
         SavePlayer sp = LoginWithSave("mia");
         sp.actors[0].level = 30;
@@ -524,7 +524,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N8_DropsWithoutInstanceIds_EachOneKept()
+    public void DropsWithoutInstanceIds_EachOneKept()
     {
         SavePlayer sp = LoginWithSave("olga");
         sp.actors[0].level = 30;
@@ -542,7 +542,7 @@ public class OnlineTests : IDisposable
     }
 
     [Fact]
-    public void N8_OpenUnanswered_GuardEndsWait_WinIncomeStillReported()
+    public void OpenUnanswered_GuardEndsWait_WinIncomeStillReported()
     {
         SavePlayer sp = LoginWithSave("nina");
         sp.actors[0].level = 30;

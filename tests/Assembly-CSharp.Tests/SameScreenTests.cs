@@ -9,7 +9,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
-// N9: two clients in one process, each logged in to the server stand-in with its own save, map and player,
+// Same screen: two clients in one process, each logged in to the server stand-in with its own save, map and player,
 // and a SameScreenAgent as the boot puts it. The game's singletons (NetManager, GameManager, SameScreenAgent,
 // SaveManager, NetSession) are switched to a client before it runs a frame; each client's NetClient posts its
 // callbacks to its own queue, run only in that client's frames, so a push lands on the client it was sent to.
@@ -224,10 +224,10 @@ public class SameScreenTests : IDisposable
         return seen;
     }
 
-    // ---- N9 ----
+    // ---- same screen ----
 
     [Fact]
-    public void N9_TwoClients_SeeEachOther_Move_Vehicle_Skin_Drop_Offline()
+    public void TwoClients_SeeEachOther_Move_Vehicle_Skin_Drop_Offline()
     {
         Side a = Join("alice", 2.5f, 2.5f);
         Frames(10);   // alice has entered the map alone

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 
-// S1 local save, S2 actors, S3 items; then the save/data rules those jobs rest on.
+// Local save, actors, items; then the save/data rules they rest on.
 [Collection("Engine")]
 public class SaveDataTests : IDisposable
 {
@@ -32,10 +32,10 @@ public class SaveDataTests : IDisposable
         return sp;
     }
 
-    // ---------- S1 ----------
+    // ---------- local save ----------
 
     [Fact]
-    public void S1_NewChangeSaveLoad_InEachSlot()
+    public void NewChangeSaveLoad_InEachSlot()
     {
         for (int i = 0; i < 3; i++)
         {
@@ -60,7 +60,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S1_LoadList_ShowsEachSlotsNameAndLevel()
+    public void LoadList_ShowsEachSlotsNameAndLevel()
     {
         NewGame(0, "雷班纳", 3, 0);
         SaveManager.Save();
@@ -76,7 +76,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S1_CopyThenDelete()
+    public void CopyThenDelete()
     {
         NewGame(0, "雷班纳", 2, 777);
         SaveManager.Save();
@@ -95,7 +95,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S1_OnlineMode_SavesToTheAccountsOwnFile()
+    public void OnlineMode_SavesToTheAccountsOwnFile()
     {
         SaveManager.BindOnlineAccount(42);
         var sp = new SavePlayer();
@@ -119,7 +119,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S1_SetScoreValue_KeepsTheBest()
+    public void SetScoreValue_KeepsTheBest()
     {
         Assert.Equal(0, SaveManager.GetPPValue("score_arena"));
         SaveManager.SetScoreValue("score_arena", 50);
@@ -131,10 +131,10 @@ public class SaveDataTests : IDisposable
         Assert.Equal(10, SaveManager.GetPPValue("score_arena"));
     }
 
-    // ---------- S2 ----------
+    // ---------- actors ----------
 
     [Fact]
-    public void S2_ActorStat_LevelsUpAndFollowsProfessionAndEquipment()
+    public void ActorStat_LevelsUpAndFollowsProfessionAndEquipment()
     {
         var a = new ActorStat("main1", 1);
         // Hunter row: hp 60, stamina 6, speed 10, strength 10; hunter_0002 comes at level 3.
@@ -169,7 +169,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S2_SoldierMasteryAddsToWeaponAttack()
+    public void SoldierMasteryAddsToWeaponAttack()
     {
         var a = new ActorStat("soldier1", 5);
         Assert.True(a.HasSkill("soldier_0001"));
@@ -183,7 +183,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S2_MaxLevelCap_DropsExpAndClampsTheSave()
+    public void MaxLevelCap_DropsExpAndClampsTheSave()
     {
         RuntimeTuning.MaxLevel = 5;
         var a = new ActorStat("main1", 1) { level = 5, exp = DataUtil.GetExpMax(4) + 50 };
@@ -202,7 +202,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S2_SkinResolver_PicksSkinArtOverBase()
+    public void SkinResolver_PicksSkinArtOverBase()
     {
         SaveManager.New(0);
         SaveManager.GetSavePlayer().actorSkinDic["main1"] = "main1_skin01";
@@ -226,7 +226,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S2_NameLookup_SaveNameOrId()
+    public void NameLookup_SaveNameOrId()
     {
         Assert.Equal("main1", ActorNameLookup.Of("main1"));
         SaveManager.New(0);
@@ -240,10 +240,10 @@ public class SaveDataTests : IDisposable
         Assert.Equal("猎人雷班纳", a.GetCallName());
     }
 
-    // ---------- S3 ----------
+    // ---------- items ----------
 
     [Fact]
-    public void S3_Grant_TankPartToWarehouse_HumanItemToBag()
+    public void Grant_TankPartToWarehouse_HumanItemToBag()
     {
         SaveManager.New(0);
         SavePlayer sp = SaveManager.GetSavePlayer();
@@ -270,7 +270,7 @@ public class SaveDataTests : IDisposable
     }
 
     [Fact]
-    public void S3_HideSp_KeepsDamagedPartHpAndSituation()
+    public void HideSp_KeepsDamagedPartHpAndSituation()
     {
         SaveManager.New(0);
         var tank = new TankStat("no5", false);
@@ -299,7 +299,7 @@ public class SaveDataTests : IDisposable
         Assert.Equal(-1, unknown.tebroken);
     }
 
-    // ---------- rules the jobs rest on ----------
+    // ---------- save/data rules ----------
 
     [Fact]
     public void Tank_FromChassisTable_ArmorFollowsEngineAffix_AndBattleDamageStays()
