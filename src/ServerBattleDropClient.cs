@@ -4,7 +4,7 @@ using System.Globalization;
 using HunterNet;
 using UnityEngine;
 
-/// <summary>野外装备奖励第 4 阶段：战斗掉落权威化。</summary>
+/// <summary>野外装备奖励：战斗掉落权威化。</summary>
 public static class ServerBattleDropClient
 {
     public static bool Waiting { get { return _waiting; } }
