@@ -277,10 +277,10 @@ public static class ServerBattleDropClient
 
     static void OpenTimeoutGuard(int generation)
     {
-        BattleManager b = BattleManager.GetInstance();
-        if (b != null)
+        BattleManager bm = BattleManager.GetInstance();
+        if (bm != null)
         {
-            b.StartCoroutine(OpenTimeoutRoutine(generation));
+            bm.StartCoroutine(OpenTimeoutRoutine(generation));
         }
     }
 
@@ -316,10 +316,10 @@ public static class ServerBattleDropClient
 
     static void SettleTimeoutGuard(int generation)
     {
-        BattleManager b = BattleManager.GetInstance();
-        if (b != null)
+        BattleManager bm = BattleManager.GetInstance();
+        if (bm != null)
         {
-            b.StartCoroutine(SettleTimeoutRoutine(generation));
+            bm.StartCoroutine(SettleTimeoutRoutine(generation));
         }
     }
 
@@ -414,11 +414,11 @@ public static class ServerBattleDropClient
                 {
                     _settleAfterOpen = delegate
                     {
-                        Action<List<BattleClientDropDto>> f = _openFallback;
+                        Action<List<BattleClientDropDto>> fallback = _openFallback;
                         _openFallback = null;
-                        if (f != null)
+                        if (fallback != null)
                         {
-                            FetchDrops(_pendingWin, _pendingEscaped, f);
+                            FetchDrops(_pendingWin, _pendingEscaped, fallback);
                         }
                     };
                     // 重试期间照样等待，开局超时兜底才会调用 fallback
@@ -445,12 +445,12 @@ public static class ServerBattleDropClient
             if (res == null || string.IsNullOrEmpty(res.battleId))
             {
                 _waiting = false;
-                Action<List<BattleClientDropDto>> f = _openFallback;
+                Action<List<BattleClientDropDto>> fallback = _openFallback;
                 _openFallback = null;
                 _settleAfterOpen = null;
-                if (f != null)
+                if (fallback != null)
                 {
-                    f(new List<BattleClientDropDto>());
+                    fallback(new List<BattleClientDropDto>());
                 }
                 return;
             }
