@@ -81,11 +81,11 @@ public class IncomeReportClient : MonoBehaviour
     {
         try
         {
-            int n;
-            lock (_queue) { n = _queue.Count; }
+            int queued;
+            lock (_queue) { queued = _queue.Count; }
             // If a flush is in flight, pending items wait for the next Update rather than being
             // sent now.
-            if (n <= 0 || _busy) return;
+            if (queued <= 0 || _busy) return;
             StartCoroutine(FlushRoutine());
         }
         catch (Exception e) { Debug.LogWarning("[收入上报] 退出前冲队列失败：" + e.Message); }
@@ -117,11 +117,11 @@ public class IncomeReportClient : MonoBehaviour
     void Update()
     {
         if (_busy) return;
-        int n;
-        lock (_queue) { n = _queue.Count; }
-        if (n <= 0) return;
+        int queued;
+        lock (_queue) { queued = _queue.Count; }
+        if (queued <= 0) return;
         // Sends when 10 items are queued, even before the 0.6s delay has passed.
-        if (n >= MaxBatch || Time.unscaledTime >= _flushAt)
+        if (queued >= MaxBatch || Time.unscaledTime >= _flushAt)
             StartCoroutine(FlushRoutine());
     }
 
@@ -220,9 +220,9 @@ public class IncomeReportClient : MonoBehaviour
 
     static string Describe(List<Item> items)
     {
-        long g = 0, l = 0;
-        foreach (var it in items) { g += it.gold; l += it.legend; }
-        return items.Count + " 条来源 / " + g + " 金 / " + l + " 因";
+        long gold = 0, legend = 0;
+        foreach (var it in items) { gold += it.gold; legend += it.legend; }
+        return items.Count + " 条来源 / " + gold + " 金 / " + legend + " 因";
     }
 
     // —— 线上 DTO（字段名与服务端约定一致）——
