@@ -77,10 +77,10 @@ public class EquipmentGrantClient : MonoBehaviour
         // With no callback there is nothing to report to, so no request is made.
         if (onDone == null) return;
         if (!Available || asks == null || asks.Count == 0) { onDone(null); return; }
-        var c = GetInstance();
-        if (c == null) { onDone(null); return; }
+        var client = GetInstance();
+        if (client == null) { onDone(null); return; }
         // Runs as a coroutine, so onDone is called on the main thread.
-        c.StartCoroutine(c.Run(src, asks, onDone));
+        client.StartCoroutine(client.Run(src, asks, onDone));
     }
 
     IEnumerator Run(string src, List<Ask> asks, System.Action<List<ItemInstance>> onDone)
@@ -120,9 +120,9 @@ public class EquipmentGrantClient : MonoBehaviour
         var granted = new List<ItemInstance>();
         try
         {
-            var jr = string.IsNullOrEmpty(resp.data) ? null : JsonUtility.FromJson<Resp>(resp.data);
-            if (jr != null && jr.granted != null)
-                foreach (var g in jr.granted)
+            var parsed = string.IsNullOrEmpty(resp.data) ? null : JsonUtility.FromJson<Resp>(resp.data);
+            if (parsed != null && parsed.granted != null)
+                foreach (var g in parsed.granted)
                 {
                     // Entries without an itemId or instanceId are dropped, not failed. rejected
                     // and replay are not read.
