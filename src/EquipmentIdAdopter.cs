@@ -42,14 +42,14 @@ public static class EquipmentIdAdopter
                 try
                 {
                         if (string.IsNullOrEmpty(respData)) return;
-                        var r = JsonUtility.FromJson<PatchResp>(respData);
-                        if (r == null || r.equipmentIdPatches == null || r.equipmentIdPatches.Length == 0) return;
+                        var resp = JsonUtility.FromJson<PatchResp>(respData);
+                        if (resp == null || resp.equipmentIdPatches == null || resp.equipmentIdPatches.Length == 0) return;
                         SavePlayer sp = SaveManager.GetSavePlayer();
                         if (sp == null) return;
                         // Unresolvable paths are counted and skipped, so one bad path does not
                         // stop the rest.
                         int written = 0, missed = 0;
-                        foreach (var p in r.equipmentIdPatches)
+                        foreach (var p in resp.equipmentIdPatches)
                         {
                                 if (p == null || string.IsNullOrEmpty(p.path) || string.IsNullOrEmpty(p.instanceId)) continue;
                                 var inst = Resolve(sp, p.path);
@@ -80,15 +80,15 @@ public static class EquipmentIdAdopter
         /// <summary>按服务端给的路径定位那件装备（不新建容器、越界返 null）。</summary>
         static ItemInstance Resolve(object root, string path)
         {
-                object o = root;
+                object current = root;
                 int i = 0;
-                while (i < path.Length && o != null)
+                while (i < path.Length && current != null)
                 {
                         // Repeated or leading slashes are skipped.
                         if (path[i] == '/') { i++; continue; }
-                        int s = i;
+                        int start = i;
                         while (i < path.Length && path[i] != '/' && path[i] != '[') i++;
-                        string name = path.Substring(s, i - s);
+                        string name = path.Substring(start, i - start);
                         int subscript = -1;                                              // -1 = 纯字段，无下标
                         if (i < path.Length && path[i] == '[')
                         {
@@ -104,20 +104,20 @@ public static class EquipmentIdAdopter
                         {
                                 // Reads public and private instance fields by exact name.
                                 // Properties are not found.
-                                var f = o.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                                if (f == null) return null;
-                                o = f.GetValue(o);
+                                var field = current.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                                if (field == null) return null;
+                                current = field.GetValue(current);
                         }
                         if (subscript >= 0)
                         {
-                                var list = o as System.Collections.IList;
+                                var list = current as System.Collections.IList;
                                 // Out-of-range or non-list targets return null. No containers are
                                 // ever created.
                                 if (list == null || subscript < 0 || subscript >= list.Count) return null;
-                                o = list[subscript];
+                                current = list[subscript];
                         }
                 }
                 // A path that ends on something other than an ItemInstance gives null.
-                return o as ItemInstance;
+                return current as ItemInstance;
         }
 }
