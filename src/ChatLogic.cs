@@ -110,9 +110,9 @@ public static class ChatLogic
         {
             // Parse errors are logged and swallowed, so one bad push does not break the message
             // loop.
-            var m = JsonUtility.FromJson<HunterNet.ChatMessage>(msg.data);
-            if (m == null) return;
-            OnMessage?.Invoke(m);
+            var message = JsonUtility.FromJson<HunterNet.ChatMessage>(msg.data);
+            if (message == null) return;
+            OnMessage?.Invoke(message);
         }
         catch (Exception e)
         {
