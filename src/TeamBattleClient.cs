@@ -79,13 +79,13 @@ public static class TeamBattleClient
                 Debug.LogWarning("[TeamBattle] 进房失败 room=" + roomId + " " + (resp != null ? resp.msg : ""));
                 return;
             }
-            RoomJoinResult r = JsonUtility.FromJson<RoomJoinResult>(resp.data);
-            CurrentRoomId = r.roomId;
+            RoomJoinResult result = JsonUtility.FromJson<RoomJoinResult>(resp.data);
+            CurrentRoomId = result.roomId;
             RoomConfirmed = true;
             RemoteAccountId = 0;
             HasAbortPending = false;
             HasOfflineMate = false;
-            foreach (long id in r.members)
+            foreach (long id in result.members)
             {
                 if (id != NetSession.AccountId)
                 {
@@ -434,17 +434,17 @@ public static class TeamBattleClient
 
     public static string ConsumeRemoteSnapshot()
     {
-        string s = _remoteSnapshot;
+        string snapshot = _remoteSnapshot;
         _remoteSnapshot = null;
-        return s;
+        return snapshot;
     }
 
     /// <summary>读一次即清：本次遇敌被房间拒绝（队友正在开战）。</summary>
     public static bool ConsumeEncounterRejected()
     {
-        bool r = _encounterRejected;
+        bool rejected = _encounterRejected;
         _encounterRejected = false;
-        return r;
+        return rejected;
     }
 
     public static float SecondsSinceInvite()

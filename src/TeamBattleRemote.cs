@@ -169,8 +169,8 @@ public static class TeamBattleRemote
     {
         foreach (Battler b in bm.battlers.ToArray())
         {
-            TeamUnitState s = f.units.Find(u => u.unit == TeamBattleClient.UnitRef(b));
-            if (s == null)
+            TeamUnitState state = f.units.Find(u => u.unit == TeamBattleClient.UnitRef(b));
+            if (state == null)
             {
                 if (b.battlerTeam == BattlerTeam.Enemy && b.actorStat == null)
                 {
@@ -182,21 +182,21 @@ public static class TeamBattleRemote
             }
             if (b.actorStat != null)
             {
-                b.actorStat.hp = s.hp;
+                b.actorStat.hp = state.hp;
                 b.UpdateSprite();
             }
             else
             {
-                b.enemyHp = s.hp;
-                b.shield = s.shield;
-                b.gameObject.SetActive(s.hp > 0);
+                b.enemyHp = state.hp;
+                b.shield = state.shield;
+                b.gameObject.SetActive(state.hp > 0);
             }
-            if (b.tankStat != null && s.sp >= 0)
+            if (b.tankStat != null && state.sp >= 0)
             {
-                b.tankStat.sp = s.sp;
+                b.tankStat.sp = state.sp;
             }
             b.battleBuffDic.Clear();
-            foreach (BuffInstance bi in s.buffs)
+            foreach (BuffInstance bi in state.buffs)
             {
                 b.battleBuffDic[bi.id] = bi;
             }
