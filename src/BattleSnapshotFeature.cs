@@ -55,8 +55,8 @@ public static class BattleSnapshotFeature
     {
         get
         {
-            Snapshot s = LoadPending();
-            return s != null && s.enemyGroup == CurrentGroupName();
+            Snapshot snapshot = LoadPending();
+            return snapshot != null && snapshot.enemyGroup == CurrentGroupName();
         }
     }
 
@@ -64,17 +64,17 @@ public static class BattleSnapshotFeature
     {
         get
         {
-            Snapshot s = LoadPending();
-            return s != null ? s.turn : 0;
+            Snapshot snapshot = LoadPending();
+            return snapshot != null ? snapshot.turn : 0;
         }
     }
 
     /// <summary>按单位标识把血量贴回；贴上至少一个单位算成功。用过即作废。</summary>
     public static bool TryApplyPending(BattleManager bm)
     {
-        Snapshot s = LoadPending();
+        Snapshot snapshot = LoadPending();
         Discard();
-        if (s == null || bm == null || s.enemyGroup != CurrentGroupName())
+        if (snapshot == null || bm == null || snapshot.enemyGroup != CurrentGroupName())
         {
             return false;
         }
@@ -82,7 +82,7 @@ public static class BattleSnapshotFeature
         foreach (Battler b in bm.battlers)
         {
             string key = BattleUnitId.KeyOf(b);
-            UnitHp u = s.units.Find(x => x.key == key);
+            UnitHp u = snapshot.units.Find(x => x.key == key);
             if (u != null)
             {
                 b.SetExternalHp(u.hp);
@@ -98,12 +98,12 @@ public static class BattleSnapshotFeature
         {
             return;
         }
-        Snapshot s = new Snapshot { enemyGroup = CurrentGroupName(), turn = bm.turnNum };
+        Snapshot snapshot = new Snapshot { enemyGroup = CurrentGroupName(), turn = bm.turnNum };
         foreach (Battler b in bm.battlers)
         {
-            s.units.Add(new UnitHp { key = BattleUnitId.KeyOf(b), hp = b.GetExternalHp() });
+            snapshot.units.Add(new UnitHp { key = BattleUnitId.KeyOf(b), hp = b.GetExternalHp() });
         }
-        _current = s;
+        _current = snapshot;
     }
 
     public static void FlushOnQuit()
