@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace HunterNet
 {
     /// <summary>
-    /// 任务D：云端存档管理。
+    /// 云端存档管理。
     /// 上行（Push）：把完整存档 JSON + gold/level 送云端。
     /// 下行（Pull）：登录后拉云档，由调用方决定是否用它替换本地存档。
     ///
@@ -146,7 +146,7 @@ namespace HunterNet
         /// <summary>
         /// 从云端拉取存档（返回 exists/data/zip）。
         /// 不存在表示新账号；这时 SavePlayer 保持 null，由 UI 层决定进入“取名/欢迎页”。
-        /// 任务3：zip=1 时 data 为 SaveCodec 压缩包，先解压再反序列化。
+        /// zip=1 时 data 为 SaveCodec 压缩包，先解压再反序列化。
         /// </summary>
         public static async Task<PullResult> PullAsync()
         {
@@ -209,7 +209,7 @@ namespace HunterNet
         }
 
         /// <summary>
-        /// 任务5：标脏并合并推存档。
+        /// 标脏并合并推存档。
         /// 保留为兼容入口；真实逻辑仍然走合并节流队列，避免频繁触发压爆服务器。
         /// </summary>
         public static void MarkDirtyAndPushSoon()
@@ -457,7 +457,7 @@ namespace HunterNet
                 int gold = sp.gold;
                 int level = sp.actors != null && sp.actors.Count > 0 ? sp.actors[0].level : 0;
 
-                // 任务3 流量优化：压缩存档数据
+                // 流量优化：压缩存档数据
                 string arcData = json;
                 int arcZip = 0;
                 if (_serverZipOk)   // 只在服务端“确认支持”压缩包后才发
