@@ -162,7 +162,7 @@ namespace HunterNet
 
             // zip=1：声明“能收压缩包”。必须带这个标志——老服不认识就会忽略它继续发 JSON，安全兼容。
             NetMsg msg;
-            try { msg = await mgr.RequestAsync(8, new LoadArchiveReq { zip = 1 }, 8000); }
+            try { msg = await mgr.RequestAsync(8, new LoadArchiveReq { zip = 1 }, NetManager.DefaultTimeoutMs); }
             catch (Exception e) { return new PullResult { Ok = false, Message = "拉取异常：" + e.Message }; }
             // Login, account or server may have changed during the await. A reply for another
             // session must not be applied.
@@ -482,7 +482,7 @@ namespace HunterNet
                         sign = SaveSigner.Sign(json),
                         zip = arcZip,
                         accountId = accountId
-                    }, 8000);
+                    }, NetManager.DefaultTimeoutMs);
                 }
                 catch (Exception e)
                 {

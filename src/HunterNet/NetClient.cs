@@ -38,7 +38,7 @@ namespace HunterNet
         /// Replies with these ops are matched through _realtimeCb, not the single in-flight slot.
         /// That lets them run alongside a normal request.
         /// </summary>
-        private static readonly int[] _realtimeOps = { 12, 13, 14, 31, 32 };
+        private static readonly int[] _realtimeOps = { NetMsgId.EnterSceneReq, NetMsgId.SceneMoveReq, NetMsgId.SceneStateReq, NetMsgId.RoomRelayReq, NetMsgId.RoomLeaveReq };
         private bool _realtimeWriting;
 
         public static bool IsRealtimeOp(int op)
@@ -471,7 +471,7 @@ private static NetMsg ParseEnvelope(string json)
                     // slot. 9001 means kicked by another login.
                     if (msg.op >= 9000) // 服务器推送
                     {
-                        if (msg.op == 9001)
+                        if (msg.op == NetMsgId.KickPush)
                             KickedByServer = true;
                         System.Threading.Interlocked.Exchange(
                             ref LastPushWireUtcMs, System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
