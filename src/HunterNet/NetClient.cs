@@ -181,7 +181,7 @@ namespace HunterNet
             long ticket;
             lock (_queueLock)
             {
-                _ticketSeq = ++_ticketSeq;
+                ++_ticketSeq;
                 ticket = _ticketSeq;
                 if (_staleOp != 0 && _staleOp != op) _staleOp = 0;
                 // A request is sent at once only when nothing is in flight and both queues are
@@ -334,10 +334,9 @@ namespace HunterNet
             }
             if (req != null)
             {
-                var r = req;
                 // The write is posted to the main context rather than made inline on the receive
                 // thread.
-                RaiseOnMain(() => WriteFrameAsync(BuildMsg(r.Op, r.Payload)));
+                RaiseOnMain(() => WriteFrameAsync(BuildMsg(req.Op, req.Payload)));
             }
         }
 
@@ -475,8 +474,7 @@ private static NetMsg ParseEnvelope(string json)
                             KickedByServer = true;
                         System.Threading.Interlocked.Exchange(
                             ref LastPushWireUtcMs, System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-                        var push = msg;
-                        RaiseOnMain(() => OnServerPush?.Invoke(push));
+                        RaiseOnMain(() => OnServerPush?.Invoke(msg));
                     }
                     else if (msg.op == _pendingOp)
                     {
