@@ -58,7 +58,7 @@ namespace HunterNet
             _hadWork = false;
             _curBytes = 0; _totalBytes = 0;
             SetBarVisible(true);
-            _rearrange = Time.unscaledTime;
+            _lastAnimAt = Time.unscaledTime;
             SetState("正在检查更新...", "请稍候，正在连接更新服务器");
         }
 
@@ -195,10 +195,10 @@ namespace HunterNet
         void Update()
         {
             // 检查阶段进度条来回动画
-            if (_stage == Stage.Checking && Time.unscaledTime > _rearrange + 0.15f && _rearrange > 0)
+            if (_stage == Stage.Checking && Time.unscaledTime > _lastAnimAt + 0.15f && _lastAnimAt > 0)
             {
-                _rearrange = Time.unscaledTime;
-                _progress = Mathf.PingPong(_rearrange * 0.8f, 1f);
+                _lastAnimAt = Time.unscaledTime;
+                _progress = Mathf.PingPong(_lastAnimAt * 0.8f, 1f);
                 RefreshBar();
             }
             // 自动关闭
@@ -217,7 +217,7 @@ namespace HunterNet
             _hotfixDone = true;   // 热更代码没问题，不用重测
             _resDone = false;     // 资源更新重新测试
             SetBarVisible(true);
-            _rearrange = Time.unscaledTime;
+            _lastAnimAt = Time.unscaledTime;
             _progress = 0f; _curBytes = 0; _totalBytes = 0;
             RefreshBar();
             SetState("正在重试...", "重新连接更新服务器");
@@ -336,11 +336,11 @@ namespace HunterNet
             return t;
         }
 
-        private float _rearrange = -1;
+        private float _lastAnimAt = -1;
         private void Show(string line1, string line2)
         {
             SetBarVisible(true);
-            _rearrange = Time.unscaledTime;
+            _lastAnimAt = Time.unscaledTime;
             SetState(line1, line2);
         }
 
