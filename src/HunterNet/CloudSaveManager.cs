@@ -323,8 +323,8 @@ namespace HunterNet
                 int arcZip = 0;
                 if (_serverZipOk)
                 {
-                    string z = SaveCodec.Compress(json);
-                    if (z != null) { arcData = z; arcZip = 1; }
+                    string zipped = SaveCodec.Compress(json);
+                    if (zipped != null) { arcData = zipped; arcZip = 1; }
                 }
 
                 // 主线程要阻塞等回包：等待期间回包回调不投递主线程，改在收包线程直接完成。

@@ -41,11 +41,11 @@ namespace HunterNet
         {
             get
             {
-                string s = PlayerPrefs.GetString("cdn_root", "");
-                if (string.IsNullOrEmpty(s) && DefaultCdnRoot.EndsWith("/yier016", StringComparison.OrdinalIgnoreCase))
+                string configured = PlayerPrefs.GetString("cdn_root", "");
+                if (string.IsNullOrEmpty(configured) && DefaultCdnRoot.EndsWith("/yier016", StringComparison.OrdinalIgnoreCase))
                     return ServerConfig.PreferredPublicUrl(DefaultCdnRoot);
                 return ServerConfig.PreferredPublicUrl(ServerConfig.ResolvePublicUrl(
-                    string.IsNullOrEmpty(s) ? DefaultCdnRoot : s));
+                    string.IsNullOrEmpty(configured) ? DefaultCdnRoot : configured));
             }
         }
 
@@ -147,9 +147,9 @@ namespace HunterNet
         {
             using (var md5 = MD5.Create())
             {
-                var h = md5.ComputeHash(data);
-                var sb = new StringBuilder(h.Length * 2);
-                foreach (var b in h) sb.Append(b.ToString("x2"));
+                var hash = md5.ComputeHash(data);
+                var sb = new StringBuilder(hash.Length * 2);
+                foreach (var b in hash) sb.Append(b.ToString("x2"));
                 return sb.ToString();
             }
         }

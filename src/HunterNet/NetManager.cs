@@ -105,18 +105,18 @@ namespace HunterNet
                 Debug.LogWarning("[Net] 登录失败：" + resp.msg);
                 return null;
             }
-            LoginResult r = JsonUtility.FromJson<LoginResult>(resp.data);
-            NetSession.AccountId = r.accountId;
-            NetSession.ServerId = r.serverId;
-            NetSession.Token = r.token;
-            NetSession.Username = r.username;
-            NetSession.ResumeToken = r.resumeToken;
-            NetSession.ZoneHost = r.zoneHost;
-            NetSession.UdpPort = r.udpPort;
-            EquipmentGrantClient.SetSupported(r.features != null && r.features.equipGrant);
-            ServerBattleDropClient.SetServerDropSupported(r.features != null && r.features.serverDrop);
-            Debug.Log("[Net] 登录成功：" + r.username + "（账号 " + r.accountId + "，服 " + r.serverId + "）");
-            return r;
+            LoginResult result = JsonUtility.FromJson<LoginResult>(resp.data);
+            NetSession.AccountId = result.accountId;
+            NetSession.ServerId = result.serverId;
+            NetSession.Token = result.token;
+            NetSession.Username = result.username;
+            NetSession.ResumeToken = result.resumeToken;
+            NetSession.ZoneHost = result.zoneHost;
+            NetSession.UdpPort = result.udpPort;
+            EquipmentGrantClient.SetSupported(result.features != null && result.features.equipGrant);
+            ServerBattleDropClient.SetServerDropSupported(result.features != null && result.features.serverDrop);
+            Debug.Log("[Net] 登录成功：" + result.username + "（账号 " + result.accountId + "，服 " + result.serverId + "）");
+            return result;
         }
 
         /// <summary>服务器推送按 op 分发（主线程）。</summary>

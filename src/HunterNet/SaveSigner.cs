@@ -12,9 +12,9 @@ namespace HunterNet
         public static string Sign(string json)
         {
             byte[] key = Encoding.UTF8.GetBytes(NetSession.Token ?? "");
-            using (var h = new HMACSHA256(key))
+            using (var hmac = new HMACSHA256(key))
             {
-                byte[] mac = h.ComputeHash(Encoding.UTF8.GetBytes(json ?? ""));
+                byte[] mac = hmac.ComputeHash(Encoding.UTF8.GetBytes(json ?? ""));
                 var sb = new StringBuilder(mac.Length * 2);
                 foreach (byte b in mac) sb.Append(b.ToString("x2"));
                 return sb.ToString();
