@@ -25,12 +25,12 @@ public static class ServerConfig
     /// <summary>同一主机最近成功过的入口优先。</summary>
     public static string PreferredPublicUrl(string url)
     {
-        Uri u;
-        if (!Uri.TryCreate(url, UriKind.Absolute, out u)) return url;
+        Uri uri;
+        if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return url;
         string scheme;
         lock (_okScheme)
-            if (!_okScheme.TryGetValue(u.Authority, out scheme) || scheme == u.Scheme) return url;
-        return scheme + url.Substring(u.Scheme.Length);
+            if (!_okScheme.TryGetValue(uri.Authority, out scheme) || scheme == uri.Scheme) return url;
+        return scheme + url.Substring(uri.Scheme.Length);
     }
 
     /// <summary>另一个入口（http ↔ https）；不是 http(s) 地址时为 null。</summary>
@@ -45,9 +45,9 @@ public static class ServerConfig
     /// <summary>记下请求成功的入口。</summary>
     public static void ObserveSuccessfulPublicUrl(string url)
     {
-        Uri u;
-        if (!Uri.TryCreate(url, UriKind.Absolute, out u)) return;
+        Uri uri;
+        if (!Uri.TryCreate(url, UriKind.Absolute, out uri)) return;
         lock (_okScheme)
-            _okScheme[u.Authority] = u.Scheme;
+            _okScheme[uri.Authority] = uri.Scheme;
     }
 }
