@@ -193,8 +193,8 @@ namespace HunterRes
             string key = typeof(T).Name + ":" + location;
             lock (_persistent)
             {
-                Object o;
-                if (_persistent.TryGetValue(key, out o) && o != null) return o as T;
+                Object cached;
+                if (_persistent.TryGetValue(key, out cached) && cached != null) return cached as T;
             }
             T asset = LoadAssetSync<T>(location);
             if (asset != null)
@@ -211,9 +211,9 @@ namespace HunterRes
             if (pf.components != null)
                 foreach (var c in pf.components)
                 {
-                    Type t = typeof(AssetService).Assembly.GetType(c.type) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + c.type);
-                    if (t == null) continue;
-                    var comp = go.AddComponent(t);
+                    Type componentType = typeof(AssetService).Assembly.GetType(c.type) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + c.type);
+                    if (componentType == null) continue;
+                    var comp = go.AddComponent(componentType);
                     if (!string.IsNullOrEmpty(c.json))
                         JsonUtility.FromJsonOverwrite(c.json, comp);
                 }
@@ -223,8 +223,8 @@ namespace HunterRes
         private static string LocalPath(ResFileEntry f)
         {
             string dir = Path.GetFullPath(ResDir) + Path.DirectorySeparatorChar;
-            string p = Path.GetFullPath(Path.Combine(dir, f.path));
-            return p.StartsWith(dir, StringComparison.Ordinal) ? p : null;
+            string full = Path.GetFullPath(Path.Combine(dir, f.path));
+            return full.StartsWith(dir, StringComparison.Ordinal) ? full : null;
         }
 
         private static string Md5Hex(byte[] data)
