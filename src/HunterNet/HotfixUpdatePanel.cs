@@ -325,15 +325,15 @@ namespace HunterNet
             rt.pivot = pivot;
             rt.anchoredPosition = pos;
             rt.sizeDelta = sizeDelta;
-            var t = go.AddComponent<TextMeshProUGUI>();
-            if (FontAssetRef != null) t.font = FontAssetRef;
-            t.fontSize = size;
-            t.color = color;
-            t.text = content;
-            t.alignment = align;
-            t.enableWordWrapping = false;
-            t.overflowMode = TextOverflowModes.Overflow;
-            return t;
+            var text = go.AddComponent<TextMeshProUGUI>();
+            if (FontAssetRef != null) text.font = FontAssetRef;
+            text.fontSize = size;
+            text.color = color;
+            text.text = content;
+            text.alignment = align;
+            text.enableWordWrapping = false;
+            text.overflowMode = TextOverflowModes.Overflow;
+            return text;
         }
 
         private float _lastAnimAt = -1;
