@@ -248,16 +248,16 @@ namespace HunterNet
         /// Rotates the whole queue once, so the remaining order is kept. Only the first entry with
         /// a matching ticket is removed.
         /// </summary>
-        private static bool RemoveQueuedByTicket(Queue<PendingReq> q, long ticket)
+        private static bool RemoveQueuedByTicket(Queue<PendingReq> queue, long ticket)
         {
-            if (q.Count == 0) return false;
-            int n = q.Count;
+            if (queue.Count == 0) return false;
+            int count = queue.Count;
             bool found = false;
-            for (int i = 0; i < n; i++)
+            for (int i = 0; i < count; i++)
             {
-                var r = q.Dequeue();
-                if (!found && r.Ticket == ticket) { found = true; continue; }
-                q.Enqueue(r);
+                var req = queue.Dequeue();
+                if (!found && req.Ticket == ticket) { found = true; continue; }
+                queue.Enqueue(req);
             }
             return found;
         }
