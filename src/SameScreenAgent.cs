@@ -65,7 +65,7 @@ public class SameScreenAgent : MonoBehaviour
         Instance._lastBattle = false;
         Instance._followerVehicle.Clear();
         Instance._followerLastPos.Clear();
-        Instance.Log2("重连成功：将在下一 tick 重新上报进图/在屏状态");
+        Instance.Log("重连成功：将在下一 tick 重新上报进图/在屏状态");
         RealtimeUdpClient.Start(NetSession.ZoneHost, NetSession.UdpPort, NetSession.ResumeToken);
     }
 
@@ -79,10 +79,10 @@ public class SameScreenAgent : MonoBehaviour
         Instance._reportedLoc = "";
         Instance._lastReportedCell = ReportedCellVoid;
         Instance._moveSeq = 0;
-        Instance.Log2("瞬移/重定位：已作废上报状态，下一帧走进图上报（位置覆盖）");
+        Instance.Log("瞬移/重定位：已作废上报状态，下一帧走进图上报（位置覆盖）");
     }
 
-    void Log2(string msg) { Debug.Log("[SameScreen] " + msg); }
+    void Log(string msg) { Debug.Log("[SameScreen] " + msg); }
 
     void Update()
     {
@@ -199,7 +199,7 @@ public class SameScreenAgent : MonoBehaviour
         {
             Vector3 prev = _lastReportedCell;
             _lastReportedCell = cell;
-            Log2("位置跳变 >" + TeleportJumpCells + " 格（" + prev.x + "," + prev.y + " → " + cell.x + "," + cell.y + "）：改走进图上报（位置覆盖）");
+            Log("位置跳变 >" + TeleportJumpCells + " 格（" + prev.x + "," + prev.y + " → " + cell.x + "," + cell.y + "）：改走进图上报（位置覆盖）");
             ReportEnter(_reportedLoc, cell, GetLocalDir(gm), "main1");
             return;
         }
@@ -345,7 +345,7 @@ public class SameScreenAgent : MonoBehaviour
         if (Instance == null) return;            /* 还没进过场景：下次上报自然带新皮肤 */
         if (!SaveManager.OnlineMode || NetSession.ServerId <= 0) return; /* 离线换皮即生效 */
         Instance.ReportState(IsBattleScene() ? 1 : 0, Instance._lastVehicleId, "main1");
-        Instance.Log2("皮肤变化：立刻重报状态（带皮肤 id + 跟随组）");
+        Instance.Log("皮肤变化：立刻重报状态（带皮肤 id + 跟随组）");
     }
 
     /// <summary>TickReport 每 0.1s 调用：比较本地各跟随者 tankId → 变化即报 SceneStateReq（附带伙伴组）。</summary>
