@@ -846,11 +846,11 @@ public class SameScreenAgent : MonoBehaviour
                 _lastSeq = p.seq;
             }
             NotePushForSpeed(target);
-            float estimatedFinishTime = 0f; /* 秒，unscaledTime 基准 */
+            float due = 0f; /* 秒，unscaledTime 基准 */
             if (timed)
             {
                 /* 时钟偏移 m = 当前游戏时间 - ts：每 10s 强制同步一次，期间遇到更小值再更新。 */
-                float wallClockAtPush = Time.unscaledTime - p.ts;
+                float offset = Time.unscaledTime - p.ts;
                 // Tracks the smallest (now − ts) seen, which approximates the
                 // sender-clock-to-local-clock offset with the least transit delay. Every 10 s the
                 // value is forcibly replaced so clock drift cannot lock in a stale minimum.
@@ -858,28 +858,28 @@ public class SameScreenAgent : MonoBehaviour
                 // 250.45, that gives 150.35, which is larger, so 150.3 stays.
                 if (_clockOffset == float.MaxValue || Time.unscaledTime - _clockOffsetAt > ClockResyncPeriod)
                 {
-                    _clockOffset = wallClockAtPush;
+                    _clockOffset = offset;
                     _clockOffsetAt = Time.unscaledTime;
                 }
-                else if (wallClockAtPush < _clockOffset)
-                    _clockOffset = wallClockAtPush;
+                else if (offset < _clockOffset)
+                    _clockOffset = offset;
                 // Due time is the sender's ts mapped to local time plus a 0.22 s buffer. Example:
                 // 100.1 + 150.3 + 0.22 = 250.62 unscaledTime. DrainMove will not play the snapshot
                 // before that.
-                estimatedFinishTime = p.ts + _clockOffset + SnapshotDelay;
+                due = p.ts + _clockOffset + SnapshotDelay;
                 if (_hasPushTs)
                 {
-                    float serverInterval = p.ts - _lastPushTs;
+                    float pushInterval = p.ts - _lastPushTs;
                     // Only gaps between 0.05 and 1.0 s count as a step interval, so bursts and
                     // pauses do not skew it. The first sample is taken as is; later ones move 25%
                     // toward the new gap. Example: 0.2 then 0.1 gives 0.175.
-                    if (serverInterval > 0.05f && serverInterval < 1.0f)
-                        _timelineInterval = _timelineInterval <= 0.02f ? serverInterval : Mathf.Lerp(_timelineInterval, serverInterval, 0.25f);
+                    if (pushInterval > 0.05f && pushInterval < 1.0f)
+                        _timelineInterval = _timelineInterval <= 0.02f ? pushInterval : Mathf.Lerp(_timelineInterval, pushInterval, 0.25f);
                 }
                 _lastPushTs = p.ts;
                 _hasPushTs = true;
             }
-            _moveQueue.Enqueue(new MoveSnap { P = p, Due = estimatedFinishTime, Timed = timed });
+            _moveQueue.Enqueue(new MoveSnap { P = p, Due = due, Timed = timed });
             while (_moveQueue.Count > MaxQueuedCells) _moveQueue.Dequeue();
             if (!timed && Time.time - _lastApplyTime > 0.45f)
             {
