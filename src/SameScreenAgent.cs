@@ -740,7 +740,7 @@ public class SameScreenAgent : MonoBehaviour
         private float _measuredSpeed = 5f;
         private Vector3 _speedRefPos;
         private float _speedRefTime;
-        const float LookaheadDist = 0.35f;
+        const float FirstCellDelayFraction = 0.35f;
         /* 发送方相邻两格推送距离 >4 格 → 真瞬移/重定位，远端跟跳。 */
         const float SnapJumpCells = 4f;
 
@@ -886,7 +886,7 @@ public class SameScreenAgent : MonoBehaviour
                 _playInterval = StepInterval;
                 // After more than 0.45 s without playback, the rhythm is reset and the first cell
                 // plays after 35% of an interval. Example: 0.2 × 0.35 = 0.07 s.
-                _playDue = Time.time + _playInterval * LookaheadDist;
+                _playDue = Time.time + _playInterval * FirstCellDelayFraction;
             }
         }
 
