@@ -701,7 +701,7 @@ public class SameScreenAgent : MonoBehaviour
         for (int i = 0; i < SceneManager.sceneCount; i++)
         {
             Scene s = SceneManager.GetSceneAt(i);
-            if (s.isLoaded && s.name == "Battle") return true;
+            if (s.isLoaded && s.name == SceneID.Battle) return true;
         }
         return false;
     }
