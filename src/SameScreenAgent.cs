@@ -1195,12 +1195,12 @@ public class SameScreenAgent : MonoBehaviour
         {
             if (!string.IsNullOrEmpty(vehicleId))
             {
-                Sprite[] su, sd, sl, sr2;
-                if (!SameScreenAgent.TrySheetsFromConfig(1, vehicleId, out su, out sd, out sl, out sr2))
+                Sprite[] su, sd, sl, sr;
+                if (!SameScreenAgent.TrySheetsFromConfig(1, vehicleId, out su, out sd, out sl, out sr))
                 {
-                    if (vehicleId.StartsWith("taxi_")) SameScreenAgent.TrySheetsFromConfig(1, "taxi_01", out su, out sd, out sl, out sr2);
+                    if (vehicleId.StartsWith("taxi_")) SameScreenAgent.TrySheetsFromConfig(1, "taxi_01", out su, out sd, out sl, out sr);
                 }
-                if (su != null) { SpUp = su; SpDown = sd; SpLeft = sl; SpRight = sr2; }
+                if (su != null) { SpUp = su; SpDown = sd; SpLeft = sl; SpRight = sr; }
                 else Debug.LogWarning("[SameScreen] 找不到战车图 vehicleId=" + vehicleId);
             }
             else if (!SameScreenAgent.TrySheetsFromConfig(0, UnitId, SkinId, out SpUp, out SpDown, out SpLeft, out SpRight))
@@ -1521,13 +1521,13 @@ public class SameScreenAgent : MonoBehaviour
         /// <summary>有车用 TankConfig 战车图（找不到退回 taxi_01），无车用人物行走图（找不到退回 main1）；变化时走 ApplySheets 刷新控制器。</summary>
         public void SetSheets(string unitId, string vehicleId)
         {
-            Sprite[] su, sd, sl, sr2;
+            Sprite[] su, sd, sl, sr;
             if (!string.IsNullOrEmpty(vehicleId))
-            { if (!SameScreenAgent.TrySheetsFromConfig(1, vehicleId, out su, out sd, out sl, out sr2))
-                SameScreenAgent.TrySheetsFromConfig(1, "taxi_01", out su, out sd, out sl, out sr2); }
+            { if (!SameScreenAgent.TrySheetsFromConfig(1, vehicleId, out su, out sd, out sl, out sr))
+                SameScreenAgent.TrySheetsFromConfig(1, "taxi_01", out su, out sd, out sl, out sr); }
             else
-            { string sk = SkinId; if (!SameScreenAgent.TrySheetsFromConfig(0, unitId, sk, out su, out sd, out sl, out sr2)) SameScreenAgent.TrySheetsFromConfig(0, "main1", out su, out sd, out sl, out sr2); }
-            _up = su; _down = sd; _left = sl; _right = sr2;
+            { string sk = SkinId; if (!SameScreenAgent.TrySheetsFromConfig(0, unitId, sk, out su, out sd, out sl, out sr)) SameScreenAgent.TrySheetsFromConfig(0, "main1", out su, out sd, out sl, out sr); }
+            _up = su; _down = sd; _left = sl; _right = sr;
             ApplySheets();
         }
 
