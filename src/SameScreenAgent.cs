@@ -1526,7 +1526,7 @@ public class SameScreenAgent : MonoBehaviour
             { if (!SameScreenAgent.TrySheetsFromConfig(1, vehicleId, out su, out sd, out sl, out sr))
                 SameScreenAgent.TrySheetsFromConfig(1, "taxi_01", out su, out sd, out sl, out sr); }
             else
-            { string sk = SkinId; if (!SameScreenAgent.TrySheetsFromConfig(0, unitId, sk, out su, out sd, out sl, out sr)) SameScreenAgent.TrySheetsFromConfig(0, "main1", out su, out sd, out sl, out sr); }
+            { if (!SameScreenAgent.TrySheetsFromConfig(0, unitId, SkinId, out su, out sd, out sl, out sr)) SameScreenAgent.TrySheetsFromConfig(0, "main1", out su, out sd, out sl, out sr); }
             _up = su; _down = sd; _left = sl; _right = sr;
             ApplySheets();
         }
