@@ -1049,13 +1049,13 @@ public class SameScreenAgent : MonoBehaviour
             // Companions are placed one GridStep per index opposite to the facing direction.
             // Example: facing Up at (3.5,4.5) gives companion 0 at (3.5,3.5) and companion 1 at
             // (3.5,2.5).
-            Vector3 back = DirVecOf(string.IsNullOrEmpty(Dir) ? "Down" : Dir);
+            Vector3 facing = DirVecOf(string.IsNullOrEmpty(Dir) ? "Down" : Dir);
             Vector3 pos = _hasLastCell ? _lastCell : Root.transform.position;
             for (int i = 0; i < _order.Count; i++)
             {
                 RemoteFollower f = _order[i];
                 if (f == null || f.Controller == null || f.Root == null) continue;
-                pos -= back * RemoteFollower.GridStep;
+                pos -= facing * RemoteFollower.GridStep;
                 f.PlaceAt(pos);
             }
         }
@@ -1310,21 +1310,21 @@ public class SameScreenAgent : MonoBehaviour
 
                 // Companion 0 anchors to the leader; each later one anchors to the previous
                 // companion, forming a chain.
-                Transform mem = i == 0 ? Root.transform : ordered[i - 1].Root.transform;
-                bool needL = f.Controller == null || f.FaceTeamer != mem.gameObject;
-                if (needL) rebind = true;
-                f.SetLeader(mem);
+                Transform anchor = i == 0 ? Root.transform : ordered[i - 1].Root.transform;
+                bool anchorChanged = f.Controller == null || f.FaceTeamer != anchor.gameObject;
+                if (anchorChanged) rebind = true;
+                f.SetLeader(anchor);
                 // Sorting order falls by one per position (28, 27, …), so front members draw over
                 // those behind.
                 f.SetSortingOrder(28 - i);
                 // A new or re-anchored companion is placed i+1 cells behind the leader's cell,
                 // matching AlignFormation.
-                if (needL && f.Controller != null)
+                if (anchorChanged && f.Controller != null)
                 {
-                    Vector3 c0 = _hasLastCell ? _lastCell : mem.position;
-                    Vector3 dr = DirVecOf(string.IsNullOrEmpty(Dir) ? "Down" : Dir);
-                    f.Snap(c0 - dr * (RemoteFollower.GridStep * (i + 1)));
-                    Debug.Log("[SameScreen] 伙伴出生 unitId=" + uid + " @(" + (c0.x - dr.x * (i + 1)) + "," + (c0.y - dr.y * (i + 1)) + ") 主人格=(" + c0.x + "," + c0.y + ") 主人=" + Root.name);
+                    Vector3 leaderCell = _hasLastCell ? _lastCell : anchor.position;
+                    Vector3 facing = DirVecOf(string.IsNullOrEmpty(Dir) ? "Down" : Dir);
+                    f.Snap(leaderCell - facing * (RemoteFollower.GridStep * (i + 1)));
+                    Debug.Log("[SameScreen] 伙伴出生 unitId=" + uid + " @(" + (leaderCell.x - facing.x * (i + 1)) + "," + (leaderCell.y - facing.y * (i + 1)) + ") 主人格=(" + leaderCell.x + "," + leaderCell.y + ") 主人=" + Root.name);
                 }
                 ordered.Add(f);
             }
