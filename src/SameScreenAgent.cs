@@ -176,10 +176,10 @@ public class SameScreenAgent : MonoBehaviour
 
     static Vector3 PlayerStepCellSnapped(GameManager gm)
     {
-        Vector3 c = PlayerStepCell(gm);
-        c.x = PlayerContorlNew.SnapCellCenter(c.x);
-        c.y = PlayerContorlNew.SnapCellCenter(c.y);
-        return c;
+        Vector3 cell = PlayerStepCell(gm);
+        cell.x = PlayerContorlNew.SnapCellCenter(cell.x);
+        cell.y = PlayerContorlNew.SnapCellCenter(cell.y);
+        return cell;
     }
 
     /* ---------- 主人格坐标上报 ---------- */
@@ -246,9 +246,9 @@ public class SameScreenAgent : MonoBehaviour
                 }
                 // 回包到达前已切图：旧图的玩家不再建到新图里
                 if (loc != _reportedLoc) return;
-                EnterSceneResult r = JsonUtility.FromJson<EnterSceneResult>(resp.data);
-                if (r == null || r.players == null) return;
-                foreach (ScenePlayerInfo p in r.players) UpsertAvatar(p);
+                EnterSceneResult result = JsonUtility.FromJson<EnterSceneResult>(resp.data);
+                if (result == null || result.players == null) return;
+                foreach (ScenePlayerInfo p in result.players) UpsertAvatar(p);
             });
     }
 
@@ -316,8 +316,8 @@ public class SameScreenAgent : MonoBehaviour
         if (string.IsNullOrEmpty(tankId)) return "";
         try
         {
-            string di = StringUtil.GetDipanIdByTankId(tankId);
-            if (!string.IsNullOrEmpty(di)) return di;
+            string dipanId = StringUtil.GetDipanIdByTankId(tankId);
+            if (!string.IsNullOrEmpty(dipanId)) return dipanId;
         }
         catch { }
         // If the lookup yields nothing, any taxi_ id maps to taxi_01. Other ids pass through
@@ -357,16 +357,16 @@ public class SameScreenAgent : MonoBehaviour
             GameObject f = gm.teamFollower[i];
             if (f == null) continue;
             string unitId = FollowerUnitId(f, i);
-            string v = ResolveVehicleLook(FollowerVehicleId(gm, i, f));
+            string vehicle = ResolveVehicleLook(FollowerVehicleId(gm, i, f));
             string cached;
             // The first sighting of a companion index only seeds the cache. A report is sent only
             // on a later change.
             if (!_followerVehicle.TryGetValue(i, out cached))
-                _followerVehicle[i] = v;
-            else if (v != cached)
+                _followerVehicle[i] = vehicle;
+            else if (vehicle != cached)
             {
-                _followerVehicle[i] = v;
-                Debug.Log("[SameScreen] 伙伴车辆变化 unitId=" + unitId + " vehicle=" + v);
+                _followerVehicle[i] = vehicle;
+                Debug.Log("[SameScreen] 伙伴车辆变化 unitId=" + unitId + " vehicle=" + vehicle);
                 // A companion vehicle change resends the whole main state, because the follower
                 // list is carried in it.
                 ReportState(IsBattleScene() ? 1 : 0, _lastVehicleId, "main1");
@@ -454,22 +454,22 @@ public class SameScreenAgent : MonoBehaviour
             if (key == null) return false;
             if (kind == 0)
             {
-                ActorAppearance a = ActorSkinResolver.Of(key, skinId);
-                if (a == null) return false;
-                up = a.Up; down = a.Down; left = a.Left; right = a.Right;
+                ActorAppearance appearance = ActorSkinResolver.Of(key, skinId);
+                if (appearance == null) return false;
+                up = appearance.Up; down = appearance.Down; left = appearance.Left; right = appearance.Right;
             }
             else
             {
                 string id = key;
-                TankConfig tc;
+                TankConfig tankConfig;
                 // An unknown vehicle id is retried with its mapped id. Either failing returns
                 // false.
-                if (!DataUtil.tankConfigDic.TryGetValue(id, out tc) || tc == null)
+                if (!DataUtil.tankConfigDic.TryGetValue(id, out tankConfig) || tankConfig == null)
                 {
-                    string di = StringUtil.GetDipanIdByTankId(id);
-                    if (di == null || !DataUtil.tankConfigDic.TryGetValue(di, out tc) || tc == null) return false;
+                    string dipanId = StringUtil.GetDipanIdByTankId(id);
+                    if (dipanId == null || !DataUtil.tankConfigDic.TryGetValue(dipanId, out tankConfig) || tankConfig == null) return false;
                 }
-                up = tc.spriteArrUp; down = tc.spriteArrDown; left = tc.spriteArrLeft; right = tc.spriteArrRight;
+                up = tankConfig.spriteArrUp; down = tankConfig.spriteArrDown; left = tankConfig.spriteArrLeft; right = tankConfig.spriteArrRight;
             }
             // Succeeds only when all four directions are present.
             return up != null && down != null && left != null && right != null;
@@ -658,9 +658,9 @@ public class SameScreenAgent : MonoBehaviour
         if (_container == null)
         {
             Transform parent = gm.gameSceneRoot.transform.parent;
-            GameObject c = new GameObject("RemotePlayers");
-            if (parent != null) c.transform.SetParent(parent, false);
-            _container = c.transform;
+            GameObject containerObj = new GameObject("RemotePlayers");
+            if (parent != null) containerObj.transform.SetParent(parent, false);
+            _container = containerObj.transform;
         }
 
         GameObject clone = Instantiate(prefab, _container);
@@ -1226,8 +1226,8 @@ public class SameScreenAgent : MonoBehaviour
             // frame. This keeps speed constant through corners.
             while (remain > 0f)
             {
-                Vector3 d = TargetPos - t.position;
-                float dist = d.magnitude;
+                Vector3 delta = TargetPos - t.position;
+                float dist = delta.magnitude;
                 if (dist <= 0.0001f)
                 {
                     if (_hasSeg2) { TargetPos = _seg2Target; Dir = _seg2Dir; _hasSeg2 = false; continue; }
@@ -1235,7 +1235,7 @@ public class SameScreenAgent : MonoBehaviour
                     break;
                 }
                 if (dist <= remain) { t.position = TargetPos; remain -= dist; travelled += dist; moved = true; }
-                else { t.position = t.position + d / dist * remain; travelled += remain; remain = 0f; moved = true; }
+                else { t.position = t.position + delta / dist * remain; travelled += remain; remain = 0f; moved = true; }
             }
             /* 按走过的距离切帧：每走 0.5 格切一帧，停下 0.15s 后回到站立帧。 */
             if (moved)
