@@ -460,13 +460,12 @@ public class SameScreenAgent : MonoBehaviour
             }
             else
             {
-                string id = key;
                 TankConfig tankConfig;
                 // An unknown vehicle id is retried with its mapped id. Either failing returns
                 // false.
-                if (!DataUtil.tankConfigDic.TryGetValue(id, out tankConfig) || tankConfig == null)
+                if (!DataUtil.tankConfigDic.TryGetValue(key, out tankConfig) || tankConfig == null)
                 {
-                    string dipanId = StringUtil.GetDipanIdByTankId(id);
+                    string dipanId = StringUtil.GetDipanIdByTankId(key);
                     if (dipanId == null || !DataUtil.tankConfigDic.TryGetValue(dipanId, out tankConfig) || tankConfig == null) return false;
                 }
                 up = tankConfig.spriteArrUp; down = tankConfig.spriteArrDown; left = tankConfig.spriteArrLeft; right = tankConfig.spriteArrRight;
