@@ -42,13 +42,13 @@ public static class TransformUtil
         {
             Transform host = tankInstance.transform.Find("hole" + (i + 1));
             if (host == null) continue;
-            ItemInstance ii = tankStat.holes[i];
+            ItemInstance item = tankStat.holes[i];
             string itemTag = null;
-            if (ii != null)
+            if (item != null)
             {
-                if (ii.itemType == ItemType.TankMain) itemTag = "Main";
-                else if (ii.itemType == ItemType.TankSecond) itemTag = "Second";
-                else if (ii.itemType == ItemType.TankSpecial) itemTag = "Special";
+                if (item.itemType == ItemType.TankMain) itemTag = "Main";
+                else if (item.itemType == ItemType.TankSecond) itemTag = "Second";
+                else if (item.itemType == ItemType.TankSpecial) itemTag = "Special";
             }
             foreach (Transform c in host) c.gameObject.SetActive(false);
             Transform part = itemTag == null ? null : FindHolePart(host, itemTag);
