@@ -22,9 +22,9 @@ public class InputManager : MonoBehaviour
         instance = this;
         if (myJoystickController == null)
         {
-            GameObject obj = new GameObject("Joystick");
-            obj.transform.SetParent(transform, false);
-            myJoystickController = obj.AddComponent<MyJoystickController>();
+            GameObject joystickObj = new GameObject("Joystick");
+            joystickObj.transform.SetParent(transform, false);
+            myJoystickController = joystickObj.AddComponent<MyJoystickController>();
         }
     }
 

@@ -27,9 +27,9 @@ public class MyJoystickController : MonoBehaviour
     {
         if (btn == null)
         {
-            GameObject obj = new GameObject(name);
-            obj.transform.SetParent(transform, false);
-            btn = obj.AddComponent<Button>();
+            GameObject buttonObj = new GameObject(name);
+            buttonObj.transform.SetParent(transform, false);
+            btn = buttonObj.AddComponent<Button>();
         }
         ButtonExtension.Listen(btn);
         return btn;
