@@ -36,9 +36,9 @@ public class FrameAnim : MonoBehaviour, I_Anim
         spriteIndex++;
         if (spriteArr == null || spriteIndex >= spriteArr.Length)
         {
-            UnityAction f = onFinish;
+            UnityAction callback = onFinish;
             onFinish = null;
-            f.Invoke();
+            callback.Invoke();
             return;
         }
         ShowFrame();
