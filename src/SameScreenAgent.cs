@@ -1439,13 +1439,13 @@ public class SameScreenAgent : MonoBehaviour
             // current target is what the next companion follows.
             if (!AtTarget) { _queued = true; _queuedCell = newPos; return Controller.targetPosition; }
             _wantStop = false; SetMoveable(true);
-            Vector3 curT = Controller.targetPosition;
-            Vector3 dstep = newPos - curT;
-            if (dstep.sqrMagnitude < 1e-4f) return curT;
+            Vector3 target = Controller.targetPosition;
+            Vector3 delta = newPos - target;
+            if (delta.sqrMagnitude < 1e-4f) return target;
             // One cell along the larger axis difference. A tie goes to x.
-            Vector3 cell = Mathf.Abs(dstep.x) >= Mathf.Abs(dstep.y)
-                ? new Vector3(curT.x + Mathf.Sign(dstep.x), curT.y, curT.z)
-                : new Vector3(curT.x, curT.y + Mathf.Sign(dstep.y), curT.z);
+            Vector3 cell = Mathf.Abs(delta.x) >= Mathf.Abs(delta.y)
+                ? new Vector3(target.x + Mathf.Sign(delta.x), target.y, target.z)
+                : new Vector3(target.x, target.y + Mathf.Sign(delta.y), target.z);
             return Controller.MoveToPos(cell);
         }
 
