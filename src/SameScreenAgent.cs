@@ -947,7 +947,7 @@ public class SameScreenAgent : MonoBehaviour
             else if (cells == 1) _playInterval *= 1.02f;
             _playInterval = Mathf.Clamp(_playInterval, step * 0.7f, step * 1.4f);
             // The next due time is chained from the previous one rather than from now, so the
-            // rhythm stays even. Line 860 keeps this from lagging far behind.
+            // rhythm stays even. The restart above keeps it from lagging far behind.
             _playDue = Mathf.Max(Time.time, _playDue) + _playInterval;
         }
 
