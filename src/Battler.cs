@@ -59,9 +59,9 @@ public class Battler : MonoBehaviour
     internal string legendAffixId;
     internal bool isLegendLevelUp;
 
-    //[P0-2PvP] 大回合统计：本大回合内该单位受到的伤害（击杀判定依据）
+    //大回合统计：本大回合内该单位受到的伤害（击杀判定依据）
     internal int hpLoseThisBigTurn;
-    //[P1-2PvP] 大回合统计：本大回合该单位对"敌方"造成的伤害总和
+    //大回合统计：本大回合该单位对"敌方"造成的伤害总和
     internal int causeDamageThisBigTurn;
     //kill_count 词条统计：本大回合该单位击杀敌方单位的数量
     internal int killNumThisBigTurn;
@@ -494,7 +494,7 @@ public class Battler : MonoBehaviour
         battlerName = StringUtil.GetNameById(id);
         enemyConfig = DataUtil.GetEnemyConfigForBattle(id);
 
-        //[CI-10] 该 id 没有配置：隐藏这只怪并记一句带怪名的日志，避免后续协程空引用
+        //该 id 没有配置：隐藏这只怪并记一句带怪名的日志，避免后续协程空引用
         if (enemyConfig == null)
         {
             Debug.LogError($"[Battler] 敌人 {id} 完全没有配置（资源未加载？）→ 这只怪隐藏，不让协程死在这里");
@@ -613,7 +613,7 @@ public class Battler : MonoBehaviour
         return 0;
     }
 
-    /// <summary>[CI-2] 解析 remark → int；解析不了就记日志、按 0 算</summary>
+    /// <summary>解析 remark → int；解析不了就记日志、按 0 算</summary>
     private static int ParseRemark(BuffInstance bi, string buffid)
     {
         if (bi.remark == null) return 0;
@@ -626,7 +626,7 @@ public class Battler : MonoBehaviour
 
     internal int[] GetBuffRemarkValueArr(string buffid)
     {
-        // [CI-2] key 不存在或 remark 为空时返回空数组
+        // key 不存在或 remark 为空时返回空数组
         if (!battleBuffDic.TryGetValue(buffid, out var bi) || bi == null || bi.remark == null) return System.Array.Empty<int>();
         // A multi-value remark is split on "-". Any segment that is not a number becomes 0, so a
         // remark like "3-5" gives [3, 5].
@@ -936,7 +936,7 @@ public class Battler : MonoBehaviour
                 // and 30 damage it is -20. A positive value means the armour was broken through;
                 // zero or less means it held.
                 int usedAmmoSp = damage - tankStat.sp;
-                // [P1-1PvP] 被冲撞中的单位额外承受等量伤害
+                // 被冲撞中的单位额外承受等量伤害
                 if (GetBuffNum(BuffID.chongzhuang) != null)
                 {
                     // Under chongzhuang the unit takes extra damage equal to the hit. When damage
@@ -954,7 +954,7 @@ public class Battler : MonoBehaviour
                 // Overflow is computed from sp before this subtraction, so this line has to stay
                 // after the overflow calculation.
                 tankStat.sp -= damage;
-                // [P1-2PvP] 对敌伤害统计
+                // 对敌伤害统计
                 if (atker != null) atker.causeDamageThisBigTurn += damage;
                 if (tankStat.sp < 0) tankStat.sp = 0;
                 // 战车 HP（装甲）= tankStat.sp。战车装甲击穿后的溢伤按比例作用在骑车的角色 HP 上
@@ -978,7 +978,7 @@ public class Battler : MonoBehaviour
             else
             {
                 actorStat.hp -= damage;
-                if (atker != null) atker.causeDamageThisBigTurn += damage;   // [P1-2PvP] 对敌伤害统计
+                if (atker != null) atker.causeDamageThisBigTurn += damage;   // 对敌伤害统计
                 hpLoseThisBigTurn += damage;
                 // The negative-HP clamp runs after the tally, so the tally records the full damage
                 // even when that damage was more than the HP left.
@@ -992,7 +992,7 @@ public class Battler : MonoBehaviour
             // Enemy HP is not clamped here and can go below zero. GetHp() <= 0 still treats the
             // unit as dead.
             enemyHp -= damage;
-            if (atker != null) atker.causeDamageThisBigTurn += damage;   // [P1-2PvP] 对敌伤害统计
+            if (atker != null) atker.causeDamageThisBigTurn += damage;   // 对敌伤害统计
             return (enemyHp, 0);
         }
     }
@@ -2047,9 +2047,9 @@ public class Battler : MonoBehaviour
     /// </summary>
     internal void OnBigTurnStart()
     {
-        // [P0-2PvP] 重置大回合受伤统计
+        // 重置大回合受伤统计
         this.hpLoseThisBigTurn = 0;
-        // [P1-2PvP] 重置大回合对敌伤害统计
+        // 重置大回合对敌伤害统计
         this.causeDamageThisBigTurn = 0;
         // kill_count 重置本大回合击杀计数
         this.killNumThisBigTurn = 0;
