@@ -360,18 +360,18 @@ public class Battler : MonoBehaviour
                 Debug.LogWarning("[TeamBattle] 远程坦克孔" + (i + 1) + " 外观缺失 ls=" + (ls == null ? "null" : ls.name) + " rs=" + (rs == null ? "null" : rs.name) + " 底盘=" + remoteTank.dipanId);
                 continue;
             }
-            var rsFF = rs.GetComponent<SpriteRenderer>();
-            var lsF = ls.GetComponent<SpriteRenderer>();
+            var rsSr = rs.GetComponent<SpriteRenderer>();
+            var lsSr = ls.GetComponent<SpriteRenderer>();
             foreach (Transform c in host) c.gameObject.SetActive(false);
             ls.gameObject.SetActive(true);
             host.gameObject.SetActive(true);
-            if (lsF != null)
+            if (lsSr != null)
             {
-                lsF.enabled = true;
-                if (rsFF != null && rsFF.sprite != null)
+                lsSr.enabled = true;
+                if (rsSr != null && rsSr.sprite != null)
                 {
-                    lsF.sprite = rsFF.sprite;
-                    lsF.sortingOrder = rsFF.sortingOrder;
+                    lsSr.sprite = rsSr.sprite;
+                    lsSr.sortingOrder = rsSr.sortingOrder;
                 }
             }
         }
@@ -440,8 +440,8 @@ public class Battler : MonoBehaviour
         if (ibg == null) return false;
         // Later entries overwrite earlier ones under the same id, so the last skill processed wins
         // for a given buff id.
-        var aaa = ibg.GetBuffInstances(skillInstance.skillLevel);
-        foreach (var bi in aaa)
+        var buffInstances = ibg.GetBuffInstances(skillInstance.skillLevel);
+        foreach (var bi in buffInstances)
         {
             if (battleBuffDic.ContainsKey(bi.id))
             {
@@ -528,9 +528,9 @@ public class Battler : MonoBehaviour
         {
             // A new collider is added on every call. Running init twice on the same object would
             // stack colliders.
-            var bcqd = this.gameObject.AddComponent<BoxCollider2D>();//添加组件
-            bcqd.size = boxCollider2D.size;
-            bcqd.offset = boxCollider2D.offset;
+            var boxCollider = this.gameObject.AddComponent<BoxCollider2D>();//添加组件
+            boxCollider.size = boxCollider2D.size;
+            boxCollider.offset = boxCollider2D.offset;
         }
         var polygonCollider2D = enemyConfig.GetComponent<PolygonCollider2D>();
         if (polygonCollider2D != null)
@@ -550,10 +550,10 @@ public class Battler : MonoBehaviour
             bcf.offset = new Vector2(0f, bcf.size.y * 0.5f);
         }
 
-        var ccc = enemyConfig.transform.Find("centerpos");
+        var centerpos = enemyConfig.transform.Find("centerpos");
         // The config's centerpos world position is added to this unit's position. The config
         // prefab's position is therefore treated as an offset.
-        this.centerPos = ccc != null ? ccc.position + this.transform.position : this.transform.position + new Vector3(0, 0.36f, 0);
+        this.centerPos = centerpos != null ? centerpos.position + this.transform.position : this.transform.position + new Vector3(0, 0.36f, 0);
 
         // Summons drop all existing children before the firepos is added. Destroy is deferred, so
         // each child is also deactivated so it stops showing right away.
@@ -1125,7 +1125,7 @@ public class Battler : MonoBehaviour
     /// <summary>
     /// Pagination parameters are ignored. Defend and cover are always returned as one page.
     /// </summary>
-    internal (List<BattleCommand>, int) GetBattleCommandPageOthers(int pageIndex, int v)
+    internal (List<BattleCommand>, int) GetBattleCommandPageOthers(int pageIndex, int pageCount)
     {
         var retList = new List<BattleCommand>();
 
@@ -1417,13 +1417,13 @@ public class Battler : MonoBehaviour
 
         //SE
         var weaponConfig = ActionUtil.PlayerHoldWeaponNearAtk(bc.itemInstance.id, bc.user);
-        var obj = bc.user.transform.Find("holdWeapon").gameObject;
-        SpriteRenderer weaponSprite = obj.GetComponent<SpriteRenderer>();
+        var holdWeapon = bc.user.transform.Find("holdWeapon").gameObject;
+        SpriteRenderer weaponSprite = holdWeapon.GetComponent<SpriteRenderer>();
 
 
         //这里直接监听动画事件
         ActionUtil.HandleNearAtkDamageInputList = new List<(Battler, DamageInput)>();
-        ActionUtil.HandleNearAtk(bc.originTimes, bc, defAC, spriteRenderer, sprites, weaponSprite, weaponConfig, obj, startpos, realv, firstTarget, () =>
+        ActionUtil.HandleNearAtk(bc.originTimes, bc, defAC, spriteRenderer, sprites, weaponSprite, weaponConfig, holdWeapon, startpos, realv, firstTarget, () =>
         {
             ActionUtil.HandleNearAtkDamage(() =>
             {
@@ -1503,9 +1503,9 @@ public class Battler : MonoBehaviour
                 {
                     // This assumes the anim child named by animId exists under this unit. If no
                     // child has that name, Find returns null.
-                    Component c1 = this.gameObject.transform.Find(bi.animId);
-                    c1.gameObject.SetActive(false);
-                    Destroy(c1.gameObject);
+                    Component buffAnim = this.gameObject.transform.Find(bi.animId);
+                    buffAnim.gameObject.SetActive(false);
+                    Destroy(buffAnim.gameObject);
                 }
             }
             else
@@ -1724,15 +1724,15 @@ public class Battler : MonoBehaviour
         {
             var ti = this.transform.Find("TankInstance");
             if (ti == null) return;
-            // num counts categories, not parts: at most one each for holes, computers and engines
-            // that contain a broken part. That count turns on the first num smoke animations, up
+            // brokenKinds counts categories, not parts: at most one each for holes, computers and engines
+            // that contain a broken part. That count turns on the first brokenKinds smoke animations, up
             // to 3.
-            int num = 0;
+            int brokenKinds = 0;
             foreach (var hole in tankStat.holes)
             {
                 if (hole != null && hole.tankSituation == TankEquipSituation.Broken)
                 {
-                    num++;
+                    brokenKinds++;
                     break;
                 }
             }
@@ -1740,7 +1740,7 @@ public class Battler : MonoBehaviour
             {
                 if (c != null && c.tankSituation == TankEquipSituation.Broken)
                 {
-                    num++;
+                    brokenKinds++;
                     break;
                 }
             }
@@ -1748,15 +1748,15 @@ public class Battler : MonoBehaviour
             {
                 if (e != null && e.tankSituation == TankEquipSituation.Broken)
                 {
-                    num++;
+                    brokenKinds++;
                     break;
                 }
             }
             for (int i = 0; i < 3; i++)
             {
-                Transform m1 = ti.Find("Anim_maoyan" + (i + 1));
-                if (m1 == null) continue;
-                m1.gameObject.SetActive(i < num);
+                Transform maoyan = ti.Find("Anim_maoyan" + (i + 1));
+                if (maoyan == null) continue;
+                maoyan.gameObject.SetActive(i < brokenKinds);
             }
         }
     }
@@ -1765,9 +1765,9 @@ public class Battler : MonoBehaviour
     /// 获取对象的开火位置
     /// </summary>
     /// <returns></returns>
-    internal Vector3 GetFirePos(string str)
+    internal Vector3 GetFirePos(string firePosName)
     {
-        Transform firePosT = FindFirePosOrNull(str);
+        Transform firePosT = FindFirePosOrNull(firePosName);
 
         if (firePosT == null) // 没有开火原点时使用默认开火点
         {
@@ -1776,9 +1776,9 @@ public class Battler : MonoBehaviour
         return firePosT.position;
     }
 
-    internal Transform GetFirePosTrans(string str)
+    internal Transform GetFirePosTrans(string firePosName)
     {
-        Transform firePosT = FindFirePosOrNull(str);
+        Transform firePosT = FindFirePosOrNull(firePosName);
         if (firePosT == null)
         {
             return this.transform;
@@ -1787,14 +1787,14 @@ public class Battler : MonoBehaviour
     }
 
     // firepos/<N号原点> 查找的统一入口
-    private Transform FindFirePosOrNull(string str)
+    private Transform FindFirePosOrNull(string firePosName)
     {
         var root = this.transform.Find("firepos");
         if (root == null) return null;
         // A null or empty name gives the firepos root. An unknown number also falls back to the
         // root, so it never returns null while a root exists.
-        if (string.IsNullOrEmpty(str)) return root;          //空：默认开火点
-        var sub = root.Find(str);                              //具体编号的开火原点
+        if (string.IsNullOrEmpty(firePosName)) return root;          //空：默认开火点
+        var sub = root.Find(firePosName);                              //具体编号的开火原点
         return sub != null ? sub : root;                        //编号找不到再退回默认点
     }
 
@@ -1946,8 +1946,8 @@ public class Battler : MonoBehaviour
         {
             if (tankStat != null)
             {
-                string tn = StringUtil.GetTankNameSafe(tankStat.id);
-                if (!string.IsNullOrEmpty(tn)) return tn;
+                string tankName = StringUtil.GetTankNameSafe(tankStat.id);
+                if (!string.IsNullOrEmpty(tankName)) return tankName;
                 if (!string.IsNullOrEmpty(battlerName)) return battlerName;
                 return tankStat.id;
             }
@@ -2109,9 +2109,9 @@ public class Battler : MonoBehaviour
         return coffixStar;
     }
 
-    internal void SetBattlePosture(int v)
+    internal void SetBattlePosture(int index)
     {
-        spriteRenderer.sprite = battleArr[v];
+        spriteRenderer.sprite = battleArr[index];
     }
 
     internal BattleCommand GetAnshichuyaoBC()
@@ -2119,34 +2119,34 @@ public class Battler : MonoBehaviour
         // Auto-medicine is tried only at or below 50% HP, with the skill's dog_0003 level and a
         // usable recovery item in the local save.
         if (GetHpRate() > 0.5F) return null;
-        SkillInstance aa = GetSkillInstance("dog_0003");
-        if (aa == null) return null;
-        ItemInstance bb = null;
+        SkillInstance dogSkill = GetSkillInstance("dog_0003");
+        if (dogSkill == null) return null;
+        ItemInstance recoverItem = null;
         foreach (var item in SaveManager.GetSavePlayer().items)
         {
             if (item.itemType == ItemType.HumanRecover && item.canUseInBattle)
             {
-                bb = item;
+                recoverItem = item;
                 break;
             }
         }
-        if (bb == null) return null;
-        if (!DataUtil.skillConfigDic.TryGetValue(aa.id, out var sc) || sc == null)
+        if (recoverItem == null) return null;
+        if (!DataUtil.skillConfigDic.TryGetValue(dogSkill.id, out var sc) || sc == null)
         {
             // 配置里没有这个特技 → 本次不上药
-            Debug.LogWarning($"[Battler] 找不到特技配置 {aa.id} → 本次不自动用药");
+            Debug.LogWarning($"[Battler] 找不到特技配置 {dogSkill.id} → 本次不自动用药");
             return null;
         }
-        var ie = sc.gameObject != null ? sc.gameObject.GetComponent<I_Number>() : null;
-        if (ie == null) { Debug.LogWarning($"[Battler] 特技 {aa.id} 的动作对象没有 I_Number → 本次不自动用药"); return null; }
-        var numberArr = ie.GetNumber(aa.skillLevel);
+        var number = sc.gameObject != null ? sc.gameObject.GetComponent<I_Number>() : null;
+        if (number == null) { Debug.LogWarning($"[Battler] 特技 {dogSkill.id} 的动作对象没有 I_Number → 本次不自动用药"); return null; }
+        var numberArr = number.GetNumber(dogSkill.skillLevel);
         if (numberArr == null || numberArr.Length == 0) return null;
         // The first skill number is a percent chance: 30 gives a 0.3 chance per call.
-        var b1 = numberArr[0] / 100.0f;
-        if (UnityEngine.Random.Range(0f, 1f) < b1)
+        var chance = numberArr[0] / 100.0f;
+        if (UnityEngine.Random.Range(0f, 1f) < chance)
         {
             // 满足条件吃药
-            var bc = BattleCommand.NewForHumanItem(this, bb);
+            var bc = BattleCommand.NewForHumanItem(this, recoverItem);
             bc.targets = new List<Battler>();
             bc.targets.Add(this);
             return bc;
