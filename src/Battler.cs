@@ -2022,7 +2022,7 @@ public class Battler : MonoBehaviour
     /// <returns></returns>
     internal int GetComputerAffixNumById(string affixId)
     {
-        int coffixStar = 0;
+        int affixStarSum = 0;
         if (battlerTeam == BattlerTeam.Player)
         {
             if (tankStat != null)
@@ -2033,13 +2033,13 @@ public class Battler : MonoBehaviour
                     {
                         if (affixId.Equals(tankStat.computer[i].affixId))
                         {
-                            coffixStar += tankStat.computer[i].affixStar;
+                            affixStarSum += tankStat.computer[i].affixStar;
                         }
                     }
                 }
             }
         }
-        return coffixStar;
+        return affixStarSum;
     }
 
     /// <summary>
@@ -2060,10 +2060,10 @@ public class Battler : MonoBehaviour
             // the total affix stars on slot 3 and later.
             if (GetBuffNum(BuffID.affix_xiangong) == null)
             {
-                int hpAffixNum = GetFangjuAffixNumById(BuffID.affix_xiangong); // 降功词条
-                if (hpAffixNum > 0)
+                int xiangongAffixNum = GetFangjuAffixNumById(BuffID.affix_xiangong); // 降功词条
+                if (xiangongAffixNum > 0)
                 {
-                    AddBuffWithIntensity(BuffID.affix_xiangong, 1, hpAffixNum);
+                    AddBuffWithIntensity(BuffID.affix_xiangong, 1, xiangongAffixNum);
                 }
             }
 
@@ -2073,17 +2073,17 @@ public class Battler : MonoBehaviour
             if (GetBuffNum(BuffID.legend_lianyu) != null)
             {
                 //施加燃烧buff
-                Battler enemyCommand = BattleManager.GetInstance().GetRandomEnemySingle(this);
+                Battler target = BattleManager.GetInstance().GetRandomEnemySingle(this);
                 // The legend_lianyu burning lands on a random opposing unit with the enemy's ATK
                 // as damage. It can return null if that unit is dead or frozen.
-                var bi = enemyCommand.AddBuff(BuffID.ranshao, 2, GetEnemyAtk());
+                var bi = target.AddBuff(BuffID.ranshao, 2, GetEnemyAtk());
                 if (bi != null)
                 {
                     string animObjName = "Anim_ranshaoBUFF";
                     bi.animId = animObjName;
-                    if (enemyCommand.transform.Find(animObjName) == null)
+                    if (target.transform.Find(animObjName) == null)
                     {
-                        ActionUtil.CreateBuffAnimObj(enemyCommand, animObjName);
+                        ActionUtil.CreateBuffAnimObj(target, animObjName);
                     }
                 }
             }
@@ -2094,7 +2094,7 @@ public class Battler : MonoBehaviour
 
     private int GetFangjuAffixNumById(string affixId)
     {
-        int coffixStar = 0;
+        int affixStarSum = 0;
         for (int i = 3; i < actorStat.equiped.Length; i++)
         {
             var ii = actorStat.equiped[i];
@@ -2102,11 +2102,11 @@ public class Battler : MonoBehaviour
             {
                 if (affixId.Equals(ii.affixId))
                 {
-                    coffixStar += ii.affixStar;
+                    affixStarSum += ii.affixStar;
                 }
             }
         }
-        return coffixStar;
+        return affixStarSum;
     }
 
     internal void SetBattlePosture(int index)
