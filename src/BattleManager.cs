@@ -268,73 +268,73 @@ public partial class BattleManager : MonoBehaviour
 		enemyGroupObj.name = "EnemyGroup";
 		enemyGroupObj.transform.SetParent(battlerParent.transform);
 		enemyGroupObj.transform.localPosition = enemyGroupPos;
-		var component = enemyGroupObj.GetComponent<EnemyGroupConfig>();
+		var groupConfig = enemyGroupObj.GetComponent<EnemyGroupConfig>();
 		//计算消灭时主角可学技能的最大个体数
-		var num = 0;
+		var nonSummonCount = 0;
 		for (var i = 0; i < enemyGroupObj.transform.childCount; i++)
 		{
-			if (!enemyGroupObj.transform.GetChild(i).GetComponent<Battler>().isSummon) { num++; }
+			if (!enemyGroupObj.transform.GetChild(i).GetComponent<Battler>().isSummon) { nonSummonCount++; }
 		}
 
-		var num2 = 0;
+		var enemyCount = 0;
 		// ★ 遇敌当场**定案的只数**；不超过敌群实际挂的只数。
 		var decided = ConsumeDecidedEnemyPick(BattleParam.enemyGroupPrefab);
 		if (decided >= 0)
 		{
-			num2 = Math.Min(decided, enemyGroupObj.transform.childCount);
-			Debug.Log($"[TeamBattle] ★敌群按**遇敌当场定案的只数**编队：{num2} 只（早期 setup 同源 ⇒ 参战端不会多建怪）");
+			enemyCount = Math.Min(decided, enemyGroupObj.transform.childCount);
+			Debug.Log($"[TeamBattle] ★敌群按**遇敌当场定案的只数**编队：{enemyCount} 只（早期 setup 同源 ⇒ 参战端不会多建怪）");
 		}
-		else if (component.isRandom)
+		else if (groupConfig.isRandom)
 		{
-			num2 = 0;
+			enemyCount = 0;
 			if (enemyGroupObj.transform.childCount > 1)
 			{
 				// The chance each non-summoned child joins is 0.1 per actor plus 0.3. With 4
 				// actors that is 0.7. A group with one child gets no roll, and the result is
 				// raised to at least 1.
-				var num3 = SaveManager.GetSavePlayer().actors.Count * 0.1f + 0.3f;
+				var joinRate = SaveManager.GetSavePlayer().actors.Count * 0.1f + 0.3f;
 				for (var j = 0; j < enemyGroupObj.transform.childCount; j++)
 				{
-					if (!enemyGroupObj.transform.GetChild(j).GetComponent<Battler>().isSummon && UnityEngine.Random.Range(0f, 1f) < num3) { num2++; }
+					if (!enemyGroupObj.transform.GetChild(j).GetComponent<Battler>().isSummon && UnityEngine.Random.Range(0f, 1f) < joinRate) { enemyCount++; }
 				}
 			}
 
-			num2 = Math.Max(1, num2);
+			enemyCount = Math.Max(1, enemyCount);
 		}
 		else
 		{
-			num2 = num;
+			enemyCount = nonSummonCount;
 		}
 
-		// The children are activated in order from index 0. With num2 larger than the number of
+		// The children are activated in order from index 0. With enemyCount larger than the number of
 		// non-summoned children, summons near the front can be included.
-		foreach (Transform item in enemyGroupObj.transform) { item.gameObject.SetActive(false); }
+		foreach (Transform child in enemyGroupObj.transform) { child.gameObject.SetActive(false); }
 
 		var activatedEnemies = new List<Battler>();
-		for (var k = 0; k < num2; k++)
+		for (var k = 0; k < enemyCount; k++)
 		{
-			var component2 = enemyGroupObj.transform.GetChild(k).GetComponent<Battler>();
-			if (enemyNameDic.ContainsKey(component2.id)) { enemyNameDic[component2.id]++; }
-			else { enemyNameDic.Add(component2.id, 1); }
+			var enemy = enemyGroupObj.transform.GetChild(k).GetComponent<Battler>();
+			if (enemyNameDic.ContainsKey(enemy.id)) { enemyNameDic[enemy.id]++; }
+			else { enemyNameDic.Add(enemy.id, 1); }
 
-			component2.battlerTeam = BattlerTeam.Enemy;
-			component2.InitForEnemy();
-			RuntimeEnemyGroup.ApplySpecLegend(BattleParam.enemyGroupPrefab, component2);
-			battlers.Add(component2);
-			activatedEnemies.Add(component2);
+			enemy.battlerTeam = BattlerTeam.Enemy;
+			enemy.InitForEnemy();
+			RuntimeEnemyGroup.ApplySpecLegend(BattleParam.enemyGroupPrefab, enemy);
+			battlers.Add(enemy);
+			activatedEnemies.Add(enemy);
 		}
 		// Only ids that occur more than once get a sort-name suffix, numbered from 0 in battler
 		// order.
-		foreach (var item2 in enemyNameDic)
+		foreach (var pair in enemyNameDic)
 		{
-			if (item2.Value <= 1) { continue; }
-			var num4 = 0;
+			if (pair.Value <= 1) { continue; }
+			var sortIndex = 0;
 			foreach (var battler in battlers)
 			{
-				if (battler.battlerTeam == BattlerTeam.Enemy && battler.id.Equals(item2.Key))
+				if (battler.battlerTeam == BattlerTeam.Enemy && battler.id.Equals(pair.Key))
 				{
-					battler.battlerName += StringUtil.GetSortName(num4);
-					num4++;
+					battler.battlerName += StringUtil.GetSortName(sortIndex);
+					sortIndex++;
 				}
 			}
 		}
@@ -343,35 +343,35 @@ public partial class BattleManager : MonoBehaviour
 
 		if (BattleParam.isAllLegend)
 		{
-			foreach (var battler2 in activatedEnemies)
+			foreach (var enemy in activatedEnemies)
 			{
-				battler2.legendLevel = 1;
+				enemy.legendLevel = 1;
 				SaveManager.GetSavePlayer().meetLegendEnmeyNum++;
-				var enmeyDataPower = battler2.GetEnmeyDataPower(PropertyType.HP);
+				var enmeyDataPower = enemy.GetEnmeyDataPower(PropertyType.HP);
 				// The max HP is scaled by the legend HP power and truncated to int, and current HP
 				// is refilled to match.
-				battler2.enemyHpMax = (int)(battler2.enemyHpMax * enmeyDataPower);
-				battler2.enemyHp = battler2.enemyHpMax;
+				enemy.enemyHpMax = (int)(enemy.enemyHpMax * enmeyDataPower);
+				enemy.enemyHp = enemy.enemyHpMax;
 				SaveManager.GetSavePlayer().legendAttention = 0f;
-				battler2.AddBuff(BuffID.damageResist, 5);
+				enemy.AddBuff(BuffID.damageResist, 5);
 			}
 		}
 		else
 		{
 			var hasBoss = false;
-			foreach (var battler3 in activatedEnemies) { if (battler3.enemyConfig.isBoss) { hasBoss = true; break; } }
+			foreach (var enemy in activatedEnemies) { if (enemy.enemyConfig.isBoss) { hasBoss = true; break; } }
 			// 地城队伍场禁用传奇种子
 			if (!hasBoss && BattleTuning.DungeonLootStarMax <= 0 &&
 			    (GameSetting.MUST_MEET_LEGEND || UnityEngine.Random.Range(0f, 1f) < SaveManager.GetSavePlayer().legendAttention))
 			{
-				var battler4 = activatedEnemies[UnityEngine.Random.Range(0, activatedEnemies.Count)];
-				battler4.legendLevel = 1;
+				var legendEnemy = activatedEnemies[UnityEngine.Random.Range(0, activatedEnemies.Count)];
+				legendEnemy.legendLevel = 1;
 				SaveManager.GetSavePlayer().meetLegendEnmeyNum++;
-				var enmeyDataPower2 = battler4.GetEnmeyDataPower(PropertyType.HP);
-				battler4.enemyHpMax = (int)(battler4.enemyHpMax * enmeyDataPower2);
-				battler4.enemyHp = battler4.enemyHpMax;
+				var enmeyDataPower = legendEnemy.GetEnmeyDataPower(PropertyType.HP);
+				legendEnemy.enemyHpMax = (int)(legendEnemy.enemyHpMax * enmeyDataPower);
+				legendEnemy.enemyHp = legendEnemy.enemyHpMax;
 				SaveManager.GetSavePlayer().legendAttention = 0f;
-				battler4.AddBuff(BuffID.damageResist, 5);
+				legendEnemy.AddBuff(BuffID.damageResist, 5);
 			}
 		}
 	}
@@ -411,11 +411,11 @@ public partial class BattleManager : MonoBehaviour
 		// straight into OnPlayerOkAllCommand.
 		if (UnityEngine.Random.Range(0f, 1f) < 0.05f)
 		{
-			foreach (var item in enemyNameDic)
+			foreach (var pair in enemyNameDic)
 			{
-				foreach (var item2 in battlers.ToList())
+				foreach (var enemy in battlers.ToList())
 				{
-					if (item2.battlerTeam == BattlerTeam.Enemy && item2.id.Equals(item.Key)) { item2.gameObject.SetActive(true); }
+					if (enemy.battlerTeam == BattlerTeam.Enemy && enemy.id.Equals(pair.Key)) { enemy.gameObject.SetActive(true); }
 				}
 			}
 
@@ -433,12 +433,12 @@ public partial class BattleManager : MonoBehaviour
 			var index = 0;
 			foreach (var pair in enemyNameDic)
 			{
-				foreach (var ebtt in battlers.ToList())
+				foreach (var enemy in battlers.ToList())
 				{
 					// Each enemy appears on its own step, MirrorEnemyAppearStepSec apart. The list
 					// is copied with ToList because the loop yields and the battlers list may
 					// change meanwhile.
-					if (ebtt.battlerTeam == BattlerTeam.Enemy && ebtt.id.Equals(pair.Key)) { ebtt.gameObject.SetActive(true); AudioSEManager.GetInstance().OnEnemyShow(); yield return new WaitForSeconds(MirrorEnemyAppearStepSec); }
+					if (enemy.battlerTeam == BattlerTeam.Enemy && enemy.id.Equals(pair.Key)) { enemy.gameObject.SetActive(true); AudioSEManager.GetInstance().OnEnemyShow(); yield return new WaitForSeconds(MirrorEnemyAppearStepSec); }
 				}
 				BattleMsgPanel.GetInstance().Open(
 					$"{StringUtil.GetNameById(pair.Key)}出现了！",
@@ -453,7 +453,7 @@ public partial class BattleManager : MonoBehaviour
 			{
 				yield return new WaitForSeconds(0.5f);
 				BattleMsgPanel.GetInstance().Open("但是怪物未察觉！", isFirstOpen: true, delegate { });
-				foreach (var item3 in battlers.ToList()) { if (item3.battlerTeam == BattlerTeam.Enemy) { item3.AddBuff(BuffID.beituxi, 1); } }
+				foreach (var enemy in battlers.ToList()) { if (enemy.battlerTeam == BattlerTeam.Enemy) { enemy.AddBuff(BuffID.beituxi, 1); } }
 			}
 
 			yield return new WaitForSeconds(0.5f);
@@ -463,28 +463,28 @@ public partial class BattleManager : MonoBehaviour
 			TeamBattleClient.BroadcastTurnStart(turnNum);
 			BeginCommandPhase();
 			RecordSnapshotAtBattleStart();
-			var ebt = NextCommandBattler();
+			var next = NextCommandBattler();
 			// For a partner's battler, the menu stays closed. The partner is either auto-confirmed
 			// after a timeout or told it is their turn, and the idle timer still runs.
-			if (ebt != null && TeamBattleClient.IsRemoteControlled(ebt))
+			if (next != null && TeamBattleClient.IsRemoteControlled(next))
 			{
 				if (AutoRestRemotePhase)
 				{
 					// 队友已超时：替他**整队**自动出招。
-					Debug.Log($"[TeamBattle] 队友已超时 → 替队友自动出招（整队）{TeamBattleClient.WhoOf(ebt)}");
-					AutoConfirm(ebt);
+					Debug.Log($"[TeamBattle] 队友已超时 → 替队友自动出招（整队）{TeamBattleClient.WhoOf(next)}");
+					AutoConfirm(next);
 				}
 				else
 				{
 					// 锁定窗里**不弹私轮**。
-					if (!LockstepWindow) { TeamBattleClient.BroadcastAct(ebt, "yourTurn"); }
-					StartIdleTimer(ebt); // 队友出招也计入“整队超时”检测
+					if (!LockstepWindow) { TeamBattleClient.BroadcastAct(next, "yourTurn"); }
+					StartIdleTimer(next); // 队友出招也计入“整队超时”检测
 				}
 			}
 			else
 			{
-				BattleMenuPanel.GetInstance().Active(ebt);
-				StartIdleTimer(ebt);
+				BattleMenuPanel.GetInstance().Active(next);
+				StartIdleTimer(next);
 			}
 		}
 	}
