@@ -723,9 +723,9 @@ public partial class BattleManager : MonoBehaviour
     /// </summary>
     internal static bool GetClearFlag()
     {
-        bool flag = BigTurnEndClearFlag;
+        bool wasSet = BigTurnEndClearFlag;
         BigTurnEndClearFlag = false;
-        return flag;
+        return wasSet;
     }
 
     private IEnumerator HandleBattlerCommandLastCoroutine()

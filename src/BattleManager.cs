@@ -686,10 +686,10 @@ public partial class BattleManager : MonoBehaviour
 			if (injOk)
 			{
 				// 注入成功 ⇒ 向参战端发 setup
-				var (_enemyInfoIds, _enemyInfoNames) = BuildEnemiesInfo();
+				var (enemyIds, enemyNames) = BuildEnemiesInfo();
 				// Setup goes out only after the partner team is injected, so the joining side
 				// never mirrors a fight that lacks that team.
-				TeamBattleClient.BroadcastSetup(BattleParam.enemyGroupPrefab != null ? BattleParam.enemyGroupPrefab.name : "", BattleParam.isBoss, _enemyInfoIds, _enemyInfoNames);
+				TeamBattleClient.BroadcastSetup(BattleParam.enemyGroupPrefab != null ? BattleParam.enemyGroupPrefab.name : "", BattleParam.isBoss, enemyIds, enemyNames);
 			}
 			else
 			{
