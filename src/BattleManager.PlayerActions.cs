@@ -22,7 +22,7 @@ public partial class BattleManager : MonoBehaviour
         }
         // A repeated identical tip is suppressed for 4 seconds unless forced; the timer
         // accumulates unscaled time so it keeps counting while the game is paused or slowed.
-        if (!force && text == _waitMateTipText && _waitMateTipTimer < 4f)
+        if (!force && text == _waitMateTipText && _waitMateTipTimer < WaitMateTipResec)
         {
             return;
         }
