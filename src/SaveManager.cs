@@ -51,9 +51,9 @@ public class SaveManager
 
     private static string GetSaveFile(int saveIndex)
     {
-        string str = Application.dataPath + "/Data.save";
-        string str2 = Application.dataPath + "/Data1.save";
-        string str3 = Application.dataPath + "/Data2.save";
+        string saveFile0 = Application.dataPath + "/Data.save";
+        string saveFile1 = Application.dataPath + "/Data1.save";
+        string saveFile2 = Application.dataPath + "/Data2.save";
 
         // 联机模式：不论 saveIndex 是几，统一落到与账号绑定的云档文件
         if (OnlineMode)
@@ -63,17 +63,17 @@ public class SaveManager
 
         if (saveIndex == 0)
         {
-            return str;
+            return saveFile0;
         }
         else if (saveIndex == 1)
         {
-            return str2;
+            return saveFile1;
         }
         else if (saveIndex == 2)
         {
-            return str3;
+            return saveFile2;
         }
-        return str;
+        return saveFile0;
     }
 
     internal SavePlayer savePlayer = new SavePlayer();
@@ -148,9 +148,9 @@ public class SaveManager
                 {
                     SavePlayer sp = formatter.Deserialize(fs) as SavePlayer;
                     string name;
-                    string a = (i + 1) + "." + (sp.nameDic != null && sp.nameDic.TryGetValue("main1", out name) && !string.IsNullOrEmpty(name) ? name : "main1");
-                    string b = "LV:" + sp.actors[0].level;
-                    list.Add((a, b));
+                    string nameText = (i + 1) + "." + (sp.nameDic != null && sp.nameDic.TryGetValue("main1", out name) && !string.IsNullOrEmpty(name) ? name : "main1");
+                    string levelText = "LV:" + sp.actors[0].level;
+                    list.Add((nameText, levelText));
                 }
                 finally
                 {
@@ -159,9 +159,9 @@ public class SaveManager
             }
             else
             {
-                string a = (i + 1) + ".";
-                string b = "LV:";
-                list.Add((a, b));
+                string nameText = (i + 1) + ".";
+                string levelText = "LV:";
+                list.Add((nameText, levelText));
             }
         }
         return list;
@@ -243,9 +243,9 @@ public class SaveManager
         return firstEmpty;
     }
 
-    internal static void Delete(int topMenuIndex)
+    internal static void Delete(int saveIndex)
     {
-        File.Delete(GetSaveFile(topMenuIndex));
+        File.Delete(GetSaveFile(saveIndex));
     }
 
     internal static void Copy(int originIndex, int newIndex)
