@@ -60,12 +60,12 @@ public class Event_HideTank : MonoBehaviour, I_Event
             for (int i = 0; i < arr.Length; i++)
             {
                 if (arr[i] == null || !ItemInstance.NeedsInstanceId(arr[i].itemType)) continue;
-                var s = arr[i];
+                var part = arr[i];
                 slots.Add((arr, i));
-                var ask = new EquipmentGrantClient.Ask(s.id, 1);
+                var ask = new EquipmentGrantClient.Ask(part.id, 1);
                 // A part with affixStar above 0 is asked for in "design" mode, with its affix id
                 // and star. Other parts go with an empty mode.
-                ask.mode = s.affixStar > 0 ? "design" : ""; ask.affixId = s.affixId ?? ""; ask.affixStar = s.affixStar;
+                ask.mode = part.affixStar > 0 ? "design" : ""; ask.affixId = part.affixId ?? ""; ask.affixStar = part.affixStar;
                 asks.Add(ask);
             }
         busy = true;

@@ -41,11 +41,11 @@ public class Event_ICDoor : MonoBehaviour, I_Event
             list.Add(new ChoiceItem("使用" + StringUtil.GetNameById(items[0].id), () =>
             {
                 ChoicePanel.GetInstance().Close();
-                string str = "使用" + StringUtil.GetNameById(items[0].id) + "\n" + doorName + "被打开了！";
+                string message = "使用" + StringUtil.GetNameById(items[0].id) + "\n" + doorName + "被打开了！";
                 // The stat is written when the choice is made, before the panel closes.
                 eventStat = 1;
                 SaveManager.GetSavePlayer().UpdateEventStat(eventId, eventStat);
-                AsidePanel.GetInstance().Open(str, () => { }, () =>
+                AsidePanel.GetInstance().Open(message, () => { }, () =>
                 {
                     AsidePanel.GetInstance().Close();
                     gameObject.SetActive(false);

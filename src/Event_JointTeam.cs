@@ -23,9 +23,9 @@ public class Event_JointTeam : MonoBehaviour, I_Event
     {
         this.onFinish = onFinish;
         // If the actor is already in the team, nothing happens and the stat is left unchanged.
-        foreach (var item in SaveManager.GetSavePlayer().actors)
+        foreach (var actor in SaveManager.GetSavePlayer().actors)
         {
-            if (item.id.Equals(actorId))
+            if (actor.id.Equals(actorId))
             {
                 return;
             }

@@ -29,9 +29,9 @@ public class Event_MapMine : MonoBehaviour, I_Event
         GameManager.GetInstance().isPause = true;
         this.onFinish = onFinish;
         // The explosion plays at the player's position, not the mine's.
-        GameObject newobj = GameObject.Instantiate(animObj);
+        GameObject explosion = GameObject.Instantiate(animObj);
         GameObject player = GameManager.GetInstance().player;
-        newobj.transform.position = player.transform.position;
+        explosion.transform.position = player.transform.position;
         GetComponent<AudioSource>().Play();
         if (eventControl)
         {
@@ -40,10 +40,10 @@ public class Event_MapMine : MonoBehaviour, I_Event
             eventStat = 1;
             SaveManager.GetSavePlayer().UpdateEventStat(eventId, eventStat);
         }
-        newobj.transform.GetChild(0).GetComponent<I_Anim>().AnimStart(() =>
+        explosion.transform.GetChild(0).GetComponent<I_Anim>().AnimStart(() =>
         {
-            newobj.gameObject.SetActive(false);
-            GameObject.Destroy(newobj);
+            explosion.gameObject.SetActive(false);
+            GameObject.Destroy(explosion);
             gameObject.SetActive(false);
             GameObject.Destroy(gameObject);
             // The pause is lifted only when OnGetMapDamage returns true. Otherwise control stays
