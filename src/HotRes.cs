@@ -23,10 +23,10 @@ public static class HotRes
     public static Sprite LoadSprite(string builtinFolder, string id, bool keepAlive = true)
     {
         if (string.IsNullOrEmpty(id)) return null;
-        var sp = keepAlive
+        var sprite = keepAlive
             ? HunterRes.AssetService.LoadAssetPersistent<Sprite>(id)
             : HunterRes.AssetService.LoadAssetSync<Sprite>(id);
-        if (sp != null) return sp;
+        if (sprite != null) return sprite;
         return Resources.Load<Sprite>(builtinFolder + "/" + id);
     }
 

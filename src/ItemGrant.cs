@@ -6,10 +6,10 @@ public static class ItemGrant
     {
         if (string.IsNullOrEmpty(itemId)) return false;
 
-        var d = DataUtil.itemDataDic;
-        if (d == null) return false;
+        var itemDataDic = DataUtil.itemDataDic;
+        if (itemDataDic == null) return false;
 
-        if (!d.TryGetValue(itemId, out var data) || data == null) return false;
+        if (!itemDataDic.TryGetValue(itemId, out var data) || data == null) return false;
         return DataUtil.IsTankItem(data.itemType);
     }
 

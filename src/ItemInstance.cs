@@ -65,12 +65,12 @@ public class ItemInstance
         {
             return name;
         }
-        string str = StringUtil.GetNameById(affixId) + name;
+        string showName = StringUtil.GetNameById(affixId) + name;
         for (int i = 0; i < affixStar; i++)
         {
-            str += "★";
+            showName += "★";
         }
-        return StringUtil.GetQualityColorText(str, affixStar);
+        return StringUtil.GetQualityColorText(showName, affixStar);
     }
 
     /// <summary>
