@@ -6,7 +6,7 @@ using TMPro;
 /// </summary>
 public class LiftItem : MonoBehaviour
 {
-    const int RowCount = 8;
+    internal const int RowCount = 8;
     const float ColumnWidth = 240f;
     const float RowHeight = 40f;
 

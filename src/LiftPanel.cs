@@ -80,7 +80,7 @@ public class LiftPanel : MonoBehaviour
 
         // This is the column height: at most 8 items per column. Left and right jump by this step.
         // With 5 items, the step is 5.
-        lieMaxCount = Math.Min(8, liftItems.Count);
+        lieMaxCount = Math.Min(LiftItem.RowCount, liftItems.Count);
     }
 
     void RefreshCursor()
