@@ -494,10 +494,10 @@ public class ActorStat
         int sum = 0;
         for (int i = 3; i < equiped.Length; i++)
         {
-            ItemInstance itemData = equiped[i];
-            if (itemData != null && !string.IsNullOrEmpty(itemData.affixId) && affixId.Equals(itemData.affixId))
+            ItemInstance itemInstance = equiped[i];
+            if (itemInstance != null && !string.IsNullOrEmpty(itemInstance.affixId) && affixId.Equals(itemInstance.affixId))
             {
-                sum += itemData.affixStar;
+                sum += itemInstance.affixStar;
             }
         }
         return sum;
