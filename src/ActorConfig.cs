@@ -626,15 +626,15 @@ public class ProfConfig : MonoBehaviour
     public void OnLevelUp(ActorStat actorStat)
     {
         //按范围成长
-        float rangeMin = (float)(0.8f);
-        float rangeMax = (float)(1.2f);
+        float rangeMin = 0.8f;
+        float rangeMax = 1.2f;
 
-        actorStat.hpMax += (int)UnityEngine.Random.Range((float)(this.hpMaxGrow * rangeMin), (float)(this.hpMaxGrow * rangeMax));
-        actorStat.battleLevel += UnityEngine.Random.Range((float)(this.battleLevelGrow * rangeMin), (float)(this.battleLevelGrow * rangeMax));
-        actorStat.tankLevel += UnityEngine.Random.Range((float)(this.tankLevelGrow * rangeMin), (float)(this.tankLevelGrow * rangeMax));
-        actorStat.strength += UnityEngine.Random.Range((float)(this.strengthGrow * rangeMin), (float)(this.strengthGrow * rangeMax));
-        actorStat.speed += UnityEngine.Random.Range((float)(this.speedGrow * rangeMin), (float)(this.speedGrow * rangeMax));
-        actorStat.stamina += UnityEngine.Random.Range((float)(this.staminaGrow * rangeMin), (float)(this.staminaGrow * rangeMax));
+        actorStat.hpMax += (int)UnityEngine.Random.Range(this.hpMaxGrow * rangeMin, this.hpMaxGrow * rangeMax);
+        actorStat.battleLevel += UnityEngine.Random.Range(this.battleLevelGrow * rangeMin, this.battleLevelGrow * rangeMax);
+        actorStat.tankLevel += UnityEngine.Random.Range(this.tankLevelGrow * rangeMin, this.tankLevelGrow * rangeMax);
+        actorStat.strength += UnityEngine.Random.Range(this.strengthGrow * rangeMin, this.strengthGrow * rangeMax);
+        actorStat.speed += UnityEngine.Random.Range(this.speedGrow * rangeMin, this.speedGrow * rangeMax);
+        actorStat.stamina += UnityEngine.Random.Range(this.staminaGrow * rangeMin, this.staminaGrow * rangeMax);
 
 
         // The int overload excludes the upper bound, so each level gives 8 to 12 skill points.
