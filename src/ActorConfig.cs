@@ -608,7 +608,7 @@ public class ProfConfig : MonoBehaviour
         // new level.
         actorStat.level++;
 
-        ActorProperty newValue = new ActorProperty()
+        ActorProperty change = new ActorProperty()
         {
             hpMax = actorStat.hpMax - oldValue.hpMax,
             battleLevel = (int)actorStat.battleLevel - (int)oldValue.battleLevel,
@@ -619,8 +619,8 @@ public class ProfConfig : MonoBehaviour
             skillPoint = actorStat.skillPoint - (int)oldValue.skillPoint
         };
         List<string> newLearnSkillIds = DataUtil.GetActorNotLearnSkill(actorStat);
-        newValue.newSkillIds = newLearnSkillIds;
-        return newValue;//前后两条的差值
+        change.newSkillIds = newLearnSkillIds;
+        return change;//前后两条的差值
     }
 
     public void OnLevelUp(ActorStat actorStat)
