@@ -166,30 +166,30 @@ public static class ActorSkinResolver
             DataUtil.actorSkinDic.TryGetValue(skinId, out skin);
         }
 
-        var a = new ActorAppearance();
+        var appearance = new ActorAppearance();
         // True also when skinId is set but not found in actorSkinDic; the result is then identical
         // to the default look.
-        a.IsDefaultSkin = (skin == null);
+        appearance.IsDefaultSkin = (skin == null);
 
-        a.Head = Pick(skin != null ? skin.headSprite : null, config != null ? config.GetHeadSprite() : null);
-        a.Eye = Pick(skin != null ? skin.eyeSprite : null, config != null ? config.eyeSprite : null);
-        a.Up = PickArr(skin != null ? skin.spriteArrUp : null, config != null ? config.spriteArrUp : null);
-        a.Down = PickArr(skin != null ? skin.spriteArrDown : null, config != null ? config.spriteArrDown : null);
-        a.Left = PickArr(skin != null ? skin.spriteArrLeft : null, config != null ? config.spriteArrLeft : null);
-        a.Right = PickArr(skin != null ? skin.spriteArrRight : null, config != null ? config.spriteArrRight : null);
-        a.Battle = PickArr(skin != null ? skin.battleArr : null, config != null ? config.battleArr : null);
-        a.DeadWalk = Pick(skin != null ? skin.deadSpriteWalk : null, config != null ? config.deadSpriteWalk : null);
-        a.DeadBattle = Pick(skin != null ? skin.deadSpriteBattle : null, config != null ? config.deadSpriteBattle : null);
+        appearance.Head = Pick(skin != null ? skin.headSprite : null, config != null ? config.GetHeadSprite() : null);
+        appearance.Eye = Pick(skin != null ? skin.eyeSprite : null, config != null ? config.eyeSprite : null);
+        appearance.Up = PickArr(skin != null ? skin.spriteArrUp : null, config != null ? config.spriteArrUp : null);
+        appearance.Down = PickArr(skin != null ? skin.spriteArrDown : null, config != null ? config.spriteArrDown : null);
+        appearance.Left = PickArr(skin != null ? skin.spriteArrLeft : null, config != null ? config.spriteArrLeft : null);
+        appearance.Right = PickArr(skin != null ? skin.spriteArrRight : null, config != null ? config.spriteArrRight : null);
+        appearance.Battle = PickArr(skin != null ? skin.battleArr : null, config != null ? config.battleArr : null);
+        appearance.DeadWalk = Pick(skin != null ? skin.deadSpriteWalk : null, config != null ? config.deadSpriteWalk : null);
+        appearance.DeadBattle = Pick(skin != null ? skin.deadSpriteBattle : null, config != null ? config.deadSpriteBattle : null);
 
-        _cache[key] = a;
-        return a;
+        _cache[key] = appearance;
+        return appearance;
     }
 
     /// <summary>头像快捷：皮肤头像优先，否则原皮。</summary>
     public static Sprite HeadOf(string actorId)
     {
-        var a = Of(actorId);
-        if (a != null && a.Head != null) return a.Head;
+        var appearance = Of(actorId);
+        if (appearance != null && appearance.Head != null) return appearance.Head;
         // Falls back a second time when both the skin and the config give no head sprite.
         return SpriteUtil.GetHeadSprite(actorId);
     }
@@ -267,9 +267,9 @@ public class ActorStat
         hp = GetHpMax();
         // Gives the actor every skill that GetActorNotLearnSkill returns for its current level.
         List<string> skillIdList = DataUtil.GetActorNotLearnSkill(this);
-        foreach (string str in skillIdList)
+        foreach (string skillId in skillIdList)
         {
-            skills.Add(new SkillInstance(str));
+            skills.Add(new SkillInstance(skillId));
         }
     }
 
