@@ -91,10 +91,10 @@ public static class ActionUtil
             old.SetParent(null);
             Object.Destroy(old.gameObject);
         }
-        GameObject w = new GameObject("holdWeapon");
-        w.transform.SetParent(user.transform, false);
-        w.transform.localPosition = bwc != null ? bwc.holdPos : Vector3.zero;
-        SpriteRenderer sr = w.AddComponent<SpriteRenderer>();
+        GameObject weaponObj = new GameObject("holdWeapon");
+        weaponObj.transform.SetParent(user.transform, false);
+        weaponObj.transform.localPosition = bwc != null ? bwc.holdPos : Vector3.zero;
+        SpriteRenderer sr = weaponObj.AddComponent<SpriteRenderer>();
         if (bwc != null && bwc.spriteArr != null && bwc.spriteArr.Length > 0)
         {
             sr.sprite = bwc.spriteArr[0];
@@ -188,9 +188,9 @@ public static class ActionUtil
     internal static void CreateBuffAnimObj(Battler battler, string animObjName)
     {
         GameObject prefab = Resources.Load<GameObject>("Prefabs/BattleAnim/" + animObjName);
-        GameObject obj = prefab != null ? Object.Instantiate(prefab) : new GameObject();
-        obj.name = animObjName;
-        obj.transform.SetParent(battler.transform, false);
-        obj.transform.localPosition = Vector3.zero;
+        GameObject animObj = prefab != null ? Object.Instantiate(prefab) : new GameObject();
+        animObj.name = animObjName;
+        animObj.transform.SetParent(battler.transform, false);
+        animObj.transform.localPosition = Vector3.zero;
     }
 }
