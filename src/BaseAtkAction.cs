@@ -41,8 +41,8 @@ public class BaseAtkAction : MonoBehaviour
             {
                 HandleHoldWeapon();//装备武器
                 onCalcFirePos();
-                string s = HandleBattleMsg();
-                BattleMsgPanel.GetInstance().Open(s, true, delegate ()
+                string msg = HandleBattleMsg();
+                BattleMsgPanel.GetInstance().Open(msg, true, delegate ()
                 {
                     // With originTimes of zero no round runs, so neither HandleDamage nor
                     // onActionFinish is ever called.
@@ -104,9 +104,9 @@ public class BaseAtkAction : MonoBehaviour
                                                     hasFinishAnim = true;
                                                     if (holdWeapon)
                                                     {
-                                                        GameObject w = bc.user.transform.Find("holdWeapon").gameObject;
-                                                        w.SetActive(false);
-                                                        Destroy(w);
+                                                        GameObject weaponObj = bc.user.transform.Find("holdWeapon").gameObject;
+                                                        weaponObj.SetActive(false);
+                                                        Destroy(weaponObj);
                                                     }
                                                     // Passing 0 as the index makes the first queued
                                                     // entry apply with false for the last argument of
