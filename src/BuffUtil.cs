@@ -170,10 +170,10 @@ public class BuffUtil
     /// </summary>
     internal static float affix_huixin(Battler battler)
     {
-        int num = battler.GetComputerAffixNumById(BuffID.affix_huixin);
-        if (num > 0)
+        int affixNum = battler.GetComputerAffixNumById(BuffID.affix_huixin);
+        if (affixNum > 0)
         {
-            return num * 3 / 100f;
+            return affixNum * 3 / 100f;
         }
         return 0;
     }
@@ -182,10 +182,10 @@ public class BuffUtil
     /// </summary>
     internal static float affix_jinzhun(Battler battler)
     {
-        int num = battler.GetComputerAffixNumById(BuffID.affix_jinzhun);
-        if (num > 0)
+        int affixNum = battler.GetComputerAffixNumById(BuffID.affix_jinzhun);
+        if (affixNum > 0)
         {
-            return num * 5 / 100f;
+            return affixNum * 5 / 100f;
         }
         return 0;
     }
@@ -783,15 +783,15 @@ public class BuffUtil
         return 0;
     }
     /// <summary>
-    /// On a 30% roll, multiplies damage by a random factor from 1 to 1 + num/3; for example, up to
+    /// On a 30% roll, multiplies damage by a random factor from 1 to 1 + affixNum/3; for example, up to
     /// 2x with 3 affixes.
     /// </summary>
     internal static int affix_chaohui(int damage, Battler atker)
     {
-        int num = atker.GetComputerAffixNumById(BuffID.affix_chaohui);
-        if (num > 0 && UnityEngine.Random.Range(0f, 1f) < 0.3f)
+        int affixNum = atker.GetComputerAffixNumById(BuffID.affix_chaohui);
+        if (affixNum > 0 && UnityEngine.Random.Range(0f, 1f) < 0.3f)
         {
-            float maxRate = 1 + num / 3f;
+            float maxRate = 1 + affixNum / 3f;
             float rate = UnityEngine.Random.Range(1f, maxRate);
             return (int)(damage * rate);
         }
@@ -819,12 +819,12 @@ public class BuffUtil
             {
                 if (bc.itemInstance != null && bc.itemInstance.itemType == ItemType.TankSecond)
                 {
-                    int num = atker.GetComputerAffixNumById(BuffID.affix_saoshe);
-                    if (num > 0)
+                    int affixNum = atker.GetComputerAffixNumById(BuffID.affix_saoshe);
+                    if (affixNum > 0)
                     {
                         // The stack is added before it is read, so the current secondary-weapon
                         // hit already counts it. The intensity is read as a percent bonus.
-                        atker.AddBuffWithIntensity(BuffID.affix_saoshe, 1, num);
+                        atker.AddBuffWithIntensity(BuffID.affix_saoshe, 1, affixNum);
                         BuffInstance buffNum = atker.GetBuffNum(BuffID.affix_saoshe);
                         if (buffNum != null)
                         {
@@ -863,10 +863,10 @@ public class BuffUtil
     }
     internal static void affix_jichou2(Battler defer)
     {
-        int num = defer.GetComputerAffixNumById(BuffID.affix_jichou);
-        if (num > 0)
+        int affixNum = defer.GetComputerAffixNumById(BuffID.affix_jichou);
+        if (affixNum > 0)
         {
-            defer.AddBuffSimple(BuffID.affix_jichou, num);
+            defer.AddBuffSimple(BuffID.affix_jichou, affixNum);
         }
     }
     /// <summary>
@@ -1159,10 +1159,10 @@ public class BuffUtil
             {
                 continue;
             }
-            int num = item.GetComputerAffixNumById(BuffID.affix_xietong);
-            if (num != 0)
+            int affixNum = item.GetComputerAffixNumById(BuffID.affix_xietong);
+            if (affixNum != 0)
             {
-                float rate = 0.2f + num * 3 / 100f;
+                float rate = 0.2f + affixNum * 3 / 100f;
                 if (UnityEngine.Random.Range(0, 1f) < rate)
                 {
                     // The flag is set as soon as the roll succeeds, so a tank with no usable
@@ -1220,12 +1220,12 @@ public class BuffUtil
         {
             return;
         }
-        int num = defer.GetComputerAffixNumById(BuffID.affix_fanji);
-        if (num == 0)
+        int affixNum = defer.GetComputerAffixNumById(BuffID.affix_fanji);
+        if (affixNum == 0)
         {
             return;
         }
-        float rate = 0.2f + num * 3 / 100f;
+        float rate = 0.2f + affixNum * 3 / 100f;
         if (UnityEngine.Random.Range(0, 1f) < rate)
         {
             defer.AddBuff(BuffID.fanjiFlag, 1, 1);
