@@ -569,8 +569,7 @@ public class BuffUtil
             {
                 // Random.Range with int arguments excludes the maximum, so the tentacle count is 1
                 // to 4.
-                int r = UnityEngine.Random.Range(1, 5);
-                buffNum.intensity = r;
+                buffNum.intensity = UnityEngine.Random.Range(1, 5);
                 BattleMsgPanel.GetInstance().Open("霸王花有" + buffNum.intensity + "根触手在蠢蠢欲动！", BattleManager.GetClearFlag(), () =>
                 {
                     BattleManager.GetInstance().WaitCommon(0.5f, () =>
