@@ -1138,27 +1138,27 @@ public class BuffUtil
         {
             return;
         }
-        foreach (Battler item in BattleManager.GetInstance().battlers)
+        foreach (Battler battler in BattleManager.GetInstance().battlers)
         {
-            if (item == checkone)
+            if (battler == checkone)
             {
                 continue;
             }
-            if (item.battlerTeam != checkone.battlerTeam)
+            if (battler.battlerTeam != checkone.battlerTeam)
             {
                 continue;
             }
-            if (item.tankStat == null)
+            if (battler.tankStat == null)
             {
                 continue;
             }
             // xietongFlag limits each tank to one assist until ClearOnBattlerTurnEnd removes the
             // flag.
-            if (item.GetBuffNum(BuffID.xietongFlag) != null)
+            if (battler.GetBuffNum(BuffID.xietongFlag) != null)
             {
                 continue;
             }
-            int affixNum = item.GetComputerAffixNumById(BuffID.affix_xietong);
+            int affixNum = battler.GetComputerAffixNumById(BuffID.affix_xietong);
             if (affixNum != 0)
             {
                 float rate = 0.2f + affixNum * 3 / 100f;
@@ -1166,11 +1166,11 @@ public class BuffUtil
                 {
                     // The flag is set as soon as the roll succeeds, so a tank with no usable
                     // weapon still uses up its assist for this turn.
-                    item.AddBuff(BuffID.xietongFlag, 1, 1);
-                    (ItemInstance, int) firstTankWeaponItemInstance = item.tankStat.GetFirstTankWeaponItemInstance();
+                    battler.AddBuff(BuffID.xietongFlag, 1, 1);
+                    (ItemInstance, int) firstTankWeaponItemInstance = battler.tankStat.GetFirstTankWeaponItemInstance();
                     if (firstTankWeaponItemInstance.Item1 != null)
                     {
-                        BattleCommand newBC = BattleCommand.NewForTankWeapon(item, firstTankWeaponItemInstance.Item1, firstTankWeaponItemInstance.Item2);
+                        BattleCommand newBC = BattleCommand.NewForTankWeapon(battler, firstTankWeaponItemInstance.Item1, firstTankWeaponItemInstance.Item2);
                         newBC.isPlayerSet = false;
                         if (newBC.CheckCanUse(false))
                         {
@@ -1179,7 +1179,7 @@ public class BuffUtil
                                 newBC.targets = rlist;
                                 // The assist is pushed to the front of the command queue, so it
                                 // resolves before the remaining queued commands.
-                                BattleManager.GetInstance().OnAddBattleCommandToFirst(item, newBC);
+                                BattleManager.GetInstance().OnAddBattleCommandToFirst(battler, newBC);
                             }, battleCommand.targets[0]);
                         }
                     }
@@ -1193,10 +1193,10 @@ public class BuffUtil
     /// </summary>
     internal static void ClearOnBattlerTurnEnd()
     {
-        foreach (Battler item in BattleManager.GetInstance().battlers)
+        foreach (Battler battler in BattleManager.GetInstance().battlers)
         {
-            item.RemoveBuff(BuffID.xietongFlag);
-            item.RemoveBuff(BuffID.fanjiFlag);
+            battler.RemoveBuff(BuffID.xietongFlag);
+            battler.RemoveBuff(BuffID.fanjiFlag);
         }
     }
     /// <summary>
