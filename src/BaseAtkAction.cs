@@ -79,47 +79,43 @@ public class BaseAtkAction : MonoBehaviour
                             // target.
                             int tindex = 0;
                             HandleFireAnim(delegate () {   //开火动画 主要为枪口火焰
-                                using (List<(Battler, DamageInput)>.Enumerator en = singleTimes.GetEnumerator())
+                                foreach ((Battler target, DamageInput damageInput) in singleTimes)
                                 {
-                                    while (en.MoveNext())
+
+                                    HandleFlyAnim(target, delegate ()//飞行动画，子弹飞过去的动画(如果有)
                                     {
 
-                                        (Battler target, DamageInput damageInput) = en.Current;
-                                        HandleFlyAnim(target, delegate ()//飞行动画，子弹飞过去的动画(如果有)
+                                        if (tindex == 0)
                                         {
+                                            bc.targets[0].PlaySE(defAC);
+                                        }
+                                        tindex++;
 
-                                            if (tindex == 0)
+                                        HandleDefAnim(target, damageInput, delegate ()
+                                        {//受击动画，角色被击中的动画
+                                            // Every target's hit animation in the last round
+                                            // reaches this point; the flag lets only the first
+                                            // one remove the weapon and resolve damage.
+                                            if (index + 1 >= bc.originTimes && !hasFinishAnim)
                                             {
-                                                bc.targets[0].PlaySE(defAC);
-                                            }
-                                            tindex++;
-
-                                            HandleDefAnim(target, damageInput, delegate ()
-                                            {//受击动画，角色被击中的动画
-                                                // Every target's hit animation in the last round
-                                                // reaches this point; the flag lets only the first
-                                                // one remove the weapon and resolve damage.
-                                                if (index + 1 >= bc.originTimes && !hasFinishAnim)
+                                                hasFinishAnim = true;
+                                                if (holdWeapon)
                                                 {
-                                                    hasFinishAnim = true;
-                                                    if (holdWeapon)
-                                                    {
-                                                        GameObject weaponObj = bc.user.transform.Find("holdWeapon").gameObject;
-                                                        weaponObj.SetActive(false);
-                                                        Destroy(weaponObj);
-                                                    }
-                                                    // Passing 0 as the index makes the first queued
-                                                    // entry apply with false for the last argument of
-                                                    // ApplyDamageCommon, and all later entries with
-                                                    // true.
-                                                    HandleDamage(delegate ()
-                                                    {
-                                                        onActionFinish();
-                                                    }, 0);
+                                                    GameObject weaponObj = bc.user.transform.Find("holdWeapon").gameObject;
+                                                    weaponObj.SetActive(false);
+                                                    Destroy(weaponObj);
                                                 }
-                                            });
+                                                // Passing 0 as the index makes the first queued
+                                                // entry apply with false for the last argument of
+                                                // ApplyDamageCommon, and all later entries with
+                                                // true.
+                                                HandleDamage(delegate ()
+                                                {
+                                                    onActionFinish();
+                                                }, 0);
+                                            }
                                         });
-                                    }
+                                    });
                                 }
                             });
 
@@ -231,7 +227,7 @@ public class BaseAtkAction : MonoBehaviour
                 BattleManager.GetInstance().ApplyDamageCommon(damageInput, delegate ()//传入onfinish不行 死于非命
                 {
                     HandleDamage(onfinish, handleIndex + 1);
-                }, handleIndex == 0 ? false : true);
+                }, handleIndex != 0);
             }
             else
             {
